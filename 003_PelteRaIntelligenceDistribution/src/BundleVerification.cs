@@ -1,0 +1,3 @@
+namespace PelteRa.Intelligence.Distribution;
+
+public sealed record BundleVerification(bool Ok, string? Reason = null);

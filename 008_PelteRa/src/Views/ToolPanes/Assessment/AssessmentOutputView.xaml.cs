@@ -1,0 +1,15 @@
+using System.Windows.Controls;
+
+namespace PelteRa.Views.ToolPanes.Assessment
+{
+    public partial class AssessmentOutputView : UserControl
+    {
+        /// <summary>
+        /// Code-behind only loads the XAML; behaviour comes from bindings.
+        /// </summary>
+        public AssessmentOutputView()
+        {
+            InitializeComponent();
+        }
+    }
+}

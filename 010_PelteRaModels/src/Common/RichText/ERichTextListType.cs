@@ -1,0 +1,11 @@
+namespace PelteRa.Models.Common.RichText
+{
+    /// <summary>
+    /// Kind of marker used for rich-text lists.
+    /// </summary>
+    public enum ERichTextListType
+    {
+        Bullet,
+        Numbered
+    }
+}

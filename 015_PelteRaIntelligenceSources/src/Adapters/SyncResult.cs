@@ -1,0 +1,2 @@
+using PelteRa.Intelligence.Core.Model;
+namespace PelteRa.Intelligence.Sources.Adapters; public sealed record SyncResult { public int Added{get;init;} public int Modified{get;init;} public int Unparseable{get;init;} public bool NotModified{get;init;} public IReadOnlyList<DeadLetter> DeadLetters{get;init;}=Array.Empty<DeadLetter>(); public SyncCursor Next{get;init;}=SyncCursor.Initial(string.Empty); public Exception? Fatal{get;init;} }

@@ -1,0 +1,16 @@
+using System.Collections.Generic;
+
+namespace PelteRa.Assessment.Core.Sources;
+
+/// <summary>Resolution of a disparity (B9): the chosen value plus a record shaped
+/// field/designator/chosen_value/chosen_by/resolution/winning_tier/evidence.</summary>
+public sealed record ConflictResolution(
+    string Field,
+    string? Designator,
+    string? ChosenValue,
+    string ChosenBy,
+    string Resolution,
+    int? WinningTier,
+    string? WinningTierName,
+    bool WebTied,
+    IReadOnlyList<EvidenceItem> Evidence);
