@@ -39,19 +39,19 @@ public static class AssessmentArtifactJson
                 // Load errors from the per-tool loaders are passed on to the caller unchanged.
                 var nav = SfitProject.Load(path);
                 return new Decoded("FIT reliability prediction (.sfit)", "component",
-                    nav.ComponentCount(), SfitJsonBridge.ToJson(nav, pretty: true));
+                    nav.ComponentCount(), SfitJsonBridge.ToJson(nav, indented: true));
             }
             case ".sfmea":
             {
                 var nav = SfmeaProject.Load(path);
                 return new Decoded("FMEA (.sfmea)", "row",
-                    nav.ItemCount(), SfmeaJsonBridge.ToJson(nav, pretty: true));
+                    nav.ItemCount(), SfmeaJsonBridge.ToJson(nav, indented: true));
             }
             case ".fta":
             {
                 var nav = FtaProject.Load(path);
                 return new Decoded("fault tree (.fta)", "node",
-                    nav.NodeCount(), FtaJsonBridge.ToJson(nav, pretty: true));
+                    nav.NodeCount(), FtaJsonBridge.ToJson(nav, indented: true));
             }
             case ".strdoc":
                 // The .strdoc path reads the file by path twice, once to count items and once to

@@ -11,10 +11,10 @@ namespace PelteRa.Assessment.Core.Fmea;
 public static class SfmeaCodec
 {
     public static ProjectFileModel Deserialize(byte[] bytes) =>
-        MessagePackSerializer.Deserialize<ProjectFileModel>(bytes, ContractlessStandardResolver.Instance);
+        MessagePackSerializer.Deserialize<ProjectFileModel>(bytes, ContractlessStandardResolver.Options);
 
     public static byte[] Serialize(ProjectFileModel data) =>
-        MessagePackSerializer.Serialize(data, ContractlessStandardResolver.Instance);
+        MessagePackSerializer.Serialize(data, ContractlessStandardResolver.Options);
 
     public static ProjectFileModel Load(string path) => Deserialize(File.ReadAllBytes(path));
 

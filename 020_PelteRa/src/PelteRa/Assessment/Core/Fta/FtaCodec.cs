@@ -1,5 +1,4 @@
 using MessagePack;
-using PelteRa.Assessment.Core.Fta.Models;
 
 namespace PelteRa.Assessment.Core.Fta;
 

@@ -14,7 +14,7 @@ public static class PolicyDiff
         // requirement and grant in the new policy reads as added.
         var prior = before ?? new ProjectPolicy(after.Version,
             new Dictionary<string, IReadOnlyList<string>>(),
-            new Dictionary<string, PolicyRequirement>(), Array.Empty<PolicyGrant>());
+            new Dictionary<string, PolicyRequirement>(), Array.Empty<PolicyGrant>(), null);
 
         // Sorting ordinally keeps the wording stable between runs, whatever order the dictionaries
         // hold their keys in.
@@ -112,6 +112,3 @@ public static class PolicyDiff
 
     private static string Caps(IEnumerable<string> caps) => string.Join(", ", caps.Select(Capabilities.TitleOf));
 }
-
-/// <summary>One person gaining or losing a grant, worded for the dialog where the change is approved.</summary>
-public sealed record GrantChange(bool Gained, string UserId, string? DisplayName, string What);

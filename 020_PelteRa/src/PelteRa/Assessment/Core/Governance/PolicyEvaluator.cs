@@ -78,7 +78,7 @@ public static class PolicyEvaluator
     }
 
     /// <summary>True when the user holds the capability: at least one active grant expands to it and covers the place.</summary>
-    public static bool Holds(ProjectPolicy? policy, string userId, string capability, string? path,
+    public static bool Holds(ProjectPolicy? policy, string userId, string capability, string? path = null,
         DateTimeOffset? atUtc = null)
     {
         // With no policy, everyone holds everything, which matches Decide.

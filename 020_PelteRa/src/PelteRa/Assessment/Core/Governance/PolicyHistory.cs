@@ -236,7 +236,7 @@ public sealed class PolicyHistory
         {
             // The signature covers the waiver with that state: the state is the
             // decision embodied, and is not itself signed.
-            var record = w with { State = w.State == EWaiverState.Denied ? EWaiverState.Denied : EWaiverState.Waived };
+            var record = w with { State = w.State == EWaiverState.Denied ? EWaiverState.Denied : EWaiverState.Granted };
             var verdict = composite.Judge(FileHash.Sha256(WaiverRules.DecisionPayload(record)), w.DecisionSignature.ToRecord(PolicySignatures.WAIVER_INTENT));
 
             if (!verdict.Ok)

@@ -94,7 +94,7 @@ public static class StrDocAlignment
     {
         var changes = AttributeChanges(left, right);
         // Unchanged only when every attribute compares ordinally equal on both sides.
-        return new AlignedRow(left, right, changes.Count > 0 ? RowKind.Modified : RowKind.Unchanged, changes);
+        return new AlignedRow(left, right, changes.Count > 0 ? RowKind.Changed : RowKind.Unchanged, changes);
     }
 
     private static AlignedRow OneSided(StrDocItem item, bool removed)

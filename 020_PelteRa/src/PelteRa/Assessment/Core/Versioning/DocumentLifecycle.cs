@@ -19,7 +19,7 @@ public static class DocumentLifecycle
     };
 
     public static DocumentLifecycleRecord Initial(string projectRelativePath, string contentSha256, string actor, DateTimeOffset whenUtc) =>
-        new(Normalize(projectRelativePath), EDocumentState.Draft, contentSha256, actor, whenUtc.ToUniversalTime());
+        new(Normalize(projectRelativePath), EDocumentState.Draft, contentSha256, actor, whenUtc.ToUniversalTime(), Array.Empty<ApprovalRecord>());
 
     public static DocumentLifecycleRecord SendForReview(DocumentLifecycleRecord current, string contentSha256, string actor, DateTimeOffset whenUtc)
     {
