@@ -56,7 +56,7 @@ public sealed class StoreRawSink : IRawSink
         m_store.UpsertRawObject(new RawObjectMeta(
             sourceId, item.ExternalId, sha, m_blobs.RelativePath(sourceId, sha),
             now, item.SourceModified, item.ContentType, null,
-            SignatureStatus.NotChecked, null, ParseStatus.Ok, null, finding.FindingId));
+            SignatureStatus.NotApplicable, null, ParseStatus.Ok, null, finding.FindingId));
 
         return Task.FromResult(new SinkWriteResult(added, finding.FindingId));
     }
@@ -72,7 +72,7 @@ public sealed class StoreRawSink : IRawSink
         string sha = m_blobs.Put(sourceId, payload);
         m_store.UpsertRawObject(new RawObjectMeta(
             sourceId, externalId, sha, m_blobs.RelativePath(sourceId, sha),
-            now, sourceModified, contentType, null, SignatureStatus.NotChecked, null,
+            now, sourceModified, contentType, null, SignatureStatus.NotApplicable, null,
             ParseStatus.Ok, null, null));
         return Task.FromResult(sha);
     }

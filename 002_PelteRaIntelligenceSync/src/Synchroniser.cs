@@ -1,7 +1,7 @@
 using PelteRa.Intelligence.Core.Model;
-using PelteRa.Intelligence.Core.Security;
 using PelteRa.Intelligence.Core.Storage;
 using PelteRa.Intelligence.Sources.Adapters;
+using PelteRa.Intelligence.Sources.Http;
 using PelteRa.Intelligence.Sync.Scheduling;
 using System;
 using System.Threading;
@@ -108,14 +108,24 @@ public sealed class Synchroniser
         // pulls.
         for (int attempt = 0; ; attempt++)
         {
-            SyncResult result = await adapter.SyncAsync(cursor, m_sink, progress, ct).ConfigureAwait(false);
+            SyncResult result;
+            try
+            {
+                result = await adapter.SyncAsync(cursor, m_sink, progress, ct).ConfigureAwait(false);
+            }
+            catch (AdapterTransportException ex) when (ex.RateLimited && attempt < MaxRateLimitRetries)
+            {
+                // Adapters throw their refusals; past the last retry the throw reaches RunAsync as a failure.
+                result = new SyncResult { Fatal = ex, Next = cursor };
+            }
 
             // Only transport errors flagged as rate-limited are retried here; every other fatal
             // result returns at once.
             bool rateLimited = result.Fatal is AdapterTransportException { RateLimited: true };
             if (!rateLimited || attempt >= MaxRateLimitRetries) return result;
 
-            TimeSpan wait = MaxRateLimitWait;        // default ceiling if no Retry-After was captured
+            // Retry-After, capped at the ceiling; the ceiling when no Retry-After was captured.
+            TimeSpan wait = result.Fatal is RateLimitException { RetryAfter: var after } && after < MaxRateLimitWait ? after : MaxRateLimitWait;
             progress?.Report($"{adapter.Descriptor.SourceId}: rate-limited/unavailable — waiting {wait.TotalSeconds:0}s (attempt {attempt + 1}/{MaxRateLimitRetries})");
             await m_delay(wait, ct).ConfigureAwait(false);
             // Resuming from the returned cursor avoids repeating work the sink has already

@@ -72,7 +72,7 @@ public static class IntelligenceBundle
         var findings = ids.Select( i => store.GetFinding( i ) )
                           .OfType<CanonicalFinding>().ToList();
         var withdrawn = findings.Where( f => f.State is FindingState.Withdrawn or
-            FindingState.Superseded or FindingState.Retracted )
+            FindingState.Superseded )
             .Select( f => new WithdrawnEntry( f.FindingId , f.State ) ).ToList();
 
         // Schema version 3 must match the check in Verify; bumping one without the other makes

@@ -8,11 +8,10 @@ public enum SignatureStatus { Verified, Unsigned, Failed, NotApplicable }
 
 public enum ParseStatus { Ok, Partial, Failed }
 
-public enum ClaimKind { Description, Cvss, Affected, Remediation, Reference }
+public enum ClaimKind { Description, Cvss, Affected, Remediation, Reference, ExploitIntel }
 
 /// <summary>
-/// AliasType and FindingType share names but are separate enums; their numeric values differ after
-/// Vendor.
+/// AliasType and FindingType share names but are separate enums; their numeric values differ.
 /// </summary>
 public enum AliasType
 {
@@ -20,7 +19,11 @@ public enum AliasType
     Ssv,
 }
 
-public enum FindingType { Cve, Ghsa, Osv, Csaf, Vendor, Erratum, Internal }
+/// <summary>
+/// Unknown comes first, so a new finding starts untyped and CanonicalMerge takes the type of its first
+/// source.
+/// </summary>
+public enum FindingType { Unknown, Cve, Ghsa, Osv, Csaf, Vendor, Erratum, Internal }
 
 public enum CveRequestStatus { None, Requested, Reserved, Published }
 

@@ -92,7 +92,7 @@ public sealed class SsvPool
             if (!finding.Aliases.Any(a => a.Type == AliasType.Cve
                                           && string.Equals(a.Value, cve, StringComparison.OrdinalIgnoreCase)))
             {
-                finding.Aliases.Add(new Alias(cve, AliasType.Cve, ConfidenceWeight: 1.0));
+                finding.Aliases.Add(new Alias(cve, AliasType.Cve, Confidence: 1.0));
             }
 
             // Only an unset or SSV primary identifier is replaced; an existing non-SSV primary

@@ -59,10 +59,10 @@ public sealed class HttpFetchResult
 }
 
 /// <summary>Typed rate-limit error carrying how long to wait before retrying.</summary>
-public sealed class RateLimitException : Exception
+public sealed class RateLimitException : Adapters.AdapterTransportException
 {
     public RateLimitException(TimeSpan retryAfter, string? message = null)
-        : base(message ?? $"Rate limited; retry after {retryAfter}.")
+        : base(message ?? $"Rate limited; retry after {retryAfter}.", rateLimited: true)
     {
         RetryAfter = retryAfter;
     }

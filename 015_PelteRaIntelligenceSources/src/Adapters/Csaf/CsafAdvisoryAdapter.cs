@@ -1,6 +1,4 @@
 using System.Text.Json;
-using PelteRa.Intelligence.Core.Adapters;
-using PelteRa.Intelligence.Core.Ids;
 using PelteRa.Intelligence.Core.Model;
 using PelteRa.Intelligence.Sources.Http;
 
@@ -49,11 +47,11 @@ public sealed class CsafAdvisoryAdapter : ISourceAdapter
 
     /// <inheritdoc/>
     public SourceDescriptor Descriptor { get; } = new(
-        id: Id,
-        displayName: "CSAF Advisories",
-        findingType: FindingType.Advisory,
-        tier: TrustTier.Vendor,
-        userAgentProduct: "csaf/1");
+        SourceId: Id,
+        DisplayName: "CSAF Advisories",
+        DefaultFindingType: FindingType.Csaf,
+        Trust: TrustTier.T2,
+        AdapterVersion: "csaf/1");
 
     /// <summary>Initializes a new CSAF advisory adapter.</summary>
     public CsafAdvisoryAdapter(IHttpTransport http, CsafOptions? options = null)
@@ -113,7 +111,7 @@ public sealed class CsafAdvisoryAdapter : ISourceAdapter
 
             foreach (SyncItem item in parsed.AdvisoryItems)
             {
-                WriteResult result = await sink.WriteAsync(Id, item, ct).ConfigureAwait(false);
+                SinkWriteResult result = await sink.WriteAsync(Id, item, ct).ConfigureAwait(false);
                 // Any write that does not create a record counts as modified, including a write of
                 // unchanged content.
                 if (result.Created)

@@ -153,12 +153,12 @@ public static class CsafParser
 
         var finding = new CanonicalFinding
         {
-            Type = cve is null ? FindingType.SecurityAdvisory : FindingType.Vulnerability,
+            Type = cve is null ? FindingType.Csaf : FindingType.Cve,
             PrimaryIdentifier = cve ?? Str(v, "title"),
             Title = Str(v, "title"),
             LastSourceModified = released,
             Published = released,
-            Confidence = SourceConfidence.Vendor,
+            Confidence = SourceConfidence.High,
         };
 
         if (cve is { Length: > 0 })
@@ -167,7 +167,7 @@ public static class CsafParser
         }
         else if (finding.PrimaryIdentifier is { Length: > 0 })
         {
-            finding.Aliases.Add(new Alias(finding.PrimaryIdentifier, AliasType.PublisherAdvisory, publisher ?? "CSAF", 1.0));
+            finding.Aliases.Add(new Alias(finding.PrimaryIdentifier, AliasType.Vendor, publisher ?? "CSAF", 1.0));
         }
 
         if (v.TryGetProperty("cwe", out var cwe))
@@ -221,7 +221,7 @@ public static class CsafParser
                 }
 
                 var baseScore = scoreProp.GetDouble();
-                f.SourceClaims.Add(new SourceClaim(source, ClaimKind.Assessment, null, Str(cvss, "vectorString"), baseScore, null, null, hash, retrievedUtc));
+                f.SourceClaims.Add(new SourceClaim(source, ClaimKind.Cvss, null, Str(cvss, "vectorString"), baseScore, null, null, hash, retrievedUtc));
 
                 if (f.CvssWorst is null || baseScore > f.CvssWorst)
                 {
@@ -277,11 +277,11 @@ public static class CsafParser
             var d = Str(t, "details")?.ToLowerInvariant() ?? string.Empty;
             if (d.Contains("exploited") || d.Contains("in the wild"))
             {
-                f.ExploitState = ExploitState.ActiveExploitation;
+                f.ExploitState = ExploitState.Active;
             }
             else if (d.Contains("proof") || d.Contains("poc"))
             {
-                f.ExploitState = ExploitState.ProofOfConcept;
+                f.ExploitState = ExploitState.Poc;
             }
         }
     }

@@ -39,7 +39,7 @@ public sealed class CveListAdapter : ISourceAdapter
     }
 
     public SourceDescriptor Descriptor { get; } = new(
-        Id, "CVE List V5", FindingType.Cve, TrustTier.Cna, "cvelist/1");
+        Id, "CVE List V5", FindingType.Cve, TrustTier.T2, "cvelist/1");
 
     public async Task<SyncResult> SyncAsync(SyncCursor cursor, IRawSink sink,
         IProgress<string>? progress, CancellationToken ct)
@@ -198,8 +198,8 @@ public static class CveListParser
             LastSourceModified = ParseDate(GetString(meta, "dateUpdated")),
             State = string.Equals(state, "REJECTED", StringComparison.OrdinalIgnoreCase)
                 ? FindingState.Rejected
-                : FindingState.Published,
-            Confidence = SourceConfidence.Cna,
+                : FindingState.Active,
+            Confidence = SourceConfidence.Authoritative,
         };
         candidate.Aliases.Add(new Alias(id, AliasType.Cve, "MITRE", 1.0, null));
 
@@ -288,7 +288,7 @@ public static class CveListParser
                 }
                 var score = scoreEl.GetDouble();
                 var vector = GetString(cvss, "vectorString");
-                f.SourceClaims.Add(new SourceClaim(source, ClaimKind.CvssVector, null, vector, score,
+                f.SourceClaims.Add(new SourceClaim(source, ClaimKind.Cvss, null, vector, score,
                     null, null, hash, retrievedUtc));
                 // Highest score wins: CNA 7.5 and ADP 9.8 give CvssWorst 9.8.
                 if (setWorst && (f.CvssWorst is null || score > f.CvssWorst))

@@ -32,7 +32,7 @@ public sealed class EpssAdapter : ISourceAdapter
     }
 
     public SourceDescriptor Descriptor { get; } = new("epss", "FIRST EPSS", FindingType.Cve,
-        TrustTier.Supplementary, ParserVersion: "epss/1");
+        TrustTier.T4, AdapterVersion: "epss/1");
 
     public async Task<SyncResult> SyncAsync(SyncCursor cursor, IRawSink sink,
                                              IProgress<string>? progress, CancellationToken ct)

@@ -81,14 +81,14 @@ public static class GhsaParser
 
         var f = new CanonicalFinding
         {
-            Type = cveId != null ? FindingType.Cve : FindingType.Advisory,
+            Type = cveId != null ? FindingType.Cve : FindingType.Ghsa,
             PrimaryIdentifier = primary,
             Title = GetString(rec, "summary"),
             CanonicalDescription = GetString(rec, "description") ?? GetString(rec, "summary"),
             Published = ParseDate(GetString(rec, "published_at")),
             LastSourceModified = ParseDate(GetString(rec, "updated_at")),
             State = GetString(rec, "withdrawn_at") is { Length: > 0 } ? FindingState.Rejected : FindingState.Active,
-            Confidence = SourceConfidence.OfficialAdvisory
+            Confidence = SourceConfidence.High
         };
 
         f.Aliases.Add(new Alias(ghsaId, AliasType.Ghsa, "GitHub", 1.0));
@@ -99,8 +99,8 @@ public static class GhsaParser
 
         if (!string.IsNullOrWhiteSpace(f.CanonicalDescription))
         {
-            f.SourceClaims.Add(new SourceClaim(sourceId, ClaimKind.Summary, f.CanonicalDescription!,
-                ReferenceUrl: null, Score: null, Severity: null, Vector: null, RawPayloadHash: hash,
+            f.SourceClaims.Add(new SourceClaim(sourceId, ClaimKind.Description, f.CanonicalDescription!,
+                CvssVector: null, CvssScore: null, AffectedExpr: null, Remediation: null, RawObjectHash: hash,
                 RetrievedUtc: retrievedUtc));
         }
 
@@ -146,7 +146,7 @@ public static class GhsaParser
         if (score is { } value)
         {
             f.CvssWorst = value;
-            f.SourceClaims.Add(new SourceClaim(sourceId, ClaimKind.CvssScore, null, vector, value, null, null,
+            f.SourceClaims.Add(new SourceClaim(sourceId, ClaimKind.Cvss, null, vector, value, null, null,
                 hash, retrievedUtc));
         }
     }
@@ -197,7 +197,7 @@ public static class GhsaParser
             if (intro != null || fixedV != null || lastAffected != null)
             {
                 var range = new AffectedRange("purl", packageKey, intro, fixedV, lastAffected,
-                                              versionExact: false, rangeScheme: ranged);
+                                              Wildcard: false, Scheme: ranged);
 
                 if (!f.AffectedRanges.Contains(range))
                 {

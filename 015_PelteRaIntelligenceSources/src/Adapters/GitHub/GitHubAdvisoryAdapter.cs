@@ -39,8 +39,8 @@ public sealed class GitHubAdvisoryAdapter : ISourceAdapter
     }
 
     public SourceDescriptor Descriptor { get; } = new(
-        Id, "GitHub Advisory Database", FindingType.Advisory,
-        TrustTier.Highest, ParserVersion: "github/1");
+        Id, "GitHub Advisory Database", FindingType.Ghsa,
+        TrustTier.T1, AdapterVersion: "github/1");
 
     public async Task<SyncResult> SyncAsync(SyncCursor cursor, IRawSink sink,
                                              IProgress<string>? progress, CancellationToken ct)

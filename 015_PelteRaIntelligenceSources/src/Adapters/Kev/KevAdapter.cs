@@ -34,7 +34,7 @@ public sealed class KevCatalogAdapter : ISourceAdapter
     private readonly KevOptions m_options;
 
     public SourceDescriptor Descriptor { get; } = new(
-        Id, "CISA KEV", FindingType.Advisory, TrustTier.Primary, "kev/1");
+        Id, "CISA KEV", FindingType.Cve, TrustTier.T1, "kev/1");
 
     public KevCatalogAdapter(IHttpTransport http, KevOptions? options = null)
     {
@@ -103,7 +103,7 @@ public sealed class KevCatalogAdapter : ISourceAdapter
         {
             // Every entry not newly created counts as modified, even if enrichment changed
             // nothing.
-            var result = await sink.EnrichAsync(Id, core, overlay: true, ct).ConfigureAwait(false);
+            var result = await sink.EnrichAsync(Id, core, createIfMissing: true, ct).ConfigureAwait(false);
             if (result.Created)
             {
                 added++;
@@ -119,8 +119,3 @@ public sealed class KevCatalogAdapter : ISourceAdapter
         return new SyncResult { Added = added, Modified = modified, Next = next };
     }
 }
-
-public sealed record KevCatalogue(
-    string? CatalogVersion,
-    string? DateReleased,
-    IReadOnlyList<CanonicalFinding> Candidates);

@@ -15,7 +15,7 @@ namespace PelteRa.Intelligence.Sources.Adapters.Kev;
 public sealed record KevCatalogue(
     string? CatalogVersion,
     string? DateReleased,
-    IReadOnlyList<CanonicalFinding> Vulnerabilities);
+    IReadOnlyList<CanonicalFinding> Candidates);
 
 /// <summary>
 /// Turns the exploited-vulnerability catalogue into one CVE finding per entry; entries without a
@@ -70,7 +70,7 @@ public static class KevParser
             Title = GetString(e, "vulnerabilityName"),
             Kev = true,
             KevAdded = added,
-            ExploitState = ExploitState.WeaponizedPublic,
+            ExploitState = ExploitState.Weaponised,
             Confidence = SourceConfidence.Authoritative,
             LastSourceModified = added
         };

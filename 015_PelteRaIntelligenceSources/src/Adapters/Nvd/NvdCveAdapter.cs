@@ -8,7 +8,7 @@ namespace PelteRa.Intelligence.Sources.Adapters.Nvd;
 public sealed class NvdCveAdapter : ISourceAdapter
 {
     public const string Id = "nvd";
-    public SourceDescriptor Descriptor { get; } = new(Id, "NVD CVE 2.0", Core.Model.FindingType.Vulnerability, Core.Model.TrustTier.CommunityReference, "nvd-2.0/1");
+    public SourceDescriptor Descriptor { get; } = new(Id, "NVD CVE 2.0", Core.Model.FindingType.Cve, Core.Model.TrustTier.T3, "nvd-2.0/1");
 
     private readonly IHttpTransport m_http;
     private readonly NvdOptions m_options;

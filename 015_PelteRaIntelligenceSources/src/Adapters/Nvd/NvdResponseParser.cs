@@ -88,7 +88,7 @@ public static class NvdResponseParser
     {
         var f = new CanonicalFinding
         {
-            Type = FindingType.Advisory,
+            Type = FindingType.Cve,
             PrimaryIdentifier = id,
             Published = ParseNvdDate(GetString(cve, "published")),
             LastSourceModified = ParseNvdDate(GetString(cve, "lastModified")),
@@ -98,7 +98,7 @@ public static class NvdResponseParser
 
         // The primary id is also recorded as an alias with full weight, so lookups by alias find
         // it.
-        f.Aliases.Add(new Alias(id, AliasType.Primary, "NVD", 1.0, null));
+        f.Aliases.Add(new Alias(id, AliasType.Cve, "NVD", 1.0, null));
 
         // Description (English preferred).
         string? desc = SelectEnglish(cve, "descriptions");
@@ -107,7 +107,7 @@ public static class NvdResponseParser
         if (!string.IsNullOrWhiteSpace(desc))
         {
             f.SourceClaims.Add(new SourceClaim(
-                sourceId, ClaimKind.Description, desc, ContentHash: hash, AsOfUtc: retrieved));
+                sourceId, ClaimKind.Description, desc, RawObjectHash: hash, RetrievedUtc: retrieved));
         }
 
         ReadCwes(cve, f);
@@ -257,8 +257,8 @@ public static class NvdResponseParser
         {
             f.CvssWorst = worst;
             f.SourceClaims.Add(new SourceClaim(
-                sourceId, ClaimKind.CvssScore, Value: null, Vector: worstVector,
-                NumericValue: worst, ContentHash: hash, AsOfUtc: retrieved));
+                sourceId, ClaimKind.Cvss, Text: null, CvssVector: worstVector,
+                CvssScore: worst, RawObjectHash: hash, RetrievedUtc: retrieved));
         }
     }
 

@@ -18,7 +18,7 @@ public sealed class OsvAdapter : ISourceAdapter
     public const string Id = "osv";
 
     public SourceDescriptor Descriptor { get; } =
-        new(Id, "OSV", FindingType.OpenSourceVulnerability, TrustTier.National, "osv/1");
+        new(Id, "OSV", FindingType.Osv, TrustTier.T2, "osv/1");
 
     private readonly IHttpTransport m_http;
     private readonly OsvOptions m_options;

@@ -71,7 +71,7 @@ public static class OsvParser
             CanonicalDescription = GetString(rec, "details") ?? GetString(rec, "summary"),
             Published = ParseDate(GetString(rec, "published")),
             LastSourceModified = ParseDate(GetString(rec, "modified")),
-            Confidence = SourceConfidence.MachineVerified
+            Confidence = SourceConfidence.High
         };
         // The OSV id always comes first, so the case-insensitive duplicate check below drops any
         // alias equal to it.
@@ -79,7 +79,7 @@ public static class OsvParser
         foreach (var x in aliases) if (!f.Aliases.Any(al => string.Equals(al.Value, x, StringComparison.OrdinalIgnoreCase))) f.Aliases.Add(new Alias(x, InferAliasType(x), "OSV", 1));
 
         if (!string.IsNullOrWhiteSpace(f.CanonicalDescription))
-            f.SourceClaims.Add(new SourceClaim(sourceId, ClaimKind.Description, f.CanonicalDescription!, RawHash: hash, RetrievedUtc: retrievedUtc));
+            f.SourceClaims.Add(new SourceClaim(sourceId, ClaimKind.Description, f.CanonicalDescription!, RawObjectHash: hash, RetrievedUtc: retrievedUtc));
 
         ReadAffected(rec, f);
         return f;
@@ -132,12 +132,12 @@ public static class OsvParser
     private static string SynthPurl(string ecosystem, string name) => $"pkg:{ecosystem.Split(':')[0].Trim().ToLowerInvariant()}/{name}";
 
     private static FindingType InferType(string id) =>
-        id.StartsWith("CVE-", StringComparison.OrdinalIgnoreCase) ? FindingType.Vulnerability :
-        id.StartsWith("GHSA-", StringComparison.OrdinalIgnoreCase) ? FindingType.Advisory : FindingType.Other;
+        id.StartsWith("CVE-", StringComparison.OrdinalIgnoreCase) ? FindingType.Cve :
+        id.StartsWith("GHSA-", StringComparison.OrdinalIgnoreCase) ? FindingType.Ghsa : FindingType.Osv;
 
     private static AliasType InferAliasType(string id) =>
-        id.StartsWith("CVE-", StringComparison.OrdinalIgnoreCase) ? AliasType.CVE :
-        id.StartsWith("GHSA-", StringComparison.OrdinalIgnoreCase) ? AliasType.GHSA : AliasType.SourceNative;
+        id.StartsWith("CVE-", StringComparison.OrdinalIgnoreCase) ? AliasType.Cve :
+        id.StartsWith("GHSA-", StringComparison.OrdinalIgnoreCase) ? AliasType.Ghsa : AliasType.Osv;
 
     /// <summary>
     /// A date with no offset is read as UTC. Text that cannot be parsed becomes null instead of

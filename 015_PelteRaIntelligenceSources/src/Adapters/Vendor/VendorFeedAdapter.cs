@@ -4,9 +4,9 @@ namespace PelteRa.Intelligence.Sources.Adapters.Vendor;
 /// <summary>
 /// UtcNow is injectable so tests can pin the timestamp passed to the parser.
 /// </summary>
-public sealed class VendorFeedOptions { public string Url{get;init;}="";public string SourceId{get;init;}="vendor-feed";public TrustTier Trust{get;init;}=TrustTier.Vendor;public TimeSpan RateLimitFallback{get;init;}=TimeSpan.FromSeconds(30);public Func<DateTimeOffset>UtcNow{get;init;}=()=>DateTimeOffset.UtcNow; }
+public sealed class VendorFeedOptions { public string Url{get;init;}="";public string SourceId{get;init;}="vendor-feed";public TrustTier Trust{get;init;}=TrustTier.T2;public TimeSpan RateLimitFallback{get;init;}=TimeSpan.FromSeconds(30);public Func<DateTimeOffset>UtcNow{get;init;}=()=>DateTimeOffset.UtcNow; }
 public sealed class VendorFeedAdapter : ISourceAdapter { readonly IHttpTransport m_http; readonly VendorFeedOptions m_options;
- public VendorFeedAdapter(IHttpTransport http,VendorFeedOptions options){m_http=http;m_options=options;Descriptor=new SourceDescriptor(options.SourceId,"Vendor feed",FindingType.Exposure,options.Trust,"vendor/1");}
+ public VendorFeedAdapter(IHttpTransport http,VendorFeedOptions options){m_http=http;m_options=options;Descriptor=new SourceDescriptor(options.SourceId,"Vendor feed",FindingType.Vendor,options.Trust,"vendor/1");}
  public SourceDescriptor Descriptor{get;}
  /// <summary>
  /// Conditional headers come from the stored cursor, so a 304 keeps the cursor and only resets

@@ -70,15 +70,15 @@ public static class VendorFeedParser
         var p = it.Published ?? retrievedUtc;
         var candidate = new CanonicalFinding
         {
-            Type = cveId is not null ? FindingType.PublicVulnerability : looksLikeHypeOrZeroDay ? FindingType.HypeVulnerability : FindingType.PotentialNoClassification,
+            Type = cveId is not null ? FindingType.Cve : looksLikeHypeOrZeroDay ? FindingType.Erratum : FindingType.Vendor,
             Title = it.Title,
             CanonicalDescription = it.Summary,
             Published = p,
             LastSourceModified = p,
-            Confidence = SourceConfidence.Vendor,
-            Potential = new PotentialInfo(Disclosed: true, ExploitAvailable: true, Confidentiality.Public, SubmissionDate: null,
-                ReproductionStatus.Unknown, ReproducibilityNotes: null, Severity: it.Severity, ExploitReferenceUrl: it.Link,
-                CveRequestStatus.NotRequested, DisclosureDate: p),
+            Confidence = SourceConfidence.High,
+            Potential = new PotentialInfo(MachineDerived: true, RequiresValidation: true, Confidentiality.Public, EmbargoUntil: null,
+                ReproductionStatus.Unconfirmed, SuspectedWeakness: null, ProvisionalSeverity: it.Severity, SupplierInteraction: it.Link,
+                CveRequestStatus.None, DiscoveredUtc: p),
         };
         if (cveId is not null)
         {
@@ -90,7 +90,7 @@ public static class VendorFeedParser
         var linkOrId = it.Link ?? it.ExternalId;
         if (!string.IsNullOrWhiteSpace(linkOrId))
         {
-            candidate.Aliases.Add(new Alias(linkOrId, AliasType.VendorId, sourceId));
+            candidate.Aliases.Add(new Alias(linkOrId, AliasType.Vendor, sourceId));
         }
         return candidate;
     }
