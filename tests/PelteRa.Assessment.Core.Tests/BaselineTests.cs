@@ -1,0 +1,57 @@
+using System.Security.Cryptography;
+using System.Text;
+using PelteRa.Assessment.Core.Versioning;
+
+namespace PelteRa.Assessment.Core.Tests;
+
+public class BaselineTests
+{
+    private static readonly DateTimeOffset When = new(2025, 3, 1, 10, 0, 0, TimeSpan.Zero);
+
+    // The service disposes the key it opens for each signature, so each open hands out a copy.
+    internal static KeyedSigningService Signer(ECDsa key) =>
+        new(SigningTiers.LOCAL_PASSPHRASE, "k1", SigningTiers.VETTING_SELF, () => ECDsa.Create(key.ExportParameters(true)));
+
+    [Fact]
+    public void SignedBaselineVerifiesAndFailsAfterOneFileChanges()
+    {
+        var files = new Dictionary<string, byte[]>
+        {
+            ["docs/spec.strdoc"] = Encoding.UTF8.GetBytes("<StructuredDocument/>"),
+            ["fit/board.sfit"] = new byte[] { 1, 2, 3 },
+        };
+        using var key = EcdsaSignatures.CreateKey();
+        var signer = Signer(key);
+        var manifest = BaselineManifestBuilder.Build("B-1", "Release 1", "project", "ann", null,
+            files.Select(f => (f.Key.Replace('/', '\\'), f.Value)), When);
+        var signature = signer.Sign(manifest.ManifestSha256, "Ann", "approve", When);
+        manifest = BaselineManifestBuilder.WithApproval(manifest, DocumentLifecycle.ToApproval("Approver", signature));
+        manifest = BaselineManifestBuilder.FromJson(BaselineManifestBuilder.ToJson(manifest))!;
+
+        var intact = IntegrityVerifier.Verify(manifest, p => files.GetValueOrDefault(p), signer);
+        files["fit/board.sfit"] = new byte[] { 1, 2, 4 };
+        var changed = IntegrityVerifier.Verify(manifest, p => files.GetValueOrDefault(p), signer);
+
+        Assert.True(intact.Ok);
+        Assert.True(manifest.IsSigned);
+        Assert.False(changed.Ok);
+        Assert.Equal("fit/board.sfit", Assert.Single(changed.Files, f => !f.Ok).Path);
+    }
+
+    [Fact]
+    public void EditedManifestFailsItsHashAndEverySignature()
+    {
+        using var key = EcdsaSignatures.CreateKey();
+        var signer = Signer(key);
+        var manifest = BaselineManifestBuilder.Build("B-1", "Release 1", "project", "ann", null,
+            new[] { ("a.txt", new byte[] { 7 }) }, When);
+        manifest = BaselineManifestBuilder.WithApproval(manifest,
+            DocumentLifecycle.ToApproval("Approver", signer.Sign(manifest.ManifestSha256, "Ann", "approve", When)));
+
+        var renamed = IntegrityVerifier.Verify(manifest with { Name = "Release 2" }, _ => new byte[] { 7 }, signer);
+
+        Assert.False(renamed.ManifestHashOk);
+        Assert.True(renamed.FilesOk);
+        Assert.False(renamed.SignaturesOk);
+    }
+}

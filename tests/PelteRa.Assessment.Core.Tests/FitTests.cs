@@ -1,0 +1,61 @@
+using PelteRa.Assessment.Core.Fit;
+using SafeFitLib.IEC_62380;
+
+namespace PelteRa.Assessment.Core.Tests;
+
+public class FitTests
+{
+    private static IEC62380_MissionProfileModel Profile() => new()
+    {
+        Name = "bench",
+        ThermalPhases = new() { new IEC62380_ThermalPhaseModel { Tamb = 40, Tau = 100 } },
+        ThermalCycles = new() { new IEC62380_ThermalCycleModel { DT = 20, N = 365, Dormant = false } },
+    };
+
+    [Fact]
+    public void SfitProjectGivesComponentAndTotalFit()
+    {
+        var project = new SfitProject(new AppDataModel { Iec62380Data = new IEC62380_DataModel
+        {
+            MissionProfile = Profile(),
+            Resistors = new List<IEC62380_ResistorModel>
+            {
+                new() { Designator = "R1", TypeId = IEC_62380_Resistors.Fixed_low_dissipation_film, OperatingPower = 0.125, RatedPower = 0.25 },
+                new() { Designator = "R2", TypeId = IEC_62380_Resistors.Fixed_low_dissipation_film, OperatingPower = 0.125, RatedPower = 0.25, DefinedFailuresInTime = 5 },
+            },
+            Generic = new List<IEC62380_GenericModel> { new() { Designator = "U1", DefinedFailuresInTime = 2.5 } },
+        } });
+        var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".sfit");
+        project.Save(path);
+        var loaded = SfitProject.Load(path);
+        File.Delete(path);
+
+        loaded.RecomputeFit();
+
+        // IEC 62380 low-dissipation film resistor at half load: tR = 85 * 0.5, one phase at 40 °C
+        // for all of the time, 365 cycles of 20 K a year.
+        double piT = Math.Exp(1740 * (1.0 / 303 - 1.0 / (40 + 42.5 + 273)));
+        double cycling = Math.Pow(365, 0.76) * Math.Pow(20, 0.68);
+        double expected = 0.1 * (piT + 1.4e-3 * cycling);
+        var fit = loaded.ComponentFitByDesignator();
+        Assert.Equal(expected, fit["R1"], 9);
+        Assert.Equal(5, fit["R2"]);          // a user-defined FIT wins over the model
+        Assert.Equal(3, loaded.ComponentCount());
+        Assert.Equal(expected + 5 + 2.5, loaded.TotalFit(), 9);
+    }
+
+    [Fact]
+    public void PartWithoutMissionProfileIsReportedNonFinite()
+    {
+        var project = new SfitProject(new AppDataModel { Iec62380Data = new IEC62380_DataModel
+        {
+            Resistors = new List<IEC62380_ResistorModel> { new() { Designator = "R1", TypeId = 0, OperatingPower = 0.1, RatedPower = 0.25 } },
+        } });
+
+        project.RecomputeFit();
+
+        Assert.True(double.IsNaN(project.TotalFit()));
+        Assert.Equal(new[] { "Resistor R1" }, project.NonFiniteComponents());
+        Assert.Empty(project.ComponentFitByDesignator());
+    }
+}
