@@ -160,7 +160,7 @@ namespace PelteRa.Assessment.Parsers.Netlist
             if (split < 0) { design.Warnings.Add($"Unrecognised $NETS line (no ';,'): {line}"); return; }
 
             // Net names are unquoted so quoted and bare spellings of a name match.
-            var net = new ParsedNet { Name = Unquote(line.Substring(0, split).Trim()) };
+            var net = new ParsedNet { Name = Unquote(line.Substring(0, split).Trim().TrimStart('!')) };
             foreach (string refName in SplitRefs(line.Substring(split + 2)))
             {
                 int dot = refName.LastIndexOf('.');
@@ -181,7 +181,7 @@ namespace PelteRa.Assessment.Parsers.Netlist
             if (split < 0) { design.Warnings.Add($"Unrecognised $A_PROPERTIES line: {line}"); return; }
 
             // !C1 (GROUND_ROOM$PWR3V3_DCDC)  →  key "C1", value "(GROUND_ROOM$PWR3V3_DCDC)"
-            string head = line.Substring(0, split).Trim();
+            string head = line.Substring(0, split).Trim().TrimStart('!');
             int sp = head.IndexOf(' ');
             string key = Unquote((sp < 0 ? head : head.Substring(0, sp)).Trim());
             string value = Unquote(sp < 0 ? "" : head.Substring(sp + 1).Trim());
@@ -213,7 +213,7 @@ namespace PelteRa.Assessment.Parsers.Netlist
 
         // ── Helpers ───────────────────────────────────────────────────────────
         private static List<string> SplitRefs(string field) =>
-            field.Split(',').Select(r => r.Trim().Trim('\'', '"')).Where(r => r.Length > 0).ToList();
+            field.Split(',').Select(r => r.Trim().Trim('\'', '"', ';')).Where(r => r.Length > 0).ToList();
 
         private static string Unquote(string s)
         {
