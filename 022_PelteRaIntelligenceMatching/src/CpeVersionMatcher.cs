@@ -7,7 +7,7 @@ namespace PelteRa.Intelligence.Matching;
 /// <summary>Links a component to findings via its CPE base (version stripped) and verifies the version against affected ranges.</summary>
 public sealed class CpeVersionMatcher : IComponentMatcher
 {
-    public MatchMethod Method => MatchMethod.CpeExact;
+    public MatchMethod Method => MatchMethod.CpeVersion;
 
     public IEnumerable<ProductMatchCandidate> Match(ComponentRef c, IFindingLookup lookup, VersionSchemeRegistry versions)
     {

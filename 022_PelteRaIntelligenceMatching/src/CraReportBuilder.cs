@@ -21,7 +21,7 @@ public static class CraReportBuilder
 
     /// <summary>True when the vuln is (being) exploited — CRA says this alone (no EPSS/CVSS "high") is notifiable.</summary>
     public static bool IsActivelyExploited(CanonicalFinding finding) =>
-        finding.Kev || finding.ExploitState is ExploitState.Weaponized or ExploitState.ExploitedInTheWild;
+        finding.Kev || finding.ExploitState is ExploitState.Weaponised or ExploitState.Active;
 
     /// <summary>True when a finding is a reportable CRA vulnerability for this component.</summary>
     public static bool IsReportable(CanonicalFinding finding, ProductMatchCandidate candidate) =>
@@ -41,8 +41,8 @@ public static class CraReportBuilder
     {
         // Both early and full deadlines are fixed offsets from awareness regardless of track; only
         // the final report differs.
-        var early = new CraDeadline("Early warning (24 h)", awarenessUtc.AddHours(24), AwaitingFactsForFinal: false);
-        var full  = new CraDeadline("Notification (72 h)", awarenessUtc.AddHours(72), AwaitingFactsForFinal: false);
+        var early = new CraDeadline("Early warning (24 h)", awarenessUtc.AddHours(24), Pending: false);
+        var full  = new CraDeadline("Notification (72 h)", awarenessUtc.AddHours(72), Pending: false);
         // Severe-incident final deadline is awareness + 72 h + one calendar month, e.g. awareness
         // 2 Jan 10:00 UTC gives 5 Jan 10:00 then 5 Feb 10:00; AddMonths clamps to month end, so 28
         // Jan + 72 h = 31 Jan becomes 28 Feb (29 in a leap year).
@@ -55,12 +55,12 @@ public static class CraReportBuilder
         var affected = DescribeAffected(finding);
         var trigger  = TriggerReason(finding);
         return new CraReportDraft(
-            FindingId: finding.FindingId, Vulnerability: finding.PrimaryIdentifier,
+            FindingId: finding.FindingId, PrimaryId: finding.PrimaryIdentifier,
             ComponentId: candidate.ComponentId, Track: track, ProductName: productName,
             Title: FindingDisplay.DisplayTitle(finding), Cvss: finding.CvssWorst, Kev: finding.Kev,
-            ExploitState: finding.ExploitState.ToString(), AffectedDescription: affected, Trigger: trigger,
+            ExploitState: finding.ExploitState.ToString(), AffectedVersions: affected, TriggerReason: trigger,
             AwarenessUtc: awarenessUtc, FixAvailableUtc: fixAvailableUtc,
-            Early: early, Full: full, FinalReport: final,
+            EarlyWarning: early, Notification: full, FinalReport: final,
             EarlyWarningText: EarlyWarningText(finding, candidate, productName, awarenessUtc, trigger, track),
             NotificationText: NotificationText(finding, candidate, productName, affected, track),
             FinalReportText: FinalReportText(finding, candidate, productName, affected, fixAvailableUtc, track));
@@ -89,7 +89,7 @@ public static class CraReportBuilder
     {
         var parts = new List<string>();
         if (f.Kev) parts.Add("listed in CISA KEV (known exploited)");
-        if (f.ExploitState is ExploitState.Weaponized or ExploitState.ExploitedInTheWild)
+        if (f.ExploitState is ExploitState.Weaponised or ExploitState.Active)
             parts.Add("exploitation " + f.ExploitState.ToString().ToLowerInvariant());
         // Fallback text only appears if called for a finding with neither KEV nor an exploitation
         // state, which IsActivelyExploited filters out before Build in BuildAll.

@@ -42,7 +42,7 @@ public abstract class FuzzyMatcherBase : IComponentMatcher
                 ComponentId = component.ComponentId,
                 Method = Method,
                 MatchedIdentifiers = new[] { fields },
-                VersionResult = VersionCompare.AmbiguousText,
+                VersionResult = VersionCompare.Unknown,
                 Confidence = Math.Round(0.3 + 0.2 * score, 2),
                 Ambiguous = true,
                 ReviewStatus = "needs-review",

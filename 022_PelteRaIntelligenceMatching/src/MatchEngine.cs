@@ -35,7 +35,7 @@ public sealed class MatchEngine
             {
                 // Links whose version is proven unaffected are dropped before ranking, so they can
                 // never replace a weaker but still plausible link for the same finding.
-                if (candidate.VersionResult is VersionCompare.OutsideRange or VersionCompare.NotAffectedFixed)
+                if (candidate.VersionResult is VersionCompare.Below or VersionCompare.Above)
                 {
                     continue;
                 }

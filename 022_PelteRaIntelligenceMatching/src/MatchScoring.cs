@@ -13,7 +13,7 @@ public static class MatchScoring
         {
             // Without a range or a version, nothing can be checked, so the link stays open for
             // review rather than being excluded.
-            return VersionCompare.AmbiguousText; // unverified product
+            return VersionCompare.Unknown; // unverified product
         }
 
         var anyIn = false;
@@ -25,8 +25,8 @@ public static class MatchScoring
             switch (versions.Evaluate(version, range))
             {
                 case VersionCompare.InRange: anyIn = true; break;
-                case VersionCompare.OutsideRange: anyOut = true; break;
-                case VersionCompare.NotAffectedFixed: anyFixed = true; break;
+                case VersionCompare.Below: anyOut = true; break;
+                case VersionCompare.Above: anyFixed = true; break;
                 default: sawOther = true; break;
             }
         }
@@ -38,15 +38,15 @@ public static class MatchScoring
         }
         if (sawOther)
         {
-            return VersionCompare.AmbiguousText;
+            return VersionCompare.Unknown;
         }
         // When some ranges say outside and others say fixed, neither exclusion is certain, so the
         // result is treated as unclear.
         if (anyOut && anyFixed)
         {
-            return VersionCompare.AmbiguousText;
+            return VersionCompare.Unknown;
         }
-        return anyFixed ? VersionCompare.NotAffectedFixed : VersionCompare.OutsideRange;
+        return anyFixed ? VersionCompare.Above : VersionCompare.Below;
     }
 
     /// <summary>Intrinsic per-method confidence; down-weighted when version cannot be confirmed.</summary>
@@ -55,10 +55,10 @@ public static class MatchScoring
         double baseline = method switch
         {
             MatchMethod.ManualConfirmed => 0.99,
-            MatchMethod.SupplierProjectSbomVendorAlias => 0.9,
-            MatchMethod.PurlGenerateAndMatch => 0.9,
-            MatchMethod.CpeExact => 0.85,
-            MatchMethod.PartNumberFirmwareSiliconStepping => 0.85,
+            MatchMethod.SupplierAlias => 0.9,
+            MatchMethod.PurlVersion => 0.9,
+            MatchMethod.CpeVersion => 0.85,
+            MatchMethod.VendorPartFirmwareStepping => 0.85,
             MatchMethod.SwidTag => 0.8,
             MatchMethod.FuzzyName => 0.6,
             _ => 0.6,
@@ -66,7 +66,7 @@ public static class MatchScoring
         return version switch
         {
             VersionCompare.InRange => baseline,
-            VersionCompare.AmbiguousText => Math.Round(baseline * 0.55, 2),
+            VersionCompare.Unknown => Math.Round(baseline * 0.55, 2),
             _ => 0.2,
         };
     }
@@ -75,6 +75,6 @@ public static class MatchScoring
     public static ProductMatchCandidate Candidate(ComponentRef c, string findingId, MatchMethod method, IReadOnlyList<string> ids, VersionCompare vr, string rationale) => new()
     {
         FindingId = findingId, ComponentId = c.ComponentId, Method = method, MatchedIdentifiers = ids,
-        VersionResult = vr, Confidence = Confidence(method, vr), Ambiguous = vr == VersionCompare.AmbiguousText, Rationale = rationale,
+        VersionResult = vr, Confidence = Confidence(method, vr), Ambiguous = vr == VersionCompare.Unknown, Rationale = rationale,
     };
 }

@@ -7,21 +7,21 @@ namespace PelteRa.Intelligence.Matching;
 /// <summary>Links a component to findings by hardware/firmware identifiers — part number, firmware id, or silicon stepping — typical for firmware/ASIC/microarchitecture findings.</summary>
 public sealed class PartFirmwareSteppingMatcher : IComponentMatcher
 {
-    public MatchMethod Method => MatchMethod.PartNumberFirmwareSiliconStepping;
+    public MatchMethod Method => MatchMethod.VendorPartFirmwareStepping;
 
     public IEnumerable<ProductMatchCandidate> Match(ComponentRef c, IFindingLookup lookup, VersionSchemeRegistry versions)
     {
-        foreach (var candidate in ByIndex(c, lookup, FindingIndexKind.Part, c.PartNumber, "part number"))
+        foreach (var candidate in ByIndex(c, lookup, FindingIndexKind.Hardware, c.PartNumber, "part number"))
         {
             yield return candidate;
         }
-        // Firmware ids are looked up in the Part index, the same index as part numbers. A finding
+        // Firmware ids are looked up in the Hardware index, the same index as part numbers. A finding
         // hit by both produces two candidates, and the engine keeps one.
-        foreach (var candidate in ByIndex(c, lookup, FindingIndexKind.Part, c.FirmwareId, "firmware id"))
+        foreach (var candidate in ByIndex(c, lookup, FindingIndexKind.Hardware, c.FirmwareId, "firmware id"))
         {
             yield return candidate;
         }
-        foreach (var candidate in ByIndex(c, lookup, FindingIndexKind.SiliconStepping, c.SiliconStepping, "silicon stepping"))
+        foreach (var candidate in ByIndex(c, lookup, FindingIndexKind.Stepping, c.SiliconStepping, "silicon stepping"))
         {
             yield return candidate;
         }

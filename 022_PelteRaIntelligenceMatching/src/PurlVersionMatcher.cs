@@ -7,7 +7,7 @@ namespace PelteRa.Intelligence.Matching;
 /// <summary>Links a component to findings via its PURL base (version stripped/from purl) and verifies the version against affected ranges.</summary>
 public sealed class PurlVersionMatcher : IComponentMatcher
 {
-    public MatchMethod Method => MatchMethod.PurlGenerateAndMatch;
+    public MatchMethod Method => MatchMethod.PurlVersion;
 
     public IEnumerable<ProductMatchCandidate> Match(ComponentRef c, IFindingLookup lookup, VersionSchemeRegistry versions)
     {

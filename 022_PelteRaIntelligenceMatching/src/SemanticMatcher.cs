@@ -6,7 +6,7 @@ namespace PelteRa.Intelligence.Matching;
 public sealed class SemanticMatcher : FuzzyMatcherBase
 {
     public SemanticMatcher(IFuzzyCandidateSource source, double threshold = 0.35) : base(source, threshold) { }
-    public override MatchMethod Method => MatchMethod.SemanticMatcher;
+    public override MatchMethod Method => MatchMethod.Semantic;
     /// <summary>
     /// Concatenation turns a null part into empty text, so a component with only one of these names
     /// still scores on that name alone.

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using PelteRa.Intelligence.Core.Vex;
+using PelteRa.Intelligence.Core.Model;
 
 namespace PelteRa.Intelligence.Workflow;
 

@@ -64,7 +64,7 @@ public sealed class NotificationEngine
                 $"EPSS for {after.PrimaryIdentifier} increased from {before.EpssScore} to {after.EpssScore}.", $"epss:{after.PrimaryIdentifier}:{after.EpssScore}"))
                 yield return n;
 
-        if (after.Exploitation is { Count: > 0 } && (before.Exploitation is null || before.Exploitation.Count == 0))
+        if (after.ExploitState != ExploitState.None && before.ExploitState == ExploitState.None)
             foreach (var n in Emit(NotificationType.NewExploitEvidence, NotificationSeverity.Priority, after.PrimaryIdentifier, null,
                 $"New exploitation evidence for {after.PrimaryIdentifier}.", $"exploit:{after.PrimaryIdentifier}"))
                 yield return n;
@@ -76,15 +76,15 @@ public sealed class NotificationEngine
                 $"{after.PrimaryIdentifier} affected-version range expanded.", $"advrange:{after.PrimaryIdentifier}"))
                 yield return n;
 
-        if (!before.IsWithdrawn && after.IsWithdrawn)
+        if (before.State != FindingState.Withdrawn && after.State == FindingState.Withdrawn)
             foreach (var n in Emit(NotificationType.CveWithdrawn, NotificationSeverity.Info, after.PrimaryIdentifier, null,
                 $"{after.PrimaryIdentifier} has been withdrawn.", $"withdrawn:{after.PrimaryIdentifier}"))
                 yield return n;
 
         // Any change, up or down, alerts once per new score value.
-        if (before.SeverityScore != after.SeverityScore)
+        if (before.CvssWorst != after.CvssWorst)
             foreach (var n in Emit(NotificationType.RemediationChanged, NotificationSeverity.Info, after.PrimaryIdentifier, null,
-                $"{after.PrimaryIdentifier} severity changed.", $"severity:{after.PrimaryIdentifier}:{after.SeverityScore}"))
+                $"{after.PrimaryIdentifier} severity changed.", $"severity:{after.PrimaryIdentifier}:{after.CvssWorst}"))
                 yield return n;
     }
 

@@ -51,6 +51,8 @@ public enum MatchMethod
     SupplierAlias,
     FuzzyName,
     Semantic,
+    ManualConfirmed,
+    SwidTag,
 }
 
 public enum SourceConfidence { Low, Medium, High, Authoritative }
