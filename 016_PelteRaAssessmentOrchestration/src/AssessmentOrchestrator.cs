@@ -18,10 +18,10 @@ public sealed class AssessmentOrchestrator
         ToolRegistry? tools = null)
     {
         m_provider = provider;
-        // Non-Anthropic providers get inlined phases; the provider name is compared
+        // Non-Anthropic providers get the condensed skills; the provider name is compared
         // case-insensitively, as it is again for chunking.
         m_skills = skills ?? new EmbeddedSkillLibrary(
-            inlinePhases: !provider.Name.Equals("anthropic", StringComparison.OrdinalIgnoreCase));
+            concise: !provider.Name.Equals("anthropic", StringComparison.OrdinalIgnoreCase));
         m_tools = tools ?? ToolCatalog.Default();
     }
 
@@ -38,7 +38,7 @@ public sealed class AssessmentOrchestrator
         string systemPrompt = SystemPromptBuilder.Build(activated, m_skills);
 
         progress?.Report(ProgressEvent.Of(
-            AssessmentPhase.Analysis,
+            AssessmentPhase.Prompt,
             ProgressLevel.Info,
             $"Analysis prepared ({activated.Count} module(s)).",
             null,
@@ -84,7 +84,7 @@ public sealed class AssessmentOrchestrator
         bool chunked = chunks.Count > 1;
 
         progress?.Report(ProgressEvent.Of(
-            AssessmentPhase.Analysis,
+            AssessmentPhase.Prompt,
             ProgressLevel.Info,
             chunked
                 ? $"Analysis prepared ({activated.Count} module(s)); ingesting input in {chunks.Count} parts."

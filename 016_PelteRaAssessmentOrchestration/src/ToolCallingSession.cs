@@ -167,15 +167,15 @@ public sealed class ToolCallingSession {
                 : $"turn {iteration + 1} · final answer";
             string llmDetail = turn.Text ?? $"(no assistant text — {turn.ToolCalls.Count} tool call(s) requested)";
             progress?.Report(ProgressEvent.Of(AssessmentPhase.Llm, ProgressLevel.Info, status,
-                tokenUsage: turn.Usage, durationMs: llmSw.ElapsedMilliseconds, detail: llmDetail));
+                usage: turn.Usage, durationMs: llmSw.ElapsedMilliseconds, detail: llmDetail));
 
             // A turn with no tool calls ends the loop. Null text becomes an empty answer.
             if (turn.ToolCalls.Count == 0) return turn.Text ?? string.Empty;
 
             foreach (ToolCall call in turn.ToolCalls) {
                 // The model's own progress/reasoning channel — surfaces as a live message without
-                // being a tool that can do anything (see AssessmentAgent.ProgressToolName).
-                if (call.Name == AssessmentAgent.ProgressToolName) {
+                // being a tool that can do anything (see ReportProgressTool).
+                if (call.Name == "report_progress") {
                     string note = ProgressMessageFrom(call.ArgumentsJson);
                     if (!string.IsNullOrWhiteSpace(note)) progress?.Report(ProgressEvent.Update(note));
                     // Every tool call id gets a result message, including this no-op one, so the
@@ -214,7 +214,7 @@ public sealed class ToolCallingSession {
         m_messages.Add(ChatMessage.Assistant(final.Text, final.ToolCalls, final.ReasoningBlocksJson));
         ReportThinking(final, progress);
         progress?.Report(ProgressEvent.Of(AssessmentPhase.Llm, ProgressLevel.Info, "final turn",
-            tokenUsage: final.Usage, durationMs: fsw.ElapsedMilliseconds, detail: final.Text));
+            usage: final.Usage, durationMs: fsw.ElapsedMilliseconds, detail: final.Text));
         // Blank final text is replaced with a fixed explanation, so callers never get an empty
         // string from a forced finish.
         return string.IsNullOrWhiteSpace(final.Text)

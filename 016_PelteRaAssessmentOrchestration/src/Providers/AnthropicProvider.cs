@@ -12,7 +12,8 @@ namespace PelteRa.Assessment.Orchestration.Providers;
 /// </summary>
 public sealed class AnthropicProvider : ILLMProvider
 {
-    private const string Endpoint = "https://api.anthropic.com/v1/messages";
+    /// <summary>Messages API address; settable so a stand-in can answer in its place.</summary>
+    public static string Endpoint { get; set; } = "https://api.anthropic.com/v1/messages";
     private const string ApiVersion = "2023-06-01";
 
     private readonly string m_apiKey;

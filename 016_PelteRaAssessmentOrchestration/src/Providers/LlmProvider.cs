@@ -97,8 +97,11 @@ public sealed record AssistantTurn(
 /// assistant turn (content and/or tool calls). Implementations own the wire
 /// format; tool calls normalize to backend-style names (e.g. run_tool).
 /// </summary>
-public interface ILlmProvider
+public interface ILLMProvider
 {
+    /// <summary>Short provider id ("anthropic", "openai", "mock"); callers compare it case-insensitively.</summary>
+    string Name { get; }
+
     /// <summary>
     /// Returns one assistant turn per call; the caller appends it and any Tool results to the
     /// conversation and calls again. A RateLimitException carries how long to wait before that
@@ -108,6 +111,22 @@ public interface ILlmProvider
         IReadOnlyList<ChatMessage> conversation,
         IReadOnlyList<ToolSpec> tools,
         CancellationToken cancellationToken);
+
+    /// <summary>
+    /// Streaming form of <see cref="CompleteAsync"/>: text deltas are reported as they arrive and
+    /// the same turn shape is returned. A provider without a streaming wire path returns its
+    /// buffered turn and reports the whole text as one delta.
+    /// </summary>
+    async Task<AssistantTurn> CompleteStreamingAsync(
+        IReadOnlyList<ChatMessage> conversation,
+        IReadOnlyList<ToolSpec> tools,
+        IProgress<string>? onTextDelta,
+        CancellationToken cancellationToken)
+    {
+        AssistantTurn turn = await CompleteAsync(conversation, tools, cancellationToken).ConfigureAwait(false);
+        if (!string.IsNullOrEmpty(turn.Text)) onTextDelta?.Report(turn.Text);
+        return turn;
+    }
 }
 
 /// <summary>
@@ -123,4 +142,15 @@ public sealed class RateLimitException : Exception
     public TimeSpan RetryAfter { get; }
     public RateLimitException(TimeSpan retryAfter, string message) : base(message)
         => RetryAfter = retryAfter;
+}
+
+/// <summary>
+/// Thrown when the provider rejects the model's own tool call as unparseable (e.g. Groq
+/// <c>tool_use_failed</c>); usually transient, so the session retries the turn.
+/// </summary>
+public sealed class ToolCallGenerationException : Exception
+{
+    public ToolCallGenerationException(string message) : base(message)
+    {
+    }
 }

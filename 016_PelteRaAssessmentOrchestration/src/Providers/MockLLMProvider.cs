@@ -37,9 +37,9 @@ public sealed class MockLLMProvider : ILLMProvider
             .Where(m => m.Role == ChatRole.Tool && m.Text is not null)
             .Select(m => m.Text!).ToArray();
         // The later steps hinge on this: build_sfit is taken to have succeeded only when some tool
-        // result contains "designator_translations". If that result lacks it, the run ends right
+        // result contains "designatorTranslations". If that result lacks it, the run ends right
         // after build_sfit with the completion text.
-        var roundtripDone = toolResults.Any(t => t.Contains("designator_translations"));
+        var roundtripDone = toolResults.Any(t => t.Contains("designatorTranslations"));
         var reportSaveAttempted = Attempted("save_report");
         // This is a plain substring test on the raw result text, so any tool result containing the
         // quoted key "document" selects the "report created" wording.
@@ -510,14 +510,14 @@ public sealed class MockLLMProvider : ILLMProvider
     }
 
     /// <summary>
-    /// Reads total_fit and component_count from the build_sfit result (or else the total_fit result).
+    /// Reads totalFit and components from the build_sfit result (or else the total_fit result).
     /// </summary>
     private static (double? Fit, int? Count) ReadBuildNumbers(string[] toolResults)
     {
         // The build_sfit result is preferred, and only its first occurrence is used; the total_fit
         // result is the fallback.
-        var build = toolResults.FirstOrDefault(t => t.Contains("designator_translations"))
-                    ?? toolResults.FirstOrDefault(t => t.Contains("\"total_fit\""));
+        var build = toolResults.FirstOrDefault(t => t.Contains("designatorTranslations"))
+                    ?? toolResults.FirstOrDefault(t => t.Contains("\"totalFit\""));
         if (build is null)
         {
             return (null, null);
@@ -528,9 +528,9 @@ public sealed class MockLLMProvider : ILLMProvider
             var root = doc.RootElement;
             // Each number is taken only when its property is a JSON number; otherwise it stays
             // null and the report falls back to pointing at the artefact.
-            double? fit = root.TryGetProperty("total_fit", out var f) && f.ValueKind == JsonValueKind.Number
+            double? fit = root.TryGetProperty("totalFit", out var f) && f.ValueKind == JsonValueKind.Number
                 ? f.GetDouble() : null;
-            int? count = root.TryGetProperty("component_count", out var c) && c.ValueKind == JsonValueKind.Number
+            int? count = root.TryGetProperty("components", out var c) && c.ValueKind == JsonValueKind.Number
                 ? c.GetInt32() : null;
             return (fit, count);
         }

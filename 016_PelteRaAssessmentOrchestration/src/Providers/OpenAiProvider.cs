@@ -5,7 +5,6 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
-using PelteRa.Assessment.Core.Llm;
 
 namespace PelteRa.Assessment.Orchestration.Providers;
 
@@ -282,7 +281,7 @@ public sealed class OpenAiProvider : ILLMProvider
             content2,
             calls,
             usageOut,
-            ReasoningContent: string.IsNullOrWhiteSpace(reasoning2) ? null : reasoning2);
+            Thinking: string.IsNullOrWhiteSpace(reasoning2) ? null : reasoning2);
         // Quota telemetry rides response headers regardless of body shape, so the merge the
         // buffered path gets must happen here too.
         return turn with { Usage = MergeQuota(turn.Usage, response.Headers) };
@@ -539,6 +538,6 @@ public sealed class OpenAiProvider : ILLMProvider
             content,
             calls,
             usage,
-            ReasoningContent: string.IsNullOrWhiteSpace(reasoning) ? null : reasoning);
+            Thinking: string.IsNullOrWhiteSpace(reasoning) ? null : reasoning);
     }
 }
