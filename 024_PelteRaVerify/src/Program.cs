@@ -100,7 +100,7 @@ public static class Program
         // or not it is a git repository.
         var repo = LibGitRepository.IsValid(root) ? root : root;
         var verifier = new GovernanceVerifier(audit: null!, trust: null!, policy: null!);
-        return verifier.Verify(root, DiscoverDocuments(root), CliUser.Instance, repo, commitSha: null, verifyCommits: commits);
+        return verifier.Verify(root, DiscoverDocuments(root), CliUser.Instance, repo, startCommitSha: null, commitsInspected: commits);
     }
 
     /// <summary>The project as it is at a commit, without a checkout: the commit's tree is written to a scratch directory and verified there.</summary>
@@ -120,7 +120,7 @@ public static class Program
             Materialize(repo, commit.Tree, scratch);
             var verifier = new GovernanceVerifier(audit: null!, trust: null!, policy: null!);
             return verifier.Verify(scratch, DiscoverDocuments(scratch), CliUser.Instance, repository,
-                commitSha: commit.Sha, verifyCommits: commits, verifySince: since, judgeReceipts: judgeReceipts);
+                startCommitSha: commit.Sha, commitsInspected: commits, stopBeforeSha: since, judgeReceipts: judgeReceipts);
         }
         finally
         {
@@ -282,7 +282,7 @@ public static class Program
         public string DisplayName => "peltera-verify";
         public string Email => string.Empty;
         public string Method => "claimed";
-        public ESigningTier Tier => ESigningTier.Unmanaged;
+        public ESigningTier Tier => ESigningTier.Claimed;
         public bool IsEnrolled => false;
         public string? KeyId => null;
         public KeyEnrollment? Enrollment => null;

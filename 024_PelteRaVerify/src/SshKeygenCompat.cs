@@ -125,8 +125,8 @@ public static class SshKeygenCompat
                 var passphrase = (PassphrasePrompt ?? ConsolePassphrase)("Passphrase for the signing key of " + id.DisplayName + ": ")
                     ?? throw new InvalidOperationException("Signing cancelled.");
                 return LocalPassphraseKeyStore.Open(id.KeyReference, passphrase);
-            case ESigningTier.Platform:
-            case ESigningTier.ManagedNonExportable:
+            case ESigningTier.DpapiCng:
+            case ESigningTier.TpmHello:
                 if (!OperatingSystem.IsWindows())
                     throw new PlatformNotSupportedException("This signing tier needs Windows.");
                 return CngKeyStore.Open(id.KeyReference, id.Tier);

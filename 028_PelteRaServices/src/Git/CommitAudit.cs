@@ -35,7 +35,7 @@ public static class SignedCommits
         var identity = SigningIdentity.Load();
         if (identity == null || !OperatingSystem.IsWindows())
             return null;
-        if (identity.Tier == ESigningTier.Hardware)
+        if (identity.Tier == ESigningTier.TpmHello)
             return new CngCommitSigner(identity);
 
         // Any other identity signs with the session key its holder unlocked on this machine -- and only with
@@ -145,8 +145,8 @@ public static class SignedCommits
             EKeyValidity validity = trust.Validity(keyId, when.AddSeconds(1).AddTicks(-1));
             string ok = validity switch
             {
-                EKeyValidity.NotEnrolled  => $"signed with key {keyId}, which is not enrolled in this project",
-                EKeyValidity.NotYetValid  => $"signed with key {keyId} before it was enrolled",
+                EKeyValidity.Unknown  => $"signed with key {keyId}, which is not enrolled in this project",
+                EKeyValidity.NotYetEnrolled  => $"signed with key {keyId} before it was enrolled",
                 EKeyValidity.Revoked      => $"signed with key {keyId} after it was revoked",
                 EKeyValidity.Expired      => $"signed with session key {keyId} after it expired",
                 _ => null

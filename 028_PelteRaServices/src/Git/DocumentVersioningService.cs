@@ -178,13 +178,12 @@ private static CommitInfo ToCommitInfo(LibGit2Sharp.Commit commit)
 return new CommitInfo(
 Sha: commit.Sha,
 ShortSha: commit.Sha[..7],
-MessageShort: commit.MessageShort,
-MessageFull: commit.Message,
+Message: commit.MessageShort,
+FullMessage: commit.Message,
 Author: commit.Author.Name,
-Email: commit.Author.Email,
+AuthorEmail: commit.Author.Email,
 Date: commit.Author.When,
-ParentSha: commit.Parents.FirstOrDefault()?.Sha,
-DepthIndex: 0);
+ParentSha: commit.Parents.FirstOrDefault()?.Sha);
 }
 
 private static string GetRelativePath(string repoPath, string absoluteFilePath)

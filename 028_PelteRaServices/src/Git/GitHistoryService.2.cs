@@ -4,17 +4,6 @@ using LibGit2Sharp;
 namespace PelteRa.Services.Git;
 
 /// <summary>
-/// How a file changed within one commit.
-/// </summary>
-public enum EChangeType
-{
-    Added,
-    Modified,
-    Deleted,
-    Renamed
-}
-
-/// <summary>
 /// Provides commit history retrieval and querying for file or repository level.
 /// </summary>
 public interface IGitHistoryService
@@ -33,5 +22,5 @@ public interface IGitHistoryService
     /// </summary>
     IReadOnlyList<ChangedFileInfo> GetChangedFiles(string repoPath, string commitSha);
 
-    IReadOnlyList<(string, string)> GetTags(string repoPath);
+    IReadOnlyList<(string Name, string CommitSha)> GetTags(string repoPath);
 }

@@ -306,9 +306,9 @@ public class GitHistoryService : IGitHistoryService, IFileHistoryService
         FullMessage: commit.Message,
         Author: commit.Author.Name,
         AuthorEmail: commit.Author.Email,
-        Timestamp: commit.Author.When,
+        Date: commit.Author.When,
         ParentSha: commit.Parents.FirstOrDefault()?.Sha,
-        FilesChanged: filesChangedCount);
+        FilesChangedCount: filesChangedCount);
 
     private static int CountChangedFiles(Repository repo, Commit commit)
     {
@@ -329,7 +329,7 @@ public class GitHistoryService : IGitHistoryService, IFileHistoryService
         ShortSha: commit.Sha[..7],
         CommitMessage: commit.MessageShort,
         Author: commit.Author.Name,
-        Timestamp: commit.Author.When);
+        Date: commit.Author.When);
 
     private static EChangeType MapChangeKind(ChangeKind kind) => kind switch
     {

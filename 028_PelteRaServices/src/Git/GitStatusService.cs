@@ -1,5 +1,4 @@
 using LibGit2Sharp;
-using PelteRa.Assessment.Core.IO;
 
 namespace PelteRa.Services.Git;
 

@@ -119,7 +119,7 @@ public sealed class ItemHistoryService : IItemHistoryService
             {
                 entries.Add(new ItemHistoryEntry(
                     versions[i],
-                    StrDocChangeKind.Created,
+                    StrDocChangeKind.Added,
                     after.Attributes.Select(a => new StrDocAttributeChange(a.Name, null, a.Value)).ToList(),
                     after));
             }
@@ -127,7 +127,7 @@ public sealed class ItemHistoryService : IItemHistoryService
             {
                 entries.Add(new ItemHistoryEntry(
                     versions[i],
-                    StrDocChangeKind.Deleted,
+                    StrDocChangeKind.Removed,
                     before!.Attributes.Select(a => new StrDocAttributeChange(a.Name, a.Value, null)).ToList(),
                     null));
             }
@@ -140,7 +140,7 @@ public sealed class ItemHistoryService : IItemHistoryService
                 {
                     entries.Add(new ItemHistoryEntry(
                         versions[i],
-                        StrDocChangeKind.Modified,
+                        StrDocChangeKind.Changed,
                         changes,
                         after));
                 }
@@ -195,19 +195,19 @@ public sealed class ItemHistoryService : IItemHistoryService
         }
         if (atApproved is null)
         {
-            return new ItemApprovedDelta(true, approvedRevision, StrDocChangeKind.Created,
+            return new ItemApprovedDelta(true, approvedRevision, StrDocChangeKind.Added,
                 atWorking!.Attributes.Select(a => new StrDocAttributeChange(a.Name, null, a.Value)).ToList());
         }
         if (atWorking is null)
         {
-            return new ItemApprovedDelta(true, approvedRevision, StrDocChangeKind.Deleted,
+            return new ItemApprovedDelta(true, approvedRevision, StrDocChangeKind.Removed,
                 atApproved.Attributes.Select(a => new StrDocAttributeChange(a.Name, a.Value, null)).ToList());
         }
 
         IReadOnlyList<StrDocAttributeChange> changes = AttributeChanges(atApproved, atWorking);
         // Kind is null when nothing differs, which makes HasChanges false.
         return new ItemApprovedDelta(true, approvedRevision,
-            changes.Count > 0 ? StrDocChangeKind.Modified : null,
+            changes.Count > 0 ? StrDocChangeKind.Changed : null,
             changes);
     }
 
@@ -248,7 +248,7 @@ public sealed class ItemHistoryService : IItemHistoryService
     {
         try
         {
-            StrDocModel doc = StrDocModel.Parse(xml);
+            StrDocSnapshot doc = StrDocModel.Parse(xml);
             // The item is found by identity rather than by position, so an item that moved within
             // the document is still found.
             return doc.Items.FirstOrDefault(i => StrDocItemId.Matches(itemId, i.Id));

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using PelteRa.Model.Common;
 
 namespace PelteRa.Services.Git;
 

@@ -99,14 +99,14 @@ public sealed class AzureDevOpsBranchProtection : IBranchProtectionReader
        {
               if ( !TryParse( remoteUrl, out string org, out string project, out string repo ) )
               {
-                     return new EnforcementCheck( Known: false, InForce: false, Deterministic: false, ForcePushForbidden: false,
-                            Detail: "Not an Azure DevOps repository URL.", CanNotTell: true );
+                     return new EnforcementCheck( Reachable: false, Protected: false, RequiredCheckPresent: false, ForcePushForbidden: false,
+                            Detail: "Not an Azure DevOps repository URL.", ForcePushChecked: false );
               }
               if ( string.IsNullOrWhiteSpace( token ) )
               {
-                     return new EnforcementCheck( Known: false, InForce: false, Deterministic: false, ForcePushForbidden: false,
+                     return new EnforcementCheck( Reachable: false, Protected: false, RequiredCheckPresent: false, ForcePushForbidden: false,
                             Detail: "No access token is stored for dev.azure.com; save a personal access token (Code: read, Build: read) under Server credentials to read the branch policies.",
-                            CanNotTell: true );
+                            ForcePushChecked: false );
               }
               // Names were unescaped when parsed and are escaped again here, so a space or slash
               // in a name cannot change the path.
@@ -118,26 +118,26 @@ public sealed class AzureDevOpsBranchProtection : IBranchProtectionReader
               // holds the exception message.
               if ( status == 0 )
               {
-                     return new EnforcementCheck( Known: false, InForce: false, Deterministic: false, ForcePushForbidden: false,
-                            Detail: "Could not reach Azure DevOps: " + body, CanNotTell: true );
+                     return new EnforcementCheck( Reachable: false, Protected: false, RequiredCheckPresent: false, ForcePushForbidden: false,
+                            Detail: "Could not reach Azure DevOps: " + body, ForcePushChecked: false );
               }
               // A 203 is counted with 401 and 403 as a refused token, since none of them carries
               // the repository JSON.
               if ( status is HttpStatusCode.NonAuthoritativeInformation or HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden )
               {
-                     return new EnforcementCheck( Known: false, InForce: false, Deterministic: false, ForcePushForbidden: false,
+                     return new EnforcementCheck( Reachable: false, Protected: false, RequiredCheckPresent: false, ForcePushForbidden: false,
                             Detail: "Azure DevOps refused the stored token for reading the repository (a personal access token with Code: read and Build: read is needed).",
-                            CanNotTell: true );
+                            ForcePushChecked: false );
               }
               if ( status == HttpStatusCode.NotFound )
               {
-                     return new EnforcementCheck( Known: false, InForce: false, Deterministic: false, ForcePushForbidden: false,
-                            Detail: $"Azure DevOps has no repository '{repo}' in project '{project}' of '{org}'.", CanNotTell: true );
+                     return new EnforcementCheck( Reachable: false, Protected: false, RequiredCheckPresent: false, ForcePushForbidden: false,
+                            Detail: $"Azure DevOps has no repository '{repo}' in project '{project}' of '{org}'.", ForcePushChecked: false );
               }
               if ( status != HttpStatusCode.OK )
               {
-                     return new EnforcementCheck( Known: false, InForce: false, Deterministic: false, ForcePushForbidden: false,
-                            Detail: $"Azure DevOps answered {(int)status} when asked about the repository.", CanNotTell: true );
+                     return new EnforcementCheck( Reachable: false, Protected: false, RequiredCheckPresent: false, ForcePushForbidden: false,
+                            Detail: $"Azure DevOps answered {(int)status} when asked about the repository.", ForcePushChecked: false );
               }
               // Policies are queried by repository id, not by name, so the id is read from the
               // repository answer.
@@ -153,8 +153,8 @@ public sealed class AzureDevOpsBranchProtection : IBranchProtectionReader
               }
               if ( repoId is null )
               {
-                     return new EnforcementCheck( Known: false, InForce: false, Deterministic: false, ForcePushForbidden: false,
-                            Detail: "Azure DevOps' answer about the repository could not be read.", CanNotTell: true );
+                     return new EnforcementCheck( Reachable: false, Protected: false, RequiredCheckPresent: false, ForcePushForbidden: false,
+                            Detail: "Azure DevOps' answer about the repository could not be read.", ForcePushChecked: false );
               }
               // Policies are keyed on the full ref name, so "main" is queried as refs/heads/main.
               string reference = $"refs/heads/{branch}";
@@ -163,8 +163,8 @@ public sealed class AzureDevOpsBranchProtection : IBranchProtectionReader
                      token!, cancellation ).ConfigureAwait( false );
               if ( polStatus != HttpStatusCode.OK )
               {
-                     return new EnforcementCheck( Known: false, InForce: false, Deterministic: false, ForcePushForbidden: false,
-                            Detail: $"Azure DevOps answered {(int)polStatus} when asked about the branch policies.", CanNotTell: true );
+                     return new EnforcementCheck( Reachable: false, Protected: false, RequiredCheckPresent: false, ForcePushForbidden: false,
+                            Detail: $"Azure DevOps answered {(int)polStatus} when asked about the branch policies.", ForcePushChecked: false );
               }
               // This maps each definition id to its YAML path, or to null when the definition
               // could not be read; a duplicate id is fetched again and the last answer kept.
@@ -285,18 +285,18 @@ public sealed class AzureDevOpsBranchProtection : IBranchProtectionReader
                      }
 
                      const string FORCE_PUSH_NOTE = " Force-push is a permission on Azure DevOps and is not readable here: deny 'Force push (rewrite history)' on the branch for everyone.";
-                     // With no enabled policy, Known is true, because an empty list is a definite
+                     // With no enabled policy, Reachable is true, because an empty list is a definite
                      // answer and not a failure.
                      if ( !anyEnabled )
                      {
-                            return new EnforcementCheck( Known: true, InForce: false, Deterministic: false, ForcePushForbidden: true,
+                            return new EnforcementCheck( Reachable: true, Protected: false, RequiredCheckPresent: false, ForcePushForbidden: true,
                                    Detail: $"Branch '{branch}' has no branch policy on Azure DevOps: nothing is required before a merge.{FORCE_PUSH_NOTE}" );
                      }
                      // A single matching blocking policy is enough, whatever other policies the
                      // branch has.
                      if ( governing )
                      {
-                            return new EnforcementCheck( Known: true, InForce: true, Deterministic: true, ForcePushForbidden: true,
+                            return new EnforcementCheck( Reachable: true, Protected: true, RequiredCheckPresent: true, ForcePushForbidden: true,
                                    Detail: $"Branch '{branch}' requires the PelteRa governance pipeline (azure-pipelines-peltera-verify.yml) as a blocking build validation: enforcement is active at merge time.{FORCE_PUSH_NOTE}" );
                      }
                      // Blocking validations that run other pipelines are named by their
@@ -304,15 +304,15 @@ public sealed class AzureDevOpsBranchProtection : IBranchProtectionReader
                      string others = pending.Count > 0
                             ? " Its blocking build validations (" + string.Join( ", ", pending ) + ") run other pipelines."
                             : string.Empty;
-                     // InForce is true yet Deterministic is false: policies apply, but none of
+                     // Protected is true yet RequiredCheckPresent is false: policies apply, but none of
                      // them requires the governance pipeline.
-                     return new EnforcementCheck( Known: true, InForce: true, Deterministic: false, ForcePushForbidden: true,
+                     return new EnforcementCheck( Reachable: true, Protected: true, RequiredCheckPresent: false, ForcePushForbidden: true,
                             Detail: $"Branch '{branch}' has policies but no blocking build validation running azure-pipelines-peltera-verify.yml: a merge with findings is not refused.{others}{FORCE_PUSH_NOTE}" );
               }
               catch ( JsonException )
               {
-                     return new EnforcementCheck( Known: false, InForce: false, Deterministic: false, ForcePushForbidden: false,
-                            Detail: "Azure DevOps' answer about the branch policies could not be read.", CanNotTell: true );
+                     return new EnforcementCheck( Reachable: false, Protected: false, RequiredCheckPresent: false, ForcePushForbidden: false,
+                            Detail: "Azure DevOps' answer about the branch policies could not be read.", ForcePushChecked: false );
               }
        }
 

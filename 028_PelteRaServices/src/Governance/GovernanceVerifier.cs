@@ -277,7 +277,7 @@ public sealed class GovernanceVerifier
                     }
                     // A missing RequiredApprovals is treated as 1, and then no progress line is
                     // shown.
-                    if (current.State == EDocumentState.PendingApproval && (current.RequiredApprovals ?? 1) > 1)
+                    if (current.State == EDocumentState.InReview && (current.RequiredApprovals ?? 1) > 1)
                     {
                         lines.Add($"    - pending: {current.Approvals.Count} of {current.RequiredApprovals} signatures collected");
                     }
@@ -699,7 +699,7 @@ public sealed class GovernanceVerifier
             Waiver w = waivers.FirstOrDefault(x => x.Id == a.WaiverId);
             // A revocation takes effect when its decision is recorded, not on the day it was
             // sought: an approval before that date was covered by it.
-            bool inForceThen = w != null && (w.State is EWaiverState.Active or EWaiverState.Used or EWaiverState.Revoked);
+            bool inForceThen = w != null && (w.State is EWaiverState.Granted or EWaiverState.Consumed or EWaiverState.Revoked);
             // The waiver must be requested by the signer under the same name, for the same
             // capability. Its path and holder coverage is checked only when a user id is known.
             if (inForceThen && string.Equals(w.RequesterName, a.Name, StringComparison.Ordinal) && w.Capability == capability && (userId == null || WaiverRules.Covers(w, userId, capability, path)))

@@ -66,7 +66,7 @@ public sealed class PendingSignaturesService
             var required = document.RequiredApprovals ?? 1;
             // Only documents in the pending state with some, but not all, signatures are listed;
             // unsigned documents do not appear.
-            if (document.State == EDocumentState.PendingSignatures && document.Approvals.Count > 0 && document.Approvals.Count < required)
+            if (document.State == EDocumentState.InReview && document.Approvals.Count > 0 && document.Approvals.Count < required)
             {
                 rows.Add(Row("document", document.Path, document.Path, document.Approvals, required));
             }

@@ -15,14 +15,15 @@ public sealed class ProjectAuditService
         return AuditTrail.FromJsonl(File.ReadAllText(path));
     }
 
-    public AuditEntry Append(string repoRoot, string actor, string action, string target, string summary, string? refCommit = null, string? refManifest = null)
+    /// <summary>A document's event passes the content hash it concerns as <paramref name="fileHash"/>, kept as the entry's hash evidence; the trail has no field for <paramref name="documentId"/>.</summary>
+    public AuditEntry Append(string repoRoot, string actor, string action, string target, string summary, string? refCommit = null, string? refManifest = null, Guid? documentId = null, string? fileHash = null)
     {
         var path = LogPath(repoRoot);
         var lastEntry = ReadLastEntry(path);
         // Only the last entry is needed to chain the new one; an empty or missing log starts a
         // fresh chain.
         var basis = new AuditTrail(lastEntry is null ? null : [lastEntry]);
-        var entry = basis.Append(actor, action, target, summary, refCommit, refManifest);
+        var entry = basis.Append(actor, action, target, summary, refCommit, refManifest ?? fileHash);
         // AppendAllText does not create missing folders.
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         File.AppendAllText(path, AuditTrail.ToJsonlLine(entry));

@@ -158,7 +158,7 @@ public sealed class ProjectPolicyService
         {
             // No file is reported as readable and verified, so callers treat it as "no
             // governance", not as a fault.
-            return new LoadedPolicy(null, FileExists: false, Readable: true, FullyVerified: true, "No policy file.");
+            return new LoadedPolicy(null, FileExists: false, Readable: true, SignatureOk: true, "No policy file.");
         }
 
         ProjectPolicy? policy;
@@ -173,21 +173,21 @@ public sealed class ProjectPolicyService
         {
             // The file is present but unreadable. The caller must treat this as "cannot act",
             // never as "no policy".
-            return new LoadedPolicy(null, FileExists: true, Readable: false, FullyVerified: false,
+            return new LoadedPolicy(null, FileExists: true, Readable: false, SignatureOk: false,
                 "The policy file could not be read.");
         }
 
         if (policy.Signature is null)
         {
             // Unsigned: there is no signer to attribute the policy to.
-            return new LoadedPolicy(policy, FileExists: true, Readable: true, FullyVerified: false, "The policy file is not signed.");
+            return new LoadedPolicy(policy, FileExists: true, Readable: true, SignatureOk: false, "The policy file is not signed.");
         }
 
         // The signature is judged against this project's trusted keys, with the intent fixed to
         // the policy vocabulary, so a signature made for ordinary history does not verify a
         // policy.
         var verdict = new CompositeSigningService(null, m_trust.Load(repoRoot)).Judge(policy.ContentHash, ToRecord(policy.Signature));
-        return new LoadedPolicy(policy, FileExists: true, Readable: true, FullyVerified: verdict.Ok, verdict.Reason);
+        return new LoadedPolicy(policy, FileExists: true, Readable: true, SignatureOk: verdict.Ok, verdict.Reason);
     }
 
     // ── Check ──
@@ -210,18 +210,16 @@ public sealed class ProjectPolicyService
             // Fail closed: a policy that cannot be read must never be treated as no policy.
             return new PolicyDecision(Allowed: false,
                 "This project's policy file (.peltera/policy.json) cannot be read. Restore it from the team server or from history before performing governed actions.",
-                Capability: capability, CoveringGrantCount: 0, GrantsHeldByOthers: Array.Empty<string>(),
-                PendingWaiverAck: false, WaiverDescribe: null, BreakGlassNote: null);
+                Capability: capability, RequiredTier: 0, Holders: Array.Empty<string>());
         }
-        // With no file at all, FullyVerified is true, so this refusal applies only to a file that
+        // With no file at all, SignatureOk is true, so this refusal applies only to a file that
         // is present but unsigned or fails verification.
-        if (loaded.FileExists && !loaded.FullyVerified)
+        if (loaded.FileExists && !loaded.SignatureOk)
         {
             // Fail closed: a policy whose signature is missing or does not verify grants nothing.
             return new PolicyDecision(Allowed: false,
-                "This project's policy file (.peltera/policy.json) could not be verified: " + loaded.Reason + " Restore a signed version from the team server or from history before performing governed actions.",
-                Capability: capability, CoveringGrantCount: 0, GrantsHeldByOthers: Array.Empty<string>(),
-                PendingWaiverAck: false, WaiverDescribe: null, BreakGlassNote: null);
+                "This project's policy file (.peltera/policy.json) could not be verified: " + loaded.SignatureReason + " Restore a signed version from the team server or from history before performing governed actions.",
+                Capability: capability, RequiredTier: 0, Holders: Array.Empty<string>());
         }
 
         // A null policy (no file) is passed on as is; what that grants is up to PolicyEvaluator.
@@ -314,11 +312,11 @@ public sealed class ProjectPolicyService
         TrustStore trust = m_trust.Load(repoRoot);
         // An unverified policy is still honoured as the edit authority when no trust root exists,
         // since then there is no key to verify it against.
-        if (existing.FileExists && existing.Readable && (existing.FullyVerified || trust.Root is null))
+        if (existing.FileExists && existing.Readable && (existing.SignatureOk || trust.Root is null))
         {
             if (!PolicyEvaluator.Holds(existing.Policy!, user.UserId, "policy.edit"))
             {
-                IReadOnlyList<string> holders = PolicyEvaluator.HoldersOf(existing.Policy!, "policy.edit");
+                IReadOnlyList<string> holders = PolicyEvaluator.HoldersOf(existing.Policy!, "policy.edit", null);
                 throw new PolicyException("Only a holder of 'Edit the policy' can change it. It is held by "
                     + (holders.Count > 0 ? string.Join(", ", holders) : "nobody") + ".");
             }

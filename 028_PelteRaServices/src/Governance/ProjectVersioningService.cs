@@ -350,7 +350,7 @@ public sealed class ProjectVersioningService
     {
         // Any failure reading history, such as a folder that is not a repository, yields no commit
         // and does not block baseline creation.
-        try { return m_history.GetHistory(repoRoot, limit: 1).FirstOrDefault()?.Sha; }
+        try { return m_history.GetHistory(repoRoot, maxCount: 1).FirstOrDefault()?.Sha; }
         catch { return null; }
     }
 }

@@ -218,7 +218,7 @@ public sealed class ProjectWaiverService
 
     private PolicySignature Sign(string repoRoot, ICurrentUser user, string payload, DateTimeOffset when)
     {
-        ISigningIdentity sealer = m_trust.SigningFor(repoRoot, user);
+        ISigningService sealer = m_trust.SigningFor(repoRoot, user);
         // The signature covers the SHA-256 of the payload text, not the text itself.
         SignatureRecord r = sealer.Sign(FileHash.Sha256(payload), user.DisplayName, "waiver", when);
         return new PolicySignature(r.SignerName, r.Method, r.KeyId, r.SignedUtc, r.Value, r.Vetting);

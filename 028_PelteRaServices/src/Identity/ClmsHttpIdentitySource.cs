@@ -79,7 +79,7 @@ public sealed class ClmsHttpIdentitySource : IClmsIdentitySource
             if (!loginResponse.IsSuccessStatusCode)
             {
                 string loginBody = await loginResponse.Content.ReadAsStringAsync(cancellation).ConfigureAwait(false);
-                return ClmsSignIn.Fail($"Sign-in failed (HTTP {(int) loginResponse.StatusCode}). {TrimBody(loginBody)}");
+                throw new ClmsSignInFailedException($"Sign-in failed (HTTP {(int) loginResponse.StatusCode}). {TrimBody(loginBody)}");
             }
 
             LoginResponse? sign = JsonSerializer.Deserialize<LoginResponse>(
@@ -88,18 +88,18 @@ public sealed class ClmsHttpIdentitySource : IClmsIdentitySource
             // An empty or missing token is treated the same as a failed login, so the licence call
             // never goes out without a bearer token.
             if (sign?.AccessToken is not { Length: > 0 } accessToken)
-                return ClmsSignIn.Fail("Sign-in failed: the server returned no access token.");
+                throw new ClmsSignInFailedException("Sign-in failed: the server returned no access token.");
 
             token = accessToken;
         }
         catch (TaskCanceledException exception) when (!cancellation.IsCancellationRequested)
         {
             _ = exception;
-            return ClmsSignIn.Fail("The CLMS server did not respond. Check the server name and the network.");
+            throw new ClmsUnavailableException("The CLMS server did not respond. Check the server name and the network.", exception);
         }
         catch (HttpRequestException exception)
         {
-            return ClmsSignIn.Fail($"The CLMS server is unreachable: {exception.Message}");
+            throw new ClmsUnavailableException($"The CLMS server is unreachable: {exception.Message}", exception);
         }
 
         AvailableLicensesResponse licenses;
@@ -122,7 +122,7 @@ public sealed class ClmsHttpIdentitySource : IClmsIdentitySource
             using HttpResponseMessage response = await http.SendAsync(request, cancellation).ConfigureAwait(false);
 
             if (!response.IsSuccessStatusCode)
-                return ClmsSignIn.Fail($"Fetching the licences failed (HTTP {(int) response.StatusCode}).");
+                throw new ClmsUnavailableException($"Fetching the licences failed (HTTP {(int) response.StatusCode}).");
 
             // A JSON "null" body deserialises to null and becomes an empty response, which reads
             // as no error and no licences.
@@ -133,17 +133,17 @@ public sealed class ClmsHttpIdentitySource : IClmsIdentitySource
         catch (TaskCanceledException exception) when (!cancellation.IsCancellationRequested)
         {
             _ = exception;
-            return ClmsSignIn.Fail("The CLMS server did not respond. Check the server name and the network.");
+            throw new ClmsUnavailableException("The CLMS server did not respond. Check the server name and the network.", exception);
         }
         catch (HttpRequestException exception)
         {
-            return ClmsSignIn.Fail($"The CLMS server is unreachable: {exception.Message}");
+            throw new ClmsUnavailableException($"The CLMS server is unreachable: {exception.Message}", exception);
         }
 
         // A 2xx response can still carry an error in its body, so this is checked after the HTTP
         // status.
         if (licenses.IsError)
-            return ClmsSignIn.Fail($"The CLMS server refused the request: {licenses.ErrorMessage}");
+            throw new ClmsSignInFailedException($"The CLMS server refused the request: {licenses.ErrorMessage}");
 
         List<ClmsSeat> seats = new List<ClmsSeat>();
 
@@ -157,7 +157,16 @@ public sealed class ClmsHttpIdentitySource : IClmsIdentitySource
             seats.Add(new ClmsSeat(feature, license.LicenseTag ?? string.Empty, license.ExpirationDate));
         }
 
-        return ClmsSignIn.Ok(seats);
+        return new ClmsSignIn(server, username, seats, DateTimeOffset.UtcNow);
+    }
+
+    /// <summary>
+    /// The start of a response body for an error message: on one line, cut at 200 characters.
+    /// </summary>
+    private static string TrimBody(string body)
+    {
+        string text = string.Join(' ', (body ?? string.Empty).Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries));
+        return text.Length <= 200 ? text : text[..200] + "…";
     }
 
     private static StringContent Json(object value)

@@ -51,7 +51,7 @@ public static class CngKeyStore
 
         // Only the PIN tier forces the provider's high-protection prompt, so each use of the key
         // asks for confirmation.
-        if (tier == ESigningTier.HardwareWithPin)
+        if (tier == ESigningTier.TpmHello)
             parameters.UIPolicy = new CngUIPolicy(
                 CngUIProtectionLevels.ForceHighProtection, "PelteRa signing identity", "Confirm this signature.");
 
@@ -105,8 +105,8 @@ public static class CngKeyStore
         // tier has no CNG key and throws.
         return tier switch
         {
-            ESigningTier.Platform => CngProvider.MicrosoftSoftwareKeyStorageProvider,
-            ESigningTier.HardwareWithPin => PlatformProvider,
+            ESigningTier.DpapiCng => CngProvider.MicrosoftSoftwareKeyStorageProvider,
+            ESigningTier.TpmHello => PlatformProvider,
             _ => throw new ArgumentOutOfRangeException(nameof(tier), $"{tier} is not a CNG-backed tier.")
         };
     }

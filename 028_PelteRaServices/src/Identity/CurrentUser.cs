@@ -98,7 +98,7 @@ public sealed class CurrentUser : ICurrentUser
         {
             // For a certificate, KeyId is passed to the signer and the certificate is opened
             // lazily at signing time through the delegate.
-            if (m_identity.Tier == ESigningTier.PkiWithPin)
+            if (m_identity.Tier == ESigningTier.PkiCert)
                 return new PkiCertSigningService(m_identity.KeyId!, vetting, OpenCertificate);
 
             // The key opener is passed as a delegate, so a passphrase prompt or hardware PIN only
@@ -113,7 +113,7 @@ public sealed class CurrentUser : ICurrentUser
 
     private X509Certificate2 OpenCertificate()
     {
-        if (m_identity is null || m_identity.Tier != ESigningTier.PkiWithPin)
+        if (m_identity is null || m_identity.Tier != ESigningTier.PkiCert)
             throw new InvalidOperationException("No certificate is enrolled.");
 
         if (!OperatingSystem.IsWindows())
@@ -127,7 +127,7 @@ public sealed class CurrentUser : ICurrentUser
     {
         // A certificate key may not be ECDSA, so it is opened as a general asymmetric key and
         // signed with SignAny.
-        if (m_identity?.Tier == ESigningTier.PkiWithPin)
+        if (m_identity?.Tier == ESigningTier.PkiCert)
         {
             using X509Certificate2 certificate = OpenCertificate();
 
@@ -149,7 +149,7 @@ public sealed class CurrentUser : ICurrentUser
 
         switch (m_identity.Tier)
         {
-            case ESigningTier.Passphrase:
+            case ESigningTier.LocalPassphrase:
                 // An unset prompt is a configuration error. A null answer means the user dismissed
                 // it and turns into SigningCancelledException.
                 string passphrase = (PassphrasePrompt
@@ -168,14 +168,14 @@ public sealed class CurrentUser : ICurrentUser
                     throw new CryptographicException("Wrong passphrase.");
                 }
 
-            case ESigningTier.Platform:
-            case ESigningTier.HardwareWithPin:
+            case ESigningTier.DpapiCng:
+            case ESigningTier.TpmHello:
                 if (!OperatingSystem.IsWindows())
                     throw new PlatformNotSupportedException("This signing tier needs Windows.");
 
                 return CngKeyStore.Open(m_identity.KeyReference, m_identity.Tier);
 
-            case ESigningTier.PkiWithPin:
+            case ESigningTier.PkiCert:
                 // Only ECDSA certificate keys can come back from here. Other key types must go
                 // through SignPayload.
                 using (X509Certificate2 certificate = OpenCertificate())

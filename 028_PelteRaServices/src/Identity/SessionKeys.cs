@@ -22,7 +22,7 @@ namespace PelteRa.Services.Identity
 
 		/// <summary>A session is offered only for the tiers that prompt at each signature: the
 		/// local password key and the PIV card.</summary>
-		public static bool CanUnlock(ESigningTier tier) => tier is ESigningTier.Local or ESigningTier.PivCard;
+		public static bool CanUnlock(ESigningTier tier) => tier is ESigningTier.LocalPassphrase or ESigningTier.TpmHello;
 
 		/// <summary>The live session, when one exists and has not expired (an expired file is
 		/// removed on read). Malformed or locked files read as no session.</summary>
@@ -87,9 +87,9 @@ namespace PelteRa.Services.Identity
 				PublicKey: publicKey,
 				EnrolledUtc: issued,
 				DeviceLabel: deviceLabel,
-				EnrollmentSignature: string.Empty,
+				Signature: string.Empty,
 				Vetting: holder.Enrollment.Vetting,
-				IssuerKeyId: holder.KeyId,
+				IssuedByKeyId: holder.KeyId,
 				ExpiresUtc: issued + duration);
 			// The self-signature must come before the issuer signature, because SessionPayload is
 			// built from the record that already carries it.

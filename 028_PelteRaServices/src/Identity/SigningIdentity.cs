@@ -125,10 +125,10 @@ namespace PelteRa.Services.Identity
 		/// Windows and a platform smart-card provider; gateway and Active Directory need Windows.</summary>
 		public static bool IsAvailable(ESigningTier tier) => tier switch
 		{
-			ESigningTier.Local => true,
-			ESigningTier.Gateway => OperatingSystem.IsWindows(),
-			ESigningTier.PivCard => OperatingSystem.IsWindows() && CngKeyStore.IsPlatformProviderAvailable(),
-			ESigningTier.ActiveDirectory => OperatingSystem.IsWindows(),
+			ESigningTier.LocalPassphrase => true,
+			ESigningTier.DpapiCng => OperatingSystem.IsWindows(),
+			ESigningTier.TpmHello => OperatingSystem.IsWindows() && CngKeyStore.IsPlatformProviderAvailable(),
+			ESigningTier.PkiCert => OperatingSystem.IsWindows(),
 			_ => false
 		};
 
@@ -208,7 +208,7 @@ namespace PelteRa.Services.Identity
 			// machine with no identity.
 			Remove(); // enrolling replaces any earlier identity on this machine
 			string keyReference, publicKey;
-			if (tier == ESigningTier.Local)
+			if (tier == ESigningTier.LocalPassphrase)
 			{
 				(keyReference, publicKey) = LocalPassphraseKeyStore.Create(passphrase ?? string.Empty);
 			}
@@ -229,7 +229,7 @@ namespace PelteRa.Services.Identity
 				EnrolledUtc = DateTimeOffset.UtcNow
 			};
 			// Self-sign with the freshly created key.
-			using var key = tier == ESigningTier.Local
+			using var key = tier == ESigningTier.LocalPassphrase
 				? LocalPassphraseKeyStore.Open(keyReference, passphrase ?? string.Empty)
 				: CngKeyStore.Open(keyReference, tier);
 			// The signature covers ToEnrollment of the filled fields; changing any field after
@@ -247,9 +247,9 @@ namespace PelteRa.Services.Identity
 			{
 				try
 				{
-					if (identity.Tier == ESigningTier.Local)
+					if (identity.Tier == ESigningTier.LocalPassphrase)
 						LocalPassphraseKeyStore.Delete(identity.KeyReference);
-					else if (identity.Tier is ESigningTier.PivCard or ESigningTier.Gateway && OperatingSystem.IsWindows())
+					else if (identity.Tier is ESigningTier.TpmHello or ESigningTier.DpapiCng && OperatingSystem.IsWindows())
 						CngKeyStore.Delete(identity.KeyReference, identity.Tier);
 				}
 				catch (CryptographicException)

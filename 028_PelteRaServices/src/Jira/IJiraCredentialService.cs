@@ -6,7 +6,7 @@ namespace PelteRa.Services.Jira;
 public interface IJiraCredentialService
 {
     void Store(string host, string email, string apiToken);
-    (string Email, string ApiToken)? Get(string host);
+    (string Email, string Token)? Get(string host);
     void Remove(string host);
 }
 
