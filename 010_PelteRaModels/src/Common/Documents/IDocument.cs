@@ -8,7 +8,7 @@ namespace PelteRa.Models.Common.Documents
     /// Root of a persisted document; relations to other documents are held from both ends, outgoing
     /// on the source and incoming on the target.
     /// </summary>
-    public interface IDocument : IRootIdentifiable, ILocalLocater
+    public interface IDocument : IRootIdentifiable, ILocalLocater, IDisposable
     {
         /// <summary>
         /// Raised after a save completes, so listeners can refresh state that depends on the stored

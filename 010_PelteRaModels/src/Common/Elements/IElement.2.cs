@@ -8,7 +8,7 @@ namespace PelteRa.Models.Common.Elements
     /// <summary>
     /// Base of every typed, versioned item in a document.
     /// </summary>
-    public interface IElement : IVersionable, IContextLocater
+    public interface IElement : IIdentifiable, IVersionable, IContextLocater
     {
         IElementType Type { get; }
 

@@ -9,7 +9,7 @@ namespace PelteRa.Models.Common.Elements
     /// <summary>
     /// Describes an element kind by the attribute definitions its elements carry.
     /// </summary>
-    public interface IElementType : IVersionable, IAttributeDefinitionProvider, IContextLocater
+    public interface IElementType : IIdentifiable, IVersionable, IAttributeDefinitionProvider, IContextLocater
     {
         IObservableReadOnlyCollection<IAttributeDefinition> AttributeDefinitions { get; }
 

@@ -15,6 +15,8 @@ namespace PelteRa.Models.Common.RichText
 
         ERichTextFlowDirection? FlowDirection { get; set; }
 
+        string? FontFamily { get; set; }
+
 
         /// <summary>
         /// True when no style value is set.

@@ -27,6 +27,9 @@ public abstract class RichTextFlowContentStyleDef
   /// <inheritdoc/>
   public ERichTextFlowDirection? FlowDirection { get; set; }
 
+  /// <inheritdoc/>
+  public string? FontFamily { get; set; }
+
   // P R I V A T E   A T T R I B U T E S
 
   private const string ATTRNAME_BOLD = "bold";
@@ -34,6 +37,7 @@ public abstract class RichTextFlowContentStyleDef
   private const string ATTRNAME_UNDERLINE = "underline";
   private const string ATTRNAME_FONTSIZE = "font-size";
   private const string ATTRNAME_DIRECTION = "direction";
+  private const string ATTRNAME_FONTFAMILY = "font-family";
 
   private const double FONTSIZE_FACTOR_LOWER_LIMIT = 0.99;
   private const double FONTSIZE_FACTOR_UPPER_LIMIT = 1.01;
@@ -52,6 +56,7 @@ public abstract class RichTextFlowContentStyleDef
              !this.Italic.HasValue &&
              !this.Underline.HasValue &&
              !this.FlowDirection.HasValue &&
+             this.FontFamily is null &&
              (!this.FontSizeFactor.HasValue || (this.FontSizeFactor.Value > FONTSIZE_FACTOR_LOWER_LIMIT && this.FontSizeFactor.Value < FONTSIZE_FACTOR_UPPER_LIMIT));
     }
   }
@@ -68,7 +73,8 @@ public abstract class RichTextFlowContentStyleDef
            this.Italic == other.Italic &&
            this.Underline == other.Underline &&
            NullableDoublesEqual(this.FontSizeFactor, other.FontSizeFactor) &&
-           this.FlowDirection == other.FlowDirection;
+           this.FlowDirection == other.FlowDirection &&
+           this.FontFamily == other.FontFamily;
   }
 
   //============================================================================================
@@ -94,6 +100,7 @@ public abstract class RichTextFlowContentStyleDef
     this.Italic = sourceElement.OptionalAttributeBool(ATTRNAME_ITALIC);
     this.Underline = sourceElement.OptionalAttributeBool(ATTRNAME_UNDERLINE);
     this.FlowDirection = sourceElement.OptionalAttributeEnum<ERichTextFlowDirection>(ATTRNAME_DIRECTION);
+    this.FontFamily = sourceElement.OptionalAttribute(ATTRNAME_FONTFAMILY);
 
     string? fontSize = sourceElement.OptionalAttribute(ATTRNAME_FONTSIZE);
     if (fontSize is not null)
@@ -158,6 +165,8 @@ public abstract class RichTextFlowContentStyleDef
 
     if (this.FlowDirection.HasValue)
       targetElement.SetAttributeValue(ATTRNAME_DIRECTION, this.FlowDirection.ToString());
+    if (this.FontFamily is not null)
+      targetElement.SetAttributeValue(ATTRNAME_FONTFAMILY, this.FontFamily);
   }
 
   //============================================================================================

@@ -8,6 +8,6 @@ namespace PelteRa.Models.Common.Versioning
     /// </summary>
     public interface IVersionable : INotifyPropertyChanged, IDisposable
     {
-        IVersion Version { get; }
+        IVersion? Version { get; }
     }
 }

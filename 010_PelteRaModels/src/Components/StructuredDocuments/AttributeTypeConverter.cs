@@ -3,10 +3,8 @@ using PelteRa.Models.Common.Attributes.Computed;
 using PelteRa.Models.Common.Attributes.Datatypes;
 using PelteRa.Models.Common.Attributes.Definitions;
 using PelteRa.Models.Common.Attributes.Values;
-using PelteRa.Models.Common.Constants;
 using PelteRa.Models.Common.Elements;
 using PelteRa.Models.Common.RichText;
-using PelteRa.Models.Components.SafeData.Items;
 using PelteRa.Models.Components.StructuredDocuments.Items;
 
 namespace PelteRa.Models.Components.StructuredDocuments
@@ -88,7 +86,7 @@ namespace PelteRa.Models.Components.StructuredDocuments
 				return new AttributeConversionPlan
 				{
 					TargetType		= targetType,
-					Verdict			= hasData ? EAttributeConversionVerdict.Destructive : EAttributeConversionVerdict.SafeToProceed,
+					Verdict			= hasData ? EAttributeConversionVerdict.Blocked : EAttributeConversionVerdict.Clean,
 					Warnings		= warnings,
 				};
 			}
@@ -178,11 +176,11 @@ namespace PelteRa.Models.Components.StructuredDocuments
 				}
 			}
 
-			// A reset outranks a loss: any failure gives DataReset even when dataLoss is also set,
-			// and only when neither happened is the conversion SafeToProceed.
-			EAttributeConversionVerdict verdict = failures.Count > 0	? EAttributeConversionVerdict.DataReset
+			// A reset outranks a loss: any failure gives Partial even when dataLoss is also set,
+			// and only when neither happened is the conversion Clean.
+			EAttributeConversionVerdict verdict = failures.Count > 0	? EAttributeConversionVerdict.Partial
 																		: dataLoss ? EAttributeConversionVerdict.Lossy
-																		: EAttributeConversionVerdict.SafeToProceed;
+																		: EAttributeConversionVerdict.Clean;
 
 			return new AttributeConversionPlan
 			{
@@ -323,7 +321,7 @@ namespace PelteRa.Models.Components.StructuredDocuments
 				// different order do not count as default.
 				case ISelectionAttributeValue selection:			return SelectedNames(selection.Value) == SelectedNames(selection.InitialValue);
 				// Computed values are never counted as data, so converting a computed attribute to
-				// Computed is always SafeToProceed.
+				// Computed is always Clean.
 				case IComputedAttributeValue:						return true;
 				default:											return true;
 			}

@@ -42,7 +42,7 @@ namespace PelteRa.Models.Components.StructuredDocuments
         /// uses it; otherwise a "(n)" suffix is appended to the new item type's name.
         /// </remarks>
         public static IStructuredDocumentItemType AddItemType(IStructuredDocument document, string typeName,
-                                                              IReadOnlyList<AttributeSpec> attributes)
+                                                              params IReadOnlyList<AttributeSpec> attributes)
         {
             StructuredDocumentConfig config = (StructuredDocumentConfig)document.Configuration;
 
@@ -184,7 +184,7 @@ namespace PelteRa.Models.Components.StructuredDocuments
                 }
                 else
                 {
-                    selectionDefinition.InitialValue = selectionDefinition.CreateValue(null);
+                    selectionDefinition.InitialValue = selectionDefinition.CreateValue((ISelectionChoice)null);
                 }
             }
 

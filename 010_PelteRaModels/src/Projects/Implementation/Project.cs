@@ -1,6 +1,5 @@
 using System.IO;
 using System.Xml.Linq;
-using PelteRa.Models.Common.Configuration;
 using PelteRa.Models.Common.Documents;
 using Utilities.DotNet.Exceptions;
 

@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.IO;
 using PelteRa.Models.Issues;
+using Utilities.DotNet.Collections;
 using Utilities.DotNet.Collections.Observables;
 using Utilities.DotNet.Observables;
 
@@ -154,7 +155,7 @@ internal abstract class ProjectItem : ObservableDisposableObject, IProjectItem
         // Equal paths would make the move pointless; skipping avoids touching the filesystem when
         // nothing changes.
         if (oldFilePath != newFilePath) {
-            File.Move(oldFilePath, newFilePath);
+            System.IO.File.Move(oldFilePath, newFilePath);
         }
     }
 

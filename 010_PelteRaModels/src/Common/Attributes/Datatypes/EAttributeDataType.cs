@@ -34,6 +34,10 @@ namespace PelteRa.Models.Common.Attributes.Datatypes {
 		/// <summary>
 		/// Computed value, derived from an expression.
 		/// </summary>
-		Computed
+		Computed,
+		/// <summary>
+		/// Identifier column of an export; no attribute definition has this type.
+		/// </summary>
+		ID
 	}
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Xml.Linq;
-using PelteRa.Models.Common.Documents.Documents;
 using PelteRa.Models.Common.Documents.Implementation;
 using PelteRa.Models.Common.Elements.Implementation;
 using PelteRa.Models.Common.Identification;

@@ -5,6 +5,7 @@ using PelteRa.Models.Common.Naming.Implementation;
 using PelteRa.Models.Common.Relationships;
 using PelteRa.Models.Issues;
 using PelteRa.Models.Issues.Implementation;
+using PelteRa.Models.Projects;
 using System;
 using System.ComponentModel;
 using System.Linq;
@@ -35,7 +36,7 @@ namespace PelteRa.Models.Common.Documents.Implementation
         private DocumentLink(IDocumentsRelationType type, IDocument sourceDocument, ReferenceId targetDocumentId, string name, string? description) :
             base(type, sourceDocument)
         {
-            m_nameAndDescription = new NamedObjectWithDescription(name, description, requireMandatoryNaming: true);
+            m_nameAndDescription = new NamedObjectWithDescription(name, description, isNameOptional: false);
             TargetId = targetDocumentId;
             // Subscribed here and removed in Dispose, so SourceFilePath change notifications
             // follow moves of the source file.
@@ -45,7 +46,7 @@ namespace PelteRa.Models.Common.Documents.Implementation
         private DocumentLink(IDocumentsRelationType type, IDocument sourceDocument, XElement sourceXElement) :
             base(sourceXElement, type, sourceDocument)
         {
-            m_nameAndDescription = new NamedObjectWithDescription(sourceXElement, requireMandatoryNaming: true);
+            m_nameAndDescription = new NamedObjectWithDescription(sourceXElement, isNameOptional: false);
             ReferenceId tId = ReferenceId.Parse(sourceXElement.MandatoryAttribute(TARGET_ID_ATTRNAME));
             TargetId = tId;
             // TargetId is assigned before DoLoadFrom, so anything the base load reaches can
@@ -317,13 +318,13 @@ namespace PelteRa.Models.Common.Documents.Implementation
 
         private void OnSourceFilePropertyChangedEvent(object? sender, PropertyChangedEventArgs e)
         {
-            if (e.PropertyName == nameof(IDocumentFile.ProjectRelativePath))
+            if (e.PropertyName == nameof(IProjectItem.ProjectRelativePath))
                 OnPropertyChanged(nameof(SourceFilePath));
         }
 
         private void OnTargetFilePropertyChangedEvent(object? sender, PropertyChangedEventArgs e)
         {
-            if (e.PropertyName == nameof(IDocumentFile.ProjectRelativePath))
+            if (e.PropertyName == nameof(IProjectItem.ProjectRelativePath))
                 OnPropertyChanged(nameof(TargetFilePath));
         }
 

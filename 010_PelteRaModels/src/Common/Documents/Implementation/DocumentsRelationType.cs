@@ -106,12 +106,12 @@ namespace PelteRa.Models.Common.Documents.Implementation
         #endregion
 
         private DocumentsRelationType(IDocumentConfig owner, string name, string? description) : base(owner) =>
-            m_nameAndDescription = new NamedObjectWithDescription(name, description, requireMandatoryNaming: false);
+            m_nameAndDescription = new NamedObjectWithDescription(name, description, isNameOptional: true);
 
         private DocumentsRelationType(XElement sourceXElement, IDocumentConfig owner, ISharedAttributeDatatypeProvider datatypeProvider) :
             base(sourceXElement, owner)
         {
-            m_nameAndDescription = new NamedObjectWithDescription(sourceXElement, requireMandatoryNaming: false);
+            m_nameAndDescription = new NamedObjectWithDescription(sourceXElement, isNameOptional: true);
             DoLoadFrom(sourceXElement, datatypeProvider);
         }
     }

@@ -51,6 +51,11 @@ namespace PelteRa.Models.Common.Elements.Implementation
         /// <inheritdoc/>
         public ReferenceId ReferenceId => new ReferenceId(ObjectTypeId, UniqueId);
 
+        /// <summary>
+        /// No version is kept for this object: nothing in the program reads it.
+        /// </summary>
+        public Utilities.DotNet.Services.Versioning.IVersion? Version => null;
+
         /// <inheritdoc/>
         public IObservableReadOnlyCollection<IAttributeValue> AttributeValues => m_attributeValues;
 

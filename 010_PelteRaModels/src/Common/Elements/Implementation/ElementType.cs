@@ -43,6 +43,11 @@ namespace PelteRa.Models.Common.Elements.Implementation
 
         public ReferenceId ReferenceId => new(ObjectTypeId, UniqueId);
 
+        /// <summary>
+        /// No version is kept for this object: nothing in the program reads it.
+        /// </summary>
+        public Utilities.DotNet.Services.Versioning.IVersion? Version => null;
+
         public IObservableReadOnlyCollection<IAttributeDefinition> AttributeDefinitions => m_attributeDefinitions;
 
         #endregion

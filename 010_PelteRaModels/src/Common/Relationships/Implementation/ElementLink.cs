@@ -17,7 +17,7 @@ namespace PelteRa.Models.Common.Relationships.Implementation
     /// </summary>
     /// <typeparam name="TType">Actual type of elements relation types to use</typeparam>
     internal abstract class ElementLink<TType> :
-        OwnedElement<TType, IDocument>, IElementsRelation<TType>, IDocumentElementsRelation
+        OwnedElement<TType, IDocument>, IElementsRelation<TType>, IDocumentElementsRelation, IResolvableTargetElementsRelation
         where TType : IElementsRelationType
     {
         #region Structural constants
@@ -39,7 +39,7 @@ namespace PelteRa.Models.Common.Relationships.Implementation
         /// <param name="targetId">Not-resolved target element local id of the new relation</param>
         protected ElementLink(TType type, IDocumentsRelation documentsRelation,
             IElement source, LocalId targetId) :
-            base(type, isUserProject: true, documentsRelation.Source)
+            base(type, initializeAttributes: true, documentsRelation.Source)
         {
             // A new link keeps its target unresolved until ResolveTarget is called. Until then
             // only the id is known.

@@ -8,7 +8,6 @@ using Utilities.DotNet.Collections;
 using Utilities.DotNet.Collections.Observables;
 using Utilities.DotNet.Services;
 using PelteRa.Models.Common.Documents.Implementation;
-using PelteRa.Models.Common.Identification.Implementation;
 using PelteRa.Models.Common.Attributes.Datatypes;
 using PelteRa.Models.Common.Attributes.Datatypes.Implementation;
 using PelteRa.Models.Common.Attributes.Definitions;
@@ -120,7 +119,7 @@ namespace PelteRa.Models.Components.StructuredDocuments.Implementation
 		private void LoadItemTypesFrom(XElement sourceElement)
 		{
 			foreach (var itemTypeElement in sourceElement.Elements(ITEM_TYPE_TAGNAME))
-				this.AddItemType(StructuredDocumentItemType.LoadFrom(itemTypeElement, provider: this, context: this));
+				this.AddItemType(StructuredDocumentItemType.LoadFrom(itemTypeElement, owner: this, datatypeProvider: this));
 		}
 
 		private void LoadTabularViewConfigurationsFrom(XElement sourceElement)
@@ -197,7 +196,7 @@ namespace PelteRa.Models.Components.StructuredDocuments.Implementation
 		/// until AddItemType is called.
 		/// </summary>
 		public IStructuredDocumentItemType CreateItemType(string name, string description = null) =>
-			StructuredDocumentItemType.CreateNew(parent: this, name, description);
+			StructuredDocumentItemType.CreateNew(owner: this, name, description);
 
 		public void AddItemType(IStructuredDocumentItemType itemType) =>
 			AddItemType((StructuredDocumentItemType)itemType);

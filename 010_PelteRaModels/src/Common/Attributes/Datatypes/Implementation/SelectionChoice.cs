@@ -18,7 +18,7 @@ internal sealed class SelectionChoice : NamedObjectWithDescription, ISelectionCh
 	/// Creates a new selection choice.
 	/// </summary>
 	internal SelectionChoice(int id, string name, string? description = null)
-		: base(name, description, allowEmptyName: false)
+		: base(name, description, isNameOptional: false)
 	{
 		Id = id;
 	}
@@ -27,7 +27,7 @@ internal sealed class SelectionChoice : NamedObjectWithDescription, ISelectionCh
 	/// Loads a selection choice from an XML element.
 	/// </summary>
 	internal SelectionChoice(XElement sourceElement)
-		: base(sourceElement, allowEmptyName: false)
+		: base(sourceElement, isNameOptional: false)
 	{
 		// A missing or non-integer id attribute makes loading fail.
 		Id = sourceElement!.MandatoryAttributeInt("id");

@@ -1,5 +1,4 @@
 using System.Linq;
-using PelteRa.Models.Common.Diagnostics;
 using PelteRa.Models.Issues;
 using PelteRa.Models.Issues.Implementation;
 using Utilities.DotNet.Collections;

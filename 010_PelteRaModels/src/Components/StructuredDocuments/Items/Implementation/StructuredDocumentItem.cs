@@ -115,7 +115,7 @@ namespace PelteRa.Models.Components.StructuredDocuments.Items.Implementation
             var items = m_incomingLinks.Cast<IResolvableTargetElementsRelation>().ToArray();
             foreach (var el in items)
             {
-                el.DetachTarget();
+                el.DetachTarget(true);
             }
         }
         

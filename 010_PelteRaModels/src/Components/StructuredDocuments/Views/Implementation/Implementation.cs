@@ -129,7 +129,7 @@ namespace PelteRa.Models.Components.StructuredDocuments.Views.Implementation
 		{
 			this.UniqueId = XmlUtilities.OptionalAttributeGuid(sourceElement, ID_ATTRNAME) ?? Guid.NewGuid();
 			// A missing default flag reads as false.
-			this.IsDefault = XmlUtilities.OptionalAttributeBool(sourceElement, DEFAULT_ATTRNAME);
+			this.IsDefault = XmlUtilities.OptionalAttributeBool(sourceElement, DEFAULT_ATTRNAME, false);
 
 			foreach (XElement sourceAttributeElement in sourceElement.Elements(ATTRIBUTE_CONFIG_TAGNAME))
 			{

@@ -145,7 +145,7 @@ namespace PelteRa.Models.Common.Attributes.Datatypes.Configs.Implementation
       foreach (XElement choiceTag in sourceElement.Elements(CHOICE_TAGNAME))
         AddChoice(new SelectionChoice(choiceTag));
 
-      AllowEmpty = sourceElement.OptionalAttributeBool(ALLOWEMPTY_ATTRNAME);
+      AllowEmpty = sourceElement.OptionalAttributeBool(ALLOWEMPTY_ATTRNAME) ?? false;
       ValidateChoices();
     }
 

@@ -1,0 +1,9 @@
+namespace PelteRa.Models.Projects
+{
+    /// <summary>
+    /// Folder in a project tree, holding files and subfolders.
+    /// </summary>
+    public interface IFolder : IProjectItemContainer
+    {
+    }
+}
