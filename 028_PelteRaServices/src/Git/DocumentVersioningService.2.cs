@@ -10,7 +10,8 @@ public enum EVersionChangeType
     Refactor,
     Docs,
     Breaking,
-    Maintenance
+    Maintenance,
+    Other
 }
 
 /// <summary>

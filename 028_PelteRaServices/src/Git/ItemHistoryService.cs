@@ -167,9 +167,11 @@ public sealed class ItemHistoryService : IItemHistoryService
         foreach (FileVersionInfo version in halfedVersions)
         {
             string? content = TryGetContent(repoRoot, documentPath, version.CommitSha);
-            // The hex digest may be stored in either letter case, so the comparison ignores case.
-            if (content is not null && string.Equals(
-                FileHash.Sha256(content), approvedHash, StringComparison.OrdinalIgnoreCase))
+            // The hex digest may be stored in either letter case, so the comparison ignores case. It is the
+            // hash of the bytes on disk, whose UTF-8 byte-order mark the decoded content has lost.
+            if (content is not null && (string.Equals(
+                FileHash.Sha256(content), approvedHash, StringComparison.OrdinalIgnoreCase) || string.Equals(
+                FileHash.Sha256("\uFEFF" + content), approvedHash, StringComparison.OrdinalIgnoreCase)))
             {
                 approvedRevision = version;
                 break;
