@@ -22,8 +22,6 @@ using Utilities.DotNet.Exceptions;
 
 namespace Vallarix.LMS.LicenseManagement
 {
-    public delegate void FeatureLicenseUpdatedEventHandler(string featureTag, bool isActive);
-
     public class LicenseManager
     {
         public const int DEFAULT_REFRESH_INTERVAL = 60;     // In minutes
@@ -476,7 +474,7 @@ namespace Vallarix.LMS.LicenseManagement
                     await RegisterComputer(clmsClient);
                     return true;
                 }
-                else if (response.ResponseType == EUpdateLicensesResponseType.Ok)
+                else if (response.ResponseType == EUpdateLicensesResponseType.LicenseChanges)
                 {
                     if (response.Features == null)
                     {
@@ -487,7 +485,7 @@ namespace Vallarix.LMS.LicenseManagement
                     return true;
                 }
 
-                // Returns false only for a response type other than Error, ComputerNotFound or Ok.
+                // Returns false only for a response type other than Error, ComputerNotFound or LicenseChanges.
                 // When there is no valid access token, the update counts as done and returns true.
                 return false;
             }
@@ -565,7 +563,7 @@ namespace Vallarix.LMS.LicenseManagement
             {
                 switch (featureStatus.State)
                 {
-                    case EFeatureState.FeatureRequiresUpdate:
+                    case EFeatureState.ActiveNewLicense:
                         if (string.IsNullOrEmpty(featureStatus.LicenseText))
                         {
                             throw new RuntimeException("License update received without license text");
@@ -586,7 +584,7 @@ namespace Vallarix.LMS.LicenseManagement
 
                         break;
 
-                    case EFeatureState.FeatureRequiresRemoval:
+                    case EFeatureState.NotActive:
                         // The removal is notified only when a stored license was actually deleted,
                         // so listeners don't get a deactivation for a feature that was never
                         // active.

@@ -19,7 +19,7 @@ namespace Vallarix.LMS.LicenseManagement.Models
         internal FeatureLicenseInfo(string filePath, string featureName, FeatureLicense featureLicense)
         {
             FilePath = filePath;
-            FeatureId = featureLicense.FeatureId;
+            FeatureId = featureLicense.FeatureTag;
             FeatureName = featureName;
             // The expiry shown for the feature is the license's LockEnd.
             ExpirationDate = featureLicense.LockEnd;
