@@ -410,7 +410,7 @@ public static class AdfRichText
             case "bulletList":
             case "orderedList":
             {
-                var list = new RichTextList { ListType = TypeOf(node) == "orderedList" ? ERichTextListType.Numbered : ERichTextListType.Bulleted };
+                var list = new RichTextList { ListType = TypeOf(node) == "orderedList" ? ERichTextListType.Numbered : ERichTextListType.Bullet };
                 foreach (var item in ChildrenOf(node))
                 {
                     var richItem = new RichTextListItem();

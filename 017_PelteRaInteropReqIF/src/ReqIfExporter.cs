@@ -174,13 +174,13 @@ public static class ReqIfExporter
                                 GetSimpleDatatype(ReqIfDatatypeKind.Boolean, ref reqif, ref simpleDatatypes, usedIds, now).Identifier;
                             break;
 
-                        case EAttributeDataType.Date:
+                        case EAttributeDataType.DateTime:
                             attributeDefinition.Kind = ReqIfDatatypeKind.Date;
                             attributeDefinition.DatatypeRef =
                                 GetSimpleDatatype(ReqIfDatatypeKind.Date, ref reqif, ref simpleDatatypes, usedIds, now).Identifier;
                             break;
 
-                        case EAttributeDataType.String:
+                        case EAttributeDataType.PlainText:
                         {
                             int maxLength = ((IPlainTextAttributeDefinition)definition).DatatypeConfig.MaxLength;
                             attributeDefinition.Kind = ReqIfDatatypeKind.String;

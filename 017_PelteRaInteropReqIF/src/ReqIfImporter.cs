@@ -252,7 +252,7 @@ public static class ReqIfImporter
         switch (definition.Kind)
         {
             case ReqIfDatatypeKind.Boolean:
-                return new StructuredDocumentSchemaBuilder.AttributeSpec(columnName, EAttributeDataType.Flag);
+                return new StructuredDocumentSchemaBuilder.AttributeSpec(columnName, EAttributeDataType.Boolean);
             case ReqIfDatatypeKind.Integer:
                 return new StructuredDocumentSchemaBuilder.AttributeSpec(columnName, EAttributeDataType.Integer);
             case ReqIfDatatypeKind.Real:
@@ -272,14 +272,14 @@ public static class ReqIfImporter
                     choices = new[] { "—" };
                 }
                 return new StructuredDocumentSchemaBuilder.AttributeSpec(
-                    columnName, EAttributeDataType.Selection, ChoiceNames: choices, IsMultiSelection: definition.IsMultiValued);
+                    columnName, EAttributeDataType.Selection, Choices: choices, MultiSelect: definition.IsMultiValued);
             default: // String and unspecified
                 // The maximum length comes from the string datatype. It stays null, meaning no
                 // limit is passed, when the datatype reference is unknown.
                 int? maximumLength = datatypes.TryGetValue(definition.DatatypeRef, out var stringType)
                     ? stringType.MaxLength : null;
                 return new StructuredDocumentSchemaBuilder.AttributeSpec(
-                    columnName, EAttributeDataType.PlainText, TextMaximumLength: maximumLength);
+                    columnName, EAttributeDataType.PlainText, MaxLength: maximumLength);
         }
     }
 
@@ -299,7 +299,7 @@ public static class ReqIfImporter
         var view2 = configuration.CreateTabularViewConfiguration("Default", null);
         foreach (string columnName in columnOrder)
         {
-            view2.AddAttributeConfiguration(view2.CreateAttributeConfiguration(columnName, width: 180));
+            view2.AddAttributeConfiguration(view2.CreateAttributeConfiguration(columnName, columnWidth: 180));
         }
         view2.IsDefault = true;
         configuration.AddTabularViewConfiguration(view2);
@@ -352,7 +352,7 @@ public static class ReqIfImporter
 
                 case ReqIfDatatypeKind.Date:
                     DateTime dateParsed = default;
-                    if (Find<IDateTimeAttributeValue>(item, attributeName) is { } dateValue && DateTimeAttributeFormat.TryParse(value.TheValue, ref dateParsed))
+                    if (Find<IDateTimeAttributeValue>(item, attributeName) is { } dateValue && DateTimeAttributeFormat.TryParse(value.TheValue, out dateParsed))
                         dateValue.Value = dateParsed;
                     else
                         SetPlainText(item, attributeName, value.TheValue ?? string.Empty);

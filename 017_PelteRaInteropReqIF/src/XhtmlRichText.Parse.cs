@@ -109,7 +109,7 @@ public static partial class XhtmlRichText
                     FlushParagraph(blocks, paragraph);
                     paragraph = new();
                     bool ordered = child.Name.LocalName.Equals("ol", StringComparison.OrdinalIgnoreCase);
-                    RichTextList list = new() { ListType = ordered ? ERichTextListType.Numbered : ERichTextListType.Bulleted };
+                    RichTextList list = new() { ListType = ordered ? ERichTextListType.Numbered : ERichTextListType.Bullet };
                     // Only li children become items; any other direct child of the list is skipped
                     // without a lossy report.
                     foreach (XElement item in child.Elements().Where(e => e.Name.LocalName.Equals("li", StringComparison.OrdinalIgnoreCase)))
