@@ -1,9 +1,9 @@
 using System.Globalization;
 using System.Text.RegularExpressions;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
-using MigraDoc.Rendering;
-using PdfSharp.Fonts;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Tables;
+using MigraDocCore.Rendering;
+using PdfSharpCore.Fonts;
 
 namespace PelteRa.Export.Pdf.StructuredDocuments;
 
@@ -25,8 +25,8 @@ public static class MarkdownPdfWriter
     {
         // A null input renders as an empty document rather than throwing.
         var document = BuildDocument(markdown ?? string.Empty);
-        GlobalFontSettings.UseWindowsFontsUnderWindows = true;
-        var renderer = new PdfDocumentRenderer { Document = document };
+        GlobalFontSettings.FontResolver = ExportFontResolver.Instance;
+        var renderer = new PdfDocumentRenderer(true) { Document = document };
         renderer.RenderDocument();
         // Overwritten after rendering so the creator field does not depend on the machine or
         // library defaults.

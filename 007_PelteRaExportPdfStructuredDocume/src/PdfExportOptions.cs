@@ -7,7 +7,7 @@ public sealed record PdfExportOptions
 
     public static PdfExportOptions Default { get; } = new PdfExportOptions();
 
-    public EPdfLayout Layout { get; init; } = EPdfLayout.ClassicTable;
+    public EPdfLayout Layout { get; init; } = EPdfLayout.Table;
 
     public EPdfOrientation Orientation { get; init; } = EPdfOrientation.Landscape;
 

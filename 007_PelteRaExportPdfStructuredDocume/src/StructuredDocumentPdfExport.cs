@@ -1,9 +1,9 @@
 using PelteRa.Export.Pdf.StructuredDocuments.Helpers;
 using PelteRa.Models.Components.StructuredDocuments;
 
-using MigraDoc.Rendering;
+using MigraDocCore.Rendering;
 
-using PdfSharp.Fonts;
+using PdfSharpCore.Fonts;
 
 namespace PelteRa.Export.Pdf.StructuredDocuments;
 
@@ -41,11 +41,11 @@ public static class StructuredDocumentPdfExport
     {
         var doc = MigraDocGenerator.GenerateDocument(context);
 
-        // Lets PDFsharp resolve installed Windows fonts when running on Windows; set before
+        // Lets PDFsharp resolve the fonts the document names to installed ones; set before
         // rendering needs fonts.
-        GlobalFontSettings.UseWindowsFontsUnderWindows = true;
+        GlobalFontSettings.FontResolver = ExportFontResolver.Instance;
 
-        var renderer = new PdfDocumentRenderer
+        var renderer = new PdfDocumentRenderer(true)
         {
             Document = doc
         };

@@ -10,7 +10,7 @@ namespace PelteRa.Export
 		/// <summary>
 		/// Gets the MigraDoc document instance.
 		/// </summary>
-		MigraDoc.DocumentObjectModel.Document MigraDocDocument { get; }
+		MigraDocCore.DocumentObjectModel.Document MigraDocDocument { get; }
 
 		/// <summary>
 		/// Saves the structured document as a PDF file.

@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Windows;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.IO;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.IO;
 using PelteRa.Models.Common.RichText;
 using Utilities.DotNet.Collections;
 

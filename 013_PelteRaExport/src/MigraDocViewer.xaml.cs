@@ -9,11 +9,16 @@ using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using Microsoft.Win32;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.IO;
-using MigraDoc.Rendering;
-using PdfSharp.Drawing;
-using PdfSharp.Events;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.IO;
+using MigraDocCore.Rendering;
+using System.IO;
+using System.Windows.Media.Imaging;
+using Docnet.Core;
+using Docnet.Core.Models;
+using Docnet.Core.Readers;
+using PdfSharpCore.Drawing;
+using PdfSharpCore.Fonts;
 using Utilities.DotNet.Observables;
 using Utilities.DotNet.WPF.Commands; 
 
@@ -31,6 +36,7 @@ namespace PelteRa.Export
         private Boolean m_showBorders = true;
         private String m_message = "Dialog Message";
         private String m_documentDdl = Constants.EmptyDocumentDdl;
+        private Byte[] m_pdfBytes = [];
 
         #endregion // Member Variables
 
@@ -63,8 +69,6 @@ namespace PelteRa.Export
             get => this.m_documentDdl;
             private set => this.SetProperty(ref this.m_documentDdl, value);
         }
-
-        public RenderEvents Events { get; private set; }
 
         public DocumentRenderer MigraDocRenderer { get; private set; }
 
@@ -167,8 +171,7 @@ namespace PelteRa.Export
                 return;
             }
 
-            // The PDF is rendered again from DocumentDdl, not from the preview, so the saved file
-            // is independent of what is on screen.
+            // The saved file is the PDF the pages on screen were drawn from.
             await this.SavePdfDocumentAsync(saveDialog.FileName);
             // Cleared first so that saving to the same path twice still changes the property and
             // shows the message.
@@ -178,13 +181,10 @@ namespace PelteRa.Export
 
         private async Task SavePdfDocumentAsync(String filePath)
         {
-            Document document         = DdlReader.DocumentFromString(this.DocumentDdl);
-            var      pdfDocRenderer   = new PdfDocumentRenderer() { Document = document };
-            pdfDocRenderer.RenderDocument();
-            await pdfDocRenderer.PdfDocument.SaveAsync(filePath);
+            await File.WriteAllBytesAsync(filePath, this.m_pdfBytes);
         }
 
-        private Size GetSizeOfPage(Int32 page, out XUnitPt width, out XUnitPt height)
+        private Size GetSizeOfPage(Int32 page, out XUnit width, out XUnit height)
         {
             if (this.MigraDocRenderer == null)
             {
@@ -218,7 +218,7 @@ namespace PelteRa.Export
             Mouse.OverrideCursor = null;
         }
 
-        public void SetDdl(String ddl, RenderEvents? renderEvents = null)
+        public void SetDdl(String ddl)
         {
             // Null, empty or whitespace input shows the shared empty template instead of failing
             // to parse.
@@ -228,12 +228,21 @@ namespace PelteRa.Export
             }
                 
             this.DocumentDdl = ddl;
-            this.Events = renderEvents;
 
-            this.MigraDocDocument = DdlReader.DocumentFromString(this.DocumentDdl);
+            this.SetDocument(DdlReader.DocumentFromString(this.DocumentDdl));
+        }
+
+        /// <summary>
+        /// Shows a document built in code as it is, without writing it to DDL and reading it back.
+        /// </summary>
+        public void SetDocument(Document document)
+        {
+            this.MigraDocDocument = document;
             this.MigraDocRenderer = new DocumentRenderer(this.MigraDocDocument);
+            // Set before layout, which already measures text in the named fonts.
+            GlobalFontSettings.FontResolver = ExportFontResolver.Instance;
             // Layout must be prepared before PageCount and page sizes can be read.
-            this.MigraDocRenderer.PrepareDocument(this.Events);
+            this.MigraDocRenderer.PrepareDocument();
 
             var nPages= this.MigraDocRenderer.FormattedDocument?.PageCount ?? 0;
             // A document with no pages returns early and leaves the viewer's previous document in
@@ -243,6 +252,17 @@ namespace PelteRa.Export
                 return;
             }
 
+            // PdfSharpCore draws to PDF pages only, so the document is rendered to PDF once and
+            // each page is shown as its PDFium image at presentation size (96 dpi).
+            var pdfRenderer = new PdfDocumentRenderer(true) { Document = this.MigraDocDocument, DocumentRenderer = this.MigraDocRenderer };
+            pdfRenderer.RenderDocument();
+            using (var stream = new MemoryStream())
+            {
+                pdfRenderer.PdfDocument.Save(stream, false);
+                this.m_pdfBytes = stream.ToArray();
+            }
+            using IDocReader pdfReader = DocLib.Instance.GetDocReader(this.m_pdfBytes, new PageDimensions(96.0 / 72.0));
+
             // The paginator's page size comes from page 1; each page still gets its own size
             // below.
             var size = this.GetSizeOfPage(1, out _, out _);
@@ -250,15 +270,12 @@ namespace PelteRa.Export
 
             for (var page = 1; page <= nPages; page++)
             {
-                size = this.GetSizeOfPage(page, out XUnitPt width, out XUnitPt height);
+                size = this.GetSizeOfPage(page, out XUnit width, out XUnit height);
 
                 var drawingVisual = new DrawingVisual();
                 DrawingContext context = drawingVisual.RenderOpen();
 
-                // Width is given in points but height in presentation units, so the two axes of
-                // the drawing surface use different units.
-                var gfx = XGraphics.FromDrawingContext(context, new XSize(width.Point, height.Presentation), XGraphicsUnit.Point, this.Events);
-                this.MigraDocRenderer.RenderPage(gfx, page);
+                context.DrawImage(PageImage(pdfReader, page - 1), new Rect(size));
 
                 context.Close();
 
@@ -267,7 +284,7 @@ namespace PelteRa.Export
 
                 var fixedPage = new FixedPage
                 {
-                    Background = new SolidColorBrush(Color.FromRgb(254, 254, 254))
+                    Background = new SolidColorBrush(System.Windows.Media.Color.FromRgb(254, 254, 254))
                 };
 
                 // Not hit-testable, so mouse input passes through to the DocumentViewer.
@@ -292,6 +309,13 @@ namespace PelteRa.Export
                 // Assign the viewer a fixed document.
                 this.m_baseViewer.Document = fixedDoc;
             }
+        }
+
+        private static BitmapSource PageImage(IDocReader pdfReader, Int32 pageIndex)
+        {
+            using IPageReader pageReader = pdfReader.GetPageReader(pageIndex);
+            Int32 width = pageReader.GetPageWidth();
+            return BitmapSource.Create(width, pageReader.GetPageHeight(), 96, 96, PixelFormats.Bgra32, null, pageReader.GetImage(), width * 4);
         }
 
         #endregion // Methods

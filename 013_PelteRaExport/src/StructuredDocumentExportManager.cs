@@ -3,11 +3,11 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Windows.Media.Imaging;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.IO;
-using MigraDoc.DocumentObjectModel.Tables;
-using MigraDoc.Rendering;
-using PdfSharp.Fonts;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.IO;
+using MigraDocCore.DocumentObjectModel.Tables;
+using MigraDocCore.Rendering;
+using PdfSharpCore.Fonts;
 using PelteRa.Models.Common.Documents;
 using PelteRa.Models.Common.RichText;
 using PelteRa.Models.Components.StructuredDocuments;
@@ -16,7 +16,7 @@ using Utilities.DotNet.Collections;
 using Utilities.DotNet.Collections.Observables;
 using Utilities.DotNet.Services;
 using Utilities.DotNet.WPF.AttachedProperties;
-using Table = MigraDoc.DocumentObjectModel.Tables.Table;
+using Table = MigraDocCore.DocumentObjectModel.Tables.Table;
 
 namespace PelteRa.Export
 {
@@ -101,14 +101,12 @@ namespace PelteRa.Export
 			// Round-trips through DDL so the renderer gets a fresh document rather than the stored
 			// one.
 			var document = DdlReader.DocumentFromString(DocumentDdl);
-			PdfDocumentRenderer renderer = new()
+			PdfDocumentRenderer renderer = new(true)
 			{
 				Document = document,
 			};
 			renderer.RenderDocument();
-			// The save is started but not awaited, so the file may not be complete when this
-			// method returns.
-			renderer.PdfDocument.SaveAsync(filePath);
+			renderer.PdfDocument.Save(filePath);
 		}
 
 		/// <summary>
@@ -292,7 +290,7 @@ namespace PelteRa.Export
 						docParagraph.Format.ListInfo.ListType = listParagraphInfo.ListType switch
 						{
 							ERichTextListType.Bullet => ListType.BulletList1,
-							ERichTextListType.Decimal => ListType.NumberList1,
+							ERichTextListType.Numbered => ListType.NumberList1,
 							_ => ListType.BulletList1,
 						};
 						// Only the first paragraph of the first list item starts numbering; later
@@ -372,11 +370,10 @@ namespace PelteRa.Export
 						imageSource.StreamSource = new MemoryStream(image.Content);
 						imageSource.EndInit();
 
-						// Re-encoded as PNG so MigraDoc can embed it from a base64 string whatever
-						// the source format.
+						// Re-encoded as PNG so MigraDoc can embed it whatever the source format.
 						var imageBase64 = ImageSourceToBase64(imageSource);
 
-						MigraDoc.DocumentObjectModel.Shapes.Image docImage = docParagraph.AddImage("base64:" + imageBase64);
+						MigraDocCore.DocumentObjectModel.Shapes.Image docImage = docParagraph.AddImage(ExportImageSource.FromBytes(Convert.FromBase64String(imageBase64)));
 						// Width is capped at the column width and shrinks with the table, but
 						// never grows; WPF Width is in device-independent units, treated here as
 						// points. Example: 800-wide image, 200 pt column, factor 0.6 gives 120 pt.
@@ -466,7 +463,7 @@ namespace PelteRa.Export
 		/// <param name="style">The text style to apply.</param>
 		/// <param name="currentFontSize">The current font size.</param>
 		private static void ApplyStyleToFormatedText(
-			MigraDoc.DocumentObjectModel.FormattedText formatedText, 
+			MigraDocCore.DocumentObjectModel.FormattedText formatedText, 
 			RichTextFlowContentStyleDef style, Unit currentFontSize)
 		{
 			// Null means off; inherited values were already filled in by ProcessInlineStyle.
@@ -535,9 +532,9 @@ namespace PelteRa.Export
 		private void RenderPdf(Document documentBase)
 		{
 			// Process-wide setting; it affects every PDFsharp rendering in the application.
-			GlobalFontSettings.UseWindowsFontsUnderWindows = true;
+			GlobalFontSettings.FontResolver = ExportFontResolver.Instance;
 
-			PdfDocumentRenderer renderer = new()
+			PdfDocumentRenderer renderer = new(true)
 			{
 				Document = documentBase,
 			};

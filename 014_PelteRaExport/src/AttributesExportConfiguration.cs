@@ -16,7 +16,7 @@ public class AttributesExportConfiguration : IAttributesExportConfiguration
 	/// </summary>
 	public const double DIP_TO_POINT = 0.75; // 1 pt = 1.33 DIP; inverted: 1 DIP = 0.75 pt
 
-	public AttributesExportConfiguration(string name, double width, EAttributeDataType datatype = EAttributeDataType.String)
+	public AttributesExportConfiguration(string name, double width, EAttributeDataType datatype = EAttributeDataType.PlainText)
 	{
 		Name = name;
 		Width = width;

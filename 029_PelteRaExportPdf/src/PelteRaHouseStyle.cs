@@ -1,5 +1,5 @@
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Tables;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
@@ -194,9 +194,9 @@ namespace PelteRa.Export.Pdf
             byte[]? logo = LoadLogo();
             if (logo is not null)
             {
-                // MigraDoc takes the image as a "base64:" string, so the embedded resource never
+                // The image is taken from the bytes in memory, so the embedded resource never
                 // has to be written to disk.
-                MigraDoc.DocumentObjectModel.Shapes.Image image = logoParagraph.AddImage("base64:" + System.Convert.ToBase64String(logo));
+                MigraDocCore.DocumentObjectModel.Shapes.Image image = logoParagraph.AddImage(PelteRa.Export.ExportImageSource.FromBytes(logo));
                 image.Width = Unit.FromCentimeter(4.2);
                 image.LockAspectRatio = true;
             }
@@ -278,14 +278,14 @@ namespace PelteRa.Export.Pdf
             {
                 // Placed in the header so it repeats on every page, centred on the page rather
                 // than the text area, with text flowing through it.
-                MigraDoc.DocumentObjectModel.Shapes.TextFrame watermark = header.AddTextFrame();
-                watermark.RelativeHorizontal = MigraDoc.DocumentObjectModel.Shapes.RelativeHorizontal.Page;
-                watermark.RelativeVertical = MigraDoc.DocumentObjectModel.Shapes.RelativeVertical.Page;
-                watermark.Left = MigraDoc.DocumentObjectModel.Shapes.ShapePosition.Center;
-                watermark.Top = MigraDoc.DocumentObjectModel.Shapes.ShapePosition.Center;
+                MigraDocCore.DocumentObjectModel.Shapes.TextFrame watermark = header.AddTextFrame();
+                watermark.RelativeHorizontal = MigraDocCore.DocumentObjectModel.Shapes.RelativeHorizontal.Page;
+                watermark.RelativeVertical = MigraDocCore.DocumentObjectModel.Shapes.RelativeVertical.Page;
+                watermark.Left = MigraDocCore.DocumentObjectModel.Shapes.ShapePosition.Center;
+                watermark.Top = MigraDocCore.DocumentObjectModel.Shapes.ShapePosition.Center;
                 watermark.Width = Unit.FromCentimeter(18);
                 watermark.Height = Unit.FromCentimeter(4);
-                watermark.WrapFormat.Style = MigraDoc.DocumentObjectModel.Shapes.WrapStyle.Through;
+                watermark.WrapFormat.Style = MigraDocCore.DocumentObjectModel.Shapes.WrapStyle.Through;
                 Paragraph watermarkParagraph = watermark.AddParagraph(running.Watermark!);
                 watermarkParagraph.Format.Alignment = ParagraphAlignment.Center;
                 watermarkParagraph.Format.Font.Size = Unit.FromPoint(72);

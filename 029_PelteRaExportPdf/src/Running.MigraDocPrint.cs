@@ -7,7 +7,7 @@ public static class MigraDocPrint
    /// <summary>
    /// Blocks until the preview dialog closes, since ShowDialog is modal.
    /// </summary>
-   public static void OpenPrintPreview(MigraDoc.DocumentObjectModel.Document document, string? documentName = null)
+   public static void OpenPrintPreview(MigraDocCore.DocumentObjectModel.Document document, string? documentName = null)
    {
       MigraDocPrintDialog printDialog = new(document, documentName);
 

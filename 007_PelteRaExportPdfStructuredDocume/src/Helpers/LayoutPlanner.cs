@@ -1,4 +1,4 @@
-using Drawing = PdfSharp.Drawing;
+using Drawing = PdfSharpCore.Drawing;
 using Values = PelteRa.Models.Common.Attributes.Values;
 using RichText = PelteRa.Models.Common.RichText;
 using Datatypes = PelteRa.Models.Common.Attributes.Datatypes;
@@ -160,7 +160,7 @@ internal static class LayoutPlanner
             Datatypes.EAttributeDataType.PlainText => 55,
             Datatypes.EAttributeDataType.Selection => 55,
             Datatypes.EAttributeDataType.Boolean => 30,
-            Datatypes.EAttributeDataType.Date => 80,
+            Datatypes.EAttributeDataType.DateTime => 80,
             _ => 40,
         };
         return glyphs * scale;
@@ -573,7 +573,7 @@ internal static class LayoutPlanner
         try
         {
             using MemoryStream memory = new(image.Content);
-            Drawing.XImage decoded = Drawing.XImage.FromStream(memory);
+            Drawing.XImage decoded = Drawing.XImage.FromStream(() => memory);
             // Rendered image width is assumed to be 0.75 of the image's point width, capped to the
             // column; the height keeps the aspect ratio.
             double width = Math.Min(decoded.PointWidth * 0.75, columnWidth);

@@ -1,4 +1,4 @@
-using MigraDoc.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel;
 using PelteRa.Models.Common.Attributes.Datatypes;
 using PelteRa.Models.Components.StructuredDocuments.Items;
 
@@ -46,13 +46,13 @@ internal sealed class ReportLayoutRenderer
 
             if (heading is not null)
             {
-                m_items.RenderHeading(target, heading, headingLabel: null);
+                m_items.RenderHeading(target, heading, decorate: null);
             }
             else
             {
                 bool last = i == items.Count - 1;
-                // The last item gets no value pair; every other item is rendered with one.
-                m_items.RenderBlock(target, item, m_context.Columns, needsValuePair: !last);
+                // The last item gets no closing rule; every other item is closed with one.
+                m_items.RenderBlock(target, item, m_context.Columns, closingRule: !last);
 
                 // A short item stays on one page: keep its paragraphs together so it
                 // never splits at a page foot.
@@ -92,7 +92,7 @@ internal sealed class ReportLayoutRenderer
                     if (i < count - 1)
                         paragraph.Format.KeepWithNext = true;
                     break;
-                case MigraDoc.DocumentObjectModel.Tables.Table table:
+                case MigraDocCore.DocumentObjectModel.Tables.Table table:
                     table.KeepTogether = true;
                     break;
             }

@@ -1,5 +1,5 @@
 using System.Globalization;
-using MigraDoc.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel;
 using PelteRa.Models.Common.Identification;
 using PelteRa.Models.Components.StructuredDocuments;
 using PelteRa.Models.Components.StructuredDocuments.Items;
@@ -25,7 +25,7 @@ internal static class MigraDocGenerator
     /// </summary>
     /// <param name="context">What to render: document content, columns, options and provenance.</param>
     /// <returns>An unsaved MigraDoc document.</returns>
-    public static MigraDoc.DocumentObjectModel.Document GenerateDocument(PdfExportContext context)
+    public static MigraDocCore.DocumentObjectModel.Document GenerateDocument(PdfExportContext context)
     {
         // Options are normalized once and written back into the context, so the planner, the
         // renderers and the watermark check all read the same corrected values.
@@ -40,7 +40,7 @@ internal static class MigraDocGenerator
         // actually rendered.
         LayoutPlan plan     = basePlan with { BodyFontSize = bodyFontSize };
 
-        MigraDoc.DocumentObjectModel.Document document = new();
+        MigraDocCore.DocumentObjectModel.Document document = new();
         // Styles take the adjusted size, not options.BodyFontSize, so style sizes and estimated
         // heights stay in step.
         PelteRaHouseStyle.ApplyStyles(document, bodyFontSize);
@@ -55,7 +55,7 @@ internal static class MigraDocGenerator
             Section coverSection = document.AddSection();
             // Cover and TOC pages are always set up as landscape, whatever orientation the plan
             // picks for the body.
-            PelteRaHouseStyle.SetupPage(coverSection, options.PageSize, portrait: false, singleColumn: true);
+            PelteRaHouseStyle.SetupPage(coverSection, options.PageSize, landscape: true, contentPage: false);
             PelteRaHouseStyle.AddCover(coverSection, BuildCover(context));
         }
         // A contents page is added only when there are at least two headings; with fewer it would
@@ -63,14 +63,14 @@ internal static class MigraDocGenerator
         if (options.IncludeTableOfContents && headings.Count >= MIN_TOC_ENTRIES)
         {
             Section tocSection = document.AddSection();
-            PelteRaHouseStyle.SetupPage(tocSection, options.PageSize, portrait: false, singleColumn: true);
-            // The TOC width must use the same portrait flag as its SetupPage call; otherwise
+            PelteRaHouseStyle.SetupPage(tocSection, options.PageSize, landscape: true, contentPage: false);
+            // The TOC width must use the same landscape flag as its SetupPage call; otherwise
             // entries are sized for a different page width.
-            PelteRaHouseStyle.AddTableOfContents(tocSection, headings.TocEntries(), PelteRaHouseStyle.PrintableWidth(options.PageSize, portrait: false));
+            PelteRaHouseStyle.AddTableOfContents(tocSection, headings.TocEntries(), PelteRaHouseStyle.PrintableWidth(options.PageSize, landscape: true));
         }
 
         Section contentSection = document.AddSection();
-        PelteRaHouseStyle.SetupPage(contentSection, options.PageSize, plan.Landscape, singleColumn: true);
+        PelteRaHouseStyle.SetupPage(contentSection, options.PageSize, plan.Landscape, contentPage: true);
         PelteRaHouseStyle.AddRunningMatter(contentSection, BuildRunning(context));
 
         RichTextRenderSettings renderSettings = new(
@@ -114,7 +114,7 @@ internal static class MigraDocGenerator
                 ExportedAt = DateTimeOffset.Now
             };
 
-    private static void FillInfo(MigraDoc.DocumentObjectModel.Document document, PdfExportContext context)
+    private static void FillInfo(MigraDocCore.DocumentObjectModel.Document document, PdfExportContext context)
     {
         document.Info.Title   = context.EffectiveTitle;
         // Author is set only when a user name exists, so a blank name is never written into the

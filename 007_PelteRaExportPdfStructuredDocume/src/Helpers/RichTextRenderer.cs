@@ -2,12 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
-using PdfSharp.Drawing;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Tables;
+using PdfSharpCore.Drawing;
 using PelteRa.Models.Common.RichText;
 using Utilities.DotNet.Collections;
-using Hyperlink = MigraDoc.DocumentObjectModel.Hyperlink;
+using Hyperlink = MigraDocCore.DocumentObjectModel.Hyperlink;
 
 namespace PelteRa.Export.Pdf.StructuredDocuments.Helpers
 {
@@ -42,7 +42,7 @@ namespace PelteRa.Export.Pdf.StructuredDocuments.Helpers
 		private string? m_firstParagraphStyle;
 		private bool m_firstParagraphPending;
 		private string? m_headingPrefix;
-		private Action<MigraDoc.DocumentObjectModel.Paragraph>? m_onFirstParagraph;
+		private Action<MigraDocCore.DocumentObjectModel.Paragraph>? m_onFirstParagraph;
 
 		public RichTextRenderer(RichTextRenderSettings settings)
 		{
@@ -56,7 +56,7 @@ namespace PelteRa.Export.Pdf.StructuredDocuments.Helpers
 			bool compact = true,
 			string? firstParagraphStyle = null,
 			string? headingPrefix = null,
-			Action<MigraDoc.DocumentObjectModel.Paragraph>? onFirstParagraph = null)
+			Action<MigraDocCore.DocumentObjectModel.Paragraph>? onFirstParagraph = null)
 		{
 			// Each call restarts the heading state, so a pending heading from an earlier call
 			// never carries over. A null style means no paragraph is treated as a heading.
@@ -343,7 +343,7 @@ namespace PelteRa.Export.Pdf.StructuredDocuments.Helpers
 		{
 			// Marker styles cycle every three nesting levels: depth 3 looks like depth 0.
 			var markerType = info.Depth % 3;
-			if (info.ListType == ERichTextListType.Ordered)
+			if (info.ListType == ERichTextListType.Numbered)
 			{
 				return markerType switch
 				{
@@ -541,7 +541,7 @@ namespace PelteRa.Export.Pdf.StructuredDocuments.Helpers
 		}
 
 		private void RenderFlow(
-			MigraDoc.DocumentObjectModel.Paragraph paragraph,
+			MigraDocCore.DocumentObjectModel.Paragraph paragraph,
 			IListEx<IRichTextFlowContent> contents,
 			RichTextFlowContentStyleDef parentStyle,
 			double width,
@@ -600,7 +600,7 @@ namespace PelteRa.Export.Pdf.StructuredDocuments.Helpers
 		}
 
 		private void RenderImage(
-			MigraDoc.DocumentObjectModel.Paragraph paragraph,
+			MigraDocCore.DocumentObjectModel.Paragraph paragraph,
 			RichTextImage image,
 			double width)
 		{
@@ -616,7 +616,7 @@ namespace PelteRa.Export.Pdf.StructuredDocuments.Helpers
 					count: image.Content.Length,
 					writable: false,
 					publiclyVisible: true);
-				var ximage = XImage.FromStream(imageStream);
+				var ximage = XImage.FromStream(() => imageStream);
 				pointWidth = ximage.PointWidth * 0.75;
 				pointHeight = ximage.PointHeight * 0.75;
 			}
@@ -634,13 +634,13 @@ namespace PelteRa.Export.Pdf.StructuredDocuments.Helpers
 			// MaxImageHeight. For example, a 400×300 image in 200 pt with a 100 pt cap scales by
 			// 1/3. The height follows from LockAspectRatio.
 			var scale = Math.Min(1.0, Math.Min(width / pointWidth, m_settings.MaxImageHeight / pointHeight));
-			var graphic = paragraph.AddImage("base64:" + Convert.ToBase64String(image.Content));
+			var graphic = paragraph.AddImage(ExportImageSource.FromBytes(image.Content));
 			graphic.Width = Unit.FromPoint(pointWidth * scale);
 			graphic.LockAspectRatio = true;
 		}
 
 		private void RenderHyperlink(
-			MigraDoc.DocumentObjectModel.Paragraph paragraph,
+			MigraDocCore.DocumentObjectModel.Paragraph paragraph,
 			RichTextHyperlink richTextHyperlink,
 			RichTextFlowContentStyleDef style)
 		{
@@ -693,7 +693,7 @@ namespace PelteRa.Export.Pdf.StructuredDocuments.Helpers
 
 		// Renders link contents, preserving inline runs, spans, and line breaks.
 		private void RenderHyperlinkContents(
-			MigraDoc.DocumentObjectModel.Paragraph paragraph,
+			MigraDocCore.DocumentObjectModel.Paragraph paragraph,
 			Hyperlink? link,
 			IListEx<IRichTextFlowContent> contents,
 			RichTextFlowContentStyleDef parentStyle)
@@ -804,7 +804,7 @@ namespace PelteRa.Export.Pdf.StructuredDocuments.Helpers
 		}
 
 		private void ApplyStyle(
-			MigraDoc.DocumentObjectModel.Paragraph paragraph,
+			MigraDocCore.DocumentObjectModel.Paragraph paragraph,
 			RichTextBlockStyleDef style)
 		{
 			if (style.Alignment is not null)

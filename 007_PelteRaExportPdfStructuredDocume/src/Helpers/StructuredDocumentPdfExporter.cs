@@ -4,8 +4,8 @@ using PelteRa.Models.Common.RichText;
 using PelteRa.Models.Components.StructuredDocuments;
 using PelteRa.Models.Components.StructuredDocuments.Items;
 using PelteRa.Models.Projects;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Tables;
 
 namespace PelteRa.Export.Pdf.StructuredDocuments.Helpers;
 
@@ -34,10 +34,10 @@ internal sealed class ItemRenderer
         m_headings = headings;
         m_richText = richText;
         m_bodySize = bodySize;
-        // The first ID-typed column is the key; only the first "Type" enumeration column is shown
+        // The first ID-typed column is the key; only the first "Type" selection column is shown
         // beside it.
         m_identifierColumn = context.Columns.FirstOrDefault(c => c.Datatype == EAttributeDataType.ID);
-        m_typeColumn = context.Columns.FirstOrDefault(c => c.Name == "Type" && c.Datatype == EAttributeDataType.Enumeration);
+        m_typeColumn = context.Columns.FirstOrDefault(c => c.Name == "Type" && c.Datatype == EAttributeDataType.Selection);
     }
 
     /// <summary>
@@ -59,7 +59,7 @@ internal sealed class ItemRenderer
         // wins over whatever decorate sets.
         void FinishHeading(Paragraph paragraph)
         {
-            paragraph.AddBookmark(heading.Bookmark, true);
+            paragraph.AddBookmark(heading.Bookmark);
             paragraph.Format.KeepWithNext = true;
             decorate?.Invoke(paragraph);
             if (levelStyle != null)

@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Tables;
 using PelteRa.Models.Common.Attributes.Datatypes;
 using PelteRa.Models.Common.Attributes.Values;
 using PelteRa.Models.Common.RichText;
@@ -162,7 +162,7 @@ namespace PelteRa.Export.Pdf.StructuredDocuments.Helpers
                     {
                         // Passes all context columns, not just the band's, so the block carries
                         // every attribute.
-                        m_items.RenderBlock(flow, item, m_context.Columns, detachWithAttributes: true);
+                        m_items.RenderBlock(flow, item, m_context.Columns, closingRule: true);
                     }
                 }
                 else
@@ -243,7 +243,7 @@ namespace PelteRa.Export.Pdf.StructuredDocuments.Helpers
                     // The indent is taken out of the available width as well as passed as an
                     // indent, so the text does not overflow the cell.
                     m_richText.Render(new ContentTarget(cell, column.Width - 2 * CELL_PADDING - indent),
-                        richText.Value, indent: indent, hangingIndent: true);
+                        richText.Value, indent: indent, compact: true);
                     // Trace links go under the first rich-text column of the band only, so they
                     // appear once per row.
                     if (m_context.Options.IncludeTraceLinks && col == FirstRichIndex(band))

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using MigraDoc.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel;
 using PelteRa.Models.Common.Attributes.Computed;
 using PelteRa.Models.Common.Attributes.Datatypes;
 using PelteRa.Models.Common.Attributes.Values;

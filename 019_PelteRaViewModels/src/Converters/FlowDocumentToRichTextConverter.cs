@@ -203,7 +203,7 @@ namespace PelteRa.ViewModels.Converters
                     or TextMarkerStyle.Circle
                     or TextMarkerStyle.Square
                     or TextMarkerStyle.Box => ERichTextListType.Bullet,
-                    _                      => ERichTextListType.Ordered,
+                    _                      => ERichTextListType.Numbered,
                 }
             };
 

@@ -157,7 +157,7 @@ namespace PelteRa.ViewModels.Converters
             var effectiveUnderline = ProcessBlockStyle(richTextList, list, inheritedUnderline);
 
             // Determine marker style for list type
-            list.MarkerStyle = richTextList.ListType == ERichTextListType.OrderedList
+            list.MarkerStyle = richTextList.ListType == ERichTextListType.Numbered
                 ? TextMarkerStyle.Decimal
                 : TextMarkerStyle.Box;
 

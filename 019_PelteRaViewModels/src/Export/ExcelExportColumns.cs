@@ -63,7 +63,7 @@ namespace PelteRa.ViewModels.Export
                 if (definition != null)
                     return definition.Type;
             }
-            return Models.Common.Attributes.Datatypes.EAttributeDataType.String;
+            return Models.Common.Attributes.Datatypes.EAttributeDataType.PlainText;
         }
 
         private const double DEFAULT_COLUMN_WIDTH_POINTS = 100d;

@@ -18,12 +18,12 @@ namespace PelteRa.ViewModels.Export
     public bool HasNarrowerScopes
     {
       // True as soon as one scope other than the whole document is available; a choice is skipped
-      // when its scope is WholeDocument or it is unavailable.
+      // when its scope is All or it is unavailable.
       get
       {
         foreach (ExportRowScopeChoice choice in this.Choices)
         {
-          if ((choice.Scope != EExportRowScope.WholeDocument) && choice.IsAvailable)
+          if ((choice.Scope != EExportRowScope.All) && choice.IsAvailable)
           {
             return true;
           }

@@ -274,7 +274,7 @@ namespace PelteRa.ViewModels.Workspace
 			{
 				foreach (IProjectItem item in container.Items)
 				{
-					if (item is IFile file && file.FileType == IFile.EFileType.Document && file.IsDocumentOpenable
+					if (item is IFile file && file.FileType == IFile.EFileType.StructuredDocument && file.IsDocumentOpenable
 						&& file.Document is PelteRa.Models.Components.StructuredDocuments.IStructuredDocument doc)
 					{
 						foreach (PelteRa.Models.Components.StructuredDocuments.Items.IStructuredDocumentItem doi in doc.Items)

@@ -1,4 +1,4 @@
-using MigraDoc.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel;
 using System.Windows;
 
 namespace PelteRa.Export.Pdf.Controls
@@ -25,14 +25,14 @@ namespace PelteRa.Export.Pdf.Controls
                 documentName = "Document";
             }
             DialogTitle = "Print - " + documentName;
-            MigraDocViewer.DocumentName = documentName;
+            MigraDocViewer.DocumentTitle = documentName;
 
             MigraDocViewer.SetDocument(document);
             // Set last, so the title binding reads a DialogTitle that is already assigned.
             DataContext = this;
         }
 
-        public MigraDocPrintDialog() : this(new MigraDoc.DocumentObjectModel.Document())
+        public MigraDocPrintDialog() : this(new MigraDocCore.DocumentObjectModel.Document())
         {
         }
 

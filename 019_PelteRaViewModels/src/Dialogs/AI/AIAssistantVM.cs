@@ -536,7 +536,7 @@ private static readonly HashSet<string> NonConversational = new(StringComparer.O
             var (text, apiAttachments) = PrepareSend(userMessage, attachments);
             var progress = new Progress<ProgressEvent>(e =>
             {
-                if (e.Phase == AssessmentPhase.Narration)
+                if (e.Phase == AssessmentPhase.Update)
                     StatusMessage = e.Message;
             });
 
@@ -975,7 +975,7 @@ private static readonly HashSet<string> NonConversational = new(StringComparer.O
 
             // Mock and demo providers need no key. Every other kind without a key gets a settings
             // hint instead of a request.
-            if (kind is not ProviderKind.Mock and not ProviderKind.DemoStub && string.IsNullOrWhiteSpace(key))
+            if (kind is not ProviderKind.Mock and not ProviderKind.Demo && string.IsNullOrWhiteSpace(key))
                 return ("No provider is configured. Open **Tools → Settings…** to choose a model and key.", new List<ProposalVM>(), null, null);
 
             var provider = ProviderFactory.Create(kind, key, model, baseUrl, thinkingBudgetTokens: settings.ThinkingBudgetTokens);
@@ -1539,9 +1539,9 @@ private static readonly HashSet<string> NonConversational = new(StringComparer.O
         private static ProviderKind ResolveKind(string kind) => kind switch
         {
             "mock" => ProviderKind.Mock,
-            "demo" => ProviderKind.DemoStub,
+            "demo" => ProviderKind.Demo,
             "anthropic" => ProviderKind.Anthropic,
-            _ => ProviderKind.OpenAICompatible,
+            _ => ProviderKind.OpenAi,
         };
 
         public void FilterFileSuggest(string query)
@@ -2236,7 +2236,7 @@ private static readonly HashSet<string> NonConversational = new(StringComparer.O
             + "shown to the user for confirmation. Column types: PlainText, RichText (markdown cells), Integer, Real, Boolean, "
             + "DateTime (ISO 8601 or yyyy-MM-dd HH:mm), Selection (omit 'choices' — they are derived from the data), "
             + "Computed (needs 'expression', e.g. \"[Qty] * [Unit cost]\"; its cells are derived live, so pass empty strings).",
-            ParametersSchemaJson:
+            ParametersSchema:
             "{\r\n" +
             "              \"type\": \"object\",\r\n" +
             "              \"properties\": {\r\n" +
@@ -2277,7 +2277,7 @@ private static readonly HashSet<string> NonConversational = new(StringComparer.O
             "surrounding context to make it unique); 'replace' is its full replacement. The user sees " +
             "one approval card listing the edits; approving backs the file up and modifies it atomically. " +
             "ALWAYS use this instead of pasting the corrected document into the chat.",
-            ParametersSchemaJson:
+            ParametersSchema:
             "{ \"type\": \"object\", \"properties\": { " +
             "\"summary\": { \"type\": \"string\", \"description\": \"One sentence describing the repair.\" }, " +
             "\"edits\": { \"type\": \"array\", \"minItems\": 1, \"items\": { \"type\": \"object\", \"properties\": { " +
@@ -2297,7 +2297,7 @@ private static readonly HashSet<string> NonConversational = new(StringComparer.O
             + "'export_pdf' (PDF export dialog of the active document), 'open_license_management' (the "
             + "license dialog). Destructive entries and every Assessment or AI function cannot be "
             + "invoked: highlight them and explain the manual steps instead.",
-            ParametersSchemaJson:
+            ParametersSchema:
             "{ \"type\": \"object\", \"properties\": { " +
             "\"action\": { \"type\": \"string\", \"enum\": [ \"highlight_menu\", \"invoke_menu\", \"show_pane\", " +
             "\"hide_pane\", \"open_document\", \"open_configuration\", \"export_pdf\", \"open_license_management\" ] }, " +
@@ -2321,7 +2321,7 @@ private static readonly HashSet<string> NonConversational = new(StringComparer.O
             "filled per item through 'cells' (column name → string value). Use them for every structured field " +
             "the source carries (priority, owner, verification method, dates, numeric limits, status...) " +
             "instead of packing such data into the contents markdown.",
-            ParametersSchemaJson:
+            ParametersSchema:
             "{\r\n" +
             "              \"type\": \"object\",\r\n" +
             "              \"properties\": {\r\n" +

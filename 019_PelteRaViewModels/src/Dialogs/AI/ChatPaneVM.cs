@@ -162,7 +162,7 @@ public class ChatMessageVM : INotifyPropertyChanged
 /// <c>ui_action</c>: highlight or invoke menu entries, show / hide panes, open project documents
 /// and open the configuration, PDF export and license dialogs.
 /// </summary>
-public sealed class ChatUiActions
+public sealed partial class ChatUiActions
 {
     #region Fields
 

@@ -7,6 +7,8 @@ public sealed partial class ChatUiActions
 {
     public sealed partial class Tool : PelteRa.Assessment.Orchestration.Tools.IAssessmentTool
     {
+        private readonly ChatUiActions m_actions;
+
         public Tool(ChatUiActions actions) { this.m_actions = actions; }
 
         public string Name => TOOL_NAME;

@@ -57,7 +57,7 @@ public class FileDiffVM
 		RemovedCount = DiffLines.Count(l => l.Kind == EFileDiffLineKind.Removed);
 		// Normal lines are the unchanged ones; for text files the summary reads e.g. "+2 / -1 / 3
 		// unchanged".
-		UnchangedCount = DiffLines.Count(l => l.Kind == EFileDiffLineKind.Normal);
+		UnchangedCount = DiffLines.Count(l => l.Kind == EFileDiffLineKind.Unchanged);
 		Summary = $"+{AddedCount} / -{RemovedCount} / {UnchangedCount} unchanged";
 
 		// Structured comparison needs both versions; a missing side (file added or deleted) shows

@@ -247,10 +247,10 @@ public sealed class PolicyEditorVM : INotifyPropertyChanged
             roles,
             requirements,
             grants,
-            signature: null,
-            requireSignedCommits: signedCommits,
-            maxDelegationDays: MaxDelegationDays <= 0 ? null : MaxDelegationDays,
-            clmsLinkVets: ClmsLinkVets ? true : null);
+            Signature: null,
+            RequireSignedCommits: signedCommits,
+            MaxDelegationDays: MaxDelegationDays <= 0 ? null : MaxDelegationDays,
+            ClmsLinkVets: ClmsLinkVets ? true : null);
     }
 
     private void Load()
@@ -304,7 +304,7 @@ public sealed class PolicyEditorVM : INotifyPropertyChanged
             var holders = CanSave
                 ? "You hold 'Edit the policy'."
                 : $"You do not hold 'Edit the policy'; the editor is read-only for you. Held by "
-                  + $"{string.Join(", ", PelteRa.Assessment.Core.Governance.PolicyEvaluator.HoldersOf(policy, "policy.edit"))}.";
+                  + $"{string.Join(", ", PelteRa.Assessment.Core.Governance.PolicyEvaluator.HoldersOf(policy, "policy.edit", null))}.";
             // A policy whose signature fails to verify is still shown and applied. Only the
             // heading reports it.
             Heading = $"{holders} Last saved by {policy.Signature?.SignerName ?? "unknown"} ({verdict})."
@@ -373,7 +373,7 @@ public sealed class PolicyEditorVM : INotifyPropertyChanged
         SelectedKey is { IsRevoked: false, IsRoot: false } && m_user.KeyId is not null
         && m_trust.Load(m_repoRoot).IsRoot(m_user.KeyId)
         && PolicyEvaluator.Holds(m_service.Load(m_repoRoot).Policy, m_user.UserId, "policy.vet")
-        && SigningTiers.ParseVetting(SelectedKey.Enrollment.Vetting) == EVetting.Unattested;
+        && SigningTiers.ParseVetting(SelectedKey.Enrollment.Vetting) == EVetting.SelfEnrolled;
 
     /// <summary>Attest and Transfer act on the selected key; both are trust-root-only ceremonies the
     /// store re-checks before it writes — the binding only decides whether the button is offered.</summary>

@@ -64,11 +64,11 @@ public sealed class WaiversVM : INotifyPropertyChanged
 	}
 
 	/// <summary>
-	/// Decisions apply only to rows whose stored state is Requested; the requester-cannot-decide
+	/// Decisions apply only to rows whose stored state is Pending; the requester-cannot-decide
 	/// rule is left to the service, whose exception text becomes the status.
 	/// </summary>
 	public Boolean CanDecideSelected =>
-		Selected != null && Selected.Waiver.State == EWaiverState.Requested && HoldsWaiveFor(Selected.Waiver.Scope);
+		Selected != null && Selected.Waiver.State == EWaiverState.Pending && HoldsWaiveFor(Selected.Waiver.Scope);
 	/// <summary>
 	/// Revoking uses the effective state at this moment, so a granted waiver past its expiry reads
 	/// Expired and cannot be revoked.
@@ -95,7 +95,7 @@ public sealed class WaiversVM : INotifyPropertyChanged
 
 		// Terminal waivers are included so the list shows decided and revoked requests as well as
 		// open ones.
-		var all = m_service.List(m_repoRoot, includeTerminal: true);
+		var all = m_service.List(m_repoRoot);
 		foreach (Waiver w in all)
 		{
 			Items.Add(new WaiverRowVM(w, WaiverRules.EffectiveState(w, DateTimeOffset.UtcNow), m_service.History(m_repoRoot, w)));
@@ -103,8 +103,8 @@ public sealed class WaiversVM : INotifyPropertyChanged
 
 		Selected = Items.FirstOrDefault(i => i.Id == selectedId) ?? Items.FirstOrDefault();
 
-		// Pending counts stored Requested states, not effective ones.
-		Int32 pending = all.Count(w => w.State == EWaiverState.Requested);
+		// Pending counts stored Pending states, not effective ones.
+		Int32 pending = all.Count(w => w.State == EWaiverState.Pending);
 		Boolean projectWide = HoldsWaiveFor(null);
 		Heading = String.Concat(all.Count, " waiver(s), ", pending, " pending. ",
 			projectWide ? "You hold 'Grant waivers' for the whole project."

@@ -359,12 +359,12 @@ public sealed class SigningTierOptionVM {
     public string UnavailableReason { get; }
 
     /// <summary>
-    /// Whether the tier asks for the identity passphrase (<see cref="ESigningTier.PqcBoundIdentity"/>).
+    /// Whether the tier asks for the identity passphrase (<see cref="ESigningTier.LocalPassphrase"/>).
     /// </summary>
-    public bool NeedsPassphrase => Tier == ESigningTier.PqcBoundIdentity;
+    public bool NeedsPassphrase => Tier == ESigningTier.LocalPassphrase;
 
     /// <summary>
-    /// Whether the tier asks for an X.509 certificate (<see cref="ESigningTier.XmlDsigCredential"/>).
+    /// Whether the tier asks for an X.509 certificate (<see cref="ESigningTier.PkiCert"/>).
     /// </summary>
-    public bool NeedsCertificate => Tier == ESigningTier.XmlDsigCredential;
+    public bool NeedsCertificate => Tier == ESigningTier.PkiCert;
 }

@@ -41,10 +41,10 @@ public sealed class SigningIdentityVM : INotifyPropertyChanged
         // for it.
         TierOptions = new[]
         {
-            new SigningTierOptionVM(ESigningTier.Local, SigningIdentityManager.IsAvailable(ESigningTier.Local), null),
-            new SigningTierOptionVM(ESigningTier.Server, SigningIdentityManager.IsAvailable(ESigningTier.Server), "Needs Windows."),
-            new SigningTierOptionVM(ESigningTier.ClassIII, SigningIdentityManager.IsAvailable(ESigningTier.ClassIII), "No TPM key storage provider is available on this computer."),
-            new SigningTierOptionVM(ESigningTier.PersonalCertificate, SigningIdentityManager.IsAvailable(ESigningTier.PersonalCertificate) && Certificates.Count > 0, "No certificate with a private key is in your personal certificate store.")
+            new SigningTierOptionVM(ESigningTier.LocalPassphrase, SigningIdentityManager.IsAvailable(ESigningTier.LocalPassphrase), null),
+            new SigningTierOptionVM(ESigningTier.DpapiCng, SigningIdentityManager.IsAvailable(ESigningTier.DpapiCng), "Needs Windows."),
+            new SigningTierOptionVM(ESigningTier.TpmHello, SigningIdentityManager.IsAvailable(ESigningTier.TpmHello), "No TPM key storage provider is available on this computer."),
+            new SigningTierOptionVM(ESigningTier.PkiCert, SigningIdentityManager.IsAvailable(ESigningTier.PkiCert) && Certificates.Count > 0, "No certificate with a private key is in your personal certificate store.")
         };
         // Null when no tier is available; OnEnroll then refuses with a message instead of
         // throwing.
@@ -427,7 +427,7 @@ public sealed class SigningIdentityVM : INotifyPropertyChanged
             RefreshGitSigning();
             // Only the Local tier adds the terminal passphrase note.
             Succeed("Configured. Commits made at a terminal in this project are now signed with your key"
-                + (user.Tier == ESigningTier.Local ? " (the passphrase is asked for in the terminal)" : string.Empty)
+                + (user.Tier == ESigningTier.LocalPassphrase ? " (the passphrase is asked for in the terminal)" : string.Empty)
                 + ", and git log --show-signature verifies them against the project's trust records.");
         }
         catch (Exception ex)
@@ -525,7 +525,7 @@ public sealed class SigningIdentityVM : INotifyPropertyChanged
             Refresh();
             Succeed("Enrolled. This computer now signs as " + identity.DisplayName
                 + " at " + SigningTiers.Label(identity.Tier)
-                + (identity.Tier == ESigningTier.PersonalCertificate ? ", " + identity.Vetting : string.Empty)
+                + (identity.Tier == ESigningTier.PkiCert ? ", " + identity.Vetting : string.Empty)
                 + ". The key is enrolled in a project the first time you sign something there.");
 
             // Raised last, after Refresh, so listeners see the new state in this view model.
@@ -608,7 +608,7 @@ public sealed class SigningIdentityVM : INotifyPropertyChanged
         HasSession = session is not null && session.HolderKeyId == user.KeyId;
 
         // The word shown is passphrase for Local and PIN for every other tier.
-        var proof = user.Tier == ESigningTier.Local ? "passphrase" : "PIN";
+        var proof = user.Tier == ESigningTier.LocalPassphrase ? "passphrase" : "PIN";
         // The nested conditions rank the cases: not enrolled, tier that never prompts, locked,
         // unlocked.
         SessionStatus = !user.IsEnrolled ? string.Empty

@@ -156,7 +156,7 @@ public static class CsvTabularSource
       {
          string text = i < row.Count ? row[i] : string.Empty;
          // Only a zero-length string becomes ExcelCell.Empty; whitespace stays a string cell.
-         cells.Add(text.Length == 0 ? ExcelCell.Empty : new ExcelCell(text, EExcelCellKind.String));
+         cells.Add(text.Length == 0 ? ExcelCell.Empty : new ExcelCell(text, EExcelCellKind.Text));
       }
 
       return cells;

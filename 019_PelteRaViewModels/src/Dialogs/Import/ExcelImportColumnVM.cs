@@ -140,12 +140,12 @@ namespace PelteRa.ViewModels.Dialogs.Import {
 			=> Type switch {
 				EExcelImportColumnType.Integer => EAttributeDataType.Integer,
 				EExcelImportColumnType.Real => EAttributeDataType.Real,
-				EExcelImportColumnType.Date => EAttributeDataType.Date,
+				EExcelImportColumnType.Date => EAttributeDataType.DateTime,
 				EExcelImportColumnType.Boolean => EAttributeDataType.Boolean,
-				EExcelImportColumnType.Selection => EAttributeDataType.ListOfValues,
+				EExcelImportColumnType.Selection => EAttributeDataType.Selection,
 				EExcelImportColumnType.RichText => EAttributeDataType.RichText,
 				// Plain text, and also a column that is not imported, whose values are not used.
-				_ => EAttributeDataType.String,
+				_ => EAttributeDataType.PlainText,
 			};
 
 		/// <summary>

@@ -43,8 +43,8 @@ public sealed class JiraSettingsVM : INotifyPropertyChanged
       new[]
       {
          new KeyValuePair<JiraAssistantAccess, string>(JiraAssistantAccess.Off, JiraAssistantSettings.Describe(JiraAssistantAccess.Off)),
-         new KeyValuePair<JiraAssistantAccess, string>(JiraAssistantAccess.Read, JiraAssistantSettings.Describe(JiraAssistantAccess.Read)),
-         new KeyValuePair<JiraAssistantAccess, string>(JiraAssistantAccess.ReadWrite, JiraAssistantSettings.Describe(JiraAssistantAccess.ReadWrite))
+         new KeyValuePair<JiraAssistantAccess, string>(JiraAssistantAccess.ReadOnly, JiraAssistantSettings.Describe(JiraAssistantAccess.ReadOnly)),
+         new KeyValuePair<JiraAssistantAccess, string>(JiraAssistantAccess.ReadAndPropose, JiraAssistantSettings.Describe(JiraAssistantAccess.ReadAndPropose))
       };
 
    /// <summary>

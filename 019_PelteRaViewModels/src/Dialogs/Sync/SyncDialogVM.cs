@@ -646,7 +646,7 @@ namespace PelteRa.ViewModels.Dialogs.Sync
                 var result = await Task.Run(() => m_sync.Sync(m_repoPath, push, creds));
                 Status = Describe(result);
                 if (shareWaiver != null
-                    && result.Outcome is SyncOutcome.Pushed or SyncOutcome.Synced)
+                    && result.Outcome is SyncOutcome.Pushed or SyncOutcome.PulledAndPushed)
                 {
                     new ProjectWaiverService().Consume(m_repoPath, CurrentUser.Load(), shareWaiver, "share");
                 }
@@ -655,7 +655,7 @@ namespace PelteRa.ViewModels.Dialogs.Sync
                 // Conflicts count as a disk change because the merge has already written
                 // marker-laden files into the working copy. Pushed and UpToDate leave the working
                 // copy as it was, so no reload is raised.
-                if (result.Outcome is SyncOutcome.Pulled or SyncOutcome.Synced or SyncOutcome.Conflicts)
+                if (result.Outcome is SyncOutcome.Pulled or SyncOutcome.PulledAndPushed or SyncOutcome.Conflicts)
                 {
                     FilesOnDiskChanged?.Invoke();
                 }
@@ -784,7 +784,7 @@ namespace PelteRa.ViewModels.Dialogs.Sync
             compareService.ShowCompare(
                 v.Ours ?? string.Empty, $"Mine — {Path.GetFileName(rel)}",
                 resultFile,
-                v.Theirs ?? string.Empty, "The version from the team server");
+                v.Theirs ?? string.Empty, "The version from the team server", null);
 
             // The result is read back from the working file the compare dialog edited. A file
             // deleted during the compare stages as empty text rather than failing.
@@ -875,10 +875,10 @@ namespace PelteRa.ViewModels.Dialogs.Sync
             switch (choice)
             {
                 case EConflictChoice.KeepMine:
-                    m_sync.StageResolvedSide(m_repoPath, rel, ours: true);
+                    m_sync.StageResolvedSide(m_repoPath, rel, keepOurs: true);
                     return true;
                 case EConflictChoice.TakeTheirs:
-                    m_sync.StageResolvedSide(m_repoPath, rel, ours: false);
+                    m_sync.StageResolvedSide(m_repoPath, rel, keepOurs: false);
                     return true;
                 case EConflictChoice.MergeExternally:
                     return RunExternalMerge(rel, versions, tool);
@@ -1042,7 +1042,7 @@ namespace PelteRa.ViewModels.Dialogs.Sync
             SyncOutcome.UpToDate => "Already up to date.",
             SyncOutcome.Pulled => $"Got {r.Behind} update(s) from the server.",
             SyncOutcome.Pushed => "Shared your changes.",
-            SyncOutcome.Synced => "Got updates and shared your changes.",
+            SyncOutcome.PulledAndPushed => "Got updates and shared your changes.",
             SyncOutcome.Conflicts => "These documents changed here and on the server:\n  • " + string.Join("\n  • ", r.ConflictedPaths) + "\n\nDecide what to keep in each of them, then Share.",
             SyncOutcome.NoUpstream => "This branch isn't on the server yet — Share to publish it.",
             SyncOutcome.NoRemote => "No server is configured yet — connect to an existing one or create a new one right here.",

@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using PelteRa.Assessment.Core.StructuredDocuments;
-using PelteRa.ViewModels.Dialogs.Intelligence;
-using PelteRa.ViewModels.Dialogs.Specification.Requirement;
 
 
 namespace PelteRa.ViewModels.Dialogs.Versioning

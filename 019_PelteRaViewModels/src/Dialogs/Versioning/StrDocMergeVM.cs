@@ -1,6 +1,4 @@
 using PelteRa.Assessment.Core.StructuredDocuments;
-using PelteRa.ViewModels.Dialogs.Intelligence;
-using PelteRa.ViewModels.Dialogs.Specification.Requirement;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -275,8 +275,8 @@ public sealed class StrDocSideBySideVM : INotifyPropertyChanged
         // Counted over every aligned row, so the summary holds whether or not unchanged rows
         // are shown.
         int changed = aligned.Count(r => r.Kind == RowKind.Changed);
-        int onlyRight = aligned.Count(r => r.Kind == RowKind.OnlyRight);
-        int onlyLeft = aligned.Count(r => r.Kind == RowKind.OnlyLeft);
+        int onlyRight = aligned.Count(r => r.Kind == RowKind.Added);
+        int onlyLeft = aligned.Count(r => r.Kind == RowKind.Removed);
         // With 3 changed, 1 only right and 0 only left this reads "3 changed · 1 only on the right
         // · 0 only on the left"; only all three being zero gives "No differences".
         Summary = changed + onlyRight + onlyLeft == 0

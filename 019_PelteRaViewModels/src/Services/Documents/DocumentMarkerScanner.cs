@@ -187,11 +187,11 @@ public static class DocumentMarkerScanner
         switch (marker.ToUpperInvariant())
         {
             case "ERROR":
-                return EIssueSeverity.EError;
+                return EIssueSeverity.Error;
             case "WARNING":
-                return EIssueSeverity.EWarning;
+                return EIssueSeverity.Warning;
             default:
-                return EIssueSeverity.EInformation;
+                return EIssueSeverity.Info;
         }
     }
 

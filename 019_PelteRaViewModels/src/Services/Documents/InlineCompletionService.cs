@@ -315,6 +315,6 @@ public sealed class InlineCompletionService : IInlineCompletionService
 		"mock" => ProviderKind.Mock,
 		"demo" => ProviderKind.Demo,
 		"anthropic" => ProviderKind.Anthropic,
-		_ => ProviderKind.OpenAI,
+		_ => ProviderKind.OpenAi,
 	};
 }

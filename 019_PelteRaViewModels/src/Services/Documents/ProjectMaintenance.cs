@@ -310,7 +310,7 @@ namespace PelteRa.ViewModels.Services.Documents {
          // create one. Resolve loosely (exact path, else file-name match).
          var file = FindFile(rel);
          // The type is checked because the loose name match can pick any file type.
-         if (file == null || file.FileType != IFile.EFileType.StrDoc) {
+         if (file == null || file.FileType != IFile.EFileType.StructuredDocument) {
             return Error($"No StructuredDocument matches '{rel}'. To create a NEW one use create_strdoc; to edit an "
                + $"existing one use one of these exact paths: {StrDocList()}. "
                + "(edit_strdoc rebuilds the whole document from your items, so it also repairs a malformed one — do not suggest deleting/recreating the file.)");
@@ -384,7 +384,7 @@ namespace PelteRa.ViewModels.Services.Documents {
          // create_strdoc refuses to overwrite an existing .strdoc.
          var existingDoc = FindFile(trimmed);
          // Only an existing .strdoc blocks creation. A same-named file of another type does not.
-         if (existingDoc != null && existingDoc.FileType == IFile.EFileType.StrDoc) {
+         if (existingDoc != null && existingDoc.FileType == IFile.EFileType.StructuredDocument) {
             return Error("'" + Norm(existingDoc.ProjectRelativePath) + "' already exists — use edit_strdoc to rewrite it, not create_strdoc.");
          }
          // For example, "Assessments/Verification.strdoc" is stripped to
@@ -489,7 +489,7 @@ namespace PelteRa.ViewModels.Services.Documents {
             return blocked;
          }
          var file = FindFile(rel); // tolerates a bare document name
-         if (file == null || file.FileType != IFile.EFileType.StrDoc) {
+         if (file == null || file.FileType != IFile.EFileType.StructuredDocument) {
             return Error($"No StructuredDocument matches '{rel}'. Use one of these exact paths: {StrDocList()}.");
          }
          var full = file.FullPath;
@@ -509,7 +509,7 @@ namespace PelteRa.ViewModels.Services.Documents {
             return blocked;
          }
          var file = FindFile(rel); // tolerates a bare document name
-         if (file == null || file.FileType != IFile.EFileType.StrDoc) {
+         if (file == null || file.FileType != IFile.EFileType.StructuredDocument) {
             return Error($"No StructuredDocument matches '{rel}'. Use one of these exact paths: {StrDocList()}.");
          }
          var full = file.FullPath;
@@ -582,7 +582,7 @@ namespace PelteRa.ViewModels.Services.Documents {
          // Like edit_strdoc, this acts on an EXISTING .strdoc — refuse a wrong path instead of
          // creating a stray plain-text file.
          var file = FindFile(rel);
-         if (file == null || file.FileType != IFile.EFileType.StrDoc) {
+         if (file == null || file.FileType != IFile.EFileType.StructuredDocument) {
             return Error($"No StructuredDocument matches '{rel}'. Use one of these exact paths: {StrDocList()}.");
          }
          var full = file.FullPath;
@@ -668,7 +668,7 @@ namespace PelteRa.ViewModels.Services.Documents {
       }
 
       private string StrDocList() {
-         var names = AllProjectFiles(m_project).Where(f => f.FileType == IFile.EFileType.StrDoc)
+         var names = AllProjectFiles(m_project).Where(f => f.FileType == IFile.EFileType.StructuredDocument)
                                     .Select(f => Norm(f.ProjectRelativePath)).ToList();
          return names.Count == 0 ? "(none)" : string.Join(", ", names);
       }

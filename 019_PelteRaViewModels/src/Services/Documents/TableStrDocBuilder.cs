@@ -383,7 +383,7 @@ public sealed class TableStrDocBuilder
             "integer" or "int" => EAttributeDataType.Integer,
             "real" or "double" or "number" or "float" => EAttributeDataType.Real,
             "bool" or "boolean" => EAttributeDataType.Boolean,
-            "timestamp" or "date" or "datetime" => EAttributeDataType.TimeStamp,
+            "timestamp" or "date" or "datetime" => EAttributeDataType.DateTime,
             "selection" or "enum" or "choice" => EAttributeDataType.Selection,
             "computed" => EAttributeDataType.Computed,
             _ => null
@@ -392,7 +392,7 @@ public sealed class TableStrDocBuilder
     /// <summary>
     ///   Runs <paramref name="action"/> on the UI dispatcher.
     /// </summary>
-    static T OnUiThread<T>(Func<T> action)
+    internal static T OnUiThread<T>(Func<T> action)
     {
         var dispatcher = System.Windows.Application.Current?.Dispatcher;
 

@@ -107,7 +107,7 @@ namespace PelteRa.ViewModels.Services.Documents
             switch (type)
             {
                 case EAttributeDataType.RichText:
-                case EAttributeDataType.String:
+                case EAttributeDataType.PlainText:
                     return cell;
                 case EAttributeDataType.Integer:
                 {

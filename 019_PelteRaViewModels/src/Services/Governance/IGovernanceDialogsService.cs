@@ -1,5 +1,3 @@
-using PelteRa.Models.Governance;
-
 namespace PelteRa.ViewModels.Services.Governance;
 
 /// <summary>

@@ -62,7 +62,7 @@ public static class ScopeDeparture
         {
             if (i is IFile file)
             {
-                if (file.FileType == IFile.EFileType.Document) documents.Add(file.ProjectRelativePath);
+                if (file.FileType == IFile.EFileType.StructuredDocument) documents.Add(file.ProjectRelativePath);
             }
             else if (i is IProjectItemContainer folder)
             {
@@ -135,8 +135,8 @@ public static class ScopeDeparture
         string what = moves.Count == 1 ? $"'{moves[0].OldPath}' to '{moves[0].NewPath}'" : $"{moves.Count} documents ('{moves[0].OldPath}' and others)";
         (audit ?? new ProjectAuditService()).Append(
             repoRoot, who, ACTION_CONFIRMED,
-            documentPath: moves[0].OldPath,
-            detail: $"{who} moved {what} knowing it changes who may act on them: {string.Join("; ", affected)}");
+            target: moves[0].OldPath,
+            summary: $"{who} moved {what} knowing it changes who may act on them: {string.Join("; ", affected)}");
         return true;
     }
 

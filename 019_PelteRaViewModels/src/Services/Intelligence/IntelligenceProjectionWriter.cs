@@ -44,20 +44,20 @@ namespace PelteRa.ViewModels.Services.Intelligence
             WriteFindings(IProjectItemContainer folder, IReadOnlyList<CanonicalFinding> findings)
         {
             var (doc, type, fileName) = NewDocument(folder, "Vulnerability Intelligence", "Finding",
-                new StructuredDocumentSchemaBuilder.AttributeSpec("Finding ID", PelteRa.Models.Common.Attributes.Datatypes.EAttributeDataType.String, MaxLength: 64),
-                new StructuredDocumentSchemaBuilder.AttributeSpec("Primary ID", PelteRa.Models.Common.Attributes.Datatypes.EAttributeDataType.String, MaxLength: 64),
-                new StructuredDocumentSchemaBuilder.AttributeSpec("Kind", PelteRa.Models.Common.Attributes.Datatypes.EAttributeDataType.Choice, FindingKinds),
-                new StructuredDocumentSchemaBuilder.AttributeSpec("Title", PelteRa.Models.Common.Attributes.Datatypes.EAttributeDataType.String, MaxLength: 400),
-                new StructuredDocumentSchemaBuilder.AttributeSpec("Description", PelteRa.Models.Common.Attributes.Datatypes.EAttributeDataType.String, MaxLength: 20000),
-                new StructuredDocumentSchemaBuilder.AttributeSpec("CWE", PelteRa.Models.Common.Attributes.Datatypes.EAttributeDataType.String, MaxLength: 200),
+                new StructuredDocumentSchemaBuilder.AttributeSpec("Finding ID", PelteRa.Models.Common.Attributes.Datatypes.EAttributeDataType.PlainText, MaxLength: 64),
+                new StructuredDocumentSchemaBuilder.AttributeSpec("Primary ID", PelteRa.Models.Common.Attributes.Datatypes.EAttributeDataType.PlainText, MaxLength: 64),
+                new StructuredDocumentSchemaBuilder.AttributeSpec("Kind", PelteRa.Models.Common.Attributes.Datatypes.EAttributeDataType.Selection, FindingKinds),
+                new StructuredDocumentSchemaBuilder.AttributeSpec("Title", PelteRa.Models.Common.Attributes.Datatypes.EAttributeDataType.PlainText, MaxLength: 400),
+                new StructuredDocumentSchemaBuilder.AttributeSpec("Description", PelteRa.Models.Common.Attributes.Datatypes.EAttributeDataType.PlainText, MaxLength: 20000),
+                new StructuredDocumentSchemaBuilder.AttributeSpec("CWE", PelteRa.Models.Common.Attributes.Datatypes.EAttributeDataType.PlainText, MaxLength: 200),
                 new StructuredDocumentSchemaBuilder.AttributeSpec("CVSS", PelteRa.Models.Common.Attributes.Datatypes.EAttributeDataType.Real),
                 new StructuredDocumentSchemaBuilder.AttributeSpec("EPSS", PelteRa.Models.Common.Attributes.Datatypes.EAttributeDataType.Real),
                 new StructuredDocumentSchemaBuilder.AttributeSpec("KEV", PelteRa.Models.Common.Attributes.Datatypes.EAttributeDataType.Boolean),
-                new StructuredDocumentSchemaBuilder.AttributeSpec("Exploit", PelteRa.Models.Common.Attributes.Datatypes.EAttributeDataType.Choice, ExploitStates),
-                new StructuredDocumentSchemaBuilder.AttributeSpec("State", PelteRa.Models.Common.Attributes.Datatypes.EAttributeDataType.Choice, FindingStates),
-                new StructuredDocumentSchemaBuilder.AttributeSpec("Published", PelteRa.Models.Common.Attributes.Datatypes.EAttributeDataType.String, MaxLength: 40),
-                new StructuredDocumentSchemaBuilder.AttributeSpec("Last Modified", PelteRa.Models.Common.Attributes.Datatypes.EAttributeDataType.String, MaxLength: 40),
-                new StructuredDocumentSchemaBuilder.AttributeSpec("Aliases", PelteRa.Models.Common.Attributes.Datatypes.EAttributeDataType.String, MaxLength: 2000));
+                new StructuredDocumentSchemaBuilder.AttributeSpec("Exploit", PelteRa.Models.Common.Attributes.Datatypes.EAttributeDataType.Selection, ExploitStates),
+                new StructuredDocumentSchemaBuilder.AttributeSpec("State", PelteRa.Models.Common.Attributes.Datatypes.EAttributeDataType.Selection, FindingStates),
+                new StructuredDocumentSchemaBuilder.AttributeSpec("Published", PelteRa.Models.Common.Attributes.Datatypes.EAttributeDataType.PlainText, MaxLength: 40),
+                new StructuredDocumentSchemaBuilder.AttributeSpec("Last Modified", PelteRa.Models.Common.Attributes.Datatypes.EAttributeDataType.PlainText, MaxLength: 40),
+                new StructuredDocumentSchemaBuilder.AttributeSpec("Aliases", PelteRa.Models.Common.Attributes.Datatypes.EAttributeDataType.PlainText, MaxLength: 2000));
 
             // Ordinal keys: candidate FindingIds must match finding IDs exactly, including case.
             var items = new Dictionary<string, IStructuredDocumentItem>(StringComparer.Ordinal);
@@ -102,15 +102,15 @@ namespace PelteRa.ViewModels.Services.Intelligence
             Dictionary<string, IStructuredDocumentItem> findingItems)
         {
             var (doc, type, fileName) = NewDocument(folder, "Product Match Candidates", "Candidate",
-                new StructuredDocumentSchemaBuilder.AttributeSpec("Finding ID", PelteRa.Models.Common.Attributes.Datatypes.EAttributeDataType.String, MaxLength: 64),
-                new StructuredDocumentSchemaBuilder.AttributeSpec("Component ID", PelteRa.Models.Common.Attributes.Datatypes.EAttributeDataType.String, MaxLength: 128),
-                new StructuredDocumentSchemaBuilder.AttributeSpec("Match Method", PelteRa.Models.Common.Attributes.Datatypes.EAttributeDataType.Choice, MatchMethods),
-                new StructuredDocumentSchemaBuilder.AttributeSpec("Version Result", PelteRa.Models.Common.Attributes.Datatypes.EAttributeDataType.Choice, VersionResults),
+                new StructuredDocumentSchemaBuilder.AttributeSpec("Finding ID", PelteRa.Models.Common.Attributes.Datatypes.EAttributeDataType.PlainText, MaxLength: 64),
+                new StructuredDocumentSchemaBuilder.AttributeSpec("Component ID", PelteRa.Models.Common.Attributes.Datatypes.EAttributeDataType.PlainText, MaxLength: 128),
+                new StructuredDocumentSchemaBuilder.AttributeSpec("Match Method", PelteRa.Models.Common.Attributes.Datatypes.EAttributeDataType.Selection, MatchMethods),
+                new StructuredDocumentSchemaBuilder.AttributeSpec("Version Result", PelteRa.Models.Common.Attributes.Datatypes.EAttributeDataType.Selection, VersionResults),
                 new StructuredDocumentSchemaBuilder.AttributeSpec("Confidence", PelteRa.Models.Common.Attributes.Datatypes.EAttributeDataType.Real),
                 new StructuredDocumentSchemaBuilder.AttributeSpec("Ambiguous", PelteRa.Models.Common.Attributes.Datatypes.EAttributeDataType.Boolean),
-                new StructuredDocumentSchemaBuilder.AttributeSpec("Matched Identifiers", PelteRa.Models.Common.Attributes.Datatypes.EAttributeDataType.String, MaxLength: 1000),
-                new StructuredDocumentSchemaBuilder.AttributeSpec("Rationale", PelteRa.Models.Common.Attributes.Datatypes.EAttributeDataType.String, MaxLength: 2000),
-                new StructuredDocumentSchemaBuilder.AttributeSpec("Review Status", PelteRa.Models.Common.Attributes.Datatypes.EAttributeDataType.Choice, ReviewStatuses));
+                new StructuredDocumentSchemaBuilder.AttributeSpec("Matched Identifiers", PelteRa.Models.Common.Attributes.Datatypes.EAttributeDataType.PlainText, MaxLength: 1000),
+                new StructuredDocumentSchemaBuilder.AttributeSpec("Rationale", PelteRa.Models.Common.Attributes.Datatypes.EAttributeDataType.PlainText, MaxLength: 2000),
+                new StructuredDocumentSchemaBuilder.AttributeSpec("Review Status", PelteRa.Models.Common.Attributes.Datatypes.EAttributeDataType.Selection, ReviewStatuses));
 
             foreach (var c in candidates)
             {
@@ -173,14 +173,14 @@ namespace PelteRa.ViewModels.Services.Intelligence
             sourceItem.AddOutgoingRelation(relation);
         }
 
-        private static (IStructuredDocument Document, IStructuredDocumentItemType Type, string FileName) NewDocument(
+        internal static (IStructuredDocument Document, IStructuredDocumentItemType Type, string FileName) NewDocument(
             IProjectItemContainer folder, string fileName, string typeName,
             params StructuredDocumentSchemaBuilder.AttributeSpec[] attributes)
         {
             // Avoid clashing with an existing file of the same name.
             string unique = MakeUnique(folder, fileName);
             PelteRa.Models.Projects.IFile docFile =
-                folder.CreateFile(unique, PelteRa.Models.Projects.IFile.EFileType.StrictDoc);
+                folder.CreateFile(unique, PelteRa.Models.Projects.IFile.EFileType.StructuredDocument);
             var doc = (IStructuredDocument)docFile.Document;
 
             // Start from an empty document.
@@ -197,14 +197,14 @@ namespace PelteRa.ViewModels.Services.Intelligence
             return (doc, type, unique);
         }
 
-        private static IStructuredDocumentItem AddItem(IStructuredDocument doc, IStructuredDocumentItemType type)
+        internal static IStructuredDocumentItem AddItem(IStructuredDocument doc, IStructuredDocumentItemType type)
         {
             IStructuredDocumentItem item = doc.CreateItem(type);
             doc.AddItem(item);
             return item;
         }
 
-        private static void SetText(IStructuredDocumentItem item, string attr, string? value)
+        internal static void SetText(IStructuredDocumentItem item, string attr, string? value)
         {
             // An attribute missing from the item, or of another value type, is skipped silently;
             // attribute names must match the schema specs exactly.
@@ -215,7 +215,7 @@ namespace PelteRa.ViewModels.Services.Intelligence
             }
         }
 
-        private static void SetReal(IStructuredDocumentItem item, string attr, double? value)
+        internal static void SetReal(IStructuredDocumentItem item, string attr, double? value)
         {
             // A null score leaves the attribute at its default rather than writing zero.
             if (value is { } d && Find(item, attr) is IRealAttributeValue v)
@@ -224,7 +224,7 @@ namespace PelteRa.ViewModels.Services.Intelligence
             }
         }
 
-        private static void SetBool(IStructuredDocumentItem item, string attr, bool value)
+        internal static void SetBool(IStructuredDocumentItem item, string attr, bool value)
         {
             if (Find(item, attr) is IBooleanAttributeValue v)
             {
@@ -232,7 +232,7 @@ namespace PelteRa.ViewModels.Services.Intelligence
             }
         }
 
-        private static void SetSelection(IStructuredDocumentItem item, string attr, string choiceName)
+        internal static void SetSelection(IStructuredDocumentItem item, string attr, string choiceName)
         {
             if (Find(item, attr) is not ISelectionAttributeValue v)
             {
@@ -280,7 +280,7 @@ namespace PelteRa.ViewModels.Services.Intelligence
             return $"{baseName}_{Guid.NewGuid():N}";
         }
 
-        private static T OnUiThread<T>(Func<T> action)
+        internal static T OnUiThread<T>(Func<T> action)
         {
             var dispatcher = System.Windows.Application.Current?.Dispatcher;
             // Without an application or dispatcher, or when already on the UI thread, the action
@@ -295,7 +295,7 @@ namespace PelteRa.ViewModels.Services.Intelligence
         /// matching choice.
         /// </summary>
         static readonly string[] FindingKinds = Enum.GetNames(typeof(FindingType));
-        static readonly string[] ExploitStates = Enum.GetNames(typeof(ExploitState));
+        internal static readonly string[] ExploitStates = Enum.GetNames(typeof(ExploitState));
         static readonly string[] FindingStates = Enum.GetNames(typeof(FindingState));
         static readonly string[] MatchMethods = Enum.GetNames(typeof(MatchMethod));
         static readonly string[] VersionResults = Enum.GetNames(typeof(VersionCompare));

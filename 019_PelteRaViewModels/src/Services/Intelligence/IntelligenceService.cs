@@ -242,7 +242,7 @@ namespace PelteRa.ViewModels.Services.Intelligence
       paths.EnsureCreated();
       string target = Path.Combine(paths.BundlesRoot, "export-" + DateTime.Now.ToString("yyyyMMdd-HHmmss"));
       using CanonicalStore store = CanonicalStore.Open(paths.CanonicalDbPath);
-      IntelligenceBundle.Write(target, store, BundleType.Full, 0, new NullBundleSigning(), "1");
+      IntelligenceBundle.Write(target, store, BundleType.Baseline, 0, new NullBundleSigning(), "1");
       return target;
     }
 

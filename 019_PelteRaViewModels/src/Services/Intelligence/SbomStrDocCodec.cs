@@ -80,7 +80,7 @@ public static class SbomStrDocCodec
             // Uniqueness is checked against the folder's current item names, with or without the
             // ".strdoc" extension.
             var name = MakeUnique(folder, fileName);
-            var file = folder.CreateFile(name, ModelsProj.IFile.EFileType.Document);
+            var file = folder.CreateFile(name, ModelsProj.IFile.EFileType.StructuredDocument);
             ModelsDoc.IStructuredDocument doc = (ModelsDoc.IStructuredDocument)file.Document;
             // The file can carry template defaults; the row model is the SBOM, so start clean.
             foreach (var stale in doc.Items.ToList()) doc.RemoveItem(stale);

@@ -1,7 +1,6 @@
 using PelteRa.Assessment.Orchestration;
 using PelteRa.Assessment.Orchestration.Tools;
 using PelteRa.ViewModels.Dialogs.Jira;
-using PelteRa.ViewModels.Workflow;
 using PelteRa.ViewModels.Workspace;
 using System.Text.Json;
 using System.Text.Json.Nodes;

@@ -841,7 +841,7 @@ public sealed partial class JiraChatTools
 		IStructuredDocument byName = null;
 		foreach (IProjectItem item in container.Items)
 		{
-			if (item is IFile file && file.FileType == IFile.EFileType.Document && file.IsDocumentOpenable
+			if (item is IFile file && file.FileType == IFile.EFileType.StructuredDocument && file.IsDocumentOpenable
 				&& file.Document is IStructuredDocument doc)
 			{
 				string relative = file.ProjectRelativePath.Replace('\\', '/').TrimStart('/');

@@ -112,7 +112,7 @@ public static class JiraImportOperations
         IFile? existing = folder
             .Items.OfType<IFile>()
             .FirstOrDefault(f =>
-                f.FileType == IFile.EFileType.CreatedInApplication
+                f.FileType == IFile.EFileType.StructuredDocument
                 && string.Equals(Path.GetFileNameWithoutExtension(f.Name), name, StringComparison.OrdinalIgnoreCase)
             );
 
@@ -156,7 +156,7 @@ public static class JiraImportOperations
                 log.Add($"'{intended}' exists but cannot be opened as a structured document — importing into '{name}' instead.");
             }
 
-            existing = folder.CreateFile(name, IFile.EFileType.CreatedInApplication);
+            existing = folder.CreateFile(name, IFile.EFileType.StructuredDocument);
 
             document = (IStructuredDocument)existing.Document!;
 
@@ -272,33 +272,33 @@ public static class JiraImportOperations
     {
         return
         [
-            new StructuredDocumentSchemaBuilder.AttributeSpec(KEY_COLUMN, EAttributeDataType.Text, null, 32, false, null, false, false),
+            new StructuredDocumentSchemaBuilder.AttributeSpec(KEY_COLUMN, EAttributeDataType.PlainText, null, 32, false, null, false, false),
 
-            new StructuredDocumentSchemaBuilder.AttributeSpec(SUMMARY_COLUMN, EAttributeDataType.Text, null, 255, false, null, false, false),
+            new StructuredDocumentSchemaBuilder.AttributeSpec(SUMMARY_COLUMN, EAttributeDataType.PlainText, null, 255, false, null, false, false),
 
             new StructuredDocumentSchemaBuilder.AttributeSpec(CONTENTS_COLUMN, EAttributeDataType.RichText, null, null, false, null, false, false),
 
-            new StructuredDocumentSchemaBuilder.AttributeSpec(TYPE_COLUMN, EAttributeDataType.Choice, CleanChoices(issues.Select(i => i.IssueType)), null, false, null, false, true),
+            new StructuredDocumentSchemaBuilder.AttributeSpec(TYPE_COLUMN, EAttributeDataType.Selection, CleanChoices(issues.Select(i => i.IssueType)), null, false, null, false, true),
 
-            new StructuredDocumentSchemaBuilder.AttributeSpec("Jira Status", EAttributeDataType.Choice, CleanChoices(issues.Select(i => i.Status)), null, false, null, false, true),
+            new StructuredDocumentSchemaBuilder.AttributeSpec("Jira Status", EAttributeDataType.Selection, CleanChoices(issues.Select(i => i.Status)), null, false, null, false, true),
 
             // No choice list here: the choices are seeded from the project's assignable users.
-            new StructuredDocumentSchemaBuilder.AttributeSpec("Jira Assignee", EAttributeDataType.Choice, null, null, false, null, false, true),
+            new StructuredDocumentSchemaBuilder.AttributeSpec("Jira Assignee", EAttributeDataType.Selection, null, null, false, null, false, true),
 
-            new StructuredDocumentSchemaBuilder.AttributeSpec(PRIORITY_COLUMN, EAttributeDataType.Choice, CleanChoices(issues.Select(i => i.Priority)), null, false, null, false, true),
+            new StructuredDocumentSchemaBuilder.AttributeSpec(PRIORITY_COLUMN, EAttributeDataType.Selection, CleanChoices(issues.Select(i => i.Priority)), null, false, null, false, true),
 
             // Free text rather than a choice: every issue carries its own labels, and a choice
             // would have to enumerate them all.
-            new StructuredDocumentSchemaBuilder.AttributeSpec(LABELS_COLUMN, EAttributeDataType.Text, null, 255, false, null, false, false),
+            new StructuredDocumentSchemaBuilder.AttributeSpec(LABELS_COLUMN, EAttributeDataType.PlainText, null, 255, false, null, false, false),
 
-            new StructuredDocumentSchemaBuilder.AttributeSpec(REPORTER_COLUMN, EAttributeDataType.Choice, null, null, false, null, false, true),
+            new StructuredDocumentSchemaBuilder.AttributeSpec(REPORTER_COLUMN, EAttributeDataType.Selection, null, null, false, null, false, true),
 
             new StructuredDocumentSchemaBuilder.AttributeSpec(CREATED_COLUMN, EAttributeDataType.DateTime, null, null, false, null, false, false),
 
             new StructuredDocumentSchemaBuilder.AttributeSpec(UPDATED_COLUMN, EAttributeDataType.DateTime, null, null, false, null, false, false),
 
             // The column the sync engine links a row by
-            new StructuredDocumentSchemaBuilder.AttributeSpec("Jira.Key", EAttributeDataType.Text, null, 64, true, null, false, false),
+            new StructuredDocumentSchemaBuilder.AttributeSpec("Jira.Key", EAttributeDataType.PlainText, null, 64, true, null, false, false),
         ];
     }
 
@@ -321,9 +321,9 @@ public static class JiraImportOperations
         // description is skipped and not counted as lossy.
         if (item.AttributeValues.FirstOrDefault(a => a.Name == CONTENTS_COLUMN) is IRichTextAttributeValue section)
         {
-            // The flag passed by reference is set when the conversion drops content. An absent
+            // The out flag is set when the conversion drops content. An absent
             // description gives an empty section, not an error.
-            RichTextSection converted = issue.Description is not null ? AdfRichText.ToSection(issue.Description, ref lossy) : new RichTextSection();
+            RichTextSection converted = issue.Description is not null ? AdfRichText.ToSection(issue.Description, out lossy) : new RichTextSection();
 
             // An empty section is given one blank paragraph so the rich-text value always holds at
             // least one block.

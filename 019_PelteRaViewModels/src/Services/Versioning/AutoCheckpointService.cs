@@ -255,7 +255,7 @@ public sealed class AutoCheckpointService : IDisposable
 			}
 
 			VersionRequest request = new(
-				EVersionChangeType.DocumentContentChange,
+				EVersionChangeType.Docs,
 				BuildSummary(changed),
 				null,
 				BuildBody(changed),

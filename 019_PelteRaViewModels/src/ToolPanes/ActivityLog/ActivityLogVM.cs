@@ -81,7 +81,7 @@ public sealed class ActivityLogVM : ToolPaneVM
     /// Initial banner text matches the empty, intact state that OnRefresh also sets when no project
     /// is open.
     /// </summary>
-    private string chainHeadline = AuditNarrator.ChainHeadline(entryCount: 0, intact: true);
+    private string chainHeadline = AuditNarrator.ChainHeadline(entryCount: 0, chainOk: true);
 
     /// <summary>The longer explanation shown beneath <see cref="ChainHeadline"/>.</summary>
     public string ChainStatusText
@@ -94,7 +94,7 @@ public sealed class ActivityLogVM : ToolPaneVM
             OnPropertyChanged();
         }
     }
-    private string chainStatusText = AuditNarrator.DescribeChain(entryCount: 0, intact: true);
+    private string chainStatusText = AuditNarrator.DescribeChain(entryCount: 0, chainOk: true, brokenAtSeq: null);
 
     #region Filter Properties
 
@@ -205,7 +205,7 @@ public sealed class ActivityLogVM : ToolPaneVM
             Entries.Clear();
             // With no project open, the banner is reset to the neutral state so an empty list is
             // not read as tampering.
-            SetChainStatus(intact: true, AuditNarrator.ChainHeadline(0, true), AuditNarrator.DescribeChain(0, true));
+            SetChainStatus(ok: true, AuditNarrator.ChainHeadline(0, true), AuditNarrator.DescribeChain(0, true, null));
             return;
         }
 

@@ -752,7 +752,7 @@ namespace PelteRa.ViewModels.ToolPanes.Assessment
             var selected = ProjectFiles.Where(static f => f.IsSelected).ToList();
             if (selected.Count > 0)
             {
-                OnEvent(ProgressEvent.Info(AssessmentPhase.Preparing, $"Processing {selected.Count} attached file(s)…", null));
+                OnEvent(ProgressEvent.Info(AssessmentPhase.Parse, $"Processing {selected.Count} attached file(s)…", null));
                 long inlined = 0;
                 long attachedTotal = 0;
                 foreach (AttachableFileVM file in selected)
@@ -770,7 +770,7 @@ namespace PelteRa.ViewModels.ToolPanes.Assessment
                         try
                         {
                             Core.AssessmentArtifactJson.Decoded decoded = Core.AssessmentArtifactJson.Decode(file.FullPath);
-                            OnEvent(ProgressEvent.Success(AssessmentPhase.Preparing,
+                            OnEvent(ProgressEvent.Success(AssessmentPhase.Parse,
                                 $"{file.RelativePath} → {decoded.Kind} decoded to JSON ({decoded.Count} {decoded.Unit}(s))", detail: decoded.Json));
                             section.Append($"The JSON below is the decoded, human-readable equivalent of the {decoded.Kind} artefact ")
                                 .Append($"'{file.RelativePath}'. It was produced deterministically from the binary file. Treat it as the ")
@@ -780,7 +780,7 @@ namespace PelteRa.ViewModels.ToolPanes.Assessment
                         }
                         catch (Exception ex)
                         {
-                            OnEvent(ProgressEvent.Error(AssessmentPhase.Preparing, $"{file.RelativePath}: could not decode artefact — {ex.Message}", null));
+                            OnEvent(ProgressEvent.Error(AssessmentPhase.Parse, $"{file.RelativePath}: could not decode artefact — {ex.Message}", null));
                         }
                     }
                     else if (Parsers.DesignParser.TryParseFile(file.FullPath, out Parsers.ParsedDesign? parsed, out _) && parsed is not null)
@@ -788,7 +788,7 @@ namespace PelteRa.ViewModels.ToolPanes.Assessment
                         // A hardware design (.SchDoc/.kicad_sch/.net): run the project's
                         // parser on it so the AI gets the normalised BOM — not just its
                         // reference designators.
-                        OnEvent(ProgressEvent.Success(AssessmentPhase.Preparing,
+                        OnEvent(ProgressEvent.Success(AssessmentPhase.Parse,
                             $"{file.RelativePath} → {parsed.Components.Count} comp, {parsed.Nets.Count} nets ({parsed.SourceFormat})", detail: parsed.ToBomSummary()));
                         section.Append("The bill of materials below was extracted by a deterministic parser from the ")
                             .Append($"source file '{file.RelativePath}'. Treat it as the content of that source file and ")
@@ -820,7 +820,7 @@ namespace PelteRa.ViewModels.ToolPanes.Assessment
                                 catch { pdfText = string.Empty; }
                                 if (pdfText.Length > 0)
                                 {
-                                    OnEvent(ProgressEvent.Success(AssessmentPhase.Preparing, $"{file.RelativePath} → PDF text extracted ({file.SizeText})", detail: pdfText));
+                                    OnEvent(ProgressEvent.Success(AssessmentPhase.Parse, $"{file.RelativePath} → PDF text extracted ({file.SizeText})", detail: pdfText));
                                     section.Append($"The text below was extracted from the PDF '{file.RelativePath}'. Treat it as the content of ")
                                         .Append("that file and cite the file name as the source:\n\n")
                                         .Append(pdfText);
@@ -828,7 +828,7 @@ namespace PelteRa.ViewModels.ToolPanes.Assessment
                                 }
                                 else
                                 {
-                                    OnEvent(ProgressEvent.Warn(AssessmentPhase.Preparing, $"{file.RelativePath} → no extractable text and the selected model can't read PDFs natively; skipped.", null));
+                                    OnEvent(ProgressEvent.Warn(AssessmentPhase.Parse, $"{file.RelativePath} → no extractable text and the selected model can't read PDFs natively; skipped.", null));
                                 }
                             }
                             else
@@ -848,7 +848,7 @@ namespace PelteRa.ViewModels.ToolPanes.Assessment
                                     || attachedTotal + len > TotalAttachCap
                                     || len > PerFileAttachCap)
                                 {
-                                    OnEvent(ProgressEvent.Warn(AssessmentPhase.Preparing, $"{file.RelativePath} → too large / cap reached; reference only ({file.SizeText})", null));
+                                    OnEvent(ProgressEvent.Warn(AssessmentPhase.Parse, $"{file.RelativePath} → too large / cap reached; reference only ({file.SizeText})", null));
                                 }
                                 else
                                 {
@@ -859,14 +859,14 @@ namespace PelteRa.ViewModels.ToolPanes.Assessment
                                         // The total only grows after a successful read, so a file
                                         // that failed to read uses none of the combined budget.
                                         attachedTotal += len;
-                                        OnEvent(ProgressEvent.Success(AssessmentPhase.Preparing, $"{file.RelativePath} → attached as-is ({file.SizeText})", detail: null));
+                                        OnEvent(ProgressEvent.Success(AssessmentPhase.Parse, $"{file.RelativePath} → attached as-is ({file.SizeText})", detail: null));
                                         // The file itself is in the message (attached as-is) for
                                         // the model to read; only tell it what it must do.
                                         section.Append($"(The file '{file.RelativePath}' is attached to this message as-is for you to read directly — ")
                                             .Append("extract any bill of materials, ratings and context you need from it, and cite it as the source.)");
                                         fileContext.Add(section.ToString());
                                     }
-                                    catch (Exception ex) { OnEvent(ProgressEvent.Error(AssessmentPhase.Preparing, $"{file.RelativePath}: {ex.Message}", null)); }
+                                    catch (Exception ex) { OnEvent(ProgressEvent.Error(AssessmentPhase.Parse, $"{file.RelativePath}: {ex.Message}", null)); }
                                 }
                             }
                         }
@@ -875,7 +875,7 @@ namespace PelteRa.ViewModels.ToolPanes.Assessment
                             // A native Office document (.xlsx workbook, .docx/.doc
                             // document): decode deterministically and hand the AI the
                             // text, cited as the original source.
-                            OnEvent(ProgressEvent.Success(AssessmentPhase.Preparing, $"{file.RelativePath} → {decodedKind} decoded ({file.SizeText})", detail: decodedText));
+                            OnEvent(ProgressEvent.Success(AssessmentPhase.Parse, $"{file.RelativePath} → {decodedKind} decoded ({file.SizeText})", detail: decodedText));
                             section.Append($"The content below was extracted deterministically from '{file.RelativePath}' ({decodedKind}). ")
                                 .Append("Treat it as the content of that file and cite the file name as the source:\n\n")
                                 .Append(decodedText);
@@ -883,11 +883,11 @@ namespace PelteRa.ViewModels.ToolPanes.Assessment
                         }
                         else if (!file.IsTextLike)
                         {
-                            OnEvent(ProgressEvent.Info(AssessmentPhase.Preparing, $"{file.RelativePath} → binary, reference only", null));
+                            OnEvent(ProgressEvent.Info(AssessmentPhase.Parse, $"{file.RelativePath} → binary, reference only", null));
                         }
                         else if (inlined >= TotalInlineCap)
                         {
-                            OnEvent(ProgressEvent.Warn(AssessmentPhase.Preparing, $"{file.RelativePath} → omitted (total size cap)", null));
+                            OnEvent(ProgressEvent.Warn(AssessmentPhase.Parse, $"{file.RelativePath} → omitted (total size cap)", null));
                         }
                         else
                         {
@@ -899,11 +899,11 @@ namespace PelteRa.ViewModels.ToolPanes.Assessment
                                 // past TotalInlineCap by up to one PerFileInlineCap; for example
                                 // 550,000 plus 200,000 ends at 750,000.
                                 inlined += code.Length;
-                                OnEvent(ProgressEvent.Info(AssessmentPhase.Preparing, $"{file.RelativePath} → inlined as text ({file.SizeText})", code));
+                                OnEvent(ProgressEvent.Info(AssessmentPhase.Parse, $"{file.RelativePath} → inlined as text ({file.SizeText})", code));
                                 section.Append("```\n").Append(code).Append("\n```");
                                 fileContext.Add(section.ToString());
                             }
-                            catch (Exception ex) { OnEvent(ProgressEvent.Error(AssessmentPhase.Preparing, $"{file.RelativePath}: {ex.Message}", null)); }
+                            catch (Exception ex) { OnEvent(ProgressEvent.Error(AssessmentPhase.Parse, $"{file.RelativePath}: {ex.Message}", null)); }
                         }
                     }
                 }
@@ -982,7 +982,7 @@ namespace PelteRa.ViewModels.ToolPanes.Assessment
                 Status = headline;
             }
 
-            if (e.Phase == AssessmentPhase.LlmCall)
+            if (e.Phase == AssessmentPhase.Llm)
             {
                 // The call is counted even when the event carries no usage.
                 m_llmCalls++;
@@ -1018,22 +1018,22 @@ namespace PelteRa.ViewModels.ToolPanes.Assessment
             {
                 // Attachment-preparation errors name the file; any other error
                 // points to the activity log.
-                return e.Phase == AssessmentPhase.Preparing ? e.Message : "Hit a problem — see the activity log.";
+                return e.Phase == AssessmentPhase.Parse ? e.Message : "Hit a problem — see the activity log.";
             }
 
             return e.Phase switch
             {
                 // These carry a friendly, already-formatted Message.
-                AssessmentPhase.Preparing => e.Message,
-                AssessmentPhase.Completing => e.Message,
+                AssessmentPhase.Parse => e.Message,
+                AssessmentPhase.Update => e.Message,
 
-                AssessmentPhase.Planning => "Planning the assessment…",
-                AssessmentPhase.Retrieving => "Preparing the analysis…",
-                AssessmentPhase.LlmCall => "Working through the analysis…",
-                AssessmentPhase.Computing => "Computing…",
-                AssessmentPhase.Finalising => "Finalising the report…",
+                AssessmentPhase.Routing => "Planning the assessment…",
+                AssessmentPhase.Prompt => "Preparing the analysis…",
+                AssessmentPhase.Llm => "Working through the analysis…",
+                AssessmentPhase.Tool => "Computing…",
+                AssessmentPhase.Finalize => "Finalising the report…",
 
-                AssessmentPhase.Complete => "Assessment complete.",
+                AssessmentPhase.Done => "Assessment complete.",
 
                 _ => null,
             };
@@ -1278,7 +1278,7 @@ namespace PelteRa.ViewModels.ToolPanes.Assessment
             catch (Exception ex)
             {
                 Svcs.LlmStatus.ReportException(ex);
-                OnEvent(ProgressEvent.Error(AssessmentPhase.Complete, "Iteration error: " + ex.Message, null));
+                OnEvent(ProgressEvent.Error(AssessmentPhase.Done, "Iteration error: " + ex.Message, null));
                 return "Error: " + ex.Message;
             }
             finally
@@ -1309,7 +1309,7 @@ namespace PelteRa.ViewModels.ToolPanes.Assessment
             string? baseUrl = string.IsNullOrWhiteSpace(settings.BaseUrl) ? null : settings.BaseUrl.Trim();
             // Settings are read again here, so a provider or model changed after the run applies
             // to follow-ups; no API key check is made on this path.
-            var provider = Providers.ProviderFactory.Create(kind, apiKey, model, baseUrl, thinkingBudget: settings.ThinkingBudgetTokens, webSearchEnabled: ResolveWebSearch(settings, kind));
+            var provider = Providers.ProviderFactory.Create(kind, apiKey, model, baseUrl, thinkingBudgetTokens: settings.ThinkingBudgetTokens, webSearch: ResolveWebSearch(settings, kind));
             // Match the run's registry: the catalog, the report writer and the
             // document tools.
             Tools.ToolRegistry tools = Tools.ToolCatalog.Default();

@@ -280,9 +280,9 @@ namespace PelteRa.ViewModels.ToolPanes.Baselines
             try
             {
                 var wizardVM = new CreateBaselineWizardVM(
-                    projectRepoPath:       repoPath,
+                    repoRoot:              repoPath,
                     projectName:           ((IProjectItem)project).Name,
-                    projectRoot:           project.ContainerFullPath,
+                    projectDirectory:      project.ContainerFullPath,
                     preselectedFolder:     preselectedFolder);
 
                 // A null result means the wizard was cancelled. Only a completed wizard reloads
@@ -386,13 +386,13 @@ namespace PelteRa.ViewModels.ToolPanes.Baselines
             // A missing manifest is judged with no prior approvals and no known sole contributor.
             // Key ids resolve to user ids only through this project's trust store.
             RuleVerdict judgement = ProcessRules.JudgeSignature(
-                policy, required, approvalPhrase: null,
-                approvals: manifest?.Approvals ?? Array.Empty<ApprovalRecord>(),
-                signer: new SignerIdentity(user.UserId, user.DisplayName, user.KeyId),
-                soleContributor: manifest == null ? null : Versioning(repoPath).SoleContributor(repoPath, manifest),
-                userIdOfKey: (keyId, _) => keyId == null ? null : trust.Find(keyId)?.UserId,
-                waiverIssued: gate.WaiverId != null,
-                waivedReason: "You are the only contributor to what this baseline changed since the previous one — a different person must sign its seal. The policy excludes the author; a waiver can lift that for this one baseline.");
+                policy, required, path: null,
+                existing: manifest?.Approvals ?? Array.Empty<ApprovalRecord>(),
+                candidate: new SignerIdentity(user.UserId, user.DisplayName, user.KeyId),
+                lastTouchedBy: manifest == null ? null : Versioning(repoPath).SoleContributor(repoPath, manifest),
+                resolveUserId: (keyId, _) => keyId == null ? null : trust.Find(keyId)?.UserId,
+                underWaiver: gate.WaiverId != null,
+                authorRefusal: "You are the only contributor to what this baseline changed since the previous one — a different person must sign its seal. The policy excludes the author; a waiver can lift that for this one baseline.");
 
             // A refusal is informational: the user gets the rule's reason rather than an error.
             if (!judgement.Ok)
@@ -423,10 +423,10 @@ namespace PelteRa.ViewModels.ToolPanes.Baselines
 
                 Versioning(repoPath).SignBaseline(repoPath, SelectedBaseline.Id,
                     role:      "Approver",
-                    signer:    signerName,
-                    meaning:   "Approved",
+                    signerName: signerName,
+                    intent:    "Approved",
                     waiverId:  gate.WaiverId,
-                    thresholdMet:  gate.WaiverId != null ? 1 : judgement.Required,
+                    requiredSigners: gate.WaiverId != null ? 1 : judgement.Required,
                     delegationId:  gate.DelegationId);
 
                 // The waiver is consumed against this baseline's id, so the audit shows which seal

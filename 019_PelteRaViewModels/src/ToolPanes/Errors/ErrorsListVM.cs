@@ -94,7 +94,7 @@ namespace PelteRa.ViewModels.ToolPanes.Errors
             if (errorInfo == null)
                 return false;
 
-            return (((errorInfo.Severity == EIssueSeverity.Information) && ShowInfos) ||
+            return (((errorInfo.Severity == EIssueSeverity.Info) && ShowInfos) ||
                    ((errorInfo.Severity == EIssueSeverity.Warning) && ShowWarnings) ||
                    ((errorInfo.Severity == EIssueSeverity.Error) && ShowErrors));
         }
@@ -162,7 +162,7 @@ namespace PelteRa.ViewModels.ToolPanes.Errors
 
         public int WarningsCount { get => Errors.Count(e => e.Severity == EIssueSeverity.Warning); }
 
-        public int InfosCount { get => Errors.Count(e => e.Severity == EIssueSeverity.Information); }
+        public int InfosCount { get => Errors.Count(e => e.Severity == EIssueSeverity.Info); }
 
         #endregion
 

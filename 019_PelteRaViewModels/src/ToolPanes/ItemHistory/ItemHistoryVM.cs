@@ -233,7 +233,7 @@ namespace PelteRa.ViewModels.ToolPanes.ItemHistory
                     case StrDocChangeKind.Added:
                         summaryWord = "added";
                         break;
-                    case StrDocChangeKind.Deleted:
+                    case StrDocChangeKind.Removed:
                         summaryWord = "removed";
                         break;
                     default:

@@ -318,18 +318,18 @@ public sealed class PendingChangesVM : ToolPaneVM
 
 		try
 		{
-			// Only the checked files are committed. Version name, assessment and intelligent
-			// sorting are left unset, and line endings are not normalized.
+			// Only the checked files are committed. Motivation, changes, impact and reference are
+			// left unset, no baseline is tagged and nothing is pushed.
 			var request = new VersionRequest(
 				EVersionChangeType.Other,
-				description: description,
-				versionName: null,
-				assessed: null,
-				intelligentSortLevel: null,
-				structuredDocsPaths: null,
-				structuredDocsPathsToCommit: selected,
-				intelligentEnabled: false,
-				normalizeEol: false);
+				Summary: description,
+				Motivation: null,
+				Changes: null,
+				Impact: null,
+				Reference: null,
+				SelectedFiles: selected,
+				CreateBaseline: false,
+				PushAfterCommit: false);
 
 			var commit = m_versioningService.CreateProjectVersion(repoPath, request);
 

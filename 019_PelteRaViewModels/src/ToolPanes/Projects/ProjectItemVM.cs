@@ -1151,7 +1151,7 @@ namespace PelteRa.ViewModels.ToolPanes.Projects
             // The flag is set on the view model before persisting, so the filter refresh already
             // sees it excluded.
             IsExcluded = true;
-            ProjectExclusions.SetExcluded(ProjectRoot, ExclusionKey, isExcluded: true);
+            ProjectExclusions.SetExcluded(ProjectRoot, ExclusionKey, excluded: true);
             Container?.RefreshItemsView();
         }
 
@@ -2106,7 +2106,7 @@ namespace PelteRa.ViewModels.ToolPanes.Projects
                 // Limit 1 fetches only the most recent commit touching the file. That commit is
                 // compared against the working copy, so if the file is unchanged since then the
                 // two sides are equal.
-                IReadOnlyList<FileVersionInfo> versions = historyService.GetFileHistory(repoPath, FullPath, limit: 1);
+                IReadOnlyList<FileVersionInfo> versions = historyService.GetFileHistory(repoPath, FullPath, maxCount: 1);
                 if (versions.Count == 0)
                 {
                     MessageBox.Show("No previously committed version of this document was found.",
@@ -2135,7 +2135,7 @@ namespace PelteRa.ViewModels.ToolPanes.Projects
                 else
                 {
                     IFileDiffDialogService diffService = ServiceProvider.GetGlobalService<IFileDiffDialogService>();
-                    diffService.ShowFileDiff(versionLabel, previousText, "Working copy", currentText, documentName);
+                    diffService.ShowFileDiff(versionLabel, previousText, "Working copy", currentText, documentName, isStrDoc);
                 }
             }
             catch (Exception ex)

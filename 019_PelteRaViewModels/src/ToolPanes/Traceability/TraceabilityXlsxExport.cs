@@ -59,7 +59,7 @@ namespace PelteRa.ViewModels.ToolPanes.Traceability
          Double percent = total == 0 ? 100.0 : 100.0 * covered / total;
          // Coverage and Gaps share one style, green only when nothing is missing; a single gap
          // turns both cells to warning.
-         StyledXlsxWriter.ECellStyle gapStyle = gaps == 0 ? StyledXlsxWriter.ECellStyle.Success : StyledXlsxWriter.ECellStyle.Warning;
+         StyledXlsxWriter.ECellStyle gapStyle = gaps == 0 ? StyledXlsxWriter.ECellStyle.Good : StyledXlsxWriter.ECellStyle.Warning;
          return new StyledXlsxWriter.Cell[]
             {
             name,
@@ -93,7 +93,7 @@ namespace PelteRa.ViewModels.ToolPanes.Traceability
                      row.Text,
                      row.LinkedIds[i],
                      TraceabilityAnalyzer.GetItemText(row.LinkedItems[i], 120),
-                     new StyledXlsxWriter.Cell("Covered", StyledXlsxWriter.ECellStyle.Success)
+                     new StyledXlsxWriter.Cell("Covered", StyledXlsxWriter.ECellStyle.Good)
                      });
                }
             else
@@ -135,10 +135,10 @@ namespace PelteRa.ViewModels.ToolPanes.Traceability
             foreach (TraceabilityRow row in pair.BackwardRows.Where(r => !r.Covered))
                rows.Add(new[]
                   {
-                  new StyledXlsxWriter.Cell(TraceabilityPair.DocPath(pair.TargetDocument), StyledXlsxWriter.ECellStyle.Error),
-                  new StyledXlsxWriter.Cell(row.Id, StyledXlsxWriter.ECellStyle.Error),
-                  new StyledXlsxWriter.Cell(row.Text, StyledXlsxWriter.ECellStyle.Error),
-                  new StyledXlsxWriter.Cell("nothing in " + TraceabilityPair.DocName(pair.SourceDocument) + " traces to it (" + pair.RelationType + ")", StyledXlsxWriter.ECellStyle.Error)
+                  new StyledXlsxWriter.Cell(TraceabilityPair.DocPath(pair.TargetDocument), StyledXlsxWriter.ECellStyle.Bad),
+                  new StyledXlsxWriter.Cell(row.Id, StyledXlsxWriter.ECellStyle.Bad),
+                  new StyledXlsxWriter.Cell(row.Text, StyledXlsxWriter.ECellStyle.Bad),
+                  new StyledXlsxWriter.Cell("nothing in " + TraceabilityPair.DocName(pair.SourceDocument) + " traces to it (" + pair.RelationType + ")", StyledXlsxWriter.ECellStyle.Bad)
                   });
             }
 

@@ -97,7 +97,7 @@ public abstract class ElementTypeConfigVM : NestedEditionContext, IEditionContex
 
         AvailableAttributeTypes =
         [
-            new AttributeTypeAdder("Plain Text", () => CreateAttribute(EAttributeDataType.Text)),
+            new AttributeTypeAdder("Plain Text", () => CreateAttribute(EAttributeDataType.PlainText)),
             new AttributeTypeAdder("Rich Text", () => CreateAttribute(EAttributeDataType.RichText)),
             new AttributeTypeAdder("Integer", () => CreateAttribute(EAttributeDataType.Integer)),
             new AttributeTypeAdder("Real", () => CreateAttribute(EAttributeDataType.Real)),

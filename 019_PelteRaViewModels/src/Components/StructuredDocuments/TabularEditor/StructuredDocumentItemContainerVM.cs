@@ -128,7 +128,7 @@ public class StructuredDocumentItemContainerVM : NestedEditionContext, IEditionC
         StructuredDocumentItemVM duplicate = StructuredDocumentItemVM.Duplicate(item);
         // Existing identifiers are kept and only missing ones are assigned, checked against the
         // whole document.
-        StructuredDocumentAutoId.AssignAutoIds(duplicate.ModelDocumentItem, m_modelContainer.Document, preservePreExisting: true, siblings: null);
+        StructuredDocumentAutoId.AssignAutoIds(duplicate.ModelDocumentItem, m_modelContainer.Document, overwrite: false, pendingItems: null);
         InsertItem(duplicate, index + 1, "Duplicate document item");
     }
 
@@ -179,7 +179,7 @@ public class StructuredDocumentItemContainerVM : NestedEditionContext, IEditionC
             var duplicate = source.Duplicate();
             // Earlier duplicates in this paste are passed as siblings; without this, two pasted
             // items could receive the same automatic identifier.
-            StructuredDocumentAutoId.AssignAutoIds(duplicate, document, preservePreExisting: true, siblings: assignedModels);
+            StructuredDocumentAutoId.AssignAutoIds(duplicate, document, overwrite: false, pendingItems: assignedModels);
 
             assignedModels.Add(duplicate);
 

@@ -447,7 +447,7 @@ public sealed class StructuredDocumentItemVM :
         // Link groups are sorted by direction, so outgoing and incoming groups keep a fixed order
         // whatever order they were added in.
         LinksView.SortDescriptions.Add(
-            new SortDescription(nameof(LinkGroupVM.Direction), ListSortDirection.Ascending));
+            new SortDescription(nameof(LinksGroupVM.Direction), ListSortDirection.Ascending));
 
         // Attach to handle changes in the model
         m_modelDocumentItem.AttributeValues.CollectionChanged +=

@@ -749,7 +749,7 @@ public sealed partial class StructuredDocumentTabularEditorVM : NestedEditionCon
             if (definition is not null)
                 return definition.Type;
         }
-        return EAttributeDataType.Text;
+        return EAttributeDataType.PlainText;
     }
 
     //-----------------------------------------------------------------------------

@@ -26,12 +26,35 @@ namespace PelteRa.ViewModels.Common.Configuration.Attributes.Datatypes
 			// double.MinValue in the model means no minimum bound, so it surfaces as null rather
 			// than as a number.
 			get => ModelConfig.MinValue != double.MinValue ? ModelConfig.MinValue : null;
+			set
+			{
+				if (MinValue == value)
+				{
+					return;
+				}
+
+				// Clearing the field stores double.MinValue, so the lower bound becomes unlimited.
+				ModelConfig.MinValue = value ?? double.MinValue;
+				OnPropertyChanged(nameof(MinValue));
+				RefreshConstraintWarning();
+			}
 		}
 
 		public double? MaxValue
 		{
 			// double.MaxValue in the model means no maximum bound and surfaces as null.
 			get => ModelConfig.MaxValue != double.MaxValue ? ModelConfig.MaxValue : null;
+			set
+			{
+				if (MaxValue == value)
+				{
+					return;
+				}
+
+				ModelConfig.MaxValue = value ?? double.MaxValue;
+				OnPropertyChanged(nameof(MaxValue));
+				RefreshConstraintWarning();
+			}
 		}
 
 		object IUndoRedoManagedObject.this[string propertyName]

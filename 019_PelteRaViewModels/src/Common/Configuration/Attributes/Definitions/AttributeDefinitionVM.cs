@@ -27,7 +27,7 @@ namespace PelteRa.ViewModels.Common.Configuration.Attributes.Definitions
     /// Typically, an Attribute Definition ViewModel wraps a corresponding Attribute Definition Model,
     /// that is the <see cref="Model"/> property.
     /// </remarks>
-    public abstract class AttributeDefinitionVM : NestedEditionContextWithValidation, IStateSetter<TextBoxState>
+    public abstract class AttributeDefinitionVM : NestedEditionContextWithValidation, IEditionContextContainer, IStateSetter<TextBoxState>
     {
         #region Public data
 

@@ -35,7 +35,22 @@ public sealed partial class MultiSelectionAttributeValueVM :
 
     public IReadOnlyList<SelectionChoiceOptionVM> ChoiceOptions => m_options;
 
-    public IReadOnlyList<ISelectionChoice> SelectedChoices => m_selectedChoices;
+    public IReadOnlyList<ISelectionChoice> SelectedChoices
+    {
+        get => m_selectedChoices;
+        set
+        {
+            if (SameSet(value, m_selectedChoices)) return;
+
+            // The field is set before the model, so the model's change notification is seen as an
+            // echo of this edit. The model receives a new value built by the definition.
+            m_selectedChoices = value;
+            Model.Value = Model.Definition.CreateValue(value);
+            RefreshOptions();
+            OnPropertyChanged(nameof(SelectedChoices));
+            OnPropertyChanged(nameof(DisplayText));
+        }
+    }
 
     public string DisplayText =>
         string.Join(", ", m_selectedChoices.Select(c => c.Name));
@@ -118,6 +133,12 @@ public sealed partial class MultiSelectionAttributeValueVM :
             .ToList();
         SelectedChoices = resulting;
     }
+
+    /// <summary>
+    /// True when both lists hold the same choices, whatever their order.
+    /// </summary>
+    private static bool SameSet(IReadOnlyList<ISelectionChoice> first, IReadOnlyList<ISelectionChoice> second) =>
+        new HashSet<ISelectionChoice>(first).SetEquals(second);
 
     private void RefreshOptions()
     {

@@ -50,7 +50,7 @@ public abstract class SelectionAttributeValueVMBase : AttributeValueVM
 
 	private void OnDefinitionPropertyChangedEvent(object? sender, PropertyChangedEventArgs e)
 	{
-		if (e.PropertyName == nameof(IMultiSelectionDefinition.AllowEmpty))
+		if (e.PropertyName == nameof(PelteRa.Models.Common.Attributes.Definitions.ISelectionAttributeDefinition.AllowEmpty))
 		{
 			OnPropertyChanged(nameof(AllowsEmpty));
 			// Raised after the AllowsEmpty notification, so subclasses read the new value.

@@ -104,9 +104,9 @@ namespace PelteRa.ViewModels.Components.StructuredDocuments.TabularEditor.Relati
 
         private protected void AddChild(ILinksGroupChild child)
         {
-            // A child added under a group that is already at Minor or above is blocked from
+            // A child added under a group that is already at Warning or above is blocked from
             // publishing its errors. This mirrors OnErrorsUpdated.
-            child.IsErrorsPublicationBlocked = HighestIssueSeverity >= EIssueSeverity.Minor;
+            child.IsErrorsPublicationBlocked = HighestIssueSeverity >= EIssueSeverity.Warning;
             m_children.Add(child);
             child.PropertyChanged += OnChildPropertyChangedEvent;
             OnPropertyChanged(nameof(HighestIssueSeverity));
@@ -140,9 +140,9 @@ namespace PelteRa.ViewModels.Components.StructuredDocuments.TabularEditor.Relati
         /// <inheritdoc/>
         private protected override void OnErrorsUpdated()
         {
-            // When this group's own or aggregated severity reaches Minor, children stop publishing
+            // When this group's own or aggregated severity reaches Warning, children stop publishing
             // their errors separately, so the issue is reported only once.
-            var blockPropagation = HighestIssueSeverity >= EIssueSeverity.Minor;
+            var blockPropagation = HighestIssueSeverity >= EIssueSeverity.Warning;
             foreach (var c in m_children)
                 c.IsErrorsPublicationBlocked = blockPropagation;
 

@@ -1,4 +1,3 @@
-using PelteRa.Models.Common.Configuration.Views;
 using PelteRa.Models.Components.StructuredDocuments.Views;
 using PelteRa.ViewModels.Common.Configuration.Views;
 
