@@ -27,11 +27,11 @@ public class ProjectItemIconConverter : IMultiValueConverter
         var state = values.Length > 1 ? values[1] : null;
         var filePath = values.Length > 2 ? values[2] as string : null;
 
-        // Files (item type File) get an icon for their extension from the
+        // Plain files (item type Unknown) get an icon for their extension from the
         // host OS. Otherwise the icon resource for the item type and state
         // is used.
         if(itemType is ProjectItemVM.EType projectItemType &&
-           projectItemType == ProjectItemVM.EType.File &&
+           projectItemType == ProjectItemVM.EType.Unknown &&
            !string.IsNullOrEmpty(filePath))
         {
             // If the shell gives no icon, the type/state resource key is used instead.

@@ -83,6 +83,34 @@ namespace PelteRa.Dialogs
 		/// </summary>
 		public IReadOnlyList<string> Warnings { get; private set; }
 
+		/// <summary>
+		/// The selectable target types, in the order the attribute type picker lists them.
+		/// </summary>
+		private static readonly EAttributeDataType[] SelectableTypes =
+		{
+			EAttributeDataType.PlainText, EAttributeDataType.RichText, EAttributeDataType.Integer,
+			EAttributeDataType.Real, EAttributeDataType.Boolean, EAttributeDataType.DateTime,
+			EAttributeDataType.Selection, EAttributeDataType.Computed
+		};
+
+		/// <summary>
+		/// Initializes a new instance of the <see cref="AttributeTypeChangeDialog"/> class.
+		/// </summary>
+		internal AttributeTypeChangeDialog(Window owner, string attributeName, EAttributeDataType currentType,
+			Func<EAttributeDataType, AttributeConversionPlan> planner) : base(owner)
+		{
+			m_planner = planner;
+			AttributeName = attributeName;
+			CurrentTypeName = TypeName(currentType);
+			TargetChoices = SelectableTypes.Where(type => type != currentType)
+				.Select(type => new TargetChoice(TypeName(type), type)).ToList();
+			// Nothing is selected yet: the verdict panel starts collapsed and empty.
+			OnSelectedTargetChanged();
+
+			InitializeComponent();
+			DataContext = this;
+		}
+
 		/// <inheritdoc />
 		protected override void OnClosing(CancelEventArgs e)
 		{
@@ -99,12 +127,12 @@ namespace PelteRa.Dialogs
 					MessageBox.Show(this, "Select the new type for the attribute.", Title,
 						MessageBoxButton.OK, MessageBoxImage.Information);
 				}
-				else if (SelectedPlan.Verdict is EAttributeConversionVerdict.Failure
-					     or EAttributeConversionVerdict.WouldDiscardAllValues)
+				else if (SelectedPlan.Verdict is EAttributeConversionVerdict.Partial
+					     or EAttributeConversionVerdict.Blocked)
 				{
-					// Failure states how many values will be reset, while discarding everything
+					// Partial states how many values will be reset, while discarding everything
 					// has no partial count to give, so the two verdicts get different wording.
-					string message = SelectedPlan.Verdict == EAttributeConversionVerdict.Failure
+					string message = SelectedPlan.Verdict == EAttributeConversionVerdict.Partial
 						? $"{SelectedPlan.FailedValues} of {SelectedPlan.TotalValues} values cannot be converted and " +
 						  "will be RESET to the default value.\n\nConvert anyway?"
 						: "ALL stored values of this attribute will be discarded.\n\nConvert anyway?";
@@ -146,25 +174,25 @@ namespace PelteRa.Dialogs
 
 			switch (SelectedPlan.Verdict)
 			{
-				case EAttributeConversionVerdict.Success:
-					// An attribute with zero stored values still reports Success; the separate
+				case EAttributeConversionVerdict.Clean:
+					// An attribute with zero stored values still reports Clean; the separate
 					// wording avoids showing "All 0 values".
 					VerdictText = SelectedPlan.TotalValues == 0
 						? "The attribute holds no data — the type changes without any conversion."
 						: $"All {SelectedPlan.TotalValues} values convert cleanly.";
 					VerdictBrush = Brushes.Green;
 					break;
-				case EAttributeConversionVerdict.Loss:
+				case EAttributeConversionVerdict.Lossy:
 					VerdictText = $"All {SelectedPlan.TotalValues} values convert, but information is lost:";
 					VerdictBrush = Brushes.DarkOrange;
 					break;
-				case EAttributeConversionVerdict.Failure:
+				case EAttributeConversionVerdict.Partial:
 					VerdictText = $"{SelectedPlan.FailedValues} of {SelectedPlan.TotalValues} values cannot be converted:";
 					VerdictBrush = Brushes.Firebrick;
 					break;
-				// Shares the red colour with Failure because both verdicts lead to the second
+				// Shares the red colour with Partial because both verdicts lead to the second
 				// confirmation when closing.
-				case EAttributeConversionVerdict.WouldDiscardAllValues:
+				case EAttributeConversionVerdict.Blocked:
 					VerdictText = "All stored values will be DISCARDED:";
 					VerdictBrush = Brushes.Firebrick;
 					break;

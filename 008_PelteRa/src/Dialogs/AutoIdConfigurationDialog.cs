@@ -31,7 +31,7 @@ namespace PelteRa.Dialogs
 		public IReadOnlyList<ScopeChoice> ScopeChoices { get; } = new[]
 		{
 			new ScopeChoice("Document (all items)", EAutoIdScope.Document),
-			new ScopeChoice("Item type", EAutoIdScope.Type)
+			new ScopeChoice("Item type", EAutoIdScope.ItemType)
 		};
 
 		/// <summary>

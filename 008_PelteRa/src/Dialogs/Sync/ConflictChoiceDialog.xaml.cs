@@ -12,9 +12,9 @@ namespace PelteRa.Dialogs.Sync
   public partial class ConflictChoiceDialog : Window
   {
     /// <summary>
-    /// Defer is the default so closing the window without a button reports Defer.
+    /// DecideLater is the default so closing the window without a button reports DecideLater.
     /// </summary>
-    internal EConflictChoice Choice { get; private set; } = EConflictChoice.Defer;
+    internal EConflictChoice Choice { get; private set; } = EConflictChoice.DecideLater;
 
     public string HeaderText { get; }
     public string MergeButtonText { get; }
@@ -45,7 +45,7 @@ namespace PelteRa.Dialogs.Sync
 
     private void OnMerge(object sender, RoutedEventArgs e)
     {
-      Choice = EConflictChoice.MergeInTool;
+      Choice = EConflictChoice.MergeExternally;
       Close();
     }
 
@@ -63,7 +63,7 @@ namespace PelteRa.Dialogs.Sync
 
     private void OnLater(object sender, RoutedEventArgs e)
     {
-      Choice = EConflictChoice.Defer;
+      Choice = EConflictChoice.DecideLater;
       Close();
     }
 

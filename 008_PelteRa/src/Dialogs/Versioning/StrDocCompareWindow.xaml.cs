@@ -108,7 +108,7 @@ namespace PelteRa.Dialogs.Versioning
         {
           // The same row object is looked up in both lists, so a row appearing on both sides is
           // joined card to card.
-          AddSpline(0, y, width, CenterY(rightCard), BrushFor(row.Kind), row.Kind == RowKind.Modified ? 2.5 : 1.4);
+          AddSpline(0, y, width, CenterY(rightCard), BrushFor(row.Kind), row.Kind == RowKind.Changed ? 2.5 : 1.4);
         }
         else
         {
@@ -179,7 +179,7 @@ namespace PelteRa.Dialogs.Versioning
 
     private static Brush BrushFor(RowKind kind) => kind switch
     {
-      RowKind.Modified => ChangedBrush,
+      RowKind.Changed => ChangedBrush,
       RowKind.Added => AddedBrush,
       RowKind.Removed => RemovedBrush,
       _ => UnchangedBrush
