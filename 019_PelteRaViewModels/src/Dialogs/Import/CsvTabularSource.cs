@@ -107,8 +107,8 @@ public static class CsvTabularSource
       try
       {
          // Names the runtime does not recognise throw ArgumentException and fall back to the
-         // default.
-         return Encoding.GetEncoding(name);
+         // default. Windows-1252 is a code page the runtime holds only through its provider.
+         return CodePagesEncodingProvider.Instance.GetEncoding(name) ?? Encoding.GetEncoding(name);
       }
       catch (ArgumentException)
       {
