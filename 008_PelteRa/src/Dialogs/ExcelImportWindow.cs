@@ -34,7 +34,7 @@ namespace PelteRa.Dialogs
             BuildColumns();
 
             // The grid columns are built in code, so they must be rebuilt whenever the view model
-            // replaces Columns; PreviewRows is reassigned because the list does not bind to it in
+            // replaces Columns; PreviewRows is reassigned because the list binds to it only once in
             // XAML.
             m_viewModel.PropertyChanged += (_, e) =>
             {

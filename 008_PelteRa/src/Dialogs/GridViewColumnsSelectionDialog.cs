@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Windows;
+using System.Windows.Controls;
 using I18N.DotNet;
 using PelteRa.Services.GridViewColumns;
 using Utilities.DotNet.Collections.Observables;
@@ -40,6 +42,35 @@ namespace PelteRa.Dialogs
         IEnumerable<IGridViewColumnInfo> IGridViewColumnsSelectionDialog.SelectedColumns => SelectedColumns;
 
         bool? IGridViewColumnsSelectionDialog.ShowDialog() => base.ShowDialog();
+
+        /// <summary>
+        /// A column's box shows ticked when the column is among the selected ones.
+        /// </summary>
+        private void OnColumnCheckBoxLoaded(object sender, RoutedEventArgs e)
+        {
+            var checkBox = (CheckBox)sender;
+            checkBox.IsChecked = m_selectedColumns.Contains((IGridViewColumnInfo)checkBox.DataContext);
+        }
+
+        /// <summary>
+        /// Ticking a column appends it to the selected ones; unticking removes it.
+        /// </summary>
+        private void OnColumnCheckBoxClick(object sender, RoutedEventArgs e)
+        {
+            var checkBox = (CheckBox)sender;
+            var column = (IGridViewColumnInfo)checkBox.DataContext;
+            if (checkBox.IsChecked == true)
+            {
+                if (!m_selectedColumns.Contains(column))
+                {
+                    m_selectedColumns.Add(column);
+                }
+            }
+            else
+            {
+                m_selectedColumns.Remove(column);
+            }
+        }
 
         private sealed class GridViewColumnsSelectionDialogCreator : AutoRegisteredGlobalService<IGridViewColumnsSelectionDialogCreator>, IGridViewColumnsSelectionDialogCreator
         {
