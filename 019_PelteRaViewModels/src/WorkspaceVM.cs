@@ -8,6 +8,8 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Threading;
+using PelteRa.Assessment.Core.Governance;
+using PelteRa.Assessment.Core.Versioning;
 using PelteRa.Interop.Jira;
 using PelteRa.Interop.ReqIF;
 using PelteRa.Models.Common.Documents;
@@ -21,6 +23,7 @@ using PelteRa.Models.UserSettings.Implementation;
 using PelteRa.Models.UserSettings.ProjectUserSettings.ProjectExplorer.Implementation;
 using PelteRa.Services.FeatureManagement;
 using PelteRa.Services.Git;
+using PelteRa.Services.Governance;
 using PelteRa.Services.Identity;
 using PelteRa.Services.Jira;
 using PelteRa.ViewModels.Components.StructuredDocuments;
@@ -72,6 +75,8 @@ namespace PelteRa.ViewModels
         private readonly IGitService m_git = new GitService();
         private readonly DocumentLocationIndex m_documentLocations = new();
         private readonly AssessmentOutputVM m_assessmentOutput;
+        private readonly ProjectTrustService m_trust = new();
+        private readonly ProjectWaiverService m_waivers = new();
 
         private readonly IDelegateCommand m_exportAsPdfCommand;
         private readonly IDelegateCommand m_openConfigurationCommand;
@@ -81,6 +86,10 @@ namespace PelteRa.ViewModels
         private readonly IDelegateCommand m_refreshJiraCommand;
         private readonly IDelegateCommand m_syncCommand;
         private readonly IDelegateCommand m_closeProjectCommand;
+        private readonly IDelegateCommand m_sendForReviewCommand;
+        private readonly IDelegateCommand m_approveDocumentCommand;
+        private readonly IDelegateCommand m_withdrawApprovalCommand;
+        private readonly IDelegateCommand m_reopenDocumentCommand;
 
         public WorkspaceVM()
         {
@@ -94,6 +103,10 @@ namespace PelteRa.ViewModels
             m_refreshJiraCommand = new DelegateCommandAsync(OnRefreshJiraAsync, CanUseJira);
             m_syncCommand = new DelegateCommand(OnSync, () => CurrentProject != null);
             m_closeProjectCommand = new DelegateCommand(() => TryCloseProject(), () => CurrentProject != null);
+            m_sendForReviewCommand = new DelegateCommand(OnSendForReview, () => SelectedDocument is StructuredDocumentVM);
+            m_approveDocumentCommand = new DelegateCommand(OnApproveDocument, () => SelectedDocument is StructuredDocumentVM);
+            m_withdrawApprovalCommand = new DelegateCommand(OnWithdrawApproval, () => SelectedDocument is StructuredDocumentVM);
+            m_reopenDocumentCommand = new DelegateCommand(OnReopenDocument, () => SelectedDocument is StructuredDocumentVM);
             OpenLicenseManagementCommand = new DelegateCommand(() => FeatureManager.ShowLicenseManagement());
             OpenProjectCommand = new DelegateCommand(OnOpenProject);
             NewProjectCommand = new DelegateCommand(OnNewProject);
@@ -167,6 +180,10 @@ namespace PelteRa.ViewModels
                 OnPropertyChanged(nameof(SelectedDocument));
                 m_exportAsPdfCommand.RaiseCanExecuteChanged();
                 m_openConfigurationCommand.RaiseCanExecuteChanged();
+                m_sendForReviewCommand.RaiseCanExecuteChanged();
+                m_approveDocumentCommand.RaiseCanExecuteChanged();
+                m_withdrawApprovalCommand.RaiseCanExecuteChanged();
+                m_reopenDocumentCommand.RaiseCanExecuteChanged();
             }
         }
 
@@ -235,6 +252,14 @@ namespace PelteRa.ViewModels
         public ICommand NewProjectCommand { get; }
 
         public ICommand CloseProjectCommand => m_closeProjectCommand;
+
+        public ICommand SendForReviewCommand => m_sendForReviewCommand;
+
+        public ICommand ApproveDocumentCommand => m_approveDocumentCommand;
+
+        public ICommand WithdrawApprovalCommand => m_withdrawApprovalCommand;
+
+        public ICommand ReopenDocumentCommand => m_reopenDocumentCommand;
 
         public ICommand SaveAllCommand { get; }
 
@@ -392,6 +417,10 @@ namespace PelteRa.ViewModels
                 _ => throw new NotSupportedException($"No editor is available for '{document.File.Name}'.")
             };
             DocumentPanes.Add(pane);
+            if (pane is StructuredDocumentVM structuredPane)
+            {
+                RefreshSignaturePage(structuredPane);
+            }
             return pane;
         }
 
@@ -1015,6 +1044,154 @@ namespace PelteRa.ViewModels
                 MessageBox.Show("The Jira statuses could not be refreshed:\n" + exception.Message, "Refresh Jira statuses", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
+
+        private void OnSendForReview()
+        {
+            RunLifecycleStep("review.request", "Send for review",
+                (repoRoot, path, fullPath, user, gate) => Lifecycle(repoRoot, user).SendForReview(repoRoot, path, fullPath, user.DisplayName));
+        }
+
+        private void OnApproveDocument()
+        {
+            RunLifecycleStep("review.approve", "Approve document", ApproveDocument);
+        }
+
+        /// <summary>
+        /// Withdrawing asks no permit: the lifecycle lets only the first signer withdraw.
+        /// </summary>
+        private void OnWithdrawApproval()
+        {
+            RunLifecycleStep(null, "Withdraw approval",
+                (repoRoot, path, fullPath, user, gate) => Lifecycle(repoRoot, user).Withdraw(repoRoot, path, fullPath, user.DisplayName, user.KeyId));
+        }
+
+        private void OnReopenDocument()
+        {
+            RunLifecycleStep("review.reopen", "Reopen document",
+                (repoRoot, path, fullPath, user, gate) => Lifecycle(repoRoot, user).Reopen(repoRoot, path, fullPath, user.DisplayName));
+        }
+
+        /// <summary>
+        /// Runs one review step on the selected structured document as saved, under the governance
+        /// permit for <paramref name="capability"/> (none when null), then shows its signature page
+        /// again. A step returning null was declined.
+        /// </summary>
+        private void RunLifecycleStep(string? capability, string caption,
+            Func<string, string, string, ICurrentUser, PolicyDecision?, EffectiveLifecycle?> step)
+        {
+            if (SelectedDocument is not StructuredDocumentVM pane) return;
+
+            string? repoRoot = CurrentProject == null ? null : m_git.DiscoverRepositoryRoot(CurrentProject.ContainerFullPath);
+            if (repoRoot == null)
+            {
+                MessageBox.Show("This project is not keeping records yet, so its documents cannot be reviewed or signed.", caption, MessageBoxButton.OK, MessageBoxImage.Information);
+                return;
+            }
+            if (pane.HasUnsavedChanges)
+            {
+                MessageBox.Show($"Save '{pane.DocumentName}' first: the review covers the document as it is saved.", caption, MessageBoxButton.OK, MessageBoxImage.Information);
+                return;
+            }
+
+            // The same permit (and guided waiver) as the baseline commands, for this document's path.
+            PolicyDecision? gate = null;
+            if (capability != null && (gate = VersionsTool.Baselines.Gate(capability, caption, pane.DocumentRelativePath)) == null) return;
+
+            try
+            {
+                if (step(repoRoot, pane.DocumentRelativePath, pane.Document.File.FullPath, CurrentUser.Load(), gate) == null) return;
+
+                RefreshSignaturePage(pane);
+                SetStatusInfo($"{caption}: '{pane.DocumentName}' is {pane.SignaturePage?.State ?? "Draft"}.");
+            }
+            catch (SigningCancelledException)
+            {
+                // Cancelling the sign-in is a decision, not a failure.
+            }
+            catch (Exception exception)
+            {
+                MessageBox.Show($"{caption} failed:\n" + exception.Message, caption, MessageBoxButton.OK, MessageBoxImage.Error);
+                // A refused step may still have recorded that the document changed since it was reviewed.
+                RefreshSignaturePage(pane);
+            }
+        }
+
+        /// <summary>
+        /// Approving is signed as a baseline's seal is: policy judgement, user confirmation, key
+        /// enrolment, then signing; the waiver is consumed only after a successful sign. Null when
+        /// the policy refuses or the user cancels.
+        /// </summary>
+        private EffectiveLifecycle? ApproveDocument(string repoRoot, string path, string fullPath, ICurrentUser user, PolicyDecision? gate)
+        {
+            // The project's four-eyes setting, read fresh, decides how many distinct people must sign.
+            ProjectPolicy? policy = new ProjectPolicyService().Load(repoRoot).Policy;
+            PolicyRequirement required = policy?.RequirementOf("review.approve") ?? new PolicyRequirement(0, 1, false);
+            DocumentLifecycleRecord? record = Lifecycle(repoRoot, user).Load(repoRoot, path);
+            TrustStore trust = m_trust.Load(repoRoot);
+            // The last save receipt names the author only while it still covers the bytes on disk.
+            SaveReceipt? receipt = record?.LastKnownHash != null
+                && string.Equals(record.LastKnownHash, DocumentLifecycleService.TryComputeContentHash(fullPath), StringComparison.OrdinalIgnoreCase) ? record.Receipt : null;
+
+            RuleVerdict judgement = ProcessRules.JudgeSignature(
+                policy, required, path,
+                existing: record?.Approvals ?? Array.Empty<ApprovalRecord>(),
+                candidate: new SignerIdentity(user.UserId, user.DisplayName, user.KeyId),
+                lastTouchedBy: receipt == null ? null : new SignerIdentity(receipt.Actor, receipt.Actor, receipt.KeyId),
+                resolveUserId: (keyId, _) => keyId == null ? null : trust.Find(keyId)?.UserId,
+                underWaiver: gate?.WaiverId != null);
+            if (!judgement.Ok)
+            {
+                MessageBox.Show(judgement.Reason, "Approve document", MessageBoxButton.OK, MessageBoxImage.Information);
+                return null;
+            }
+
+            string note = judgement.Reason.Length == 0 ? string.Empty : "\n\n" + judgement.Reason;
+            if (MessageBox.Show($"Approve and sign '{Path.GetFileName(path)}' as {user.DisplayName} — {SigningTiers.Label(user.Tier)}?{note}\n\n" +
+                    "This records a tamper-evident sign-off over the document's content hash.",
+                    "Approve document", MessageBoxButton.OKCancel, MessageBoxImage.Question) != MessageBoxResult.OK)
+            {
+                return null;
+            }
+
+            // Before the first signature, or every verification of this project would judge the new key unsigned.
+            m_trust.EnsureEnrolled(repoRoot, user);
+            EffectiveLifecycle result = Lifecycle(repoRoot, user).Approve(repoRoot, path, fullPath, user.DisplayName, "Approver", "Approved",
+                gate?.WaiverId, gate?.WaiverId != null ? 1 : judgement.Required, gate?.DelegationId);
+            if (gate?.WaiverId != null)
+            {
+                m_waivers.Consume(repoRoot, user, gate.WaiverId, path);
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// Shows the document's signature page from its lifecycle as it stands on disk; none when
+        /// the project keeps no records or the document was never reviewed.
+        /// </summary>
+        private void RefreshSignaturePage(StructuredDocumentVM pane)
+        {
+            try
+            {
+                string? repoRoot = CurrentProject == null ? null : m_git.DiscoverRepositoryRoot(CurrentProject.ContainerFullPath);
+                if (repoRoot == null) return;
+
+                ICurrentUser user = CurrentUser.Load();
+                DocumentLifecycleService lifecycle = Lifecycle(repoRoot, user);
+                EffectiveLifecycle effective = lifecycle.Resolve(repoRoot, pane.DocumentRelativePath, pane.Document.File.FullPath, user.DisplayName);
+                pane.SignaturePage = SignaturePageVM.TryCreate(effective, pane.DocumentName, lifecycle.VerifyApprovals(repoRoot, pane.DocumentRelativePath));
+            }
+            catch (Exception exception)
+            {
+                // Opening the document does not fail because its records could not be read.
+                pane.SignaturePage = null;
+                SetStatusInfo($"The signatures of '{pane.DocumentName}' could not be read: {exception.Message}");
+            }
+        }
+
+        /// <summary>
+        /// Signs (and verifies) as the user in this project, judged against its trust store.
+        /// </summary>
+        private DocumentLifecycleService Lifecycle(string repoRoot, ICurrentUser user) => new(m_trust.SigningFor(repoRoot, user));
 
         /// <summary>
         /// Ends one suspension of the automatic refresh; disposing twice ends it once.

@@ -141,11 +141,12 @@ namespace PelteRa.ViewModels.ToolPanes.Baselines
 
         /// <summary>
         /// The governance permit for a local process: allowed, allowed under a
-        /// waiver (returned), or stopped (null).
+        /// waiver (returned), or stopped (null). The workspace asks it for a document's
+        /// <paramref name="path"/> too.
         /// </summary>
-        PolicyDecision Gate(string capability, string caption)
+        internal PolicyDecision Gate(string capability, string caption, string path = null)
         {
-            PolicyDecision decision = Services.Governance.GovernanceGate.Check(capability);
+            PolicyDecision decision = Services.Governance.GovernanceGate.Check(capability, path);
 
             if (decision.Allowed)
                 return decision;
@@ -160,7 +161,7 @@ namespace PelteRa.ViewModels.ToolPanes.Baselines
                                 MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
             {
                 ServiceProvider.GetGlobalService<Services.Governance.IWaiverDialogService>()
-                               .RequestWaiver(repo, capability, null, decision.Reason);
+                               .RequestWaiver(repo, capability, path, decision.Reason);
             }
             else
             {
