@@ -30,6 +30,7 @@ using PelteRa.ViewModels.Components.StructuredDocuments;
 using PelteRa.ViewModels.Dialogs.Jira;
 using PelteRa.ViewModels.Export;
 using PelteRa.ViewModels.Services.Documents;
+using PelteRa.ViewModels.Services.Governance;
 using PelteRa.ViewModels.Services.Intelligence;
 using PelteRa.ViewModels.Services.Jira;
 using PelteRa.ViewModels.Services.JumpLists;
@@ -477,7 +478,20 @@ namespace PelteRa.ViewModels
         public void NotifyDocumentSaved(DocumentPaneVM pane)
         {
             m_autoCheckpoint.NotifyDocumentSaved(pane.Document.File.FullPath, pane.DocumentName);
+
+            // A project keeping records stamps the save, so the verifier sees it was made through PelteRa.
+            string? repoRoot = RecordsRepositoryRoot;
+            if (repoRoot != null && GovernanceGate.IsEnabled)
+            {
+                new DocumentLifecycleService().RecordSave(repoRoot, pane.DocumentRelativePath, pane.Document.File.FullPath,
+                    CurrentUser.Load().DisplayName, pane.Document.UniqueId);
+            }
         }
+
+        /// <summary>
+        /// The repository keeping the open project's records, or null when it keeps none.
+        /// </summary>
+        public string? RecordsRepositoryRoot => CurrentProject == null ? null : m_git.DiscoverRepositoryRoot(CurrentProject.ContainerFullPath);
 
         /// <summary>
         /// Reloads an open document from its file and shows it in a new pane, dropping what the old

@@ -47,6 +47,9 @@ namespace PelteRa.Views
 		public MainWindow()
 		{
 			ViewModel = new WorkspaceVM();
+			// The governance seam asks the host where the records are kept and whether governance is on.
+			GovernanceGate.RepoRootProvider = () => ViewModel.RecordsRepositoryRoot;
+			GovernanceGate.EnabledProvider = () => ViewModel.FeatureManager.IsGovernanceEnabled;
 			// Set before the XAML loads, so its bindings resolve against the workspace at once.
 			DataContext = ViewModel;
 			InitializeComponent();
