@@ -1,4 +1,5 @@
 using System.Text.Json.Nodes;
+using LlmProviderApi;
 using PelteRa.Assessment.Orchestration.Providers;
 using PelteRa.Assessment.Orchestration.Tools;
 

@@ -1,5 +1,6 @@
 using System.IO.Compression;
 using System.Text;
+using IntelligenceFeeds;
 using PelteRa.Intelligence.Core.Model;
 using PelteRa.Intelligence.Core.Storage;
 using PelteRa.Intelligence.Sources.Adapters;

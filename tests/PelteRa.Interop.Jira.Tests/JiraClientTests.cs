@@ -1,5 +1,6 @@
 using System.Net;
 using System.Text.Json.Nodes;
+using JiraServer;
 using PelteRa.Models.Common.RichText;
 
 namespace PelteRa.Interop.Jira.Tests;

@@ -1,3 +1,4 @@
+using ForgeApis;
 using PelteRa.Services.Git;
 using PelteRa.Services.Governance;
 
@@ -110,6 +111,14 @@ public sealed class TeamServerTests
     public async Task BranchProtection_ReadsEachServicesAnswer(string remote)
     {
         using var api = new ForgeApiStandIn();
+        var main = new ForgeBranch("main")
+        {
+            RequiredChecks = { "PelteRa governance" },
+            RequiredPipelines = { "/azure-pipelines-peltera-verify.yml" },
+            Files = { [".gitlab-ci.yml"] = "include:\n  - local: '/.gitlab/peltera-verify.yml'\n" },
+        };
+        api.Add(new ForgeRepository("acme/brakes", main) { PipelineMustSucceed = true });
+        api.Add(new ForgeRepository("acme/safety/brakes", main));
         var reader = new CompositeBranchProtection(new GitHubBranchProtection(api.BaseAddress),
                                                    new GitLabBranchProtection(api.BaseAddress + "/api/v4"),
                                                    new AzureDevOpsBranchProtection(api.BaseAddress));
