@@ -30,5 +30,13 @@ namespace Vallarix.LMS.LicenseManagement.Views
                 e.Handled = true;
             }
         }
+
+        /// <summary>
+        /// A PasswordBox cannot be bound, so each change hands its secure copy to the view model.
+        /// </summary>
+        private void OnPasswordChanged(object sender, RoutedEventArgs e)
+        {
+            ViewModel.Password = ((System.Windows.Controls.PasswordBox)sender).SecurePassword;
+        }
     }
 }

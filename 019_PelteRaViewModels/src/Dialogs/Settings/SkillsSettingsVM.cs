@@ -98,7 +98,7 @@ namespace PelteRa.ViewModels.Dialogs.Settings
 
         /// <summary>
         /// Entries with blank or whitespace-only names are dropped, and the rest keep their list
-        /// order.
+        /// order; shipped skills no longer in the list are recorded as deleted.
         /// </summary>
         public void Save()
         {
@@ -107,7 +107,8 @@ namespace PelteRa.ViewModels.Dialogs.Settings
                 Skills = Skills
                     .Where(s => !string.IsNullOrWhiteSpace(s.Name))
                     .Select(s => s.ToModel())
-                    .ToList()
+                    .ToList(),
+                Deleted = ChatSkillSettings.Defaults().Select(d => d.Id).Where(id => !Skills.Any(s => s.Id == id)).ToList()
             }.Save();
         }
 

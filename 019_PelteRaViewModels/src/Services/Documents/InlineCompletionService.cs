@@ -153,14 +153,17 @@ public sealed class InlineCompletionService : IInlineCompletionService
 		if (nl >= 0)
 			s = s[..nl];
 		// Captured before Trim, because NeedsLeadingSpace keys off whether the model itself began
-		// with whitespace.
+		// with whitespace (or, once a restated tail is dropped, whether the remainder does).
 		bool leadingSpace = s.Length > 0 && char.IsWhiteSpace(s[0]);
 		s = s.Trim();
 
 		s = Unquote(s);
 		// Runs after Unquote, so a quoted restatement of the prefix is also stripped; if the whole
 		// suggestion is overlap the result is empty and null is returned.
-		s = DropPrefixOverlap(s, prefix);
+		string rest = DropPrefixOverlap(s, prefix);
+		if (rest.Length < s.Length)
+			leadingSpace = rest.Length > 0 && char.IsWhiteSpace(rest[0]);
+		s = rest;
 		if (s.Length == 0)
 			return null;
 
@@ -186,8 +189,8 @@ public sealed class InlineCompletionService : IInlineCompletionService
 	/// <summary>
 	/// The provider's text lost its separating space: the prefix doesn't end in whitespace, the
 	/// suggestion doesn't begin with whitespace, and the next word looks like a new word rather than
-	/// a punctuation mark. Keyed off the model's own leading space, which always precedes the word
-	/// it actually wrote.
+	/// a punctuation mark. Keyed off the leading space of what remains after a dropped overlap, or
+	/// else of the model's own text.
 	/// </summary>
 	private static bool NeedsLeadingSpace(string prefix, string suggestion, bool modelLeadingSpace)
 	{
@@ -245,11 +248,13 @@ public sealed class InlineCompletionService : IInlineCompletionService
 		// Only the last 60 characters are compared, keeping the longest-overlap search bounded on
 		// long fields.
 		string tail = prefix.Length > 60 ? prefix[^60..] : prefix;
-		// Longest overlap first, case-insensitive: prefix "The system" and suggestion "System
-		// shall" returns " shall".
+		// Longest overlap first, case-insensitive, starting at a word start in the prefix: prefix
+		// "The system" and suggestion "System shall" returns " shall".
 		for (int n = Math.Min(tail.Length, suggestion.Length); n > 0; n--)
 		{
-			if (tail.EndsWith(suggestion[..n], StringComparison.OrdinalIgnoreCase))
+			int start = prefix.Length - n;
+			if ((start == 0 || !char.IsLetterOrDigit(prefix[start - 1]))
+				&& tail.EndsWith(suggestion[..n], StringComparison.OrdinalIgnoreCase))
 				return suggestion[n..];
 		}
 		return suggestion;

@@ -1,0 +1,27 @@
+using PelteRa.Services.AI;
+using PelteRa.ViewModels.Dialogs.Settings;
+using PelteRa.ViewModels.Services.Documents;
+
+namespace PelteRa.ViewModels.Tests;
+
+public sealed class AiAssistTests
+{
+    // D4: a restated tail counts only from a word start of the typed text, and the space is decided on what remains.
+    [Fact]
+    public void CompletionDropsOnlyRestatedWords()
+    {
+        Assert.Equal(" limit the motor current to 5 A.", InlineCompletionService.PostProcess(" limit the motor current to 5 A.", "The pump shall"));
+        Assert.Equal(" limit the motor current to 5 A.", InlineCompletionService.PostProcess("shall limit the motor current to 5 A.", "The pump shall"));
+    }
+
+    // P1: a shipped skill the user removes stays removed when the settings are read again.
+    [Fact]
+    public void RemovedShippedSkillStaysRemoved()
+    {
+        var settings = new SkillsSettingsVM();
+        settings.SelectedSkill = settings.Skills.Single(s => s.Id == "jira");
+        settings.RemoveCommand.Execute(null);
+        settings.Save();
+        Assert.DoesNotContain(ChatSkillSettings.Load().Skills, s => s.Id == "jira");
+    }
+}
