@@ -137,6 +137,28 @@ public static class Program
     /// refused.</summary>
     public static int Hook(string repository, TextReader stdin, TextWriter output, Options o)
     {
+        // During pre-receive git keeps the pushed objects in a quarantine directory (GIT_OBJECT_DIRECTORY), the repository's own in
+        // GIT_ALTERNATE_OBJECT_DIRECTORIES; libgit2 reads neither, so the hook runs on a scratch repository borrowing both stores.
+        var pushed = Environment.GetEnvironmentVariable("GIT_OBJECT_DIRECTORY");
+        if (pushed == null)
+            return HookOn(repository, stdin, output, o);
+        var view = LibGitRepository.Init(Path.Combine(Path.GetTempPath(), "peltera-verify", Guid.NewGuid().ToString("N")), isBare: true);
+        try
+        {
+            File.WriteAllLines(Path.Combine(view, "objects", "info", "alternates"),
+                [pushed, .. (Environment.GetEnvironmentVariable("GIT_ALTERNATE_OBJECT_DIRECTORIES") ?? "").Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries)]);
+            return HookOn(view, stdin, output, o);
+        }
+        finally
+        {
+            try { Directory.Delete(view, recursive: true); }
+            catch (IOException) { /* left behind in the temp directory */ }
+            catch (UnauthorizedAccessException) { }
+        }
+    }
+
+    private static int HookOn(string repository, TextReader stdin, TextWriter output, Options o)
+    {
         var errors = new List<string>();
         var reports = new List<string>();
 

@@ -1,5 +1,7 @@
+using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using PelteRa.Assessment.Core.Versioning;
 using PelteRa.Services.Identity;
 
@@ -36,6 +38,9 @@ public static class SshKeygenCompat
         }
         // git passes -n git; the default keeps the namespace check working when it is omitted.
         var ns = named.TryGetValue("-n", out var n) ? n : "git";
+        // git passes the signature's time as -Overify-time=; like ssh-keygen, each key's validity window is judged at it, else at now.
+        var at = positional.Where(a => a.StartsWith("-Overify-time=", StringComparison.Ordinal))
+            .Select(a => (DateTimeOffset?)ParseTime(a["-Overify-time=".Length..])).FirstOrDefault() ?? DateTimeOffset.Now;
 
         switch (verb)
         {
@@ -44,9 +49,9 @@ public static class SshKeygenCompat
             case "find-principals":
                 // A missing -f, -s or -I throws KeyNotFoundException, which Program.Run reports as
                 // exit code 2.
-                return FindPrincipals(named["-f"], named["-s"], ns, output);
+                return FindPrincipals(named["-f"], named["-s"], ns, at, output);
             case "verify":
-                return Verify(named["-f"], named["-I"], named["-s"], ns, stdin, output);
+                return Verify(named["-f"], named["-I"], named["-s"], ns, at, stdin, output);
             case "check-novalidate":
                 // Only the format and namespace are checked; no key or principal is validated,
                 // matching ssh-keygen's check-novalidate.
@@ -72,14 +77,14 @@ public static class SshKeygenCompat
         return 0;
     }
 
-    private static int FindPrincipals(string allowedSigners, string sigFile, string ns, TextWriter output)
+    private static int FindPrincipals(string allowedSigners, string sigFile, string ns, DateTimeOffset at, TextWriter output)
     {
         if (SshSignature.TryParse(File.ReadAllText(sigFile)) is not { } signature)
             return Fail(output, "Could not parse the signature");
         // Signers are matched by the exact base64 of the public key embedded in the signature.
         var wanted = Convert.ToBase64String(signature.PublicKeyBlob);
         var principals = ReadAllowedSigners(allowedSigners)
-            .Where(e => e.KeyBase64 == wanted && e.AllowsNamespace(ns))
+            .Where(e => e.KeyBase64 == wanted && e.AllowsNamespace(ns) && e.ValidAt(at))
             .Select(e => e.Principal)
             .Distinct()
             .ToList();
@@ -90,7 +95,7 @@ public static class SshKeygenCompat
         return 0;
     }
 
-    private static int Verify(string allowedSigners, string principal, string sigFile, string ns, TextReader stdin, TextWriter output)
+    private static int Verify(string allowedSigners, string principal, string sigFile, string ns, DateTimeOffset at, TextReader stdin, TextWriter output)
     {
         var sigBlock = File.ReadAllText(sigFile);
         if (SshSignature.TryParse(sigBlock) == null)
@@ -100,7 +105,7 @@ public static class SshKeygenCompat
         // A principal may have several keys listed; the first one that verifies wins, so a rotated
         // key still verifies older commits.
         foreach (var entry in ReadAllowedSigners(allowedSigners)
-            .Where(e => e.Principal == principal && e.AllowsNamespace(ns)))
+            .Where(e => e.Principal == principal && e.AllowsNamespace(ns) && e.ValidAt(at)))
         {
             // Every entry's key is imported as ECDSA, so entries of other key types are expected
             // to fail verification here.
@@ -189,6 +194,11 @@ public static class SshKeygenCompat
         return Encoding.UTF8.GetBytes(reader.ReadToEnd());
     }
 
+    /// <summary>ssh-keygen's time form, <c>YYYYMMDD[HHMM[SS]]</c>: UTC with a trailing Z, local time without.</summary>
+    private static DateTimeOffset ParseTime(string s) =>
+        DateTimeOffset.ParseExact(s.TrimEnd('Z', 'z'), ["yyyyMMdd", "yyyyMMddHHmm", "yyyyMMddHHmmss"], CultureInfo.InvariantCulture,
+            s.EndsWith('Z') || s.EndsWith('z') ? DateTimeStyles.AssumeUniversal : DateTimeStyles.AssumeLocal);
+
     private static int Ok(TextWriter output, string message) { output.WriteLine(message); return 0; }
     private static int Fail(TextWriter output, string message) { output.WriteLine(message); return 1; }
 
@@ -205,5 +215,12 @@ public static class SshKeygenCompat
             var list = (end < 0 ? Options[start..] : Options[start..end]).Split(',');
             return list.Select(s => s.Trim()).Any(s => s == ns || s == "*");
         }
+
+        /// <summary>Whether <paramref name="at"/> lies within the entry's valid-after/valid-before window, both ends included.</summary>
+        public bool ValidAt(DateTimeOffset at) =>
+            !(Bound("valid-after") is { } after && at < after) && !(Bound("valid-before") is { } before && at > before);
+
+        private DateTimeOffset? Bound(string option) =>
+            Regex.Match(Options, "(?:^|,)" + option + "=\"?([0-9]+[Zz]?)", RegexOptions.IgnoreCase) is { Success: true } m ? ParseTime(m.Groups[1].Value) : null;
     }
 }

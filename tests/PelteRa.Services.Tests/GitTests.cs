@@ -152,6 +152,27 @@ public sealed class GitTests
         Assert.Equal(StrDocChangeKind.Changed, delta.Kind);
     }
 
+    /// <summary>H4, J5: in the layout "Set repository here" makes (repository root = project folder), row history and
+    /// "changes since approved" find the document by the project-relative path the editor passes.</summary>
+    [Fact]
+    public void ItemHistory_InAProjectRepository_FindsTheDocumentByItsProjectRelativePath()
+    {
+        using var copy = new WorkingCopy();
+        var id = Guid.NewGuid();
+        string Doc(string title) => $"<Root><Item id=\"{id}\"><Attribute name=\"Title\"><Value>{title}</Value></Attribute></Item></Root>";
+        File.WriteAllText(copy.PathOf("Brake.ssproject"), "<Project />");
+        copy.Commit("Hazards.strdoc", Doc("Brake fails"), "Add hazard");
+        var record = new DocumentLifecycleRecord("Brake/Hazards.strdoc", EDocumentState.Approved,
+            DocumentLifecycleService.TryComputeContentHash(copy.PathOf("Hazards.strdoc"))!, "Olivia", DateTimeOffset.UtcNow, []);
+        Directory.CreateDirectory(Path.GetDirectoryName(DocumentLifecycleService.SidecarPath(copy.Root, record.Path))!);
+        File.WriteAllText(DocumentLifecycleService.SidecarPath(copy.Root, record.Path), DocumentLifecycle.ToJson(record));
+        File.WriteAllText(copy.PathOf("Hazards.strdoc"), Doc("Brake fails silently"));
+
+        var history = new ItemHistoryService();
+        Assert.Equal(StrDocChangeKind.Added, Assert.Single(history.GetItemHistory(copy.Root, record.Path, id)).Kind);
+        Assert.Equal(StrDocChangeKind.Changed, history.GetChangesSinceApproved(copy.Root, record.Path, id).Kind);
+    }
+
     /// <summary>H5: two versions of a file, fetched from history, compared line by line.</summary>
     [Fact]
     public void FileDiff_ComparesTwoVersionsFromHistory()

@@ -43,4 +43,23 @@ public class KeygenTests
         Assert.Equal((1, "No principal matched."), (principal.Exit, principal.Output.Trim()));
         Assert.Equal((1, $"Could not verify signature for {project.Owner.Email}."), (exit, output.Trim()));
     }
+
+    /// <summary>A revoked key's allowed_signers window: its signature verifies at a time before the revocation, not at one after it.</summary>
+    [Fact]
+    public void RevokedKey_VerifiesOnlyWithinItsValidityWindow()
+    {
+        using var project = new GovernedProject();
+        var trust = new ProjectTrustService();
+        trust.Revoke(project.Root, project.Owner.KeyId, "laptop lost", project.Owner);
+        trust.WriteAllowedSigners(project.Root);
+        var buffer = Path.Combine(project.Root, "commit.buf");
+        File.WriteAllText(buffer, "Sign me\n");
+        SshKeygenCompat.KeyOverride = project.Owner.OpenPrivateKey;
+        try { GovernedProject.Run(["-Y", "sign", "-n", "git", "-f", "/tmp/key.pub", buffer]); }
+        finally { SshKeygenCompat.KeyOverride = null; }
+
+        int VerifyAt(DateTimeOffset when) => GovernedProject.Run(["-Y", "verify", "-n", "git", "-f", ProjectTrustService.AllowedSignersPath(project.Root),
+            "-I", project.Owner.Email, "-s", buffer + ".sig", $"-Overify-time={when.UtcDateTime:yyyyMMddHHmmss}Z"], "Sign me\n").Exit;
+        Assert.Equal((0, 1), (VerifyAt(DateTimeOffset.UtcNow.AddMinutes(-2)), VerifyAt(DateTimeOffset.UtcNow.AddDays(1))));
+    }
 }

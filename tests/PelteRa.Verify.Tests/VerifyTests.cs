@@ -1,6 +1,8 @@
+using System.Diagnostics;
 using System.Text.Json;
 using LibGit2Sharp;
 using PelteRa.Assessment.Core.Versioning;
+using PelteRa.Services.Git;
 using PelteRa.Services.Governance;
 
 namespace PelteRa.Verify.Tests;
@@ -75,6 +77,21 @@ public class VerifyTests
         var result = GovernedProject.Run(["--hook", "--git", project.Root], $"{shas[from]} {shas[to]} refs/heads/master\n");
         Assert.True(result.Exit == exit, result.Output);
         Assert.Contains(expected, result.Output);
+    }
+
+    /// <summary>I2: git pushes the project to a team server made by "Create server"; its hook runs and verifies the pushed commits.</summary>
+    [Fact]
+    public void Hook_OnTeamServer_AcceptsAGitPush()
+    {
+        using var project = new GovernedProject();
+        var server = new GitRemoteService().CreateBareRepository(Path.Combine(project.Root, ".git", "team.git"));
+        var git = new ProcessStartInfo("git", ["push", server, "master"]) { WorkingDirectory = project.Root, RedirectStandardError = true };
+        git.Environment["PELTERA_VERIFY"] = Path.Combine(AppContext.BaseDirectory, "peltera-verify");
+        using var push = Process.Start(git)!;
+        var output = push.StandardError.ReadToEnd();
+        push.WaitForExit();
+        Assert.True(push.ExitCode == 0, output);
+        Assert.Contains("peltera-verify: accepted", output);
     }
 
     /// <summary>Under a policy requiring signed commits, HEAD must be signed by a key the project enrolled and had not revoked.</summary>

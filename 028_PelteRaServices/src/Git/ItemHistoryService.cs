@@ -2,6 +2,7 @@ using System.Xml;
 
 using PelteRa.Assessment.Core.StructuredDocuments;
 using PelteRa.Assessment.Core.Versioning;
+using PelteRa.Services.Governance;
 
 namespace PelteRa.Services.Git;
 
@@ -80,6 +81,7 @@ public sealed class ItemHistoryService : IItemHistoryService
         int maxCount = 50)
     {
         var entries = new List<ItemHistoryEntry>();
+        documentPath = GitPath(repoRoot, documentPath);
         // maxCount caps how many touching commits are returned. Only the latest COMMIT_LOG_SCAN
         // commits are examined, so the document's older revisions never appear.
         IReadOnlyList<FileVersionInfo> versions = SafeGetFileHistory(repoRoot, documentPath, maxCount);
@@ -159,6 +161,8 @@ public sealed class ItemHistoryService : IItemHistoryService
             // Never approved: there is no "since" baseline to compare against.
             return new ItemApprovedDelta(false, null, null, Array.Empty<StrDocAttributeChange>());
         }
+        // The record is keyed by the project-relative path; the history below is read at the repository path.
+        documentPath = GitPath(repoRoot, documentPath);
 
         // The approved revision is whichever history version's content hashes to
         // what the lifecycle store recorded at release time.
@@ -458,6 +462,25 @@ public sealed class ItemHistoryService : IItemHistoryService
         }
 
         return changes;
+    }
+
+    /// <summary>
+    /// The repository path of a document named by its project-relative path ("Brake/Hazards.strdoc"): the path that
+    /// <see cref="CommitReceipts.ProjectRelativePath"/> maps back to it through the projects of HEAD's tree. A path no
+    /// project claims, or a folder that is not a repository, is kept as given.
+    /// </summary>
+    private static string GitPath(string repoRoot, string documentPath)
+    {
+        if (!LibGit2Sharp.Repository.IsValid(repoRoot))
+        {
+            return documentPath;
+        }
+        using var repo = new LibGit2Sharp.Repository(repoRoot);
+        var projects = repo.Head.Tip is { } tip ? CommitReceipts.ProjectsIn(tip.Tree) : [];
+        string relative = documentPath.Replace('\\', '/');
+        return projects.Where(p => relative.StartsWith(p.Name + "/", StringComparison.OrdinalIgnoreCase))
+            .Select(p => p.Prefix + relative[(p.Name.Length + 1)..])
+            .FirstOrDefault(gitPath => PathEquals(CommitReceipts.ProjectRelativePath(gitPath, projects), relative)) ?? documentPath;
     }
 
     private static string RepoRelative(string repoRoot, string path)
