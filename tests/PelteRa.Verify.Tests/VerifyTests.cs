@@ -85,7 +85,7 @@ public class VerifyTests
     {
         using var project = new GovernedProject();
         var server = new GitRemoteService().CreateBareRepository(Path.Combine(project.Root, ".git", "team.git"));
-        var git = new ProcessStartInfo("git", ["push", server, "master"]) { WorkingDirectory = project.Root, RedirectStandardError = true };
+        var git = new ProcessStartInfo("git", ["push", server, "HEAD:refs/heads/master"]) { WorkingDirectory = project.Root, RedirectStandardError = true };
         git.Environment["PELTERA_VERIFY"] = Path.Combine(AppContext.BaseDirectory, "peltera-verify");
         using var push = Process.Start(git)!;
         var output = push.StandardError.ReadToEnd();
