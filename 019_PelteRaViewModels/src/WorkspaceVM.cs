@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Threading;
+using System.Xml.Linq;
 using PelteRa.Assessment.Core.Governance;
 using PelteRa.Assessment.Core.Versioning;
 using PelteRa.Interop.Jira;
@@ -47,6 +48,7 @@ using PelteRa.ViewModels.ToolPanes.Traceability;
 using PelteRa.ViewModels.Workspace;
 using Utilities.DotNet.Observables;
 using Utilities.DotNet.Services;
+using Utilities.DotNet.UndoRedo;
 using Utilities.DotNet.WPF.Commands;
 
 namespace PelteRa.ViewModels
@@ -80,6 +82,11 @@ namespace PelteRa.ViewModels
         private readonly ProjectWaiverService m_waivers = new();
 
         private readonly IDelegateCommand m_exportAsPdfCommand;
+        private readonly IDelegateCommand m_printCommand;
+        private readonly IDelegateCommand m_exportAsExcelCommand;
+        private readonly IDelegateCommand m_exportSbomCommand;
+        private readonly IDelegateCommand m_undoCommand;
+        private readonly IDelegateCommand m_redoCommand;
         private readonly IDelegateCommand m_openConfigurationCommand;
         private readonly IDelegateCommand m_openAssessmentCommand;
         private readonly IDelegateCommand m_importJiraCommand;
@@ -96,7 +103,13 @@ namespace PelteRa.ViewModels
         {
             FeatureManager = ServiceProvider.GetGlobalService<IFeatureManager>();
 
-            m_exportAsPdfCommand = new DelegateCommand(OnExportAsPdf, () => SelectedDocument is IExportableAsPdf);
+            // Export and print need the structured document editor licensed.
+            m_exportAsPdfCommand = new DelegateCommand(OnExportAsPdf, () => SelectedDocument is IExportableAsPdf && FeatureManager.IsStructuredDocumentEditingEnabled);
+            m_printCommand = new DelegateCommand(OnPrint, () => SelectedDocument is IPrintable && FeatureManager.IsStructuredDocumentEditingEnabled);
+            m_exportAsExcelCommand = new DelegateCommand(OnExportAsExcel, () => SelectedDocument is IExportableAsExcel && FeatureManager.IsStructuredDocumentEditingEnabled);
+            m_exportSbomCommand = new DelegateCommand(OnExportSbom, () => SelectedDocument?.Document is IStructuredDocument document && SbomStrDocCodec.IsSbomDocument(document));
+            m_undoCommand = new DelegateCommand(() => SelectedDocument?.ActionManager.Undo(), () => SelectedDocument?.ActionManager.UndoAction != null);
+            m_redoCommand = new DelegateCommand(() => SelectedDocument?.ActionManager.Redo(), () => SelectedDocument?.ActionManager.RedoAction != null);
             m_openConfigurationCommand = new DelegateCommand(OnOpenConfiguration, () => SelectedDocument is IDocumentWithConfigurationPaneVM);
             m_openAssessmentCommand = new DelegateCommand(OnOpenAssessment, () => CurrentProject != null);
             m_importJiraCommand = new DelegateCommandAsync(OnImportJiraAsync, CanUseJira);
@@ -177,9 +190,17 @@ namespace PelteRa.ViewModels
             set
             {
                 if (ReferenceEquals(m_selectedDocument, value)) return;
+                // Undo and redo follow the history of the document in front.
+                if (m_selectedDocument != null) m_selectedDocument.ActionManager.UndoRedoStateChanged -= OnSelectedDocumentHistoryChangedEvent;
                 m_selectedDocument = value;
+                if (value != null) value.ActionManager.UndoRedoStateChanged += OnSelectedDocumentHistoryChangedEvent;
                 OnPropertyChanged(nameof(SelectedDocument));
                 m_exportAsPdfCommand.RaiseCanExecuteChanged();
+                m_printCommand.RaiseCanExecuteChanged();
+                m_exportAsExcelCommand.RaiseCanExecuteChanged();
+                m_exportSbomCommand.RaiseCanExecuteChanged();
+                m_undoCommand.RaiseCanExecuteChanged();
+                m_redoCommand.RaiseCanExecuteChanged();
                 m_openConfigurationCommand.RaiseCanExecuteChanged();
                 m_sendForReviewCommand.RaiseCanExecuteChanged();
                 m_approveDocumentCommand.RaiseCanExecuteChanged();
@@ -234,6 +255,16 @@ namespace PelteRa.ViewModels
 
         public ICommand ExportAsPdfCommand => m_exportAsPdfCommand;
 
+        public ICommand PrintCommand => m_printCommand;
+
+        public ICommand ExportAsExcelCommand => m_exportAsExcelCommand;
+
+        public ICommand ExportSbomCommand => m_exportSbomCommand;
+
+        public ICommand UndoCommand => m_undoCommand;
+
+        public ICommand RedoCommand => m_redoCommand;
+
         public ICommand OpenConfigurationCommand => m_openConfigurationCommand;
 
         public ICommand OpenAssessmentCommand => m_openAssessmentCommand;
@@ -270,7 +301,8 @@ namespace PelteRa.ViewModels
 
         /// <summary>
         /// Opens a project file (<see cref="IProject.FILE_EXTENSION"/>), closing the current project
-        /// first, or a file of the current project in its editor. With
+        /// first, or a file of the current project in its editor; a document of another project is
+        /// traced to the project recorded as owning it, which is opened first. With
         /// <paramref name="addToRecentProjects"/> an opened project moves to the top of the recent
         /// projects.
         /// </summary>
@@ -287,6 +319,11 @@ namespace PelteRa.ViewModels
             }
 
             IFile? file = CurrentProject == null ? null : FindFile(CurrentProject, fullPath);
+            if (file == null && FindOwningProject(fullPath) is string projectPath && TryCloseProject())
+            {
+                OpenProject(projectPath, false, addToRecentProjects);
+                file = CurrentProject == null ? null : FindFile(CurrentProject, fullPath);
+            }
             if (file == null)
             {
                 MessageBox.Show($"'{fullPath}' is not part of the open project.", "Open File", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -530,14 +567,14 @@ namespace PelteRa.ViewModels
         /// <summary>
         /// Opens the linked document (and selects the linked item). When the current project does
         /// not hold it, the project recorded for the document, or else the recent project named by
-        /// the link, is opened first.
+        /// the link or holding the document, is opened first.
         /// </summary>
         public Task OpenDeepLinkAsync(PelteRaDeepLink link)
         {
             if (TryOpenLinkTarget(link)) return Task.CompletedTask;
 
             string? projectPath = m_documentLocations.Find(link.DocumentId)?.ProjectPath
-                ?? RecentProjects.Select(r => r.FilePath).FirstOrDefault(p => string.Equals(Path.GetFileNameWithoutExtension(p), link.ProjectName, StringComparison.OrdinalIgnoreCase));
+                ?? RecentProjectLocator.Locate(RecentProjects.Select(r => r.FilePath), link.ProjectName, link.DocumentId);
             if (projectPath != null)
             {
                 OpenFile(projectPath, true);
@@ -830,6 +867,24 @@ namespace PelteRa.ViewModels
             return null;
         }
 
+        /// <summary>
+        /// The project recorded as holding the structured document file, from the document id the
+        /// file declares; null when there is none or the file cannot be read.
+        /// </summary>
+        private string? FindOwningProject(string documentPath)
+        {
+            try
+            {
+                return Guid.TryParse((string?)XElement.Load(documentPath).Attribute("id"), out Guid documentId)
+                    ? m_documentLocations.Find(documentId)?.ProjectPath : null;
+            }
+            catch (Exception)
+            {
+                // Such a file is reported as not part of the open project.
+                return null;
+            }
+        }
+
         private static bool SamePath(string a, string b) =>
             string.Equals(Path.GetFullPath(a), Path.GetFullPath(b), StringComparison.OrdinalIgnoreCase);
 
@@ -892,6 +947,12 @@ namespace PelteRa.ViewModels
             }
         }
 
+        private void OnSelectedDocumentHistoryChangedEvent(IUndoRedoActionManager manager)
+        {
+            m_undoCommand.RaiseCanExecuteChanged();
+            m_redoCommand.RaiseCanExecuteChanged();
+        }
+
         private void OnRevisionRecordedEvent()
         {
             m_dispatcher.BeginInvoke(RefreshVersioningState);
@@ -900,6 +961,9 @@ namespace PelteRa.ViewModels
         private void OnFeatureUpdatedEvent(string featureId)
         {
             ProjectTool.OnFeatureUpdated(featureId);
+            m_exportAsPdfCommand.RaiseCanExecuteChanged();
+            m_printCommand.RaiseCanExecuteChanged();
+            m_exportAsExcelCommand.RaiseCanExecuteChanged();
             m_importJiraCommand.RaiseCanExecuteChanged();
             m_jiraSettingsCommand.RaiseCanExecuteChanged();
             m_refreshJiraCommand.RaiseCanExecuteChanged();
@@ -934,6 +998,44 @@ namespace PelteRa.ViewModels
         private void OnExportAsPdf()
         {
             (SelectedDocument as IExportableAsPdf)?.ExportAsPdf();
+        }
+
+        private void OnPrint()
+        {
+            (SelectedDocument as IPrintable)?.Print();
+        }
+
+        private void OnExportAsExcel()
+        {
+            (SelectedDocument as IExportableAsExcel)?.ExportAsExcel();
+        }
+
+        /// <summary>
+        /// Writes the selected SBOM document back out as CycloneDX to a file the user picks.
+        /// </summary>
+        private void OnExportSbom()
+        {
+            if (SelectedDocument?.Document is not IStructuredDocument document) return;
+
+            var dialog = new Microsoft.Win32.SaveFileDialog
+            {
+                Filter = "CycloneDX SBOM (*.cdx.json)|*.cdx.json",
+                Title = "Export SBOM",
+                OverwritePrompt = true,
+                FileName = Path.GetFileNameWithoutExtension(document.File.Name) + ".cdx.json",
+                AddExtension = true
+            };
+            if (dialog.ShowDialog() != true) return;
+
+            try
+            {
+                File.WriteAllBytes(dialog.FileName, SbomStrDocCodec.ExportFromStrDoc(document));
+                SetStatusInfo($"Exported the SBOM to '{Path.GetFileName(dialog.FileName)}'.");
+            }
+            catch (Exception exception)
+            {
+                MessageBox.Show("The SBOM could not be exported:\n" + exception.Message, "Export SBOM", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
 
         private void OnOpenConfiguration()

@@ -7,6 +7,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 using System.Windows.Markup;
+using AvalonDock.Controls;
 using AvalonDock.Layout;
 
 namespace AvalonDock;
@@ -17,7 +18,8 @@ namespace AvalonDock;
 /// (tool panes in a column on the left, documents beside them); a tab's header is the Title of its item
 /// and its content the item, shown through the data templates in scope. Each item added to a source is
 /// placed by <see cref="LayoutUpdateStrategy"/> when it does so, else in the first pane of its kind
-/// (one is added to the layout when there is none).
+/// (one is added to the layout when there is none). A document's tab has a close button running the
+/// CloseCommand that <see cref="LayoutItemContainerStyle"/> gives its <see cref="LayoutItem"/>.
 /// Floating, auto-hiding and dragging panes around are not supported.
 /// </summary>
 [ContentProperty(nameof(Layout))]
@@ -97,6 +99,11 @@ public class DockingManager : Decorator
             ReplaceContents();
         }
     }
+
+    /// <summary>
+    /// Style of the <see cref="LayoutItem"/> a document's close button acts through.
+    /// </summary>
+    public Style? LayoutItemContainerStyle { get; set; }
 
     /// <summary>
     /// The panes of documents and tool panes.
@@ -267,8 +274,20 @@ public class DockingManager : Decorator
     /// </summary>
     private TabControl CreatePaneView<T>(LayoutElementCollection<T> contents, bool isDocuments) where T : LayoutContent
     {
-        var header = new FrameworkElementFactory(typeof(TextBlock));
-        header.SetBinding(TextBlock.TextProperty, new Binding("Content.Title"));
+        var header = new FrameworkElementFactory(typeof(DockPanel));
+        var title = new FrameworkElementFactory(typeof(TextBlock));
+        title.SetBinding(TextBlock.TextProperty, new Binding("Content.Title"));
+        if (isDocuments)
+        {
+            var close = new FrameworkElementFactory(typeof(Button));
+            close.SetValue(DockPanel.DockProperty, Dock.Right);
+            close.SetValue(FrameworkElement.MarginProperty, new Thickness(6, 0, 0, 0));
+            close.SetValue(ContentControl.ContentProperty, "×");
+            close.AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler(OnCloseDocumentClick));
+            header.AppendChild(close);
+        }
+
+        header.AppendChild(title);
         var body = new FrameworkElementFactory(typeof(ContentPresenter));
         body.SetBinding(ContentPresenter.ContentProperty, new Binding(nameof(LayoutContent.Content)));
 
@@ -299,6 +318,15 @@ public class DockingManager : Decorator
             }
         };
         return tabControl;
+    }
+
+    private void OnCloseDocumentClick(object sender, RoutedEventArgs e)
+    {
+        var item = new LayoutItem(((LayoutContent)((FrameworkElement)sender).DataContext).Content, LayoutItemContainerStyle);
+        if (item.CloseCommand?.CanExecute(null) == true)
+        {
+            item.CloseCommand.Execute(null);
+        }
     }
 
     private void OnActiveContentChanged(object? activeContent)

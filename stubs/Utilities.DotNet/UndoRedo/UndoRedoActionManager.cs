@@ -5,9 +5,9 @@ namespace Utilities.DotNet.UndoRedo;
 /// <summary>
 /// History of done and undone actions, holding at most a given number of done actions. Registering
 /// an action drops the undone ones. Actions registered while an action is being undone or redone are
-/// ignored, since they are side effects of that action.
+/// ignored, since they are side effects of that action. Disposing it releases the actions it still holds.
 /// </summary>
-public class UndoRedoActionManager : IUndoRedoActionManager
+public class UndoRedoActionManager : IUndoRedoActionManager, IDisposable
 {
     /// <summary>
     /// Creates a manager that keeps at most <paramref name="maxUndoActions"/> done actions.
@@ -77,6 +77,25 @@ public class UndoRedoActionManager : IUndoRedoActionManager
         m_redoActions.Pop();
         m_undoActions.AddLast(action);
         UndoRedoStateChanged?.Invoke(this);
+    }
+
+    /// <summary>
+    /// Releases the actions still held, as <see cref="Register"/> releases those it drops, and
+    /// empties the history.
+    /// </summary>
+    public void Dispose()
+    {
+        while (m_redoActions.Count > 0)
+        {
+            Release(m_redoActions.Pop(), false);
+        }
+
+        while (m_undoActions.Count > 0)
+        {
+            IUndoRedoAction oldest = m_undoActions.First!.Value;
+            m_undoActions.RemoveFirst();
+            Release(oldest, true);
+        }
     }
 
     private void Execute(Action step)

@@ -60,11 +60,11 @@ namespace PelteRa.ViewModels.Components.StructuredDocuments.TabularEditor.Relati
         public void OnReleased(bool done)
         {
             // When the action is released without having been done (undone and then discarded),
-            // the source item and the document are disposed.
+            // the link leaves the document for good and is disposed; the source item and the
+            // document stay in use.
             if (!done)
             {
-                m_sourceDocument?.Dispose();
-                m_sourceItem.Dispose();
+                m_itemRelation.Dispose();
             }
         }
     }

@@ -49,9 +49,9 @@ namespace PelteRa.ViewModels.Components.StructuredDocuments.TabularEditor.Relati
         /// <inheritdoc />
         public void OnReleased(bool done)
         {
-            // The source item is disposed only when the action is released in the done state.
+            // The removed link is disposed only when the action is released in the done state.
             if (done)
-                m_sourceItem.Dispose();
+                m_itemRelation.Dispose();
         }
     }
 }
