@@ -520,8 +520,11 @@ namespace PelteRa.ViewModels
             string? repoRoot = RecordsRepositoryRoot;
             if (repoRoot != null && GovernanceGate.IsEnabled)
             {
-                new DocumentLifecycleService().RecordSave(repoRoot, pane.DocumentRelativePath, pane.Document.File.FullPath,
-                    CurrentUser.Load().DisplayName, pane.Document.UniqueId);
+                // An unlocked session signs the receipt; otherwise it stays claimed.
+                ICurrentUser user = CurrentUser.Load();
+                ICurrentUser? session = SessionIdentity.For(user);
+                new DocumentLifecycleService(receiptSigning: session == null ? null : m_trust.SigningFor(repoRoot, session))
+                    .RecordSave(repoRoot, pane.DocumentRelativePath, pane.Document.File.FullPath, user.DisplayName, pane.Document.UniqueId);
             }
         }
 
@@ -662,9 +665,12 @@ namespace PelteRa.ViewModels
             try
             {
                 string repoRoot = m_git.DiscoverRepositoryRoot(project.ContainerFullPath) ?? string.Empty;
-                string exportedBy = CurrentUser.Load().DisplayName;
+                ICurrentUser user = CurrentUser.Load();
+                string exportedBy = user.DisplayName;
                 string packPath = dialog.FileName;
-                EvidencePackResult result = await Task.Run(() => new EvidencePackExporter().Export(repoRoot, project.Name, exportedBy, packPath, baselineId));
+                // Seals are verified against the project's trust records, as the Baselines pane does.
+                var exporter = new EvidencePackExporter(new ProjectVersioningService(signing: m_trust.SigningFor(repoRoot, user)));
+                EvidencePackResult result = await Task.Run(() => exporter.Export(repoRoot, project.Name, exportedBy, packPath, baselineId));
                 MessageBox.Show(result.Summary, "Export evidence pack", MessageBoxButton.OK,
                     result.SealsBroken > 0 || !result.ActivityLogChainOk ? MessageBoxImage.Warning : MessageBoxImage.Information);
             }

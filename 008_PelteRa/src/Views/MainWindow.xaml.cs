@@ -274,6 +274,21 @@ namespace PelteRa.Views
 				ServiceProvider.GetGlobalService<IPendingSignaturesDialogService>().ShowPendingSignatures(repoRoot);
 		}
 
+		private void OnVerifyBaselines(object sender, RoutedEventArgs e)
+		{
+			if (GetRepositoryRoot() == null) return;
+			(int verified, int failed) = ViewModel.VersionsTool.Baselines.VerifyAllSeals();
+			MessageBox.Show(this, $"{verified} baseline seal(s) intact, {failed} broken.", Title, MessageBoxButton.OK,
+				failed > 0 ? MessageBoxImage.Warning : MessageBoxImage.Information);
+		}
+
+		private async void OnExportEvidencePack(object sender, RoutedEventArgs e)
+		{
+			// Every baseline of the project, not only the one selected in the Baselines pane.
+			if (GetRepositoryRoot() != null)
+				await ViewModel.ExportEvidencePackAsync(null, "all baselines");
+		}
+
 		private void OnPolicyEditor(object sender, RoutedEventArgs e)
 		{
 			if (GetRepositoryRoot() is string repoRoot)
