@@ -72,7 +72,7 @@ public static class IntelligenceBundle
         var findings = ids.Select( i => store.GetFinding( i ) )
                           .OfType<CanonicalFinding>().ToList();
         var withdrawn = findings.Where( f => f.State is FindingState.Withdrawn or
-            FindingState.Superseded )
+            FindingState.Superseded or FindingState.Rejected )
             .Select( f => new WithdrawnEntry( f.FindingId , f.State ) ).ToList();
 
         // Schema version 3 must match the check in Verify; bumping one without the other makes
@@ -157,7 +157,14 @@ public static class IntelligenceBundle
         // Each row is upserted as written, including withdrawn, superseded and retracted states,
         // so a delta can retract a finding.
         foreach( var f in findings )
+        {
             store.UpsertFinding( f ); // withdrawn/superseded rows travel as committed rows
+            // The store's finding_seq counter is raised to each imported SS- id's sequence, so a
+            // later sync never hands out an imported id again.
+            if( f.FindingId.StartsWith( "SS-" , StringComparison.Ordinal ) &&
+                long.TryParse( f.FindingId[( f.FindingId.LastIndexOf( '-' ) + 1 )..] , out var seq ) )
+                store.RaiseFindingSequence( seq );
+        }
         return findings.Count;
     }
 

@@ -122,7 +122,13 @@ public static class ReqIfImporter
                     string attributeName = ColumnNameOf(attribute, options);
                     while (!localNames.Add(attributeName)) attributeName += " (2)";
 
-                    attributes.Add(ToAttributeSpec(attribute, attributeName, datatypes, name, result.Notes));
+                    // An enumeration that some object of this type leaves without a value allows an
+                    // empty selection, so that object stays empty rather than taking the first choice.
+                    attributes.Add(ToAttributeSpec(attribute, attributeName, datatypes, name, result.Notes) with
+                    {
+                        AllowEmpty = attribute.Kind == ReqIfDatatypeKind.Enumeration && objects.Values.Any(o => o.TypeRef == typeRef
+                            && !o.Values.Any(v => v.DefinitionRef == attribute.Identifier && v.EnumValueRefs.Count > 0))
+                    });
                     // The column order is the union over all types in first-seen order. The same
                     // name from two types shares one column.
                     if (!columnOrder.Contains(attributeName)) columnOrder.Add(attributeName);

@@ -44,6 +44,24 @@ public class FitTests
         Assert.Equal(expected + 5 + 2.5, loaded.TotalFit(), 9);
     }
 
+    // N2: the default mission profile (one phase at 40 °C all of the time) gives the FIT of that phase.
+    [Fact]
+    public void DefaultMissionProfileGivesTheFitOfOnePhaseAllTheTime()
+    {
+        SfitProject Bom() => new(new AppDataModel { Iec62380Data = new IEC62380_DataModel
+        {
+            Resistors = new List<IEC62380_ResistorModel> { new() { Designator = "R1", TypeId = IEC_62380_Resistors.Fixed_low_dissipation_film, OperatingPower = 0.125, RatedPower = 0.25 } },
+        } });
+        SfitProject byDefault = Bom(), bench = Bom();
+        bench.Data.Iec62380Data.MissionProfile = Profile();
+
+        byDefault.EnsureMissionProfile();
+        byDefault.RecomputeFit();
+        bench.RecomputeFit();
+
+        Assert.Equal(bench.TotalFit(), byDefault.TotalFit(), 9);
+    }
+
     [Fact]
     public void PartWithoutMissionProfileIsReportedNonFinite()
     {

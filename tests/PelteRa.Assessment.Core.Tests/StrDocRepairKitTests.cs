@@ -68,7 +68,7 @@ public class StrDocRepairKitTests : IDisposable
         StrDocRepairKit.Repair(path, m_root, Choose(report, StrDocRepairKit.DUPLICATE_ATTRIBUTE, StrDocRepairKit.UNDEFINED_ATTRIBUTE));
 
         Assert.Equal(StrDocRepairKit.SHARED_DOCUMENT_ID, report.Diagnostics[0].Code);
-        Assert.Equal(ERepairSeverity.Warning, report.Diagnostics[0].Severity);
+        Assert.Equal(ERepairSeverity.Error, report.Diagnostics[0].Severity);
         Assert.Empty(StrDocRepairKit.Analyze(path, m_root).Diagnostics);
         Assert.NotEqual(DOC, StrDocXmlEditor.GetDocumentId(path));
         var item = Assert.Single(StrDocModel.ParseFile(path).Items);

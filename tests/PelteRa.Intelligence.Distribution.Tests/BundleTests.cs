@@ -41,6 +41,27 @@ public sealed class BundleTests : IDisposable
         Assert.Equal("SS-2024-000001", target.ResolveFindingId("cve-2024-0001", AliasType.Cve));
     }
 
+    [Fact]
+    public void RejectedFindingIsListedAsWithdrawn()
+    {
+        m_source.UpsertFinding(new CanonicalFinding { FindingId = "SS-2024-000002", Type = FindingType.Cve, State = FindingState.Rejected });
+
+        BundleManifest manifest = IntelligenceBundle.Write(m_dir, m_source, BundleType.Baseline, 0, new NullBundleSigning(), "1");
+
+        Assert.Equal(2, manifest.WithdrawnCount);
+    }
+
+    [Fact]
+    public void ImportedFindingIdIsNotHandedOutAgain()
+    {
+        IntelligenceBundle.Write(m_dir, m_source, BundleType.Baseline, 0, new NullBundleSigning(), "1");
+        using CanonicalStore target = CanonicalStore.OpenInMemory();
+
+        IntelligenceBundle.Import(m_dir, target, new NullBundleSigning());
+
+        Assert.Equal(2, target.NextFindingSequence());
+    }
+
     [Theory]
     [InlineData(false, "hash mismatch for canonical.json")]
     [InlineData(true, "signature verification failed")]

@@ -59,7 +59,8 @@ public sealed class ReqIfRoundTripTests : IDisposable
     }
 
     // F1: the ReqIF container is read and imported into another project with the suggested
-    // attribute renames: folder, rows, levels, values, rich text and the typed link come back.
+    // attribute renames: folder, rows, levels, values, rich text and the typed link come back; an
+    // object without a Priority value stays without one.
     [Fact]
     public void ReqIfImportsAsNewDocumentWithValuesRichTextAndLinks()
     {
@@ -68,6 +69,7 @@ public sealed class ReqIfRoundTripTests : IDisposable
         ReqIfWriter.Write(ReqIfExporter.Export(new[] { source }, "Reqs").ReqIf, path);
 
         ReqIfDocument reqif = ReqIfReader.Read(path);
+        reqif.SpecObjects.Single(o => o.Values.Any(v => v.TheValue == "R-2")).Values.RemoveAll(v => v.Kind == ReqIfDatatypeKind.Enumeration);
         var renames = reqif.SpecTypes.SelectMany(t => t.Attributes).Select(a => a.LongName!).Distinct()
             .ToDictionary(n => n, ReqIfAttributeAutoRename.Suggest);
         IProject target = NewProject("Target");
@@ -80,6 +82,7 @@ public sealed class ReqIfRoundTripTests : IDisposable
         Assert.Equal(new[] { "R-1", "R-2", "R-3" }, rows.Select(r => Value<IPlainTextAttributeValue>(r, "ReqID").Value));
         Assert.Equal("The pump shall stop.", RichTextPlainText.GetText(Value<IRichTextAttributeValue>(rows[0], "Contents").Value));
         Assert.Equal("High", Value<ISelectionAttributeValue>(rows[0], "Priority").Value.SelectedChoices.Single().Name);
+        Assert.Empty(Value<ISelectionAttributeValue>(rows[1], "Priority").Value.SelectedChoices);
         Assert.Equal(DUE, Value<IDateTimeAttributeValue>(rows[0], "Due").Value);
 
         IStructuredDocumentItemRelation link = Assert.Single(rows[0].OutgoingRelations);

@@ -139,6 +139,14 @@ CREATE TABLE IF NOT EXISTS Manifest (
         return v;
     }
 
+    // Raises finding_seq to atLeast when it stands lower, so NextFindingSequence continues past it.
+    public void RaiseFindingSequence(long atLeast)
+    {
+        var current = Scalar("SELECT Value FROM Meta WHERE Key='finding_seq';") as string;
+        if (current is not null && long.TryParse(current, out var n) && n >= atLeast) return;
+        Exec("INSERT OR REPLACE INTO Meta ( Key, Value ) VALUES ( 'finding_seq', $v );", ("$v", atLeast.ToString(CultureInfo.InvariantCulture)));
+    }
+
     public long NextSsvSequence()
     {
         var current = Scalar("SELECT Value FROM Meta WHERE Key='ssv_seq';") as string;

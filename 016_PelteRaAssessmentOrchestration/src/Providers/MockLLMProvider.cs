@@ -339,7 +339,7 @@ public sealed class MockLLMProvider : ILLMProvider
     private static JsonObject Profile() => new()
     {
         ["Name"] = "Generic ground-benign",
-        ["ThermalPhases"] = new JsonArray(new JsonObject { ["Tamb"] = 40.0, ["Tau"] = 8760.0 }),
+        ["ThermalPhases"] = new JsonArray(new JsonObject { ["Tamb"] = 40.0, ["Tau"] = 100.0 }),
         ["ThermalCycles"] = new JsonArray(new JsonObject { ["DT"] = 20.0, ["N"] = 365.0, ["Dormant"] = false })
     };
 

@@ -153,8 +153,11 @@ public sealed class TableStrDocBuilder
                 }
             }
         }
+        // A column with blank cells allows an empty selection, so those cells stay empty rather
+        // than taking the first choice.
         return new StructuredDocumentSchemaBuilder.AttributeSpec(
-            column.Name.Trim(), type, choices, column.MaxLength, Expression: column.Expression);
+            column.Name.Trim(), type, choices, column.MaxLength, Expression: column.Expression,
+            AllowEmpty: columnValues.Any(string.IsNullOrWhiteSpace));
     }
 
     public static string? ValidateColumns(IReadOnlyList<ColumnSpec> columns)

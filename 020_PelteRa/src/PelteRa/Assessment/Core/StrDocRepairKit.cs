@@ -148,11 +148,11 @@ public static class StrDocRepairKit
         }
         else if (documentId is not null && projectRoot is not null)
         {
-            // Two documents with one identifier make links to either resolve to whichever loads first.
+            // The model marks two documents with one identifier as an error and resolves links to neither.
             var others = OtherDocumentsWithId(projectRoot, path, documentId);
             if (others.Count > 0)
             {
-                findings.Add(new Finding(new StrDocDiagnostic(SHARED_DOCUMENT_ID, "document", ERepairSeverity.Warning,
+                findings.Add(new Finding(new StrDocDiagnostic(SHARED_DOCUMENT_ID, "document", ERepairSeverity.Error,
                     $"The document identifier is also used by {string.Join(", ", others)}.", LineOf(root),
                     "Give this document a new unique identifier"), newDocumentId));
             }

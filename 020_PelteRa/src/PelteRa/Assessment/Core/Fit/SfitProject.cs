@@ -160,8 +160,8 @@ namespace PelteRa.Assessment.Core.Fit
 
         /// <summary>
         /// Adds a default profile only when a data model exists but has no profile; an existing
-        /// profile is never replaced. The default is a single phase at Tamb 40 with Tau 8760, and a
-        /// single active cycle with DT 20 and N 365.
+        /// profile is never replaced. The default is a single phase at Tamb 40 running all the time
+        /// (Tau 100 percent), and a single active cycle with DT 20 and N 365.
         /// </summary>
         public void EnsureMissionProfile()
         {
@@ -176,7 +176,7 @@ namespace PelteRa.Assessment.Core.Fit
                 Name = "Generic ground-benign",
                 ThermalPhases = new List<IEC62380_ThermalPhaseModel>
                 {
-                    new IEC62380_ThermalPhaseModel { Tamb = 40, Tau = 8760 }
+                    new IEC62380_ThermalPhaseModel { Tamb = 40, Tau = 100 }
                 },
                 ThermalCycles = new List<IEC62380_ThermalCycleModel>
                 {
