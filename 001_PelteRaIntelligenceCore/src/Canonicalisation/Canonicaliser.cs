@@ -57,7 +57,7 @@ public sealed class Canonicaliser
         CanonicalFinding target;
         if (touched.Count == 0)
         {
-            target = new CanonicalFinding { FindingId = candidate.FindingId is { Length: > 0 } findingId ? findingId : m_newId() };
+            target = new CanonicalFinding { FindingId = candidate.FindingId is { Length: > 0 } findingId && !m_byId.ContainsKey(findingId) ? findingId : m_newId() };
             m_byId[target.FindingId] = target;
         }
         else
