@@ -22,7 +22,7 @@ public static class FindingDisplay
 
         if (string.IsNullOrWhiteSpace(finding.Title))
         {
-            return TitleFromDescription(finding.CanonicalDescription);
+            return TitleFromDescription(finding.CanonicalDescription) ?? string.Empty;
         }
 
         return finding.Title.Trim();
