@@ -55,6 +55,7 @@ public sealed class Synchroniser
         try
         {
             SyncResult result = await RunWithRateLimitRetry(adapter, cursor, progress, ct).ConfigureAwait(false);
+            if (result.Fatal is not null) throw result.Fatal;
 
             // The success time is the start of the run, not its end, which keeps it equal to
             // LastAttemptUtc.
