@@ -51,18 +51,19 @@ public static class StructuredDocumentExcelExport
 		var gridRows = new List<IReadOnlyList<XlsxValue>>(items.Count);
 		foreach (var item in items)
 		{
-			// Keys are matched without regard to case, so two attribute values whose names differ
-			// only in case make ToDictionary throw and fail the whole export.
+			// Keys are matched without regard to case; when two attribute values have names that
+			// differ only in case, the one whose name matches the column exactly is used.
 			var valuesByName = item.AttributeValues
-								   .ToDictionary(v => v.Name,
+								   .GroupBy(v => v.Name, StringComparer.OrdinalIgnoreCase)
+								   .ToDictionary(g => g.Key, g => g.ToList(),
 												 StringComparer.OrdinalIgnoreCase);
 			var cells = new List<XlsxValue>(columns.Count);
 			foreach (var column in columns)
 			{
 				// A column with no matching attribute on the item yields an empty cell, so every
 				// row keeps one cell per column in column order.
-				cells.Add(valuesByName.TryGetValue(column.Name, out var value)
-							  ? ValueMapper.Map(value,
+				cells.Add(valuesByName.TryGetValue(column.Name, out var values)
+							  ? ValueMapper.Map(values.Find(v => v.Name == column.Name) ?? values[0],
 												item)
 							  : XlsxValue.Empty);
 			}
