@@ -268,8 +268,12 @@ internal static class LayoutPlanner
             }
 
             // tentativeEnd has moved one step past the last column that fit; if the identifier was
-            // skipped, end can land on the identifier index itself.
+            // skipped, end steps back off the identifier index so the members match lastFit.
             int end = lastFit is null ? start : tentativeEnd - 1;
+            if (end == identifierIndex)
+            {
+                end--;
+            }
             if (lastFit is null)
             {
                 // A single column whose minimum already exceeds the band on its own: take it alone, scaled to fit.
