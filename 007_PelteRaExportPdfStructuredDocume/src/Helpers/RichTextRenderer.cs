@@ -182,7 +182,7 @@ namespace PelteRa.Export.Pdf.StructuredDocuments.Helpers
 			switch (block)
 			{
 				case RichTextSection section:
-					RenderBlocks(target, section, MergeBlockStyle(parentStyle, section), indent, position, null);
+					RenderBlocks(target, section, MergeBlockStyle(parentStyle, section), indent, position, listItemInfo);
 					break;
 
 				case RichTextParagraph paragraph:
@@ -426,7 +426,7 @@ namespace PelteRa.Export.Pdf.StructuredDocuments.Helpers
 		{
 			var table = target.AddTable();
 			PelteRaHouseStyle.StyleTable(table);
-			table.Format.LeftIndent = Unit.FromPoint(indent);
+			table.Rows.LeftIndent = Unit.FromPoint(indent);
 			table.Format.SpaceBefore = Unit.FromPoint(3.0);
 			table.Format.SpaceAfter = Unit.FromPoint(m_settings.FontSize * 0.5);
 			table.LeftPadding = Unit.FromPoint(3.0);
@@ -494,7 +494,7 @@ namespace PelteRa.Export.Pdf.StructuredDocuments.Helpers
 					cell.MergeDown = Math.Clamp((int)richTextCell.RowSpan - 1, 0, rowCount - 1 - rowIndex);
 
 					var cellWidth = 0.0;
-					for (var cellColumnSpan = 0u; cellColumnSpan < richTextCell.ColumnSpan; ++cellColumnSpan)
+					for (var cellColumnSpan = 0u; cellColumnSpan < richTextCell.ColumnSpan && cellColumnSpan <= cell.MergeRight; ++cellColumnSpan)
 					{
 						if (columnIndex >= columnCount)
 						{
