@@ -288,7 +288,7 @@ internal sealed class ItemRenderer
         table.RightPadding = Unit.FromPoint(6);
         table.TopPadding = Unit.FromPoint(1);
         table.BottomPadding = Unit.FromPoint(1);
-        table.Format.LeftIndent = Unit.FromPoint(indent);
+        table.Rows.LeftIndent = Unit.FromPoint(indent);
         table.Format.SpaceAfter = Unit.FromPoint(4);
         // Keeping the strip together stops it from being split across pages.
         table.KeepTogether = true;
