@@ -154,7 +154,7 @@ namespace PelteRa.Export.Pdf.StructuredDocuments.Helpers
                         m_items.RenderHeading(flow, heading, ShadeFlowedHeading);
                     }
                 }
-                else if (tall && band.Columns.Count > 1)
+                else if (FlowsAsBlock(item, maxImageHeight, tallRowThreshold))
                 {
                     Close();
                     // Only the first band carries a tall row's content as a flowing block.
@@ -356,6 +356,14 @@ namespace PelteRa.Export.Pdf.StructuredDocuments.Helpers
         }
 
         private static double BandWidth(PlannedBand band) => band.Columns.Sum(c => c.Width);
+
+        // True when the item is too tall for a row of any band of several columns; the first band
+        // then carries it as a flowing block with every column, and later bands skip it.
+        private bool FlowsAsBlock(IStructuredDocumentItem item, double maxImageHeight, double threshold)
+        {
+            return m_plan.Bands.Any(b => b.Columns.Count > 1
+                && LayoutPlanner.EstimateRowHeight(item, b.Columns, m_plan.BodyFontSize, maxImageHeight) > threshold);
+        }
 
         #endregion
     }
