@@ -151,7 +151,7 @@ public static class MarkdownPdfWriter
     }
 
     private static readonly Regex InlineRegex = new(
-        @"(\*\*(?<b>.+?)\*\*)|(`(?<c>.+?)`)|((?<!\*)\*(?<i>[^*]+?)\*(?!\*))|(_(?<u>[^_]+?)_)",
+        @"(\*\*(?<b>.+?)\*\*)|(`(?<c>.+?)`)|((?<!\*)\*(?<i>[^*]+?)\*(?!\*))|((?<!\w)_(?<u>[^_]+?)_(?!\w))",
         RegexOptions.Compiled);
 
     private static IEnumerable<(string Text, bool Bold, bool Italic, bool Mono)> ParseInline(string text)
