@@ -238,10 +238,14 @@ namespace PelteRa.AttachedProperties
 				if (m_term.Length is 0 || ((UIElement)m_control).IsKeyboardFocusWithin)
 					return;
 
+				// Clipping to the control's own bounds keeps scrolled-out matches from being drawn
+				// over neighbouring controls.
+				dc.PushClip(new RectangleGeometry(new Rect(m_control.RenderSize)));
 				if (m_control is TextBox textBox)
 					RenderTextBox(dc, textBox);
 				else if (m_control is RichTextBox richTextBox)
 					RenderRichTextBox(dc, richTextBox);
+				dc.Pop();
 			}
 
 			private void RenderTextBox(DrawingContext dc, TextBox tb)
