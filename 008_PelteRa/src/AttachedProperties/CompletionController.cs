@@ -440,10 +440,15 @@ namespace PelteRa.AttachedProperties
             {
                 case TextBox tb:
                     int index = tb.CaretIndex;
+                    tb.TextChanged -= OnTextChanged;
+                    tb.SelectionChanged -= OnSelectionChanged;
                     tb.Text = (tb.Text ?? string.Empty).Insert(index, text);
                     // Assigning Text replaces the whole content, so the caret is placed explicitly
                     // after the inserted text.
                     tb.CaretIndex = index + text.Length;
+                    tb.TextChanged += OnTextChanged;
+                    tb.SelectionChanged += OnSelectionChanged;
+                    this.OnTextChanged(tb, EventArgs.Empty);
                     break;
 
                 case RichTextBox rtb:
