@@ -34,12 +34,12 @@ namespace PelteRa.AttachedProperties
 
 			var gliding = new DoubleAnimation(destination, duration ?? Default, FillBehavior.HoldEnd)
 			{
+				From = viewer.VerticalOffset,
 				EasingFunction = new QuadraticEase { EasingMode = EasingMode.EaseOut }
 			};
 
-			// The animation starts from the property's base value, so a near-zero base with the
-			// viewer scrolled elsewhere is first synced to the real offset to avoid jumping to the
-			// top.
+			// The animation starts from the viewer's real offset; a near-zero base with the viewer
+			// scrolled elsewhere is also synced to that offset to avoid jumping to the top.
 			object baseline = viewer.GetValue(OffsetProperty);
 			if ((baseline is double followingOffset) &&
 				(Math.Abs(followingOffset) < MinimumDistance) &&
@@ -48,8 +48,8 @@ namespace PelteRa.AttachedProperties
 				viewer.SetValue(OffsetProperty, viewer.VerticalOffset);
 			}
 
-			// HoldEnd keeps the final value, and each new call replaces the running glide from its
-			// current animated value.
+			// HoldEnd keeps the final value, and each new call replaces the running glide from the
+			// viewer's current offset.
 			viewer.BeginAnimation(OffsetProperty, gliding);
 		}
 
