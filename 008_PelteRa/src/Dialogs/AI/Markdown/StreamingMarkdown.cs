@@ -79,6 +79,9 @@ public static class StreamingMarkdown
             // Streaming ended: stop revealing, then do a final markdown
             // render over the complete text.
             st.Timer?.Stop();
+            while (st.Pending.Count > 0)
+                st.Revealed.Append(st.Pending.Dequeue());
+            st.Caret = null;
             // Renders st.Fed, so any characters still pending appear at once instead of being
             // dropped.
             RenderAllAsMarkdown(rtb, st.Fed);
