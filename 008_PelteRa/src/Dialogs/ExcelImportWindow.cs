@@ -32,6 +32,7 @@ namespace PelteRa.Dialogs
             m_viewModel = viewModel;
             DataContext = viewModel;
             BuildColumns();
+            PreviewList.ItemsSource = m_viewModel.PreviewRows;
 
             // The grid columns are built in code, so they must be rebuilt whenever the view model
             // replaces Columns; PreviewRows is reassigned because the list binds to it only once in
