@@ -344,7 +344,8 @@ namespace PelteRa.Dialogs
             // Forces RebuildGutter past its cache check, so the gutter is redrawn even when the
             // counts match the previous edit.
             m_gutterLineCount = -1; // the selection may have moved since the last edit
-            RebuildGutter();
+            // Deferred until after layout, so LineCount reflects the newly loaded text.
+            Dispatcher.BeginInvoke( (Action)RebuildGutter, System.Windows.Threading.DispatcherPriority.Loaded );
             // Land the editor on the offending line: scroll to it and put the caret there, so
             // the user sees the actual XML instead of the top of a document they have not edited.
             int? line = SelectedRow?.Diagnostic.Line;
