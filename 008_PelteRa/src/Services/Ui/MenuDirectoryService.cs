@@ -97,7 +97,7 @@ internal sealed class MenuDirectoryService : AutoRegisteredGlobalService<IMenuDi
         var cleanPath = CleanPath(path);
         // The block rule is checked before the enabled state, so a blocked entry is always only
         // highlighted, never run.
-        var blocked = MenuSafetyRules.BlockReason(cleanPath);
+        var blocked = MenuSafetyRules.BlockReason(string.Join(" > ", chain.Select(HeaderText)));
         if (blocked != null)
         {
             return $"'{cleanPath}' was not invoked: {blocked}. It was highlighted instead. {HighlightMenuItem(path)}";
