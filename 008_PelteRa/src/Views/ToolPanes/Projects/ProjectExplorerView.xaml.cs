@@ -47,8 +47,8 @@ namespace PelteRa.Views.ToolPanes.Projects
         {
             TreeViewItem? itemToSelect = null;
             TreeViewItem? parentItem = GetParent(item);
-            // A root item has no TreeViewItem parent, so Up on the first root leaves the selection
-            // unchanged.
+            // A root item has no TreeViewItem parent, so its peers are the TreeView's other roots;
+            // Up on the first root leaves the selection unchanged.
             if (parentItem != null)
             {
                 List<TreeViewItem> parentChildren = GetChildren(parentItem);
@@ -69,6 +69,20 @@ namespace PelteRa.Views.ToolPanes.Projects
                 else
                     // Select parent item
                     itemToSelect = parentItem;
+            }
+            else if (ItemsControl.ItemsControlFromItemContainer(item) is ItemsControl rootOwner)
+            {
+                int rootIndex = rootOwner.ItemContainerGenerator.IndexFromContainer(item);
+                if ((rootIndex > 0) && (rootOwner.ItemContainerGenerator.ContainerFromIndex(rootIndex - 1) is TreeViewItem peerRoot))
+                {
+                    if (peerRoot.IsExpanded && (peerRoot.Items.Count > 0))
+                    {
+                        List<TreeViewItem> peerChildren = GetChildren(peerRoot);
+                        itemToSelect = peerChildren[peerChildren.Count - 1];
+                    }
+                    else
+                        itemToSelect = peerRoot;
+                }
             }
             if (itemToSelect != null)
             {
@@ -110,6 +124,12 @@ namespace PelteRa.Views.ToolPanes.Projects
                     else
                         // Look for peer item of parent
                         currentItem = parentItem;
+                }
+                if ((itemToSelect == null) && (ItemsControl.ItemsControlFromItemContainer(currentItem) is ItemsControl rootOwner))
+                {
+                    int rootIndex = rootOwner.ItemContainerGenerator.IndexFromContainer(currentItem);
+                    if (rootIndex >= 0)
+                        itemToSelect = rootOwner.ItemContainerGenerator.ContainerFromIndex(rootIndex + 1) as TreeViewItem;
                 }
             }
             if (itemToSelect != null)
