@@ -35,8 +35,8 @@ namespace PelteRa.Models.Common.Attributes.Datatypes.Configs.Implementation
 
         SetProperty(ref m_minValue, value);
         OnPropertyChanged(nameof(HasDefaultValues));
-        // Only the min status is refreshed here, so after raising MinValue above MaxValue the max
-        // status keeps its old value until MaxValue itself changes.
+        // Both statuses are refreshed here, since each depends on how MinValue compares to
+        // MaxValue.
         OnMinValueChanged();
       }
     }
@@ -146,10 +146,12 @@ namespace PelteRa.Models.Common.Attributes.Datatypes.Configs.Implementation
     private void OnMinValueChanged()
     {
       ValidateMinValue();
+      ValidateMaxValue();
     }
 
     private void OnMaxValueChanged()
     {
+      ValidateMinValue();
       ValidateMaxValue();
     }
 
