@@ -33,8 +33,7 @@ namespace PelteRa.Models.Common.Attributes.Datatypes.Configs.Implementation
 
         SetProperty(ref m_minValue, value);
         OnPropertyChanged(nameof(HasDefaultValues));
-        // Only this bound's status is refreshed; the other status keeps its old value until its
-        // own bound changes.
+        // Both statuses are refreshed, since each depends on the other bound as well.
         OnMinValueChanged();
       }
     }
@@ -142,10 +141,12 @@ namespace PelteRa.Models.Common.Attributes.Datatypes.Configs.Implementation
     private void OnMinValueChanged()
     {
       ValidateMinValue();
+      ValidateMaxValue();
     }
 
     private void OnMaxValueChanged()
     {
+      ValidateMinValue();
       ValidateMaxValue();
     }
 
