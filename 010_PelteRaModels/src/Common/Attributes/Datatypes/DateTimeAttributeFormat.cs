@@ -57,20 +57,26 @@ public static class DateTimeAttributeFormat
 	/// <summary>Parses user input as local time and returns UTC. Empty input clears the value.</summary>
 	public static bool TryParse(string? text, out DateTime value)
 	{
-		// Invariant round-trip text is tried first, so stored strings pasted back parse the same
-		// in every culture.
-		if (TryParseStored(text, out value))
+		value = Unset;
+		if (string.IsNullOrWhiteSpace(text))
 		{
 			return true;
 		}
-		// Null or blank text was already accepted by TryParseStored, so Trim here only runs on
-		// non-blank text.
+		// Unambiguous invariant year-first text is tried first, so stored strings pasted back
+		// parse the same in every culture.
+		string[] isoFormats = { "yyyy-MM-dd'T'HH:mm:ssK", "yyyy-MM-dd'T'HH:mm:ss", "yyyy-MM-dd HH:mm", "yyyy-MM-dd" };
+		if (DateTimeOffset.TryParseExact(text.Trim(), isoFormats, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out var exact))
+		{
+			value = exact.UtcDateTime;
+			return true;
+		}
+		// Null or blank text was already accepted above, so Trim here only runs on non-blank text.
 		if (DateTimeOffset.TryParse(text.Trim(), CultureInfo.CurrentCulture, DateTimeStyles.AssumeLocal, out var offset))
 		{
 			value = offset.UtcDateTime;
 			return true;
 		}
-		return false;
+		return TryParseStored(text, out value);
 	}
 
 	/// <summary>Parses invariant round-trip text (disk-stored UTC). Empty input clears the value.</summary>
