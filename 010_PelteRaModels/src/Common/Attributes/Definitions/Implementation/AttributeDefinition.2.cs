@@ -40,12 +40,12 @@ namespace PelteRa.Models.Common.Attributes.Definitions.Implementation
 
             set
             {
-                // The static Equals handles a null current or new value, so reference-type values
-                // never reach the instance call below with null.
+                // The static Equals handles a null current or new value; the instance call below
+                // is only made on a non-null current value.
                 if (Equals( InitialValue, value ))
                     return;
 
-                if (m_initialValue.Equals( value ))
+                if (m_initialValue != null && m_initialValue.Equals( value ))
                     return;
 
                 // The change notification fires before validation, so listeners see the new value
