@@ -36,9 +36,9 @@ namespace PelteRa.Models.Common.Attributes.Values.Implementation
             set
             {
                 if (Equals(Value, value)) return;
-                // m_value is dereferenced here, so a null current value of a reference type would
-                // throw.
-                if (!m_value!.Equals(value))
+                // m_value is compared with the static Equals, so a null current value of a
+                // reference type is handled.
+                if (!Equals(m_value, value))
                 {
                     m_value = value;
                     // The change is announced under the "Value" tag string, which matches the
