@@ -312,7 +312,7 @@ namespace PelteRa.Models.Components.StructuredDocuments
 				// A plain text counts as default when it is empty or still equals its initial
 				// value.
 				case IPlainTextAttributeValue plainText:			return plainText.Value.Length == 0 || plainText.Value == plainText.InitialValue;
-				case IRichTextAttributeValue richText:				return RichTextPlainText.GetText(richText.Value).Length == 0;
+				case IRichTextAttributeValue richText:				return RichTextPlainText.GetText(richText.Value).Length == 0 && !RichTextPlainText.HasNonPlainContent(richText.Value);
 				case IIntegerAttributeValue integer:				return integer.Value == integer.InitialValue;
 				case IRealAttributeValue real:						return real.Value.Equals(real.InitialValue);
 				case IBooleanAttributeValue boolean:				return boolean.Value == boolean.InitialValue;
