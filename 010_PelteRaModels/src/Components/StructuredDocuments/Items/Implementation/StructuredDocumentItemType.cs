@@ -58,9 +58,9 @@ namespace PelteRa.Models.Components.StructuredDocuments.Items.Implementation
             DoSaveTo(targetElement);
             // Name and description are stored on the same element as the base data.
             m_nameAndDescription.SaveTo(targetElement);
-            // The header attribute is written only when true, so a loaded type without it falls
-            // back to the legacy name check.
-            if (m_isHeader)
+            // The header attribute is written when true, or when the legacy name check would
+            // otherwise read a type without it as a header.
+            if (m_isHeader || string.Equals(Name, LEGACY_HEADER_TYPE_NAME, StringComparison.OrdinalIgnoreCase))
             {
                 targetElement.SetAttributeValue(HEADER_ATTRNAME, m_isHeader);
             }
