@@ -26,9 +26,9 @@ namespace PelteRa.Models.Components.StructuredDocuments.Items
             if (item.Type?.IsHeader == true)
                 return true;
 
-            // Type is dereferenced with '!' here, so an item whose Type is null throws a
-            // NullReferenceException instead of returning false.
-            if (IsHeadingName(item.Type!.Name))
+            // An item whose Type is null skips the name check and falls through to the attribute
+            // check.
+            if (item.Type != null && IsHeadingName(item.Type.Name))
                 return true;
 
             // A 'Type' attribute that is missing or is not a selection means the item is not a
@@ -48,7 +48,7 @@ namespace PelteRa.Models.Components.StructuredDocuments.Items
         {
             // Unlike IsHeadingItem, this check ignores the IsHeader flag and matches only the name
             // 'Title'.
-            if (string.Equals(item.Type!.Name, TITLE_NAME, StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(item.Type?.Name, TITLE_NAME, StringComparison.OrdinalIgnoreCase))
                 return true;
 
             if (item.AttributeValues.FirstOrDefault(av => av.Name == TYPE_ATTRIBUTE) is not ISelectionAttributeValue typeAttributeValue)
