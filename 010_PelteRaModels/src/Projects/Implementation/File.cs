@@ -151,6 +151,9 @@ namespace PelteRa.Models.Projects.Implementation
 			document.Dispose();
 			// Clears every issue, including the duplicate-id one, before the reload rebuilds them.
 			m_issues.Clear();
+			m_loadIssue = null;
+			m_isNotUniqueIssue = null;
+			m_autoIdIssue = null;
 
 			LoadDocument();
 		}
