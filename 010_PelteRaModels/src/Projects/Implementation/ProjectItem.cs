@@ -72,6 +72,8 @@ internal abstract class ProjectItem : ObservableDisposableObject, IProjectItem
             // Raised only after m_container is updated, so handlers read the new paths.
             OnPropertyChanged(nameof(Container));
             OnPropertyChanged(nameof(FullPath));
+            OnPropertyChanged(nameof(ProjectRelativePath));
+            OnContainerFullPathChangedEvent();
         }
     }
 
