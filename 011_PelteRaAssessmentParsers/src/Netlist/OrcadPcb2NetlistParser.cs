@@ -90,6 +90,8 @@ namespace PelteRa.Assessment.Parsers.Netlist
                     continue;
                 }
 
+                if (c == '}') { design.Warnings.Add("Stray } outside a comment"); i++; continue; }
+
                 int end = i;
                 // Braces end a bare atom so a comment written right after a token is still
                 // recognised.
