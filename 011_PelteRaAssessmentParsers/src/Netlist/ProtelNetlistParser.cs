@@ -192,7 +192,7 @@ namespace PelteRa.Assessment.Parsers.Netlist
 
             string pinFunction = null;
             if (segments.Count > 1)
-                pinFunction = SplitLastHyphen(string.Join(" ", segments.Skip(1))).Item2;
+                pinFunction = string.Join(" ", segments.Skip(1));
 
             return new ParsedNetNode
             {
