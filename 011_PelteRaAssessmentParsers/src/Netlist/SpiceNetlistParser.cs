@@ -95,7 +95,7 @@ public static class SpiceNetlistParser
         foreach (var raw in text.Replace("\r\n", "\n").Replace("\r", "\n").Split('\n'))
         {
             var line = StripInlineComment(raw);
-            if (line.TrimStart().StartsWith("*"))
+            if (line.TrimStart().StartsWith("*") && lines.Count > 0)
                 continue;
 
             // A leading plus joins the line to the previous kept line; a plus line with nothing
@@ -244,6 +244,8 @@ public static class SpiceNetlistParser
         foreach (var tok in rest)
             if (!ParamRe.IsMatch(tok))
                 flat.Add(tok);
+        if ((letter == 'V' || letter == 'I') && flat.Count > 0 && flat[0].ToUpperInvariant() is "DC" or "AC")
+            flat.RemoveAt(0);
         if (flat.Count == 0) return;
 
         string first = flat[0];
