@@ -164,6 +164,7 @@ internal sealed class SchematicNetBuilder
                 return;
             }
         }
+        Union(tok, pt);
     }
 
     private static bool OnSegment(long px,
