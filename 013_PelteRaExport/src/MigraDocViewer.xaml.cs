@@ -172,7 +172,16 @@ namespace PelteRa.Export
             }
 
             // The saved file is the PDF the pages on screen were drawn from.
-            await this.SavePdfDocumentAsync(saveDialog.FileName);
+            try
+            {
+                await this.SavePdfDocumentAsync(saveDialog.FileName);
+            }
+            catch (Exception ex)
+            {
+                this.Message = String.Empty;
+                this.Message = $"Document could not be saved: {ex.Message}";
+                return;
+            }
             // Cleared first so that saving to the same path twice still changes the property and
             // shows the message.
             this.Message = String.Empty;
