@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using PelteRa.Intelligence.Core.Indexing;
 using PelteRa.Intelligence.Core.Model;
 using PelteRa.Intelligence.Core.Storage;
@@ -272,10 +273,14 @@ public static class CsafParser
 
             // A missing details string becomes empty, so it matches nothing and the state is left
             // as it was. The checks run in order, so text containing both "exploited" and "poc"
-            // maps to ActiveExploitation. A later exploit_status threat overwrites an earlier one,
-            // so the last matching entry wins even when it is weaker.
+            // maps to ActiveExploitation unless the text negates exploitation. A later
+            // exploit_status threat overwrites an earlier one, so the last matching entry wins
+            // even when it is weaker.
             var d = Str(t, "details")?.ToLowerInvariant() ?? string.Empty;
-            if (d.Contains("exploited") || d.Contains("in the wild"))
+            // Negated wording ("not known to be exploited", "no evidence of exploitation in the
+            // wild", "Exploited:No", "exploitation: none") is no exploitation signal.
+            var negated = Regex.IsMatch(d, @"\b(not|no|never)\b[^.;]*(exploit|in the wild)|unexploited|exploit\w*\s*(:|is|has)?\s*(no|none|not)\b");
+            if (!negated && (d.Contains("exploited") || d.Contains("in the wild")))
             {
                 f.ExploitState = ExploitState.Active;
             }
