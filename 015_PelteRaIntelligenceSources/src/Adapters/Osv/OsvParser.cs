@@ -116,8 +116,12 @@ public static class OsvParser
                         if (GetString(ev, "introduced") is { } i) introduced = i == "0" ? null : i;
                         if (GetString(ev, "fixed") is { } x) @fixed = x;
                         if (GetString(ev, "last_affected") is { } la) lastAffected = la;
+                        if (@fixed is null && lastAffected is null) continue;
+                        var closed = new AffectedRange("purl", upmatch, introduced, @fixed, lastAffected, false, purlscheme);
+                        if (!f.AffectedRanges.Contains(closed)) f.AffectedRanges.Add(closed);
+                        introduced = @fixed = lastAffected = null;
                     }
-                    // A range whose events carry none of the three bounds is skipped.
+                    // A trailing interval that carries none of the three bounds is skipped.
                     if (introduced is null && @fixed is null && lastAffected is null) continue;
                     var ar = new AffectedRange("purl", upmatch, introduced, @fixed, lastAffected, false, purlscheme);
                     if (!f.AffectedRanges.Contains(ar)) f.AffectedRanges.Add(ar);
