@@ -415,10 +415,10 @@ public sealed class AnthropicProvider : ILLMProvider
         }
         // The tools array is written when there are caller tools or web search is on, so web
         // search alone still produces a one-entry array.
-        if (tools!.Count > 0 || webSearch)
+        if ((tools?.Count ?? 0) > 0 || webSearch)
         {
             var tarr = new JsonArray();
-            foreach (var t in tools)
+            foreach (var t in tools ?? Array.Empty<ToolSpec>())
             {
                 tarr.Add(new JsonObject
                 {
