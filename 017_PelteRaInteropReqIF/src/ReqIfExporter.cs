@@ -270,10 +270,12 @@ public static class ReqIfExporter
             foreach (IStructuredDocumentItem item in document.Items)
             {
                 itemIndex++;
-                // The stashed ReqIF.ID, when there is one, becomes the specification object's
-                // Identifier; otherwise one is derived from the item's unique id.
-                string itemId = StashedId(item)
-                    ?? MakeId($"sfs-obj-{item.UniqueId:N}", usedIds);
+                // The stashed ReqIF.ID, when there is one not yet taken, becomes the specification
+                // object's Identifier; otherwise one is derived from the item's unique id.
+                string? stashedId = StashedId(item);
+                string itemId = stashedId != null && usedIds.Add(stashedId)
+                    ? stashedId
+                    : MakeId($"sfs-obj-{item.UniqueId:N}", usedIds);
                 itemIds[item] = itemId;
 
                 ReqIfSpecObject specObject = new ReqIfSpecObject
