@@ -333,7 +333,7 @@ public static class ReqIfImporter
                 continue;
             }
 
-            string attributeName = ColumnNameOf(definition, options);
+            string attributeName = DeduplicatedColumnNameOf(specType!, definition, options);
 
             switch (value.Kind)
             {
@@ -412,6 +412,23 @@ public static class ReqIfImporter
                     break;
             }
         }
+    }
+
+    /// <summary>
+    /// Column name of an attribute definition after the same de-duplication the schema applies.
+    /// </summary>
+    private static string DeduplicatedColumnNameOf(ReqIfSpecType specType, ReqIfAttributeDefinition definition,
+        ReqIfImportOptions? options)
+    {
+        var localNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        string attributeName = ColumnNameOf(definition, options);
+        foreach (var attribute in specType.Attributes)
+        {
+            string candidate = ColumnNameOf(attribute, options);
+            while (!localNames.Add(candidate)) candidate += " (2)";
+            if (ReferenceEquals(attribute, definition)) return candidate;
+        }
+        return attributeName;
     }
 
     /// <summary>
