@@ -29,6 +29,9 @@ internal sealed class SetMultiSelectionAction : IReleaseNotifiedUndoRedoAction
     /// <summary>All the definitions replaced by the action.</summary>
     private readonly List<AttributeDefinitionVM> m_retired = new();
 
+    /// <summary>Restores the values as they were before the most recent Do.</summary>
+    private readonly List<Action> m_restoreValues = new();
+
     #endregion
 
     /// <summary>
@@ -51,10 +54,26 @@ internal sealed class SetMultiSelectionAction : IReleaseNotifiedUndoRedoAction
     }
     
     /// <see cref="IUndoRedoAction.Do" />
-    public void Do() => Switch(m_multiSelection);
+    public void Do()
+    {
+        m_restoreValues.Clear();
+        foreach (var selectionValue in m_elementType.GetSelectionValues((ISelectionAttributeDefinition)m_current.Model))
+        {
+            var saved = selectionValue.Value;
+            m_restoreValues.Add(() => selectionValue.Value = saved);
+        }
+        Switch(m_multiSelection);
+    }
 
     /// <see cref="IUndoRedoAction.Undo" />
-    public void Undo() => Switch(!m_multiSelection);
+    public void Undo()
+    {
+        Switch(!m_multiSelection);
+        foreach (var restore in m_restoreValues)
+        {
+            restore();
+        }
+    }
     
     /// <see cref="IReleaseNotifiedUndoRedoAction.OnReleased(bool)" />
     public void OnReleased(bool done)
