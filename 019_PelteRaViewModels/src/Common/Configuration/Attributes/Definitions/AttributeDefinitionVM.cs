@@ -539,7 +539,7 @@ namespace PelteRa.ViewModels.Common.Configuration.Attributes.Definitions
                     return;
                 }
 
-                if (Model.InitialValue.Equals(value))
+                if (object.Equals(Model.InitialValue, value))
                 {
                     return;
                 }
