@@ -338,7 +338,7 @@ public abstract class AttributeValueVM<TValue> : AttributeValueVM, Utilities.Dot
 				}
 
 			// bypass defered Undo/Redo if nothing really changed
-			if (Model.Value.Equals(value))
+			if (Equals(Model.Value, value))
 				{ return; }
 
 			// The model setter is what the action generator observes, so this single assignment
