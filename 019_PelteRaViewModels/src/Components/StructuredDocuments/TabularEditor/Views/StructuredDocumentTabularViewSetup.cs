@@ -234,10 +234,11 @@ public class StructuredDocumentTabularViewSetup : ObservableObject
     internal void InsertViewConfiguration(int index, StructuredDocumentTabularViewConfigurationVM viewConfig)
     {
         // Clamping keeps a stale index from an undo step inside the list, for example 7 with 3
-        // views inserts at 3. The document config and the view list use the same index so both
-        // stay in the same order.
+        // views inserts at 3. The document config gets the position counted among shared views
+        // only, so both stay in the same order.
         var clampedIndex = Math.Clamp(index, 0, m_viewConfigs.Count);
-        m_documentConfig.InsertTabularViewConfiguration(clampedIndex, viewConfig.Model);
+        var documentIndex = m_viewConfigs.Take(clampedIndex).Count(vc => !vc.IsPrivate);
+        m_documentConfig.InsertTabularViewConfiguration(documentIndex, viewConfig.Model);
         m_viewConfigs.Insert(clampedIndex, viewConfig);
         OnPropertyChanged(nameof(HasViewConfigurations));
     }
