@@ -501,6 +501,11 @@ public static class MarkdownParser
                 // The closing marker is the next identical marker string, so `*a **b** c*` closes
                 // at the first `*` inside `**`.
                 int close = text.IndexOf(pair.marker, open, StringComparison.Ordinal);
+                // An underscore followed by a letter or digit is inside a word, so it does not close.
+                while (pair.marker[0] == '_' && close > 0 && close + pair.marker.Length < text.Length && char.IsLetterOrDigit(text[close + pair.marker.Length]))
+                {
+                    close = text.IndexOf(pair.marker, close + 1, StringComparison.Ordinal);
+                }
                 if (close > open)
                 {
                     FlushPlain();
@@ -562,7 +567,7 @@ public static class MarkdownParser
             '~' when s.AsSpan(i).StartsWith("~~") => ("~~", MdInlineKind.Strike),
             '*' => s.AsSpan(i).StartsWith("***") ? ("***", MdInlineKind.BoldItalic) :
                    s.AsSpan(i).StartsWith("**") ? ("**", MdInlineKind.Bold) : ("*", MdInlineKind.Italic),
-            '_' => s.AsSpan(i).StartsWith("___") ? ("___", MdInlineKind.BoldItalic) :
+            '_' when i == 0 || !char.IsLetterOrDigit(s[i - 1]) => s.AsSpan(i).StartsWith("___") ? ("___", MdInlineKind.BoldItalic) :
                    s.AsSpan(i).StartsWith("__") ? ("__", MdInlineKind.Bold) : ("_", MdInlineKind.Italic),
             _ => null,
         };
