@@ -112,7 +112,15 @@ public sealed class PolicyEditorVM : INotifyPropertyChanged
         Summary.Clear();
         // The summary is built from ToPolicy, not from the rows directly. Grants without a user
         // and roles without a name never appear in it.
-        foreach (var row in PolicyScopes.Summary(ToPolicy())) Summary.Add(row);
+        try
+        {
+            foreach (var row in PolicyScopes.Summary(ToPolicy())) Summary.Add(row);
+        }
+        catch (System.ArgumentException ex)
+        {
+            Status = $"Summary not updated: {ex.Message}";
+            StatusIsError = true;
+        }
     }
 
     /// <summary>Copies <see cref="CopyScopeFrom"/>'s assignments to <see cref="CopyScopeTo"/>.
@@ -122,7 +130,15 @@ public sealed class PolicyEditorVM : INotifyPropertyChanged
         // The snapshot from ToPolicy already contains the destination's grants, which is how
         // CopyAssignments can skip those already there. Each returned grant added to Grants raises
         // CollectionChanged, so Summary is rebuilt once per added row.
-        var copied = PolicyScopes.CopyAssignments(ToPolicy(), CopyScopeFrom, CopyScopeTo);
+        ProjectPolicy policy;
+        try { policy = ToPolicy(); }
+        catch (System.ArgumentException ex)
+        {
+            Status = $"Nothing copied: {ex.Message}";
+            StatusIsError = true;
+            return;
+        }
+        var copied = PolicyScopes.CopyAssignments(policy, CopyScopeFrom, CopyScopeTo);
         foreach (var g in copied) Grants.Add(new GrantVM(g));
         Status = copied.Count == 0
             ? $"Nothing to copy: no grant is scoped at or under '{ProjectPolicy.NormalizeScope(CopyScopeFrom)}', "
@@ -452,11 +468,16 @@ public sealed class PolicyEditorVM : INotifyPropertyChanged
         if (SelectedKey is null) return;
         try
         {
-            // Only these three exception types are caught. Any other exception leaves the method
+            // Only these four exception types are caught. Any other exception leaves the method
             // before LoadKeys.
             var root = m_trust.TransferRoot(m_repoRoot, m_user, SelectedKey.KeyId, KeyReason);
             Status = $"{root.DisplayName} now holds the trust root, signed by you as the outgoing root. Everything you signed as root stands.";
             StatusIsError = false;
+        }
+        catch (SigningCancelledException)
+        {
+            Status = "Not transferred: the signing key was not unlocked.";
+            StatusIsError = true;
         }
         catch (System.Exception ex) when (ex is System.InvalidOperationException or System.IO.IOException or System.UnauthorizedAccessException)
         {
