@@ -622,8 +622,12 @@ namespace PelteRa.ViewModels.Dialogs.Sync
             finally { IsBusy = false; }
         }
 
+        /// <summary>Whether the last RunSync ended with the history on the server.</summary>
+        private bool m_lastSyncPublished;
+
         private async Task RunSync(bool push, string busyMessage)
         {
+            m_lastSyncPublished = false;
             // Sharing is a governed save like any other: ask the policy first; a waiver it grants is spent once the
             // share has gone through.
             string shareWaiver = null;
@@ -645,6 +649,7 @@ namespace PelteRa.ViewModels.Dialogs.Sync
                 // not read view-model state.
                 var result = await Task.Run(() => m_sync.Sync(m_repoPath, push, creds));
                 Status = Describe(result);
+                m_lastSyncPublished = result.Outcome is SyncOutcome.Pushed or SyncOutcome.PulledAndPushed or SyncOutcome.UpToDate;
                 if (shareWaiver != null
                     && result.Outcome is SyncOutcome.Pushed or SyncOutcome.PulledAndPushed)
                 {
@@ -851,10 +856,9 @@ namespace PelteRa.ViewModels.Dialogs.Sync
 
             // Publish the current history so colleagues have something to get.
             await RunSync(push: true, busyMessage: "Publishing your history to the new server…");
-            // RunSync reports a failure only through Status, so the "Sync failed" prefix is how
-            // this method tells a failed publish apart. Changing that prefix in RunSync's catch
-            // would make a failed publish report success here.
-            if (!HasConflicts && !Status.StartsWith("Sync failed"))
+            // RunSync records whether the history reached the server, so a refused or failed
+            // publish keeps the status it reported.
+            if (m_lastSyncPublished && !HasConflicts && !Status.StartsWith("Sync failed"))
             {
                 Status = $"Team server created at '{RemoteUrl}' and your history published. Colleagues connect by pasting this same path in their Team server settings.";
             }
