@@ -507,6 +507,7 @@ namespace PelteRa.ViewModels.Dialogs.Versioning
 				string description = string.IsNullOrWhiteSpace(Description) ? null : Description.Trim();
 
 				BaselineManifest manifest = m_versioning.CreateBaseline(m_repoRoot, Name.Trim(),Scope.Token, Files, SignerName, true, description);
+				SealedManifest = manifest;
 
 				bool signed = false;
 				if (SignNow)
@@ -528,7 +529,18 @@ namespace PelteRa.ViewModels.Dialogs.Versioning
 			}
 			catch (Exception ex)
 			{
-				Fail(ex.Message);
+				if (SealedManifest != null)
+				{
+					// The baseline exists even though signing did not complete.
+					SealSucceeded = true;
+					ResultHeadline = "Sealed \"" + SealedManifest.Name + "\".";
+					ResultDetail = Describe(SealedManifest.Files.Count) + " sealed and hashed · " + ScopeDescription + "."
+						+ "\n\nNot signed: " + ex.Message + " You can sign it at any time from the Baselines tab.";
+				}
+				else
+				{
+					Fail(ex.Message);
+				}
 			}
 		}
 
@@ -565,12 +577,15 @@ namespace PelteRa.ViewModels.Dialogs.Versioning
 			{
 				// For example, repo C:\r and folder C:\r\docs\specs give "docs/specs". Trimming
 				// "/" lets "C:\r\" and "C:\r" match.
-				string relative = Path.GetRelativePath(repoRoot, fullPath).Replace('\\', '/').Trim('/');
+				string relative = Path.GetRelativePath(repoRoot, fullPath);
+				// A rooted result means the folder is on another drive or volume.
+				if (Path.IsPathRooted(relative)) return null;
+				relative = relative.Replace('\\', '/').Trim('/');
 
 				if (relative.Length == 0 || relative == ".") return null; // the repository root itself
 				// A path that climbs out of the root, such as "../other", is outside the
 				// repository.
-				if (relative.StartsWith("../", StringComparison.Ordinal)) return null;
+				if (relative == ".." || relative.StartsWith("../", StringComparison.Ordinal)) return null;
 
 				return relative;
 			}
