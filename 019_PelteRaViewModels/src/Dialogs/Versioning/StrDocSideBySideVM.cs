@@ -252,9 +252,9 @@ public sealed class StrDocSideBySideVM : INotifyPropertyChanged
         Rows.Clear();
         LeftRows.Clear();
         RightRows.Clear();
-        // Cleared directly rather than through CurrentRow, so the old row's IsCurrent flag stays
-        // as it was and no change is raised for the gap.
-        m_currentRow = null;
+        // Cleared through CurrentRow, so the old row loses its IsCurrent flag and bound views are
+        // told even when the requirement is not found again.
+        CurrentRow = null;
         foreach (AlignedRow row in aligned)
         {
             if (OnlyChanges && row.Kind == RowKind.Unchanged)
