@@ -326,6 +326,10 @@ namespace PelteRa.ViewModels.Services.Documents {
          if (!ProjectFileSandbox.IsInside(m_root, full)) {
             return Error("'" + rel + "' resolves outside the project and was refused.");
          }
+         blocked = ExcludedError(Path.GetRelativePath(m_root, full).Replace('\\', '/'));
+         if (blocked != null) {
+            return blocked;
+         }
          var shown = Norm(file.ProjectRelativePath);
          var staged = Stamp(full);
          Pending.Add(new PendingFileChange {
@@ -496,6 +500,10 @@ namespace PelteRa.ViewModels.Services.Documents {
          if (!ProjectFileSandbox.IsInside(m_root, full)) {
             return Error("Outside the project.");
          }
+         blocked = ExcludedError(Path.GetRelativePath(m_root, full).Replace('\\', '/'));
+         if (blocked != null) {
+            return blocked;
+         }
          try {
             return new JsonObject { ["path"] = Norm(file.ProjectRelativePath), ["xml"] = File.ReadAllText(full) }.ToJsonString();
          } catch (Exception ex) {
@@ -515,6 +523,10 @@ namespace PelteRa.ViewModels.Services.Documents {
          var full = file.FullPath;
          if (!ProjectFileSandbox.IsInside(m_root, full)) {
             return Error("Outside the project.");
+         }
+         blocked = ExcludedError(Path.GetRelativePath(m_root, full).Replace('\\', '/'));
+         if (blocked != null) {
+            return blocked;
          }
          // The new XML must be a WELL-FORMED <StructuredDocument> root before we propose the write.
          try {
@@ -588,6 +600,10 @@ namespace PelteRa.ViewModels.Services.Documents {
          var full = file.FullPath;
          if (!ProjectFileSandbox.IsInside(m_root, full)) {
             return Error("'" + rel + "' resolves outside the project and was refused.");
+         }
+         blocked = ExcludedError(Path.GetRelativePath(m_root, full).Replace('\\', '/'));
+         if (blocked != null) {
+            return blocked;
          }
          // A null id means the file could not be read as document XML. It is refused at staging
          // instead of failing at apply.
