@@ -57,6 +57,10 @@ namespace PelteRa.ViewModels.Services.Intelligence
         {
           continue;
         }
+        catch (UnauthorizedAccessException)
+        {
+          continue;
+        }
 
         // The same walk catches BOMs as plain JSON files and as XML text files alike; XML that is not CycloneDX is ignored quietly.
         if (file.EndsWith(".xml", StringComparison.OrdinalIgnoreCase) && !CycloneDxXml.LooksLikeCycloneDxXml(bytes))
