@@ -56,6 +56,7 @@ public static class SbomStrDocCodec
             return info.Exists && info.Length <= 8 * 1024 * 1024L && CanImport(File.ReadAllBytes(path));
         }
         catch (IOException) { return false; } // probably mid-save: no answer yet; the next refresh decides
+        catch (System.UnauthorizedAccessException) { return false; }
     }
 
     /// <summary>Recognises an existing SBOM strDoc by its shape — the envelope row that makes it round-trip — so a plain strDoc never gains a stray export command, and an SBOM that was overwritten with something else loses it.</summary>
