@@ -433,14 +433,14 @@ namespace PelteRa.ViewModels.ToolPanes.FileHistory
             }
 
             DocumentPaneVM? doc = Workspace.SelectedDocument;
-            if (doc == null)
+            if (doc == null && m_overridePath == null)
             {
                 return;
             }
 
             try
             {
-                string fullPath = doc.Document.File.FullPath;
+                string fullPath = m_overridePath ?? doc!.Document.File.FullPath;
                 // .strdoc files use a dedicated compare dialog instead of the plain text diff.
                 bool isStrDoc = fullPath.EndsWith(".strdoc", StringComparison.OrdinalIgnoreCase);
 
