@@ -38,11 +38,13 @@ internal static class ProjectExclusions
    private sealed class Entry
    {
       /// <summary>
-      /// Last-write ticks of the sidecar when the set was loaded, or -1 when the file was absent or
-      /// unreadable; a different stamp forces a reload.
+      /// Last-write ticks of the sidecar when the set was loaded, -1 when the file was absent, or
+      /// long.MinValue until a read succeeds; a different stamp forces a reload.
       /// </summary>
       public long Stamp;
       public HashSet<string> Set = new(StringComparer.OrdinalIgnoreCase);
+      /// <summary>True while the sidecar could not be read; the file is then left untouched.</summary>
+      public bool Unreadable;
    }
 
    /// <summary>
@@ -157,13 +159,15 @@ internal static class ProjectExclusions
       long stamp = SidecarStamp(root);
       // The stamp is taken before GetOrAdd, so a fresh entry and an existing one are compared
       // against the same reading.
-      Entry entry = Cache.GetOrAdd(root, r => new Entry { Stamp = stamp, Set = Load(r) });
+      Entry entry = Cache.GetOrAdd(root, r => new Entry { Stamp = long.MinValue });
       // An external edit, creation or deletion of the sidecar changes the stamp, and the set is
       // reloaded in place on the next read.
       if (entry.Stamp != stamp)
       {
-         entry.Set = Load(root);
-         entry.Stamp = stamp;
+         HashSet<string> loaded = Load(root);
+         entry.Unreadable = loaded == null;
+         entry.Set = loaded ?? new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+         entry.Stamp = loaded == null ? long.MinValue : stamp;
       }
       return entry.Set;
    }
@@ -203,7 +207,7 @@ internal static class ProjectExclusions
             }
          }
       }
-      catch { /* unreadable sidecar degrades to "nothing excluded" until fixed */ }
+      catch { return null; /* unreadable sidecar reads as "nothing excluded" and is retried next read */ }
       // Rewrite once when normalizing.
       if (migrated)
          Save(root, set);
@@ -220,6 +224,8 @@ internal static class ProjectExclusions
       // Keys with no '/' or that already exist on disk are kept as they are, so a key for an item
       // deleted later is not rewritten.
       if (slash <= 0 || Exists(root, key)) return key;
+      // A leading segment that still exists is not stale, so the key is kept.
+      if (Exists(root, key[..slash])) return key;
       // Example: "Old/Docs/a.txt" with no such item but an existing "Docs/a.txt" becomes
       // "Docs/a.txt".
       string rest = key[(slash + 1)..];
@@ -239,6 +245,7 @@ internal static class ProjectExclusions
 
    private static void Save(string root, HashSet<string> set)
    {
+      if (Cache.TryGetValue(root, out Entry held) && held.Unreadable) return;
       try
       {
          string file = Path.Combine(root, SidecarName);
