@@ -467,7 +467,7 @@ namespace PelteRa.ViewModels.ToolPanes.Projects
             // same stem but another casing or kind can still hold the name; keep deriving from the
             // last candidate until the container reports no item by that name.
             while (ModelItem.ContainsItemNamed(exampleName))
-                exampleName = NameHelper.SuggestUniqueName(exampleName[..^itemExtension.Length], new[] { exampleName }) + itemExtension;
+                exampleName = NameHelper.SuggestUniqueName(exampleName[..^itemExtension.Length], new[] { exampleName[..^itemExtension.Length] }) + itemExtension;
 
             // The dialog validates each typed candidate against the live container contents, so
             // the returned name is one that did not exist when it was accepted.
