@@ -41,11 +41,11 @@ public static class Iec62380FitCalculator
         double rated = m.RatedRippleVoltage ?? 0;
         // The library's ripple math divides Applied/(Rated*0.8); its TryParse OR-chain
         // continues past a non-numeric/non-finite text (e.g. "NaN") to a 0 fallback, so a
-        // zero/negative rating collapses to Applied/0.8 there, not to rating 1. Reproduce
-        // that collapse here — but ONLY for tantalum (type 4), the one family that uses the
-        // ripple-voltage term; for every other family bit-parity with a direct library call
-        // demands the raw values pass through untouched (negative included).
-        if (type == 4 && rated <= 0) { applied = 0; rated = 1; }
+        // zero/negative rating collapses to Applied/0.8 there. ComputeFIT divides Applied/Rated,
+        // so a rating of 0.8 reproduces that collapse here — but ONLY for type 4 (non-solid Al), the
+        // one family that uses the ripple-voltage term; for every other family bit-parity with a
+        // direct library call demands the raw values pass through untouched (negative included).
+        if (type == 4 && rated <= 0) { rated = 0.8; }
 
         // The argument order is positional and must match the library signature exactly. Mission
         // arrays come before the voltages here, unlike the Resistor call.
