@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
@@ -23,10 +24,10 @@ public sealed class TolerantInt32Converter : JsonConverter<int>
                 throw new JsonException($"Expected an integer but got the fractional value {db}.");
             case JsonTokenType.String:
                 string s = reader.GetString()!;
-                // Parsing uses the current culture, so separators in numeric strings follow the
-                // machine's locale.
-                if (int.TryParse(s, out int iv)) return iv;
-                if (double.TryParse(s, out double d) && d == Math.Floor(d) && d >= int.MinValue && d <= int.MaxValue) return (int)d;
+                // Parsing uses the invariant culture, so separators in numeric strings do not
+                // depend on the machine's locale.
+                if (int.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out int iv)) return iv;
+                if (double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out double d) && d == Math.Floor(d) && d >= int.MinValue && d <= int.MaxValue) return (int)d;
                 throw new JsonException($"Integer field received the descriptive string \"{s}\". The IEC/TR 62380 code fields (TypeId, UsageId, EnvironmentId, …) take a numeric 0-based code, not a description — e.g. a capacitor TypeId is 1 (ceramic class I), 2 (ceramic class II), 3 (tantalum), 4 (aluminium non-solid electrolyte), 5 (aluminium solid), 6 (aluminium polymer), 8 (NTC).");
             default: throw new JsonException($"Expected a number for an integer field, got {reader.TokenType}.");
         }
@@ -51,7 +52,7 @@ public static class SfitJsonBridge
     /// that drop null fields and allow NaN and Infinity.
     /// </summary>
     static JsonSerializerOptions BuildOptions() => new()
-    { PropertyNameCaseInsensitive = true,
+    { PropertyNameCaseInsensitive = true, NumberHandling = JsonNumberHandling.AllowNamedFloatingPointLiterals,
       Converters = { new TolerantInt32Converter(), new TolerantNullableInt32Converter() } };
     static readonly JsonSerializerOptions WriteOptions = new()
     { DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull, NumberHandling = JsonNumberHandling.AllowNamedFloatingPointLiterals };
@@ -165,7 +166,7 @@ public static class SfitJsonBridge
     static List<T> ParseList<T>(JsonElement array)
     {
         var list = new List<T>();
-        // A group whose value is not an array yields an empty list, which then clears that family.
+        // A group whose value is not an array yields an empty list, which adds nothing to that family.
         if (array.ValueKind != JsonValueKind.Array) return list;
         foreach (var item in array.EnumerateArray())
         {
@@ -181,29 +182,34 @@ public static class SfitJsonBridge
         string type = TypeAliases.TryGetValue(rawType, out var a) ? a : rawType;
         switch (type)
         {
-            case "Resistor": d.Resistors = Up(ParseList<IEC62380_ResistorModel>(arr)); break;
-            case "Capacitor": d.Capacitors = Up(ParseList<IEC62380_CapacitorModel>(arr)); break;
-            case "Diode": d.Diodes = Up(ParseList<IEC62380_DiodeModel>(arr)); break;
-            case "Inductor": d.Inductors = Up(ParseList<IEC62380_InductorModel>(arr)); break;
-            case "Transistor": d.Transistors = Up(ParseList<IEC62380_TransistorModel>(arr)); break;
-            case "Optocoupler": d.Optocouplers = Up(ParseList<IEC62380_OptocouplerModel>(arr)); break;
-            case "Optoelectronics": d.Optoelectronics = Up(ParseList<IEC62380_OptoelectronicsModel>(arr)); break;
-            case "IntegratedCircuit": d.IntegratedCircuits = Up(ParseList<IEC62380_IntegratedCircuitModel>(arr)); break;
-            case "SwitchKeyboard": d.SwitchesKeyboards = Up(ParseList<IEC62380_SwitchAndKeyboardModel>(arr)); break;
-            case "Connector": d.Connectors = Up(ParseList<IEC62380_ConnectorModel>(arr)); break;
-            case "Relay": d.Relays = Up(ParseList<IEC62380_RelayModel>(arr)); break;
-            case "Protection": d.Protections = Up(ParseList<IEC62380_ProtectionModel>(arr)); break;
-            case "Converter": d.Converters = Up(ParseList<IEC62380_ConverterModel>(arr)); break;
-            case "Display": d.Displays = Up(ParseList<IEC62380_DisplayModel>(arr)); break;
-            case "DiskDrive": d.DiskDrives = Up(ParseList<IEC62380_DiskDriveModel>(arr)); break;
-            case "MicrowavePiezoelectric": d.MicrowavePiezoelectrics = Up(ParseList<IEC62380_MicrowavePiezoelectricModel>(arr)); break;
-            case "Pcb": d.Pcbs = Up(ParseList<IEC62380_PcbModel>(arr)); break;
-            case "Lamp": d.Lamps = Up(ParseList<IEC62380_LampModel>(arr)); break;
-            case "Generic": d.Generic = Up(ParseList<IEC62380_GenericModel>(arr)); break;
+            case "Resistor": d.Resistors = Up(Merge(d.Resistors, ParseList<IEC62380_ResistorModel>(arr))); break;
+            case "Capacitor": d.Capacitors = Up(Merge(d.Capacitors, ParseList<IEC62380_CapacitorModel>(arr))); break;
+            case "Diode": d.Diodes = Up(Merge(d.Diodes, ParseList<IEC62380_DiodeModel>(arr))); break;
+            case "Inductor": d.Inductors = Up(Merge(d.Inductors, ParseList<IEC62380_InductorModel>(arr))); break;
+            case "Transistor": d.Transistors = Up(Merge(d.Transistors, ParseList<IEC62380_TransistorModel>(arr))); break;
+            case "Optocoupler": d.Optocouplers = Up(Merge(d.Optocouplers, ParseList<IEC62380_OptocouplerModel>(arr))); break;
+            case "Optoelectronics": d.Optoelectronics = Up(Merge(d.Optoelectronics, ParseList<IEC62380_OptoelectronicsModel>(arr))); break;
+            case "IntegratedCircuit": d.IntegratedCircuits = Up(Merge(d.IntegratedCircuits, ParseList<IEC62380_IntegratedCircuitModel>(arr))); break;
+            case "SwitchKeyboard": d.SwitchesKeyboards = Up(Merge(d.SwitchesKeyboards, ParseList<IEC62380_SwitchAndKeyboardModel>(arr))); break;
+            case "Connector": d.Connectors = Up(Merge(d.Connectors, ParseList<IEC62380_ConnectorModel>(arr))); break;
+            case "Relay": d.Relays = Up(Merge(d.Relays, ParseList<IEC62380_RelayModel>(arr))); break;
+            case "Protection": d.Protections = Up(Merge(d.Protections, ParseList<IEC62380_ProtectionModel>(arr))); break;
+            case "Converter": d.Converters = Up(Merge(d.Converters, ParseList<IEC62380_ConverterModel>(arr))); break;
+            case "Display": d.Displays = Up(Merge(d.Displays, ParseList<IEC62380_DisplayModel>(arr))); break;
+            case "DiskDrive": d.DiskDrives = Up(Merge(d.DiskDrives, ParseList<IEC62380_DiskDriveModel>(arr))); break;
+            case "MicrowavePiezoelectric": d.MicrowavePiezoelectrics = Up(Merge(d.MicrowavePiezoelectrics, ParseList<IEC62380_MicrowavePiezoelectricModel>(arr))); break;
+            case "Pcb": d.Pcbs = Up(Merge(d.Pcbs, ParseList<IEC62380_PcbModel>(arr))); break;
+            case "Lamp": d.Lamps = Up(Merge(d.Lamps, ParseList<IEC62380_LampModel>(arr))); break;
+            case "Generic": d.Generic = Up(Merge(d.Generic, ParseList<IEC62380_GenericModel>(arr))); break;
             default: throw new JsonException(
                 $"Unknown component type \"{rawType}\". Use one of: {string.Join(", ", CanonicalTypes)} " +
                 "(e.g. classify fuses/PTCs/varistors/TVS as \"Protection\", ferrite beads as \"Inductor\", crystals/oscillators as \"MicrowavePiezoelectric\").");
         }
     }
     static IList<T> Up<T>(List<T> list) => list;
+    static List<T> Merge<T>(IList<T>? existing, List<T> added)
+    {
+        if (existing is not null) added.InsertRange(0, existing);
+        return added;
+    }
 }
