@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using PelteRa.Assessment.Core.Fit;
@@ -455,9 +456,9 @@ public static class SfmeaJsonBridge
         {
             if (e.ValueKind == JsonValueKind.Number && e.TryGetDouble(out double d))
                 return d;
-            // Numeric strings are parsed with the current culture, so a decimal comma or point may
-            // be read differently per machine.
-            if (e.ValueKind == JsonValueKind.String && double.TryParse(e.GetString(), out double p))
+            // Numeric strings are parsed with the invariant culture, so a decimal point is read
+            // the same on every machine.
+            if (e.ValueKind == JsonValueKind.String && double.TryParse(e.GetString(), NumberStyles.Float, CultureInfo.InvariantCulture, out double p))
                 return p;
         }
 
