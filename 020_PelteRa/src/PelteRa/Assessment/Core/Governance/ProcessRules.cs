@@ -85,8 +85,8 @@ public static class ProcessRules
         string authorRole = "last saved the document")
     {
         var problems = new List<string>();
-        // A record with no signatures gets no findings, even if it is marked approved.
-        if (approvals.Count == 0) return problems;
+        // A record with no signatures gets no findings unless it is marked approved.
+        if (approvals.Count == 0 && !complete) return problems;
         var minimum = Math.Max(1, rule.MinimumSigners);
         // One waived signature lifts the count and author rules for the whole set, but not the
         // role rule.
