@@ -133,10 +133,10 @@ public static class WaiverRules
         if (!string.Equals(w.RequesterId, userId, StringComparison.OrdinalIgnoreCase)) return false;
         if (!string.Equals(w.Capability, capability, StringComparison.Ordinal)) return false;
 
-        // A waiver with no normalized scope covers only a null path, so a project-wide waiver does
-        // not match a check made at a specific path.
+        // A waiver with no normalized scope covers the whole project, so a project-wide waiver
+        // matches a check made at any path.
         var scope = ProjectPolicy.NormalizeScope(w.Scope);
-        return scope is null ? path is null : ProjectPolicy.ScopeCovers(scope, path);
+        return scope is null || ProjectPolicy.ScopeCovers(scope, path);
     }
 
     /// <summary>
