@@ -82,7 +82,8 @@ public static class StrDocXml
             };
             // Level is written only when it parses as an int greater than 1, so level 1, a missing
             // level, or a non-numeric level all leave the key out.
-            if ((int?)itemEl.Attribute("level") is { } level && level > 1)
+            if (int.TryParse((string?)itemEl.Attribute("level"), NumberStyles.Integer,
+                    CultureInfo.InvariantCulture, out var level) && level > 1)
             {
                 item["level"] = level;
             }
