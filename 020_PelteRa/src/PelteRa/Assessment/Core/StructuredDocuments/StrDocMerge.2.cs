@@ -232,9 +232,9 @@ public static class StrDocMerge
 
     private static string Synthetic(XElement item, int index)
     {
-        string? reqId = item.Elements("Attribute")
-            .FirstOrDefault(a => string.Equals((string?)a.Attribute("name"), "ReqID", StringComparison.OrdinalIgnoreCase))
-            ?.Element("Value")?.Value;
+        XElement? reqAttr = item.Elements("Attribute")
+            .FirstOrDefault(a => string.Equals((string?)a.Attribute("name"), "ReqID", StringComparison.OrdinalIgnoreCase));
+        string? reqId = reqAttr?.Element("Value")?.Value ?? (string?)reqAttr?.Attribute("value");
         // A positional key pairs items only by order; inserting one item shifts the keys of every
         // anonymous item after it.
         return string.IsNullOrWhiteSpace(reqId) ? $"pos:{index}" : "reqid:" + reqId.Trim();
