@@ -65,7 +65,7 @@ public sealed record BaselineScope
 
     public bool IsRecognised { get; }
 
-    public bool IsWholeProject => FolderPath is null;
+    public bool IsWholeProject => IsRecognised && FolderPath is null;
 
     public string Description => IsRecognised
         ? FolderPath is null ? "Whole project" : "Folder: " + FolderPath
