@@ -53,7 +53,7 @@ public static class DocumentLifecycle
         // A requiredSigners of zero or less counts as one. For example, with 3 required, the first
         // two calls leave the record InReview and the third makes it Approved.
         var needed = Math.Max(1, requiredSigners);
-        var approved = approvals.Count >= needed;
+        var approved = approvals.Select(a => a.Name).Distinct(StringComparer.OrdinalIgnoreCase).Count() >= needed;
         return current with
         {
             State = approved ? EDocumentState.Approved : EDocumentState.InReview,
