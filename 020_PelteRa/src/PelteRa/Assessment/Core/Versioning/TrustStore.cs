@@ -251,10 +251,21 @@ public sealed class TrustStore
         var attester = Find(e.AttestedByKeyId);
         if (attester is null)
             return false;
-        return EcdsaSignatures.VerifyAny(
-            attester.PublicKey,
-            AttestationPayload(e.KeyId, e.Vetting, e.AttestedBy, e.AttestedUtc.Value, e.AttestationEvidence),
-            e.Attestation);
+        try
+        {
+            return EcdsaSignatures.VerifyAny(
+                attester.PublicKey,
+                AttestationPayload(e.KeyId, e.Vetting, e.AttestedBy, e.AttestedUtc.Value, e.AttestationEvidence),
+                e.Attestation);
+        }
+        catch (FormatException)
+        {
+            return false;
+        }
+        catch (CryptographicException)
+        {
+            return false;
+        }
     }
 
     public string EffectiveVetting(KeyEnrollment e)
@@ -409,7 +420,18 @@ public sealed class TrustStore
         if (r.RevokedByKeyId != r.KeyId && !byIssuer && !WasRoot(r.RevokedByKeyId, r.RevokedUtc))
             return false;
         var revoker = Find(r.RevokedByKeyId);
-        return revoker is not null && EcdsaSignatures.VerifyAny(revoker.PublicKey, RevocationPayload(r), r.Signature);
+        try
+        {
+            return revoker is not null && EcdsaSignatures.VerifyAny(revoker.PublicKey, RevocationPayload(r), r.Signature);
+        }
+        catch (FormatException)
+        {
+            return false;
+        }
+        catch (CryptographicException)
+        {
+            return false;
+        }
     }
 
     public static string ToJson(UserKeyFile file) => JsonSerializer.Serialize(file, Json);
