@@ -161,10 +161,10 @@ namespace SafeFitLib.IEC_62380
             double Tc = 0;
             if (Type == ALUMINIUM_NON_SOLID_ELECTROLYTE)
             {
-                // Only non-solid aluminium gets a ripple-driven rise: 20 raised to
-                // (Vrip_app/Vrip_rat)². A ratio of 1 gives 20, and a ratio of 0 gives 1. A zero
+                // Only non-solid aluminium gets a ripple-driven rise: 20 times
+                // (Vrip_app/Vrip_rat)². A ratio of 1 gives 20, and a ratio of 0 gives 0. A zero
                 // Vrip_rat makes the ratio infinite or NaN.
-                Tc = Math.Pow(20, Math.Pow(Vrip_app / Vrip_rat, 2));
+                Tc = 20 * Math.Pow(Vrip_app / Vrip_rat, 2);
             }
 
             // Typical value for the rise of temperature due to internal losses for capacitors without users information
