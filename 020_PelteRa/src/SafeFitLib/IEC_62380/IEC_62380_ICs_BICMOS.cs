@@ -241,7 +241,7 @@ namespace SafeFitLib.IEC_62380
 
         /// <summary>
         /// Returns the package-and-pin-count factor for the cycling term. A Package value not
-        /// matched below, such as MQUAD, leaves it at 0, which drops λ2 entirely.
+        /// matched below leaves it at 0, which drops λ2 entirely.
         /// </summary>
         public static double CalculateLambda3(int Package, int Pins)
         {
@@ -306,7 +306,7 @@ namespace SafeFitLib.IEC_62380
                 //  cg =0.13 for other TSOP
                 lambda3 = 0.13 * Math.Pow(Pins, 0.7);
             }            
-            else if (Package == PLCC || Package == CLCC || Package == PLCC)
+            else if (Package == PLCC || Package == CLCC || Package == MQUAD)
             {
                 //  cg =0.021 for PLCC/CLCC package
                 lambda3 = 0.021 * Math.Pow(Pins, 1.57);
