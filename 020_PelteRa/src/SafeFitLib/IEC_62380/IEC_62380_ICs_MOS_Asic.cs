@@ -206,7 +206,7 @@ namespace SafeFitLib.IEC_62380
       {
         res = 0.13 * Math.Pow(Pins, 0.7);
       }
-      else if (Package == PLCC || Package == CLCC || Package == PLCC)
+      else if (Package == PLCC || Package == CLCC || Package == MQUAD)
       {
         res = 0.021 * Math.Pow(Pins, 1.57);
       }
