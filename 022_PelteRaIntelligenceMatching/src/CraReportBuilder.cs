@@ -118,7 +118,9 @@ public static class CraReportBuilder
     private static string EarlyWarningText(CanonicalFinding f, ProductMatchCandidate c, string product,
         DateTimeOffset awareness, string trigger, CraTrack track) =>
         new StringBuilder()
-        .AppendLine("CRA Article 14(1)(a) — Early warning notification (within 24 hours of awareness)")
+        .AppendLine(track == CraTrack.SevereIncident
+            ? "CRA Article 14(2)(a) — Early warning notification (within 24 hours of awareness)"
+            : "CRA Article 14(1)(a) — Early warning notification (within 24 hours of awareness)")
         .AppendLine()
         .AppendLine($"Manufacturer: {Todo} legal name / contact")
         .AppendLine($"Product with digital elements: {product}  (affected component: {c.ComponentId})")
@@ -134,7 +136,9 @@ public static class CraReportBuilder
 
     private static string NotificationText(CanonicalFinding f, ProductMatchCandidate c, string product, string affected, CraTrack track) =>
         new StringBuilder()
-        .AppendLine("CRA Article 14(1)(b) — Vulnerability notification (within 72 hours of awareness)")
+        .AppendLine(track == CraTrack.SevereIncident
+            ? "CRA Article 14(2)(b) — Incident notification (within 72 hours of awareness)"
+            : "CRA Article 14(1)(b) — Vulnerability notification (within 72 hours of awareness)")
         .AppendLine()
         .AppendLine($"Manufacturer: {Todo} legal name / contact")
         .AppendLine($"Product with digital elements: {product}  (affected component: {c.ComponentId})")
