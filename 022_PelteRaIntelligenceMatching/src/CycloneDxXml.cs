@@ -84,7 +84,7 @@ public static class CycloneDxXml
 
         // Only the first 4096 bytes are checked, so a root element or namespace that appears later
         // is not detected.
-        var prefix = Encoding.UTF8.GetString(body, 0, Math.Min(body.Length, 4096));
+        var prefix = Encoding.UTF8.GetString(body, 0, Math.Min(body.Length, 4096)).TrimStart('\uFEFF');
         var open = prefix.IndexOf('<');
         // Anything but whitespace before the first tag means this is not an XML document.
         if (open < 0 || prefix.AsSpan(0, open).Trim().Length > 0)
@@ -208,8 +208,10 @@ public static class CycloneDxXml
         var children = element.Elements().ToList();
 
         // A container becomes an array only if every child is one of its item names; a single
-        // foreign child makes the whole element go to the object path below.
-        if (children.Count > 0 && Wrappers.TryGetValue(name, out var items) && items.Length > 0
+        // foreign child makes the whole element go to the object path below. An empty container
+        // is an empty array, but one holding only text (a pedigree's <notes>) keeps its text.
+        if (Wrappers.TryGetValue(name, out var items) && items.Length > 0
+            && (children.Count > 0 || string.IsNullOrWhiteSpace(element.Value))
             && children.All(c => items.Contains(c.Name.LocalName, StringComparer.Ordinal)))
         {
             var array = new JsonArray();
