@@ -98,11 +98,21 @@ public class ClmsClient(string serverUrl)
 
         // Resolved against the base URL, so the health path sits beside the other endpoint paths.
         var healthUrl = new Uri(m_baseUrl, "healthz");
-        // Unlike the endpoint helpers, this call is not wrapped in a try block, so a connection
-        // failure throws instead of returning false.
-        var result = await client.GetAsync(healthUrl);
+        // A connection failure or timeout returns false rather than throwing.
+        try
+        {
+            using var result = await client.GetAsync(healthUrl);
 
-        // Only a 2xx status counts as online; any other status returns false.
-        return result.IsSuccessStatusCode;
+            // Only a 2xx status counts as online; any other status returns false.
+            return result.IsSuccessStatusCode;
+        }
+        catch (HttpRequestException)
+        {
+            return false;
+        }
+        catch (TaskCanceledException)
+        {
+            return false;
+        }
     }
 }
