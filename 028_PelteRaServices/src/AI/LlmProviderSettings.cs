@@ -21,7 +21,7 @@ public sealed class LlmProviderSettings
     /// <summary>
     /// Order matters: Presets[0] is the fallback for an unknown selection and for Load when no Groq
     /// preset exists. LoadLocalGroqKey runs once, when the type initializes, so later key changes
-    /// reach this preset only through ResolveApiKey.
+    /// reach this preset through ResolveApiKey only when no key was found then.
     /// </summary>
     private static readonly List<ProviderPreset> s_presets = new()
     {
@@ -179,8 +179,9 @@ public sealed class LlmProviderSettings
     }
 
     /// <summary>
-    /// API key used for completions: the key configured for this provider, or — preconfigured
-    /// for seamless use — for Anthropic, the Claude CLI key; for Groq, the local dev key.
+    /// API key used for completions: the key configured for this provider, or the selected preset's
+    /// built-in default key, or — preconfigured for seamless use — for Anthropic, the Claude CLI key;
+    /// for Groq, the local dev key.
     /// </summary>
     public string ResolveApiKey()
     {
@@ -188,6 +189,13 @@ public sealed class LlmProviderSettings
         if (!string.IsNullOrWhiteSpace(own))
         {
             return own;
+        }
+
+        // The preset's key goes only to the preset's own endpoint, not to a base URL typed over it.
+        var presetKey = SelectedPreset.ApiKey;
+        if (!string.IsNullOrWhiteSpace(presetKey) && string.Equals(BaseUrl, SelectedPreset.BaseUrl, StringComparison.OrdinalIgnoreCase))
+        {
+            return presetKey;
         }
 
         // For Anthropic with no key of its own, falls back to the Claude settings key. Any failure
