@@ -35,7 +35,18 @@ namespace PelteRa.Services.Filesystem
         /// </summary>
         ~RecycleBinManager()
         {
-            Clear();
+            try
+            {
+                Clear();
+            }
+            catch (IOException)
+            {
+                // A folder left behind here is pruned by a later session's cleanup.
+            }
+            catch (UnauthorizedAccessException)
+            {
+                // A folder left behind here is pruned by a later session's cleanup.
+            }
         }
 
         /// <summary>
@@ -171,7 +182,10 @@ namespace PelteRa.Services.Filesystem
                     // stays.
                     if (Directory.GetLastWriteTime(dirPath) < minDate)
                     {
-                        Directory.Delete(dirPath, true);
+                        // A folder that cannot be removed now is tried again by a later session.
+                        try { Directory.Delete(dirPath, true); }
+                        catch (IOException) { }
+                        catch (UnauthorizedAccessException) { }
                     }
                 }
             }
