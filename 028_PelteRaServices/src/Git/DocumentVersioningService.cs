@@ -63,6 +63,17 @@ using var repo = new Repository(repoPath);
 // Stage selected files
 StageSelectedFiles(repo, repoPath, request.SelectedFiles);
 
+// Keep the full staged state, then commit from an index holding only HEAD plus the selected files;
+// a merge in progress commits its whole index, which is the merge's result.
+var isolate = repo.Info.CurrentOperation == CurrentOperation.None;
+var stagedTree = isolate ? repo.ObjectDatabase.CreateTree(repo.Index) : null;
+if (isolate)
+{
+if (repo.Head.Tip == null) repo.Index.Clear(); else repo.Index.Replace(repo.Head.Tip.Tree);
+StageSelectedFiles(repo, repoPath, request.SelectedFiles);
+}
+try
+{
 // Check if there's anything to commit
 var status = repo.RetrieveStatus();
 // Status is checked after staging so a request whose files match HEAD fails here instead of
@@ -93,6 +104,16 @@ repo.ApplyTag(tagName);
 }
 
 return ToCommitInfo(commit);
+}
+finally
+{
+// Other staged changes stay staged and uncommitted.
+if (isolate)
+{
+repo.Index.Replace(stagedTree);
+repo.Index.Write();
+}
+}
 }
 catch (InvalidOperationException)
 {
