@@ -34,7 +34,7 @@ public class GitService : IGitService
         var status = repo.RetrieveStatus();
         // Checked after staging, so a file that was dirty but now matches HEAD counts as no
         // change; committing is refused rather than producing an empty commit.
-        if (!status.IsDirty)
+        if (!(status.Added.Any() || status.Staged.Any() || status.Removed.Any() || status.RenamedInIndex.Any()))
         {
             throw new InvalidOperationException("No changes to commit.");
         }
