@@ -79,6 +79,9 @@ public class GitStatusService : IGitStatusService
         if (state.HasFlag(FileStatus.ModifiedInIndex) || state.HasFlag(FileStatus.ModifiedInWorkdir))
             return EFileStatus.Modified;
 
+        if (state.HasFlag(FileStatus.Conflicted))
+            return EFileStatus.Modified;
+
         // Unchanged or ignored — not reported
         return null;
     }
