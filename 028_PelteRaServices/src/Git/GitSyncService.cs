@@ -125,7 +125,7 @@ public sealed class GitSyncService : IGitSyncService
             try
             {
                 var remote = repo.Network.Remotes[remoteName];
-                repo.Network.Push(remote, $"{branch.CanonicalName}:{branch.CanonicalName}",
+                repo.Network.Push(remote, $"{branch.CanonicalName}:{branch.UpstreamBranchCanonicalName ?? branch.CanonicalName}",
                     new PushOptions { CredentialsProvider = credentials });
                 pushed = true;
             }
