@@ -105,9 +105,11 @@ public sealed class ItemHistoryService : IItemHistoryService
         for (int i = 0; i < versions.Count; i++)
         {
             StrDocItem? after = snapshots[i];
-            // The oldest revision in the window has no earlier neighbour, so an item present there
-            // is reported as Created, even if it was created before the window began.
-            StrDocItem? before = i + 1 < versions.Count ? snapshots[i + 1] : null;
+            // The oldest revision in the window has no earlier neighbour, so it is compared with
+            // the item at that commit's parent, which may lie before the window began.
+            StrDocItem? before = i + 1 < versions.Count
+                ? snapshots[i + 1]
+                : TryGetItemAtParent(repoRoot, documentPath, versions[i].CommitSha, itemId);
 
             if (after is null && before is null)
             {
@@ -215,6 +217,20 @@ public sealed class ItemHistoryService : IItemHistoryService
         return new ItemApprovedDelta(true, approvedRevision,
             changes.Count > 0 ? StrDocChangeKind.Changed : null,
             changes);
+    }
+
+    private StrDocItem? TryGetItemAtParent(string repoRoot, string documentPath, string commitSha, Guid itemId)
+    {
+        try
+        {
+            string? parentSha = m_commitHistory.GetHistory(repoRoot, null, COMMIT_LOG_SCAN)
+                .FirstOrDefault(c => c.Sha == commitSha)?.ParentSha;
+            return parentSha is null ? null : TryGetItem(repoRoot, documentPath, parentSha, itemId);
+        }
+        catch (InvalidOperationException)
+        {
+            return null;
+        }
     }
 
     private StrDocItem? TryGetItem(string repoRoot, string documentPath, string commitSha, Guid itemId)
