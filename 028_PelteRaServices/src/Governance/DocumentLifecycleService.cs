@@ -183,9 +183,18 @@ public sealed class DocumentLifecycleService
         if (record is null)
             return false;
         var newRelative = newProjectRelativePath.Replace('\\', '/').TrimStart('/');
-        // The new sidecar is written before the old one is deleted, so a failure in between leaves
-        // a duplicate rather than losing the record.
+        var oldSidecar = SidecarPath(repoRoot, oldProjectRelativePath);
+        var newSidecar = SidecarPath(repoRoot, newRelative);
+        // Sidecar paths differing only in case may be the same file, so the old one is removed
+        // before writing rather than after; a path that maps to itself is simply rewritten.
+        var sameIgnoringCase = string.Equals(oldSidecar, newSidecar, StringComparison.OrdinalIgnoreCase);
+        if (sameIgnoringCase && !string.Equals(oldSidecar, newSidecar, StringComparison.Ordinal))
+            try { File.Delete(oldSidecar); } catch (IOException) { }
+        // Otherwise the new sidecar is written before the old one is deleted, so a failure in
+        // between leaves a duplicate rather than losing the record.
         Write(repoRoot, record with { Path = newRelative });
+        if (sameIgnoringCase)
+            return true;
         // Only IOException is swallowed; the record has already moved, so a leftover old sidecar
         // is tolerated rather than undoing the move.
         try { File.Delete(SidecarPath(repoRoot, oldProjectRelativePath)); } catch (IOException) { }
