@@ -162,10 +162,10 @@ public sealed class ProjectPolicyService
         }
 
         ProjectPolicy? policy;
-        // Only I/O and access errors are caught here; a parse exception from the JSON reader
-        // passes to the caller, while a null parse result falls into the unreadable branch below.
+        // I/O, access and parse errors, like a null parse result, fall into the unreadable
+        // branch below.
         try { policy = ProjectPolicy.FromJson(File.ReadAllText(path)); }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        catch (Exception)
         {
             policy = null;
         }
