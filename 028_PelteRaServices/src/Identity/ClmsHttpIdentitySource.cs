@@ -50,7 +50,13 @@ public sealed class ClmsHttpIdentitySource : IClmsIdentitySource
 
         if (!trimmed.StartsWith("http://", StringComparison.OrdinalIgnoreCase) &&
             !trimmed.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
-            trimmed = $"https://{trimmed}:{DEFAULT_PORT}";
+        {
+            string authority = trimmed.Split('/')[0];
+            bool hasPort = authority.LastIndexOf(':') > authority.LastIndexOf(']');
+            trimmed = hasPort
+                ? $"https://{trimmed}"
+                : $"https://{authority}:{DEFAULT_PORT}{trimmed.Substring(authority.Length)}";
+        }
 
         // The trailing slash matters: relative paths such as "api/login" resolve under the last
         // segment only when the base ends in "/".
