@@ -35,7 +35,7 @@ public static class CycloneDxCodec
         {
             // A root that is not an object, or a bomFormat that is not the exact string
             // "CycloneDX", gives false rather than throwing.
-            return JsonNode.Parse(body) is JsonObject root
+            return JsonNode.Parse(body is [0xEF, 0xBB, 0xBF, ..] ? body[3..] : body) is JsonObject root
                 && root.TryGetPropertyValue("bomFormat", out var fmt)
                 && fmt?.GetValue<string>() == "CycloneDX";
         }
@@ -49,7 +49,7 @@ public static class CycloneDxCodec
     public static CycloneDxSplit Split(byte[] body)
         => Split(CycloneDxXml.LooksLikeCycloneDxXml(body)
             ? CycloneDxXml.ToJson(body)
-            : Encoding.UTF8.GetString(body));
+            : Encoding.UTF8.GetString(body).TrimStart('\uFEFF'));
 
     public static CycloneDxSplit Split(string json)
     {
