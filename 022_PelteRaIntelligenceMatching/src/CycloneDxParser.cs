@@ -84,7 +84,7 @@ public static class CycloneDxParser
 
     private static byte[] AsJson(byte[] body) => CycloneDxXml.LooksLikeCycloneDxXml(body)
         ? CycloneDxXml.ToJsonBytes(body)
-        : body;
+        : body is [0xEF, 0xBB, 0xBF, ..] ? body[3..] : body;
 
     private static void Walk(JsonElement components, List<ComponentRef> list)
     {
