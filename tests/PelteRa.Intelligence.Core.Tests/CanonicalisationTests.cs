@@ -52,4 +52,16 @@ public class CanonicalisationTests
         Assert.Equal("CVE-2024-0002", joined.PrimaryIdentifier);
         Assert.Equal(FindingType.Cve, joined.Type);
     }
+
+    [Fact]
+    public void ANewRecordNeverReplacesOneWithTheSameFindingId()
+    {
+        int n = 0;
+        var canon = new Canonicaliser(() => "F" + ++n);
+        canon.Ingest(new CanonicalFinding { FindingId = "X", PrimaryIdentifier = "CVE-2024-0001", CvssWorst = 9.8 });
+        canon.Ingest(new CanonicalFinding { FindingId = "X", PrimaryIdentifier = "CVE-2024-0002" });
+
+        Assert.Equal(2, canon.Findings.Count);
+        Assert.Equal(9.8, canon.Ingest(new CanonicalFinding { PrimaryIdentifier = "CVE-2024-0001" }).CvssWorst);
+    }
 }
