@@ -77,6 +77,29 @@ public sealed class SynchroniserTests : IDisposable
         Assert.Null(store.GetManifest(KevCatalogAdapter.Id)!.LastError);
     }
 
+    [Fact]
+    public async Task AFailedPullIsRecordedAsAFailure()
+    {
+        using CanonicalStore store = OpenStore();
+
+        SyncResult result = await NewSynchroniser(store).RunAsync(new FailingAdapter());
+
+        Assert.NotNull(result.Fatal);
+        SyncManifestEntry manifest = store.GetManifest("failing")!;
+        Assert.Equal("feed down", manifest.LastError);
+        Assert.Equal(1, manifest.RetryCount);
+        Assert.Null(manifest.LastSuccessUtc);
+        Assert.Null(manifest.HighWaterMark);
+    }
+
+    private sealed class FailingAdapter : ISourceAdapter
+    {
+        public SourceDescriptor Descriptor { get; } = new("failing", "Failing", FindingType.Cve, TrustTier.T1, "1");
+
+        public Task<SyncResult> SyncAsync(SyncCursor cursor, IRawSink sink, IProgress<string>? progress, CancellationToken ct)
+            => Task.FromResult(new SyncResult { Fatal = new InvalidOperationException("feed down"), Next = cursor with { HighWaterMark = "later" } });
+    }
+
     private async Task<IReadOnlyList<SyncResult>> SyncAll(CanonicalStore store)
     {
         var http = new HttpClientTransport();
