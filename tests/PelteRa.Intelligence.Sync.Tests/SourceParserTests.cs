@@ -1,0 +1,39 @@
+using System.Text;
+using PelteRa.Intelligence.Core.Model;
+using PelteRa.Intelligence.Sources.Adapters.Csaf;
+using PelteRa.Intelligence.Sources.Adapters.Osv;
+
+namespace PelteRa.Intelligence.Sync.Tests;
+
+public class SourceParserTests
+{
+    private static readonly DateTimeOffset s_now = new(2024, 3, 1, 0, 0, 0, TimeSpan.Zero);
+
+    [Fact]
+    public void OsvKeepsEveryAffectedIntervalOfARange()
+    {
+        const string osv = """
+            {"id":"GHSA-aaaa-bbbb-cccc","aliases":["CVE-2024-0009"],"affected":[{"package":{"ecosystem":"npm","name":"lib"},
+             "ranges":[{"type":"SEMVER","events":[{"introduced":"1.0.0"},{"fixed":"1.2.0"},{"introduced":"2.0.0"},{"fixed":"2.1.0"}]}]}]}
+            """;
+
+        CanonicalFinding f = Assert.Single(OsvParser.Parse(Encoding.UTF8.GetBytes(osv), "osv", s_now).Items).Candidate;
+
+        Assert.Equal(new[] { ("1.0.0", "1.2.0"), ("2.0.0", "2.1.0") }, f.AffectedRanges.Select(r => (r.Introduced, r.Fixed)));
+    }
+
+    [Theory]
+    [InlineData("Not known to be exploited.")]
+    [InlineData("Publicly Disclosed:No;Exploited:No;Latest Software Release:Exploitation Less Likely")]
+    public void CsafExploitStatusThatDeniesExploitationIsNotActive(string details)
+    {
+        string csaf = $$$"""
+            {"document":{"category":"csaf_security_advisory","publisher":{"name":"Acme"}},
+             "vulnerabilities":[{"cve":"CVE-2024-0010","threats":[{"category":"exploit_status","details":"{{{details}}}"}]}]}
+            """;
+
+        CanonicalFinding f = Assert.Single(CsafParser.Parse(Encoding.UTF8.GetBytes(csaf), "csaf", s_now).AdvisoryItems).Candidate;
+
+        Assert.Equal(ExploitState.None, f.ExploitState);
+    }
+}
