@@ -57,4 +57,15 @@ public class CycloneDxTests
         Assert.False(CycloneDxCodec.IsCycloneDx(body));
         Assert.False(CycloneDxXml.IsCycloneDx(Encoding.UTF8.GetBytes("<bom xmlns=\"http://cyclonedx.org/schema/bom/1.5\"><unclosed></bom>")));
     }
+
+    [Theory]
+    [InlineData(Json)]
+    [InlineData(Xml)]
+    public void AByteOrderMarkStillReadsAsCycloneDx(string sbom)
+    {
+        byte[] body = [0xEF, 0xBB, 0xBF, .. Encoding.UTF8.GetBytes(sbom)];
+
+        Assert.True(CycloneDxCodec.IsCycloneDx(body));
+        Assert.Equal(new[] { "zlib", "inner" }, CycloneDxParser.ParseSbom(body).Select(c => c.DisplayName));
+    }
 }
