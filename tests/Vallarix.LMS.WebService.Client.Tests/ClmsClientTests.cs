@@ -75,4 +75,12 @@ public class ClmsClientTests
         Assert.Null(result.StatusCode);
         Assert.Equal("Connection error", result.ErrorMessage);
     }
+
+    [Fact]
+    public async Task UnreachableServerIsNotOnline()
+    {
+        var client = new ClmsClient($"http://127.0.0.1:{FreePort()}/");
+
+        Assert.False(await client.IsServiceOnline());
+    }
 }
