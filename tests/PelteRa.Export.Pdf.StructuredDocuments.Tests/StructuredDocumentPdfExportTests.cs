@@ -115,6 +115,41 @@ public sealed class StructuredDocumentPdfExportTests : IDisposable
         Assert.Equal(expected ?? string.Empty, large);
     }
 
+    // A rich-text cell spanning more columns than its table has is clamped to the table's edge
+    // instead of failing the whole export.
+    [Fact]
+    public void OversizedColumnSpanIsClampedToTheTable()
+    {
+        RichTextSection text = Rich("Spanning", table: true);
+        RichTextTableCell cell = ((RichTextTable)text.Blocks[1]).Rows[0].Cells[0];
+        cell.ColumnSpan = 2;
+        Value<IRichTextAttributeValue>(m_document.Items.Last(), "Text").Value = text;
+
+        using PdfDocument pdf = PdfDocument.Open(StructuredDocumentPdfExport.ToBytes(Context(new PdfExportOptions { IncludeCover = false, IncludeTableOfContents = false })));
+
+        Assert.Contains("Cell A", string.Join(" ", pdf.GetPages().Select(Words)));
+    }
+
+    // A row too tall for a later column band only still has that band's values printed, on the
+    // page rather than run off a row taller than the page.
+    [Fact]
+    public void RowTallInALaterBandOnlyKeepsItsValues()
+    {
+        IStructuredDocumentItemType type = StructuredDocumentSchemaBuilder.AddItemType(m_document, "Wide",
+            "ABCDE".Select(c => new Spec(c.ToString(), EAttributeDataType.RichText)).ToArray());
+        IStructuredDocumentItem item = m_document.CreateItem(type);
+        m_document.AddItem(item);
+        Value<IRichTextAttributeValue>(item, "A").Value = Rich("Short");
+        Value<IRichTextAttributeValue>(item, "E").Value = Rich("Lengthy " + string.Join(" ", Enumerable.Repeat("words", 1500)) + " Finale");
+        PdfExportContext context = Context(new PdfExportOptions { Layout = EPdfLayout.Table, Orientation = EPdfOrientation.Portrait, IncludeCover = false, IncludeTableOfContents = false })
+            with { Items = [item], Columns = "ABCDE".Select(c => (IAttributesExportConfiguration)new AttributesExportConfiguration(c.ToString(), 200, EAttributeDataType.RichText)).ToArray() };
+
+        using PdfDocument pdf = PdfDocument.Open(StructuredDocumentPdfExport.ToBytes(context));
+
+        Assert.Contains("Short", Words(pdf.GetPage(1)));
+        Assert.InRange(pdf.GetPages().SelectMany(p => p.GetWords()).Single(w => w.Text == "Finale").BoundingBox.Bottom, 0, 842);
+    }
+
     private static string Font(Page page, string word) => page.GetWords().First(w => w.Text == word).Letters[0].FontName;
 
     private static string Words(Page page) => string.Join(" ", page.GetWords().Select(w => w.Text));
