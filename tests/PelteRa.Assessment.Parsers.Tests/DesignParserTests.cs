@@ -36,6 +36,16 @@ public class DesignParserTests : TempDir
               (symbol (lib_id "Device:R") (at 100 100 0) (unit 1) (property "Reference" "R1") (property "Value" "1k"))
               (symbol (lib_id "Device:R") (at 110 100 180) (unit 1) (property "Reference" "R2") (property "Value" "2k")))
             """,
+        ["touch.kicad_sch"] = """
+            (kicad_sch (version 20230121)
+              (lib_symbols (symbol "Device:R" (symbol "R_1_1"
+                (pin passive line (at 0 3.81 270) (number "1")) (pin passive line (at 0 -3.81 90) (number "2")))))
+              (label "A" (at 100 96.19 0))
+              (label "MID" (at 100 103.81 0))
+              (label "B" (at 100 111.43 0))
+              (symbol (lib_id "Device:R") (at 100 100 0) (unit 1) (property "Reference" "R1") (property "Value" "1k"))
+              (symbol (lib_id "Device:R") (at 100 107.62 0) (unit 1) (property "Reference" "R2") (property "Value" "2k")))
+            """,
         ["eagle.sch"] = """
             <?xml version="1.0"?><eagle><drawing><schematic>
             <libraries><library name="rcl"><devicesets><deviceset name="R"><devices><device name="0603" package="R0603"/></devices></deviceset></devicesets></library></libraries>
@@ -58,6 +68,8 @@ public class DesignParserTests : TempDir
     [InlineData("filter.cir", "spice", 3, "0: V1.2, C1.2; in: V1.1, R1.1; out: R1.2, C1.1")]
     // R2 is turned 180 degrees, so its pin 2 lands on the VIN wire.
     [InlineData("sheet.kicad_sch", "kicad_sch", 2, "VIN: R1.1, R2.2; VOUT: R1.2, R2.1")]
+    // With no wire at all, pins and labels meeting at one point still form a net.
+    [InlineData("touch.kicad_sch", "kicad_sch", 2, "A: R1.1; B: R2.2; MID: R1.2, R2.1")]
     // The supply symbol is no component, but its pin stays on the net.
     [InlineData("eagle.sch", "eagle", 1, "GND: R1.2, GND1.GND; VIN: R1.1")]
     public void EachFormatGivesComponentsPinsAndNets(string file, string format, int components, string nets)
@@ -67,6 +79,25 @@ public class DesignParserTests : TempDir
         Assert.Equal(components, design.Components.Count);
         Assert.Equal(nets, Nets(design));
         Assert.All(design.Components, c => Assert.NotEmpty(c.Pins));
+    }
+
+    // A title written as a comment still counts as the title, so the first element is kept, and
+    // a source's DC keyword is no part type: the value after it is.
+    [Fact]
+    public void SpiceCommentTitleKeepsTheFirstElementAndSourceValue()
+    {
+        ParsedDesign design = Netlist.SpiceNetlistParser.Parse("* Divider\nV1 in 0 DC 5\nR1 in 0 1k\n.end\n", "divider.cir");
+        Assert.Equal(new[] { "V1", "R1" }, design.Components.Select(c => c.Designator));
+        Assert.Equal(("voltage_source", "5"), (design.Components[0].PartType, design.Components[0].Value));
+    }
+
+    // A stray closing brace in an OrCAD netlist is skipped with a warning instead of hanging.
+    [Fact]
+    public void OrcadStrayBraceDoesNotHang()
+    {
+        var parse = Task.Run(() => Netlist.OrcadPcb2NetlistParser.Parse("( } ( 00000001 R0603 R1 10k ( 1 VCC ) ) )", "stray.net"));
+        Assert.True(parse.Wait(TimeSpan.FromSeconds(3)));
+        Assert.Equal("R1", Assert.Single(parse.Result.Components).Designator);
     }
 
     [Fact]
