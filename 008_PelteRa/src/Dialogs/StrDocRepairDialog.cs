@@ -354,13 +354,12 @@ namespace PelteRa.Dialogs
                 // LineCount and the line-to-character mapping do not reflect it.
                 Dispatcher.BeginInvoke( (Action)( () => {
                     // The index is zero-based and clamped to the existing lines. For problem line
-                    // 50 in a 20-line text it becomes 19. While LineCount is still -1, it becomes
-                    // 0.
+                    // 50 in a 20-line text it becomes 19.
                     int idx = Math.Min( n - 1, Math.Max( 0, XmlEditor.LineCount - 1 ) );
                     XmlEditor.ScrollToLine( idx );
                     XmlEditor.CaretIndex = XmlEditor.GetCharacterIndexFromLineIndex( idx );
                     XmlEditor.Focus();
-                } ) );
+                } ), System.Windows.Threading.DispatcherPriority.Loaded );
             }
         }
 
