@@ -148,6 +148,31 @@ public sealed class ReqIfRoundTripTests : IDisposable
         Assert.Empty(row.OutgoingRelations);
     }
 
+    // Attributes of one type sharing a name get de-duplicated columns, and each value lands in its own column.
+    [Fact]
+    public void SameNamedAttributesKeepTheirOwnValues()
+    {
+        string definitions = string.Concat(new[] { "a", "b", "c" }.Select(id =>
+            $"<ATTRIBUTE-DEFINITION-STRING IDENTIFIER=\"{id}\" LONG-NAME=\"Text\"><TYPE><DATATYPE-DEFINITION-STRING-REF>dt</DATATYPE-DEFINITION-STRING-REF></TYPE></ATTRIBUTE-DEFINITION-STRING>"));
+        string values = string.Concat(new[] { ("a", "one"), ("b", "two"), ("c", "three") }.Select(v =>
+            $"<ATTRIBUTE-VALUE-STRING THE-VALUE=\"{v.Item2}\"><DEFINITION><ATTRIBUTE-DEFINITION-STRING-REF>{v.Item1}</ATTRIBUTE-DEFINITION-STRING-REF></DEFINITION></ATTRIBUTE-VALUE-STRING>"));
+        string xml = $"""
+            <REQ-IF xmlns="http://www.omg.org/spec/ReqIF/20110401/reqif.xsd"><CORE-CONTENT><REQ-IF-CONTENT>
+              <DATATYPES><DATATYPE-DEFINITION-STRING IDENTIFIER="dt" MAX-LENGTH="50"/></DATATYPES>
+              <SPEC-TYPES><SPEC-OBJECT-TYPE IDENTIFIER="t" LONG-NAME="Req"><SPEC-ATTRIBUTES>{definitions}</SPEC-ATTRIBUTES></SPEC-OBJECT-TYPE></SPEC-TYPES>
+              <SPEC-OBJECTS><SPEC-OBJECT IDENTIFIER="o1"><VALUES>{values}</VALUES><TYPE><SPEC-OBJECT-TYPE-REF>t</SPEC-OBJECT-TYPE-REF></TYPE></SPEC-OBJECT></SPEC-OBJECTS>
+              <SPECIFICATIONS><SPECIFICATION IDENTIFIER="s" LONG-NAME="Spec"><CHILDREN>
+                <SPEC-HIERARCHY IDENTIFIER="h1"><OBJECT><SPEC-OBJECT-REF>o1</SPEC-OBJECT-REF></OBJECT></SPEC-HIERARCHY>
+              </CHILDREN></SPECIFICATION></SPECIFICATIONS>
+            </REQ-IF-CONTENT></CORE-CONTENT></REQ-IF>
+            """;
+
+        ReqIfImportResult result = ReqIfImporter.Import(ReqIfReader.Parse(XDocument.Parse(xml)), NewProject("Target"));
+
+        IStructuredDocumentItem row = Assert.Single(Assert.Single(result.Documents).Items);
+        Assert.Equal(new[] { "one", "two", "three" }, new[] { "Text", "Text (2)", "Text (2) (2)" }.Select(n => Value<IPlainTextAttributeValue>(row, n).Value));
+    }
+
     // XHTML the model can carry reads back without loss; unknown markup and unresolved objects keep
     // their text but are reported.
     [Theory]
