@@ -173,6 +173,29 @@ public sealed class ReqIfRoundTripTests : IDisposable
         Assert.Equal(new[] { "one", "two", "three" }, new[] { "Text", "Text (2)", "Text (2) (2)" }.Select(n => Value<IPlainTextAttributeValue>(row, n).Value));
     }
 
+    // Two rows carrying the same stored ReqIF.ID still export as spec objects with distinct identifiers.
+    [Fact]
+    public void RepeatedStoredIdExportsAsDistinctIdentifiers()
+    {
+        IFile file = NewProject("Source").CreateFile("Reqs", IFile.EFileType.StructuredDocument);
+        var document = (IStructuredDocument)file.Document!;
+        foreach (IStructuredDocumentItem existing in document.Items.ToList())
+            document.RemoveItem(existing);
+        IStructuredDocumentItemType type = StructuredDocumentSchemaBuilder.AddItemType(document, "Requirement",
+            new StructuredDocumentSchemaBuilder.AttributeSpec(ReqIfImporter.REQIF_ID_COLUMN, EAttributeDataType.PlainText));
+        for (int i = 0; i < 2; i++)
+        {
+            IStructuredDocumentItem item = document.CreateItem(type);
+            document.AddItem(item);
+            Value<IPlainTextAttributeValue>(item, ReqIfImporter.REQIF_ID_COLUMN).Value = "REQ-1";
+        }
+
+        ReqIfExportResult result = ReqIfExporter.Export(new[] { document }, "Reqs");
+
+        Assert.Equal(2, result.ReqIf.SpecObjects.Select(o => o.Identifier).Distinct().Count());
+        Assert.Contains(result.ReqIf.SpecObjects, o => o.Identifier == "REQ-1");
+    }
+
     // XHTML the model can carry reads back without loss; unknown markup and unresolved objects keep
     // their text but are reported.
     [Theory]
