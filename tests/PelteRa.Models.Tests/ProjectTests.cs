@@ -40,6 +40,23 @@ public sealed class ProjectTests : IDisposable
         Assert.IsAssignableFrom<IStructuredDocument>(file.Document);
     }
 
+    // A copied document file shares its id with the original; discarding and reloading it keeps
+    // the duplicate-id error, so it stays unopenable.
+    [Fact]
+    public void DuplicateIdStaysReportedAfterDiscard()
+    {
+        using (IProject project = NewProject(ProjectPath, true))
+            project.CreateFile("A", IFile.EFileType.StructuredDocument).Document!.Save();
+        System.IO.File.Copy(Path.Combine(m_dir, "A.strdoc"), Path.Combine(m_dir, "B.strdoc"));
+
+        using IProject reopened = NewProject(ProjectPath, false);
+        IFile copy = reopened.Items.OfType<IFile>().Single(f => f.Name == "B.strdoc");
+        Assert.False(copy.IsDocumentOpenable);
+        copy.DiscardDocument(copy.Document);
+
+        Assert.False(copy.IsDocumentOpenable);
+    }
+
     // C2: built-in and saved templates give documents with their configuration and rows.
     [Fact]
     public void DocumentCreatedFromSavedTemplateCarriesItsConfiguration()
