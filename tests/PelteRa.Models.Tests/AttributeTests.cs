@@ -3,6 +3,7 @@ using PelteRa.Models.Common.Attributes.Computed;
 using PelteRa.Models.Common.Attributes.Datatypes;
 using PelteRa.Models.Common.Attributes.Definitions;
 using PelteRa.Models.Common.Attributes.Values;
+using PelteRa.Models.Common.RichText;
 using PelteRa.Models.Components.StructuredDocuments;
 using PelteRa.Models.Components.StructuredDocuments.Items;
 using PelteRa.Models.Issues;
@@ -85,6 +86,20 @@ public sealed class AttributeTests : IDisposable
         Assert.Equal(verdict, plan.Verdict);
         Assert.Equal(failed, plan.FailedValues);
         Assert.Equal(verdict is EAttributeConversionVerdict.Partial or EAttributeConversionVerdict.Blocked, plan.Warnings.Count > 0);
+    }
+
+    // A rich text holding only an image is data: converting it to a computed attribute is blocked.
+    [Fact]
+    public void ImageOnlyRichTextCountsAsData()
+    {
+        IAttributeDefinition body = Add("Body", EAttributeDataType.RichText);
+        var paragraph = new RichTextParagraph();
+        paragraph.Contents.Add(new RichTextImage(new byte[] { 1, 2, 3 }, 10, 10));
+        var section = new RichTextSection();
+        section.Blocks.Add(paragraph);
+        Value<IRichTextAttributeValue>(Row(), "Body").Value = section;
+
+        Assert.Equal(EAttributeConversionVerdict.Blocked, AttributeTypeConverter.Plan(m_document, body, EAttributeDataType.Computed).Verdict);
     }
 
     // Definitions keep their initial values, ranges and auto id settings through save and load.
