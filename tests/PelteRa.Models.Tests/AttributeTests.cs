@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Xml.Linq;
 using PelteRa.Models.Common.Attributes.Computed;
 using PelteRa.Models.Common.Attributes.Datatypes;
@@ -100,6 +101,25 @@ public sealed class AttributeTests : IDisposable
         Value<IRichTextAttributeValue>(Row(), "Body").Value = section;
 
         Assert.Equal(EAttributeConversionVerdict.Blocked, AttributeTypeConverter.Plan(m_document, body, EAttributeDataType.Computed).Verdict);
+    }
+
+    // Typed dates follow the user's culture: day first in en-GB; year-first text parses the same everywhere.
+    [Fact]
+    public void TypedDateFollowsTheUserCulture()
+    {
+        CultureInfo previous = CultureInfo.CurrentCulture;
+        try
+        {
+            CultureInfo.CurrentCulture = new CultureInfo("en-GB");
+            Assert.True(DateTimeAttributeFormat.TryParse("03/04/2025", out DateTime typed));
+            Assert.Equal(new DateTime(2025, 4, 3), typed.ToLocalTime().Date);
+            Assert.True(DateTimeAttributeFormat.TryParse("2025-03-04", out DateTime iso));
+            Assert.Equal(new DateTime(2025, 3, 4), iso.ToLocalTime().Date);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = previous;
+        }
     }
 
     // Definitions keep their initial values, ranges and auto id settings through save and load.
