@@ -79,4 +79,20 @@ public sealed class ProjectExplorerTests
         Assert.True(Call<bool>(exclusions, "IsExcluded", root, key));
         Directory.Delete(root, true);
     }
+
+    // C3 exclude: a sidecar that is being written by another program (locked) when first read is read again later, so
+    // the next exclusion keeps the entries already in it instead of overwriting the file with the new one alone.
+    [Fact]
+    public void SidecarLockedAtFirstReadKeepsItsEntriesOnTheNextExclusion()
+    {
+        const string exclusions = "ToolPanes.Projects.ProjectExclusions";
+        string root = Directory.CreateTempSubdirectory("peltera-exclude-").FullName, sidecar = Path.Combine(root, ".ssexclude");
+        File.WriteAllText(sidecar, "a.md\nb.md\n");
+        using (new FileStream(sidecar, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            Call<bool>(exclusions, "IsExcluded", root, "a.md");
+
+        Call<object?>(exclusions, "SetExcluded", root, "c.md", true);
+        Assert.Equal(new[] { "a.md", "b.md", "c.md" }, File.ReadAllLines(sidecar));
+        Directory.Delete(root, true);
+    }
 }
