@@ -56,6 +56,22 @@ public sealed class MaintenanceAndIntelligenceTests
         Assert.Equal(2, maintenance.Pending.Count);
     }
 
+    // O2: a document the project excluded stays closed to the agent when it names it by its bare name, as the
+    // strDoc tools allow.
+    [Fact]
+    public async Task ExcludedDocumentNamedByItsBareNameIsRefused()
+    {
+        using var scratch = new ScratchProject();
+        scratch.NewDocument("Secret", ("R-1", "x")).Save();
+        File.WriteAllText(Path.Combine(scratch.Folder, ".ssexclude"), "Secret.strdoc\n");
+        ToolRegistry tools = new ProjectMaintenance(scratch.Project, ServiceProvider.GetGlobalService<IErrorCollector>()).BuildRegistry();
+        Assert.True(tools.TryGet("read_strdoc_xml", out IAssessmentTool? read));
+
+        string result = await read.ExecuteAsync("""{"path":"Secret"}""", new ToolContext(Path.Combine(scratch.Folder, "work")));
+        Assert.Contains("excluded", result);
+        Assert.DoesNotContain("StructuredDocument", result);
+    }
+
     // M3: the project's SBOM components are matched against the intelligence store; the affected version gives a
     // row with its vulnerability, the fixed one none.
     [Fact]
