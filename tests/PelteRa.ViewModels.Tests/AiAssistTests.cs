@@ -1,4 +1,5 @@
 using PelteRa.Services.AI;
+using PelteRa.ViewModels.Dialogs.AI.Markdown;
 using PelteRa.ViewModels.Dialogs.Settings;
 using PelteRa.ViewModels.Services.Documents;
 
@@ -12,6 +13,14 @@ public sealed class AiAssistTests
     {
         Assert.Equal(" limit the motor current to 5 A.", InlineCompletionService.PostProcess(" limit the motor current to 5 A.", "The pump shall"));
         Assert.Equal(" limit the motor current to 5 A.", InlineCompletionService.PostProcess("shall limit the motor current to 5 A.", "The pump shall"));
+    }
+
+    // Underscores inside identifiers in an AI answer or cell stay text, not emphasis that drops them.
+    [Fact]
+    public void IntrawordUnderscoresStayText()
+    {
+        foreach (string text in new[] { "set max_motor_current to 5 A", "see _max_current" })
+            Assert.Equal(text, Assert.Single(MarkdownParser.ParseInlines(text)).Text);
     }
 
     // P1: a shipped skill the user removes stays removed when the settings are read again.
