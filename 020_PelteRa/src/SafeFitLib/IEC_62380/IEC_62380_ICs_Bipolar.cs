@@ -253,7 +253,7 @@ namespace SafeFitLib.IEC_62380
         }
 
         /// <summary>
-        /// A Package value not matched below, such as MQUAD, leaves the factor at 0 and removes λ2.
+        /// A Package value not matched below leaves the factor at 0 and removes λ2.
         /// </summary>
         public static double CalculateLambda3(int Package, int Pins)
         {
@@ -318,7 +318,7 @@ namespace SafeFitLib.IEC_62380
                 //  cg =0.13 for other TSOP
                 lambda3 = 0.13 * Math.Pow(Pins, 0.7);
             }            
-            else if (Package == PLCC || Package == CLCC || Package == PLCC)
+            else if (Package == PLCC || Package == CLCC || Package == MQUAD)
             {
                 //  cg =0.021 for PLCC/CLCC package
                 lambda3 = 0.021 * Math.Pow(Pins, 1.57);
