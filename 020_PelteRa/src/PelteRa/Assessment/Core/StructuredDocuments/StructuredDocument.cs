@@ -70,9 +70,9 @@ public static class StrDocModel
     {
         // ReqID is matched ignoring case here, although attribute names are compared by ordinal
         // everywhere else.
-        string? req = item.Elements("Attribute")
-            .FirstOrDefault(a => string.Equals((string?)a.Attribute("name"), "ReqID", StringComparison.OrdinalIgnoreCase))
-            ?.Element("Value")?.Value;
+        XElement? reqAttr = item.Elements("Attribute")
+            .FirstOrDefault(a => string.Equals((string?)a.Attribute("name"), "ReqID", StringComparison.OrdinalIgnoreCase));
+        string? req = reqAttr?.Element("Value")?.Value ?? (string?)reqAttr?.Attribute("value");
         return string.IsNullOrWhiteSpace(req) ? $"pos:{index}" : "reqid:" + req.Trim();
     }
 
