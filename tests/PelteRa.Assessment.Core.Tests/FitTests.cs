@@ -76,4 +76,40 @@ public class FitTests
         Assert.Equal(new[] { "Resistor R1" }, project.NonFiniteComponents());
         Assert.Empty(project.ComponentFitByDesignator());
     }
+
+    // IEC 62380: an aluminium non-solid electrolytic capacitor heats by 20 K times the squared ripple ratio.
+    [Fact]
+    public void AluminiumCapacitorRippleRiseIsTwentyTimesSquaredRatio()
+    {
+        Assert.Equal(5, IEC_62380_Capacitors.CalculateTc(IEC_62380_Capacitors.ALUMINIUM_NON_SOLID_ELECTROLYTE, 0, 5, 10), 9);
+        Assert.Equal(0, IEC_62380_Capacitors.CalculateTc(IEC_62380_Capacitors.ALUMINIUM_NON_SOLID_ELECTROLYTE, 0, 0, 10), 9);
+    }
+
+    // An MQUAD package takes the PLCC/CLCC cycling factor in every IC family.
+    [Fact]
+    public void MquadPackageGetsTheCyclingFactor()
+    {
+        double expected = 0.021 * Math.Pow(44, 1.57);
+        Assert.Equal(expected, IEC_62380_ICs_BICMOS.CalculateLambda3(IEC_62380_ICs_BICMOS.MQUAD, 44), 9);
+        Assert.Equal(expected, IEC_62380_ICs_Bipolar.CalculateLambda3(IEC_62380_ICs_Bipolar.MQUAD, 44), 9);
+        Assert.Equal(expected, IEC_62380_ICs_GaAs.CalculateLambda3(IEC_62380_ICs_GaAs.MQUAD, 44), 9);
+        Assert.Equal(expected, IEC_62380_ICs_MOS_Asic.CalculateLambda3(IEC_62380_ICs_MOS_Asic.MQUAD, 44), 9);
+    }
+
+    // A JSON bill keeps every group of a family (an alias group adds to it) and reads back its own NaN output.
+    [Fact]
+    public void SfitJsonKeepsAliasGroupsAndReadsBackNaN()
+    {
+        var project = SfitJsonBridge.FromJson("""
+            {"IEC62380":{"Components":{
+              "Protection":[{"Designator":"F1","DefinedFailuresInTime":1}],
+              "Fuse":[{"Designator":"F2","DefinedFailuresInTime":2}],
+              "Resistor":[{"Designator":"R1","OperatingPower":"NaN"}]}}}
+            """);
+        Assert.Equal(new[] { "F1", "F2" }, project.Data.Iec62380Data.Protections.Select(p => p.Designator));
+
+        var again = SfitJsonBridge.FromJson(SfitJsonBridge.ToJson(project));
+        Assert.True(double.IsNaN(again.Data.Iec62380Data.Resistors.Single().OperatingPower!.Value));
+        Assert.Equal(2, again.Data.Iec62380Data.Protections.Count);
+    }
 }
