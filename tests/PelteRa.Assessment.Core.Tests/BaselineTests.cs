@@ -54,4 +54,19 @@ public class BaselineTests
         Assert.True(renamed.FilesOk);
         Assert.False(renamed.SignaturesOk);
     }
+
+    // A document needing two signers stays in review while one person signs twice.
+    [Fact]
+    public void RepeatSignerDoesNotReachTheTwoSignerThreshold()
+    {
+        var signing = new ClaimedSigningService();
+        var record = DocumentLifecycle.SendForReview(DocumentLifecycle.Initial("docs/a.strdoc", "h1", "ann", When), "h1", "ann", When);
+
+        record = DocumentLifecycle.Approve(record, "h1", "Approver", "Bob", "approve", signing, When, requiredSigners: 2);
+        record = DocumentLifecycle.Approve(record, "h1", "Approver", "Bob", "approve", signing, When.AddMinutes(1), requiredSigners: 2);
+        Assert.Equal(EDocumentState.InReview, record.State);
+
+        record = DocumentLifecycle.Approve(record, "h1", "Approver", "Cy", "approve", signing, When.AddMinutes(2), requiredSigners: 2);
+        Assert.Equal(EDocumentState.Approved, record.State);
+    }
 }
