@@ -63,9 +63,9 @@ public sealed class ProjectTrustService
         {
             trust.ClmsLinkVets = File.Exists(policyPath) && (ProjectPolicy.FromJson(File.ReadAllText(policyPath))?.ClmsLinkVetsOrDefault ?? false);
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        catch (Exception)
         {
-            // An unreadable policy gives no vetting through CLMS links.
+            // An unreadable or unparseable policy gives no vetting through CLMS links.
         }
         return trust;
     }
