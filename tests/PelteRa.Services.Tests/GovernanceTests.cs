@@ -94,6 +94,17 @@ public sealed class GovernanceTests : IDisposable
         m_repo.Govern(m_owner, (m_bob, "Reader"));
         Assert.True(BobMay("document.read").Allowed);
     }
+
+    /// <summary>A policy file that no longer parses is refused, not a crash, and the trust root can still replace it.</summary>
+    [Fact]
+    public void Policy_UnparseableOnDisk_FailsClosed_RootReplaces()
+    {
+        File.WriteAllText(ProjectPolicyService.PolicyPath(m_repo.Root), "{\"Grants\":[null]}");
+        Assert.False(m_repo.Policy.Load(m_repo.Root).Readable);
+        Assert.False(BobMay("document.read").Allowed);
+        m_repo.Govern(m_owner, (m_bob, "Reader"));
+        Assert.True(BobMay("document.read").Allowed);
+    }
 }
 
 public sealed class GovernanceRuleTests
