@@ -90,6 +90,25 @@ public sealed class TeamServerTests
         }
     }
 
+    /// <summary>I1: a working branch that tracks the server's branch under another name shares to that branch.</summary>
+    [Fact]
+    public void Sync_BranchTrackingAnotherName_SharesToItsUpstream()
+    {
+        using var team = new TeamServer();
+        using (var repo = new LibGit2Sharp.Repository(team.Mine.Root))
+        {
+            var tracked = repo.Head.TrackedBranch;
+            var work = repo.Branches.Add("work", repo.Head.Tip);
+            repo.Branches.Update(work, b => b.TrackedBranch = tracked.CanonicalName);
+            LibGit2Sharp.Commands.Checkout(repo, work);
+        }
+        team.Mine.Commit("doc.txt", "v2", "Second");
+
+        Assert.Equal(SyncOutcome.Pushed, team.Sync.Sync(team.Mine.Root).Outcome);
+        Assert.Equal(SyncOutcome.Pulled, team.Sync.Sync(team.Theirs.Root).Outcome);
+        Assert.Equal("v2", File.ReadAllText(team.Theirs.PathOf("doc.txt")));
+    }
+
     /// <summary>I5: the tier and CI template each kind of remote gets.</summary>
     [Theory]
     [InlineData("https://github.com/acme/brakes.git", HookKit.ETier.SaaS, HookKit.GitHubWorkflowPath)]
