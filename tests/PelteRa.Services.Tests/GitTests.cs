@@ -80,6 +80,23 @@ public sealed class GitTests
         Assert.Throws<InvalidOperationException>(() => versioning.CreateProjectVersion(copy.Root, Request("Again")));
     }
 
+    /// <summary>H2: a version holds only the selected files; a change staged before stays staged and out of it.</summary>
+    [Fact]
+    public void CreateProjectVersion_LeavesOtherStagedChangesOut()
+    {
+        using var copy = new WorkingCopy();
+        File.WriteAllText(copy.PathOf("hazards.txt"), "H1 brake failure");
+        File.WriteAllText(copy.PathOf("notes.txt"), "draft");
+        using (var repo = new LibGit2Sharp.Repository(copy.Root))
+            LibGit2Sharp.Commands.Stage(repo, "notes.txt");
+
+        var version = new DocumentVersioningService().CreateProjectVersion(copy.Root, new VersionRequest(EVersionChangeType.Docs,
+            "Hazard log reviewed", null, null, null, null, new[] { copy.PathOf("hazards.txt") }, CreateBaseline: false, PushAfterCommit: false));
+
+        Assert.Equal(new[] { "hazards.txt" }, new GitHistoryService().GetChangedFiles(copy.Root, version.Sha).Select(f => f.FilePath));
+        Assert.Equal(EFileStatus.Added, Assert.Single(new GitStatusService().GetPendingChanges(copy.Root)).Status);
+    }
+
     /// <summary>H3: an annotated label marks a version; restoring a path brings its labelled content back as a pending change.</summary>
     [Fact]
     public void LabelAndRestore_BringsTheLabelledVersionBack()
