@@ -22,7 +22,7 @@ public sealed record ProjectPolicy(
     IReadOnlyList<PolicyGrant> Grants,
     PolicySignature? Signature,
     string? RequireSignedCommits = null,
-    // FP-05a: delegation constraints, distributed with the governance material. Both
+    // Delegation constraints, distributed with the governance material. Both
     // nullable so existing policies load unchanged (old clients ignore the fields).
     int? MaxDelegationDays = null,
     bool? ClmsLinkVets = null)
@@ -30,7 +30,7 @@ public sealed record ProjectPolicy(
     public const int CURRENT_VERSION = 1;
 
     /// <summary>
-    /// Whether merge commits must be signed — FP-22, opt-in. The key is part of the
+    /// Whether merge commits must be signed, opt-in. The key is part of the
     /// hashed payload, so a change to it changes the content hash. "off" (default,
     /// absent) adds nothing to the hash.
     /// </summary>
@@ -45,14 +45,14 @@ public sealed record ProjectPolicy(
     public const string SIGNED_COMMITS_ALL = "all";
 
     /// <summary>
-    /// FP-05a: the longest delegation accepted. A project sets its own ceiling here;
+    /// The longest delegation accepted. A project sets its own ceiling here;
     /// non-positive/absent means 90 days.
     /// </summary>
     public int MaxDelegationDaysOrDefault
         => MaxDelegationDays is > 0 and var days ? days : 90;
 
     /// <summary>
-    /// FP-05a: opt-in vet↔code linking — a VetAccepted approval must then name the file
+    /// Opt-in vet↔code linking — a VetAccepted approval must then name the file
     /// whose bytes the vet was performed upon, or the approval is refused.
     /// </summary>
     public bool ClmsLinkVetsOrDefault => ClmsLinkVets == true;
@@ -149,12 +149,12 @@ public sealed record ProjectPolicy(
                     builder.Append("\ttimeout=").Append(hours);
                 builder.Append('\n');
             }
-            // FP-22: drift in the merge-trust requirement changes this hash. Only
+            // Drift in the merge-trust requirement changes this hash. Only
             // non-default values are written: unsigned policies keep their hashes, and
             // off↔governed / governed↔all flips are both detectable transitions.
             if (SignedCommitsRequirement != SIGNED_COMMITS_OFF)
                 builder.Append("signed-commits\t").Append(SignedCommitsRequirement).Append('\n');
-            // FP-05a: both constraints are written only when set (same unsigned-hash reasoning).
+            // Both constraints are written only when set (same unsigned-hash reasoning).
             if (MaxDelegationDays is > 0)
                 builder.Append("max-delegation-days\t").Append(MaxDelegationDays).Append('\n');
             if (ClmsLinkVets == true)
@@ -169,7 +169,7 @@ public sealed record ProjectPolicy(
                 builder.Append("grant\t").Append(grant.UserId).Append('\t').Append(grant.DisplayName).Append('\t')
                     .Append(string.Join(',', grant.Roles.OrderBy(r => r, StringComparer.Ordinal))).Append('\t')
                     .Append(string.Join(',', grant.Capabilities.OrderBy(c => c, StringComparer.Ordinal))).Append('\t')
-                    // FP-21a: a differently-scoped, time-bounded, or exclusion-carrying
+                    // A differently-scoped, time-bounded, or exclusion-carrying
                     // grant is a different grant.
                     .Append(grant.Scope ?? string.Empty).Append('\t')
                     .Append(grant.MinimumTierOverride?.ToString() ?? string.Empty)
@@ -206,7 +206,7 @@ public sealed record ProjectPolicy(
                     {
                         Roles = g.Roles ?? Array.Empty<string>(),
                         Capabilities = g.Capabilities ?? Array.Empty<string>(),
-                        // FP-21a: normalize the scope spellings once, at the boundary,
+                        // Normalize the scope spellings once, at the boundary,
                         // so the hash and the covering check cannot drift apart.
                         Scope = NormalizeScope(g.Scope),
                         Excludes = NormalizeExcludes(g.Excludes)
@@ -222,7 +222,7 @@ public sealed record ProjectPolicy(
     }
 
     /// <summary>
-    /// FP-21a scope normalization: "src/auth/" and "src/auth" name the same scope, and a
+    /// Scope normalization: "src/auth/" and "src/auth" name the same scope, and a
     /// stray separator must not change the content hash. Empty = unscoped = the whole project.
     /// </summary>
     public static string? NormalizeScope(string? scope)
@@ -233,7 +233,7 @@ public sealed record ProjectPolicy(
         return normalized.Length == 0 ? null : normalized;
     }
 
-    /// <summary>FP-21b: normalized and de-duplicated; empty/null carves nothing.</summary>
+    /// <summary>Normalized and de-duplicated; empty/null carves nothing.</summary>
     public static IReadOnlyList<string>? NormalizeExcludes(IEnumerable<string>? excludes)
     {
         if (excludes is null) return null;
@@ -271,7 +271,7 @@ public sealed record ProjectPolicy(
             || normalizedPath.StartsWith(normalizedScope + "/", StringComparison.OrdinalIgnoreCase);
     }
 
-    /// <summary>FP-21b: covered by the scope AND not carved out by any exclusion.</summary>
+    /// <summary>Covered by the scope AND not carved out by any exclusion.</summary>
     public static bool ScopeCovers(string? scope, IReadOnlyList<string>? excludes, string? path)
     {
         if (!ScopeCovers(scope, path)) return false;

@@ -88,10 +88,10 @@ public static class SourceAuthority
         return 4;
     }
 
-    /// <summary>Resolve a disparity (B9).
+    /// <summary>Resolve a disparity.
     ///
     /// Precedence: a user correction WINS. Then the web majority of the most trusted tier
-    /// that has any observation (strict decreasing-tier precedence, B13). Anything else is
+    /// that has any observation (strict decreasing-tier precedence). Anything else is
     /// flagged.
     ///
     /// A tier that HAS an answer outranks any lower tier — T1 beats a T4 catch-all. Only a

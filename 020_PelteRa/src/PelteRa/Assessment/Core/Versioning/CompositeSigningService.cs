@@ -63,7 +63,7 @@ public sealed class CompositeSigningService : ISigningService
         var tier = SigningTiers.TierOf(signature.Method);
         if (tier is null)
         {
-            // Fail closed: an unknown method is never a pass (D4).
+            // Fail closed: an unknown method is never a pass.
             return SignatureVerdict.Fail($"Signing method '{signature.Method}' is not known to this version and cannot be checked.");
         }
 
