@@ -268,30 +268,30 @@ public static class TextDiff
                 lcs[i, j] = a[i] == b[j] ? lcs[i + 1, j + 1] + 1 : Math.Max(lcs[i + 1, j], lcs[i, j + 1]);
 
         var pairs = new List<(DiffOp Op, string Text)>();
-        var i3 = 0;
-        var j3 = 0;
-        while (i3 < a.Length && j3 < b.Length)
+        var ai = 0;
+        var bi = 0;
+        while (ai < a.Length && bi < b.Length)
         {
-            if (a[i3] == b[j3])
+            if (a[ai] == b[bi])
             {
-                pairs.Add((DiffOp.Equal, a[i3]));
-                i3++;
-                j3++;
+                pairs.Add((DiffOp.Equal, a[ai]));
+                ai++;
+                bi++;
             }
-            else if (lcs[i3 + 1, j3] >= lcs[i3, j3 + 1])
+            else if (lcs[ai + 1, bi] >= lcs[ai, bi + 1])
             {
-                pairs.Add((DiffOp.Delete, a[i3]));
-                i3++;
+                pairs.Add((DiffOp.Delete, a[ai]));
+                ai++;
             }
             else
             {
-                pairs.Add((DiffOp.Insert, b[j3]));
-                j3++;
+                pairs.Add((DiffOp.Insert, b[bi]));
+                bi++;
             }
         }
 
-        while (i3 < a.Length) pairs.Add((DiffOp.Delete, a[i3++]));
-        while (j3 < b.Length) pairs.Add((DiffOp.Insert, b[j3++]));
+        while (ai < a.Length) pairs.Add((DiffOp.Delete, a[ai++]));
+        while (bi < b.Length) pairs.Add((DiffOp.Insert, b[bi++]));
 
         var result = new List<DiffSegment>();
         foreach ((DiffOp op, string text) in pairs)
