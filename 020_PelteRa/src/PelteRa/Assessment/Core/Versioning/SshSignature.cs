@@ -80,9 +80,9 @@ public static class SshSignature
             if (Encoding.ASCII.GetString(sig.Str()) != KEY_TYPE) return null;
 
             var inner = new Reader(sig.Str());
-            byte[] r_ = inner.Str();
-            byte[] s = inner.Str();
-            return new Parsed(blob, ns, hashAlg, r_, s);
+            byte[] rBytes = inner.Str();
+            byte[] sBytes = inner.Str();
+            return new Parsed(blob, ns, hashAlg, rBytes, sBytes);
         }
         catch (Exception ex) when (ex is FormatException or EndOfStreamException or ArgumentException)
         {
