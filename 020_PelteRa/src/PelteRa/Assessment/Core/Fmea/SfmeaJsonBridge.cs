@@ -64,8 +64,8 @@ public static class SfmeaJsonBridge
             };
             // Items link to functions by name, not id; an item whose FunctionId has no function or
             // a nameless one gets no "function" key and lands under "General" when read back.
-            if (data.FunctionModels.TryGetValue(it.FunctionId, out FunctionModel? flo) && !string.IsNullOrEmpty(flo.Name))
-                o["function"] = flo.Name;
+            if (data.FunctionModels.TryGetValue(it.FunctionId, out FunctionModel? itemFunction) && !string.IsNullOrEmpty(itemFunction.Name))
+                o["function"] = itemFunction.Name;
             // Empty text fields are omitted; FromJson turns a missing key back into an empty
             // string, so nothing is lost.
             AddIf(o, "description", it.Description);
