@@ -98,7 +98,7 @@ public sealed class AuditTrail
         var ts = (whenUtc ?? DateTimeOffset.UtcNow).ToUniversalTime();
         // The hash covers the previous entry's EntryHash, so changing any earlier entry changes
         // every later hash.
-        var line = ComputeHash(seq, ts, actor, action, target, summary, refCommit, refManifestSha256, previous);
+        var entryHash = ComputeHash(seq, ts, actor, action, target, summary, refCommit, refManifestSha256, previous);
         var entry = new AuditEntry(
             Seq: seq,
             TimestampUtc: ts,
@@ -109,7 +109,7 @@ public sealed class AuditTrail
             RefCommit: refCommit,
             RefManifestSha256: refManifestSha256,
             PrevHash: previous,
-            EntryHash: line);
+            EntryHash: entryHash);
         m_entries.Add(entry);
         return entry;
     }
