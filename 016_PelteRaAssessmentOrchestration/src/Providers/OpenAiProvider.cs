@@ -249,20 +249,20 @@ public sealed class OpenAiProvider : ILLMProvider
             }
         }
 
-        var content2 = text.Length > 0 ? text.ToString() : null;
-        var reasoning2 = reasoning.Length > 0 ? reasoning.ToString() : null;
+        var finalContent = text.Length > 0 ? text.ToString() : null;
+        var finalReasoning = reasoning.Length > 0 ? reasoning.ToString() : null;
         // <think> extraction runs only when no separate reasoning lane was streamed. Only the
         // first <think>...</think> block is lifted out.
-        if (reasoning2 is null && content2 is not null)
+        if (finalReasoning is null && finalContent is not null)
         {
-            var m = Regex.Match(content2, @"<think>(.*?)</think>", RegexOptions.Singleline);
+            var m = Regex.Match(finalContent, @"<think>(.*?)</think>", RegexOptions.Singleline);
             if (m.Success)
             {
-                reasoning2 = m.Groups[1].Value.Trim();
-                content2 = content2.Remove(m.Index, m.Length).Trim();
-                if (content2.Length == 0)
+                finalReasoning = m.Groups[1].Value.Trim();
+                finalContent = finalContent.Remove(m.Index, m.Length).Trim();
+                if (finalContent.Length == 0)
                 {
-                    content2 = null;
+                    finalContent = null;
                 }
             }
         }
@@ -278,10 +278,10 @@ public sealed class OpenAiProvider : ILLMProvider
             ? null
             : new LlmUsage(inputTokens, outputTokens, null, null);
         var turn = new AssistantTurn(
-            content2,
+            finalContent,
             calls,
             usageOut,
-            Thinking: string.IsNullOrWhiteSpace(reasoning2) ? null : reasoning2);
+            Thinking: string.IsNullOrWhiteSpace(finalReasoning) ? null : finalReasoning);
         // Quota telemetry rides response headers regardless of body shape, so the merge the
         // buffered path gets must happen here too.
         return turn with { Usage = MergeQuota(turn.Usage, response.Headers) };
