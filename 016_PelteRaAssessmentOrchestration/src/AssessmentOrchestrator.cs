@@ -199,10 +199,10 @@ public sealed class AssessmentOrchestrator
         int budget = Math.Max(charBudget - header.Length - 32, 200);
 
         var sub = new System.Text.StringBuilder();
-        int i2 = sep + 1;
-        while (i2 < lines.Length)
+        int lineIndex = sep + 1;
+        while (lineIndex < lines.Length)
         {
-            string row = lines[i2];
+            string row = lines[lineIndex];
             // A row longer than the budget is still emitted alone rather than split, so a piece
             // can exceed the budget.
             if (sub.Length > 0 && sub.Length + row.Length > budget)
@@ -211,7 +211,7 @@ public sealed class AssessmentOrchestrator
                 sub.Clear();
             }
             sub.Append(row).Append('\n');
-            i2++;
+            lineIndex++;
         }
         if (sub.Length > 0) yield return header + "\n" + sub.ToString().TrimEnd();
     }
