@@ -39,7 +39,7 @@ public sealed class MockLLMProvider : ILLMProvider
         // The later steps hinge on this: build_sfit is taken to have succeeded only when some tool
         // result contains "designatorTranslations". If that result lacks it, the run ends right
         // after build_sfit with the completion text.
-        var roundtripDone = toolResults.Any(t => t.Contains("designatorTranslations"));
+        var sfitBuilt = toolResults.Any(t => t.Contains("designatorTranslations"));
         var reportSaveAttempted = Attempted("save_report");
         // This is a plain substring test on the raw result text, so any tool result containing the
         // quoted key "document" selects the "report created" wording.
@@ -109,7 +109,7 @@ public sealed class MockLLMProvider : ILLMProvider
         }
         // The round-trip check and the total are issued together in one turn. total_fit is not
         // tracked separately here, so both go out once and are never repeated.
-        if (roundtripDone && !Attempted("validate_roundtrip"))
+        if (sfitBuilt && !Attempted("validate_roundtrip"))
         {
             return Turn(
                 null,
@@ -122,15 +122,15 @@ public sealed class MockLLMProvider : ILLMProvider
                     "total_fit",
                     """{"filename":"assessment.sfit"}"""));
         }
-        if (roundtripDone && !Attempted("build_fmea") && tools.Any(t => t.Name == "build_fmea"))
+        if (sfitBuilt && !Attempted("build_fmea") && tools.Any(t => t.Name == "build_fmea"))
         {
             return Turn(null, new ToolCall("mock_build_fmea", "build_fmea", BuildFmeaArgs(messages)));
         }
-        if (roundtripDone && !Attempted("build_fta") && tools.Any(t => t.Name == "build_fta"))
+        if (sfitBuilt && !Attempted("build_fta") && tools.Any(t => t.Name == "build_fta"))
         {
             return Turn(null, new ToolCall("mock_build_fta", "build_fta", BuildFtaArgs(messages)));
         }
-        if (roundtripDone && !reportSaveAttempted && tools.Any(t => t.Name == "save_report"))
+        if (sfitBuilt && !reportSaveAttempted && tools.Any(t => t.Name == "save_report"))
         {
             return Turn(null, new ToolCall("mock_save_report", "save_report", SaveReportArgs(toolResults)));
         }
