@@ -58,13 +58,12 @@ public readonly struct MissionArrays
         // Tamb and Ti take their length from the thermal phases, while DTi, Ni and Dormant take
         // theirs from the thermal cycles.
         var cycles = profile?.ThermalCycles ?? new List<IEC62380_ThermalCycleModel>();
-        // Example: a Tau of 25 percent becomes a Ti of 0.25. N is widened to double so every cycle
-        // array except Dormant shares one element type.
+        // Example: a Tau of 25 percent becomes a Ti of 0.25.
         return new MissionArrays(
             tamb: phases.Select(p => p.Tamb).ToArray(),
             ti: phases.Select(p => p.Tau / 100.0).ToArray(),
             dti: cycles.Select(c => c.DT).ToArray(),
-            ni: cycles.Select(c => (double)c.N).ToArray(),
+            ni: cycles.Select(c => c.N).ToArray(),
             dormant: cycles.Select(c => c.Dormant).ToArray());
     }
 }

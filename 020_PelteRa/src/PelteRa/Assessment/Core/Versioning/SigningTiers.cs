@@ -327,5 +327,5 @@ public static class SigningTiers
     /// than written out, so a method added later is already in the list.
     /// </summary>
     public static IReadOnlyList<ESigningTier> All { get; } = Enum.GetValues<ESigningTier>()
-        .Cast<ESigningTier>().OrderBy(t => (int)t).ToList();
+        .OrderBy(t => (int)t).ToList();
 }
