@@ -21,8 +21,7 @@ public static class AssessmentArtifactJson
     public static bool IsArtifact(string path)
     {
         // Ext lower-cases the extension, so the match ignores case.
-        var ext = Ext(path);
-        return ext is ".sfit" or ".sfmea" or ".fta" or ".strdoc";
+        return Ext(path) is ".sfit" or ".sfmea" or ".fta" or ".strdoc";
     }
 
     /// <summary>Decodes one artefact into the viewer's JSON model. Throws NotSupportedException for

@@ -430,8 +430,7 @@ namespace PelteRa.Assessment.Core.Fit
                     {
                         continue;
                     }
-                    double? v = eff(item);
-                    double fit = v ?? 0;
+                    double fit = eff(item) ?? 0;
                     if (double.IsFinite(fit))
                     {
                         map[d] = fit;
@@ -535,8 +534,7 @@ namespace PelteRa.Assessment.Core.Fit
                 }
                 foreach (T item in list)
                 {
-                    double? v = eff(item);
-                    if (!double.IsFinite(v ?? 0))
+                    if (!double.IsFinite(eff(item) ?? 0))
                     {
                         bad.Add(family + " " + (des(item) ?? "?"));
                     }
@@ -578,8 +576,7 @@ namespace PelteRa.Assessment.Core.Fit
             }
             foreach (T item in list)
             {
-                double? d = defined(item);
-                setComputed(item, d ?? compute(item));
+                setComputed(item, defined(item) ?? compute(item));
             }
         }
 

@@ -212,9 +212,8 @@ public sealed class PolicyHistory
         // The key binding wins over the name: a name is looked up among the grants only when there
         // is no key id, the key is unknown, or its user id is null. The first grant with a
         // matching display name is taken, so duplicate names resolve to the earliest.
-        var id = (s.KeyId is not null ? trust.Find(s.KeyId)?.UserId : null)
+        return (s.KeyId is not null ? trust.Find(s.KeyId)?.UserId : null)
               ?? policy?.Grants.FirstOrDefault(g => string.Equals(g.DisplayName, s.SignerName, StringComparison.Ordinal))?.UserId;
-        return id;
     }
 
     /// <summary>

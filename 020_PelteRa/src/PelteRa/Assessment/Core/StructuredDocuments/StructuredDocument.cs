@@ -122,8 +122,7 @@ public static class StrDocModel
             case "PlainText":
             default:
             {
-                string? value = attr.Element("Value")?.Value;
-                return value ?? string.Empty;
+                return attr.Element("Value")?.Value ?? string.Empty;
             }
         }
     }
