@@ -67,11 +67,11 @@ public sealed class ItemModel
     /// <summary>
     /// -1 marks no link; diagnostics are fixed up on save, safety mechanisms and goals are not.
     /// </summary>
-    public int DiagnosticId { get; set; } = -1;
+    public int DiagnosticId { get; set; } = SfmeaRefs.NoRefId;
 
-    public int SafetyMechanismId { get; set; } = -1;
+    public int SafetyMechanismId { get; set; } = SfmeaRefs.NoRefId;
 
-    public int SafetyGoalId { get; set; } = -1;
+    public int SafetyGoalId { get; set; } = SfmeaRefs.NoRefId;
 
     public string Assumptions { get; set; } = string.Empty;
 
@@ -80,7 +80,7 @@ public sealed class ItemModel
 
     public bool HasLatentSafetyViolation { get; set; }
 
-    public int LatentSafetyMechanismId { get; set; } = -1;
+    public int LatentSafetyMechanismId { get; set; } = SfmeaRefs.NoRefId;
 
     /// <summary>
     /// Defaults to full coverage, unlike DiagnosticCoverage on a safety mechanism, which defaults
@@ -335,7 +335,7 @@ public sealed class SfmeaProject
             double diagCoverage = 0.0;
             // A missing or dangling safety mechanism counts as zero coverage, leaving the full
             // mode share as single-point FIT.
-            if (item.SafetyMechanismId != -1)
+            if (item.SafetyMechanismId != SfmeaRefs.NoRefId)
             {
                 var smDict = Data.SafetyMechanismModels;
                 if (smDict != null && smDict.TryGetValue(item.SafetyMechanismId, out var sm))

@@ -234,7 +234,7 @@ public sealed class EndPointNode : NodeBase
 
     /// <summary>Positional member 9: the FMEA row (by <see cref="FmeaItemModel.Id"/>) this
     /// basic event came from. -1 = none.</summary>
-    [Key(9)] public int FmeaSourceId { get; set; } = -1;
+    [Key(9)] public int FmeaSourceId { get; set; } = FtaRefs.SourceId_NoId;
 
     [IgnoreMember] public override NodeTypeEnum Type => NodeTypeEnum.EndPoint;
 

@@ -49,7 +49,7 @@ public sealed record ProjectPolicy(
     /// non-positive/absent means 90 days.
     /// </summary>
     public int MaxDelegationDaysOrDefault
-        => MaxDelegationDays is > 0 and var days ? days : 90;
+        => MaxDelegationDays is > 0 and var days ? days : DelegationRules.DEFAULT_MAX_DAYS;
 
     /// <summary>
     /// Opt-in vet↔code linking — a VetAccepted approval must then name the file
