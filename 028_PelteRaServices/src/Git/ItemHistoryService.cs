@@ -168,9 +168,9 @@ public sealed class ItemHistoryService : IItemHistoryService
 
         // The approved revision is whichever history version's content hashes to
         // what the lifecycle store recorded at release time.
-        IReadOnlyList<FileVersionInfo> halfedVersions = SafeGetFileHistory(repoRoot, documentPath, MAX_APPROVED_SCAN);
+        IReadOnlyList<FileVersionInfo> versions = SafeGetFileHistory(repoRoot, documentPath, MAX_APPROVED_SCAN);
         FileVersionInfo? approvedRevision = null;
-        foreach (FileVersionInfo version in halfedVersions)
+        foreach (FileVersionInfo version in versions)
         {
             string? content = TryGetContent(repoRoot, documentPath, version.CommitSha);
             // The hex digest may be stored in either letter case, so the comparison ignores case. It is the
