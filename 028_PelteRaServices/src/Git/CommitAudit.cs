@@ -143,7 +143,7 @@ public static class SignedCommits
             // whole seconds, so a key enrolled later within that same second still counts as
             // valid; for 12:00:05, validity is checked at 12:00:05.9999999.
             EKeyValidity validity = trust.Validity(keyId, when.AddSeconds(1).AddTicks(-1));
-            string ok = validity switch
+            string refusal = validity switch
             {
                 EKeyValidity.Unknown  => $"signed with key {keyId}, which is not enrolled in this project",
                 EKeyValidity.NotYetEnrolled  => $"signed with key {keyId} before it was enrolled",
@@ -152,8 +152,8 @@ public static class SignedCommits
                 _ => null
             };
 
-            if (ok != null)
-                return new CommitSignatureVerdict(commit.Sha, summary, author, when, true, false, ok, keyId);
+            if (refusal != null)
+                return new CommitSignatureVerdict(commit.Sha, summary, author, when, true, false, refusal, keyId);
 
             // Validity is settled before the cryptographic check, so a verdict can name a key as
             // revoked or unenrolled without verifying; SignedData is the commit object without its

@@ -182,14 +182,14 @@ public static class CommitReceipts
 
         // The first candidate hash equal to the record's last known hash is the one judged, so the
         // receipt is checked against the content form it was saved under.
-        var ok = hashes.FirstOrDefault(h => string.Equals(record.LastKnownHash, h, StringComparison.OrdinalIgnoreCase));
-        if (ok is not null)
+        var matchedHash = hashes.FirstOrDefault(h => string.Equals(record.LastKnownHash, h, StringComparison.OrdinalIgnoreCase));
+        if (matchedHash is not null)
         {
             if (record.Receipt is null)
             {
                 return new ReceiptVerdict(sha, when, author, summary, path, false, "the record's receipt for this content is not signed");
             }
-            var verdict = composite.Judge(ok, DocumentLifecycle.ToSignature(record.Receipt));
+            var verdict = composite.Judge(matchedHash, DocumentLifecycle.ToSignature(record.Receipt));
             return verdict.Ok
                 ? new ReceiptVerdict(sha, when, author, summary, path, true, $"saved by {record.Receipt.Actor} ({SigningTiers.Assurance(record.Receipt.Method, record.Receipt.Vetting)})")
                 : new ReceiptVerdict(sha, when, author, summary, path, false, $"the receipt by {record.Receipt.Actor} does not verify: {verdict.Reason}");
