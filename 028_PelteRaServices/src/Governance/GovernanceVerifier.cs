@@ -456,12 +456,12 @@ public sealed class GovernanceVerifier
             string stopBefore = stopBeforeSha;
             // An explicit stopBeforeSha takes precedence, and adoption is looked up only when none
             // was given.
-            if (stopBefore == null && AdoptionCommit(gitRepoRoot ?? repoRoot, policyHistory) is var (adoptedSha, rootSha, adopted))
+            if (stopBefore == null && AdoptionCommit(gitRepoRoot ?? repoRoot, policyHistory) is var (adoptedSha, parentSha, adopted))
             {
                 // The walk stops before the adoption commit's parent, not the adoption commit, so
                 // the commit that introduced the policy is still judged. For a root commit the
                 // parent is null, and the walk is then limited only by commitsInspected.
-                stopBefore = rootSha;
+                stopBefore = parentSha;
                 lines.Add($"  Governance was adopted at commit {adoptedSha} ({adopted:yyyy-MM-dd}); changes before it were made under no policy and are not judged");
             }
             findings += AuditReceipts(repoRoot, gitRepoRoot ?? repoRoot, startCommitSha, stopBefore, commitsInspected, lines, trust, waivers, user);
