@@ -15,7 +15,7 @@ internal sealed class GitAuditLogService : AutoRegisteredGlobalService<IGitAudit
         // A null filter means no filtering beyond the default scan limit of 200 commits.
         filter ??= new GitAuditFilter();
 
-        var historyService = (IGitHistoryService)new GitHistoryService();
+        var historyService = new GitHistoryService();
         var tags = historyService.GetTags(repoPath);
 
         // Map commit SHA → list of tag names pointing at that commit.
