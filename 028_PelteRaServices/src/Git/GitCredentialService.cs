@@ -7,8 +7,8 @@ namespace PelteRa.Services.Git;
 
 /// <summary>
 /// Manages credentials with no terminal involvement — the provider handler
-/// reads from this store during LibGit2Sharp operations (SS13 §9).
-/// Tokens are encrypted via <see cref="DataProtection"/> (ISS-001). Per-host,
+/// reads from this store during LibGit2Sharp operations.
+/// Tokens are encrypted via <see cref="DataProtection"/>. Per-host,
 /// per-account (username).
 /// </summary>
 public sealed class GitCredentialService : IGitCredentialService

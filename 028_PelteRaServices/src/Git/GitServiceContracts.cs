@@ -51,7 +51,7 @@ public interface IGitService
     /// Labels stay local, per the summary of IGitService.
     /// </summary>
     void CreateLabel(string repoPath, string labelName);
-    /// <summary>v95: a <b>named, message-bearing</b> baseline — an annotated tag with the message/author/timestamp GitHub renders beautifully. Still local-only and still file-free (it is just a label on a commit).</summary>
+    /// <summary>A <b>named, message-bearing</b> baseline — an annotated tag with the message/author/timestamp GitHub renders beautifully. Still local-only and still file-free (it is just a label on a commit).</summary>
     void CreateAnnotatedLabel(string repoPath, string tagName, string message);
     IReadOnlyList<string> GetLabels(string repoPath);
     /// <summary>

@@ -3,7 +3,7 @@ using LibGit2Sharp;
 namespace PelteRa.Services.Git;
 
 /// <summary>
-/// Shared commit authorship (SS13 §9 / §10): commits take the local Git user
+/// Shared commit authorship: commits take the local Git user
 /// when configured, otherwise the PelteRa backup identity.
 /// </summary>
 internal static class GitSignatures

@@ -10,7 +10,7 @@ public interface IGitBranchService
     /// </summary>
     string CurrentBranch(string repoPath);
     IReadOnlyList<GitBranchInfo> GetBranches(string repoPath, bool includeRemote = true);
-    /// <summary>v108: create and check out a new local branch at the current HEAD (the one-click
+    /// <summary>Create and check out a new local branch at the current HEAD (the one-click
     /// "start a separate line of work" affordance).</summary>
     void CreateBranch(string repoPath, string name, bool checkout = true);
     /// <summary>

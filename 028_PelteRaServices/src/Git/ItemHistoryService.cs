@@ -8,7 +8,7 @@ namespace PelteRa.Services.Git;
 
 /// <summary>
 /// One point in a structured item's life as a <see cref="GitHistoryService">git</see>
-/// blob: a revision the item exists at, what happened to it there (#24 DG_7), and the
+/// blob: a revision the item exists at, what happened to it there, and the
 /// item's content at that revision.
 /// </summary>
 public sealed record ItemHistoryEntry(
@@ -18,7 +18,7 @@ public sealed record ItemHistoryEntry(
     StrDocItem SnapshotAtThisRevision);
 
 /// <summary>
-/// An item's change record since its document was last approved (#24 DG_7).
+/// An item's change record since its document was last approved.
 /// </summary>
 public sealed record ItemApprovedDelta(
     bool Approved,
@@ -34,14 +34,14 @@ public sealed record ItemApprovedDelta(
 }
 
 /// <summary>
-/// The item-level history surface (#24 DG_7): which revisions changed a structured
+/// The item-level history surface: which revisions changed a structured
 /// item and how, and what changed since the item's document was last approved.
 ///
 /// Item revisions are derived, not stored separately - the item's own revision is
 /// the git revision of the document holding it. Nothing is cached: every call
 /// reads the repository fresh.
 ///
-/// Item identity is the #21 ItemId; location (document path, position, number) is
+/// Item identity is the ItemId; location (document path, position, number) is
 /// not identity, so an item that moved within its document still shows one
 /// continuous history.
 /// </summary>
@@ -263,7 +263,7 @@ public sealed class ItemHistoryService : IItemHistoryService
     }
 
     /// <summary>
-    /// One item parsed out of structured document content, by #21 identity. Null
+    /// One item parsed out of structured document content, by identity. Null
     /// when the content holds no item with that identity.
     /// </summary>
     private static StrDocItem? ItemFrom(string xml, Guid itemId)

@@ -6,9 +6,9 @@ using PelteRa.Assessment.Core.Versioning;
 namespace PelteRa.Services.Governance;
 
 /// <summary>
-/// Judges, for every commit, whether the documents it changed carry a saved + signed receipt (T011, doc 39 §9).
-/// gov verify <c>ReceiptLedger</c> (doc 24) judges the working tree right now; this walks history, because a
-/// managed repo's documents are committed beside their sources (doc 15 §4) and the evidence subject is a
+/// Judges, for every commit, whether the documents it changed carry a saved + signed receipt.
+/// gov verify <c>ReceiptLedger</c> judges the working tree right now; this walks history, because a
+/// managed repo's documents are committed beside their sources and the evidence subject is a
 /// content hash that must be matched against what is still in Git <i>today</i> to be claimed for that commit.
 /// </summary>
 public static class CommitReceipts
@@ -245,7 +245,7 @@ public static class CommitReceipts
     /// Hashes that the blob's content might have been saved under: its raw bytes, the same bytes with Git eol
     /// conversion applied (blob.GetContentStream runs the repository's clean filters, so CRLF checkouts normalise
     /// to the LF bytes the editor hashed; the non-filtered path is used for the raw form first), and the other
-    /// eol spelling. All sha256 lower-case, matching DocumentLifecycleService (doc 04 c003).
+    /// eol spelling. All sha256 lower-case, matching DocumentLifecycleService.
     /// </summary>
     private static IReadOnlyList<string> Hashes(Blob blob, string path)
     {

@@ -15,7 +15,7 @@ namespace PelteRa.Services.Governance;
 ///   checks to pass" plus "Allow force pushes: off", with "PelteRa
 ///   governance" as a required check, is how branch protection refuses to
 ///   merge a push with a finding in it and refuses to let the branch be
-///   rewritten — Concepts §10, §11, Principle VII. Both halves matter: a
+///   rewritten. Both halves matter: a
 ///   required check that force pushes can step around protects nothing.
 ///
 ///   The token comes in already unprotected. Nothing here logs or stores it,

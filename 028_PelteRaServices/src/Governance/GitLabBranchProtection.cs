@@ -5,7 +5,7 @@ namespace PelteRa.Services.Governance;
 
 /// <summary>
 ///   Reads a GitLab project's protected-branch rule and says what it enforces:
-///   the same Principle VII read-back, on the other service.
+///   the same read-back, on the other service.
 /// </summary>
 /// <remarks>
 ///   GitLab has no status context with a name a rule REQUIRES, so the check

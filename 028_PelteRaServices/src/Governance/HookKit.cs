@@ -14,7 +14,7 @@ public sealed record CiTemplate(string Service, string Path, string Content, str
 
 /// <summary>Turns a team's remote address into what PelteRa can actually do about its history.</summary>
 /// <remarks>
-/// Three tiers, because they are not equally enforceable (docs/plans/GOVERNANCE-POLICY.md §5.3). On a shared folder
+/// Three tiers, because they are not equally enforceable. On a shared folder
 /// nothing can refuse a push, so PelteRa only records and shows findings. On a SaaS host PelteRa runs no code, so
 /// enforcement is the committed CI template: one status check and branch protection that forbids force-pushes. On a
 /// server PelteRa owns, it can install a pre-receive hook that refuses the push itself.

@@ -147,7 +147,7 @@ public sealed class ProjectVersioningService
     /// </summary>
     /// <param name="actor">The display name of the person withdrawing — used for the audit record.</param>
     /// <param name="actorKeyId">
-    /// Their identity proof (ADR-0046, H-003.b) when the seal recorded one. It is compared with the
+    /// Their identity proof (ADR-0046) when the seal recorded one. It is compared with the
     /// first signer's key and name through the process rules' same-person check.
     /// </param>
     public BaselineManifest WithdrawBaselineSignature(string repoRoot, string baselineId, string actor, string? actorKeyId = null)
@@ -180,7 +180,7 @@ public sealed class ProjectVersioningService
     /// A first signature that is never seconded must not stand for ever. Once a pending
     /// seal is older than the window the solution configures, the recording withdraws it
     /// and says so in the audit log — without which the first signature would sit looking
-    /// like a sealed baseline until somebody noticed (ADR-0044, H-001). A solution that
+    /// like a sealed baseline until somebody noticed (ADR-0044). A solution that
     /// configures no window leaves the pending seal be.
     /// </summary>
     public bool ExpirePendingBaseline(string repoRoot, BaselineManifest manifest,
@@ -209,7 +209,7 @@ public sealed class ProjectVersioningService
 
     /// <summary>
     /// Who worked on a baseline's members since the previous baseline of the same scope.
-    /// The change-review seal (ADR-0044, JA-027) records this, so that the professional who
+    /// The change-review seal (ADR-0044) records this, so that the professional who
     /// did the work is not the one who checks it.
     /// Each changed member's most recent lifecycle receipt is taken as their modification.
     /// </summary>
@@ -218,7 +218,7 @@ public sealed class ProjectVersioningService
     /// changed member records was last modified by a known professional. When there is no
     /// previous baseline, every member counts as changed.
     ///
-    /// ADR-0046 (H-003.d): when one changed member file has no recorded modification — a
+    /// ADR-0046: when one changed member file has no recorded modification — a
     /// migration placeholder, or a receipt that was lost — the set is partial, and a total taken
     /// from it would be drawn from what is known rather than from what exists. That is reported,
     /// not guessed away, so the two-professional rule can fail closed.
@@ -276,7 +276,7 @@ public sealed class ProjectVersioningService
     /// The professional who changed a baseline's members since the previous baseline of the same
     /// scope — when it is exactly one, and when WE KNOW THAT IS THE WHOLE PICTURE.
     ///
-    /// Who authors a revised version of the change-review record (ADR-0044, JA-027): the
+    /// Who authors a revised version of the change-review record (ADR-0044): the
     /// professional who did the work is not the one who checks it, whether or not either
     /// of them lets the recording name them.
     ///
@@ -284,7 +284,7 @@ public sealed class ProjectVersioningService
     /// the seal (ADR-0042) — how many signatures, and whose — and naming the worker as an
     /// approver would be SeparationDutyGuard's own objection, reversed.
     ///
-    /// ADR-0046 (H-003.d): this used to read the ABSENCE of a recorded modification as "no
+    /// ADR-0046: this used to read the ABSENCE of a recorded modification as "no
     /// contributors" — an empty list — and the guard took that for completeness and could pass a
     /// one-professional baseline. A partial answer is now no answer at all: a value the guard cannot
     /// tell from "known to be zero" must not be producible.
