@@ -44,7 +44,7 @@ public class FitTests
         Assert.Equal(expected + 5 + 2.5, loaded.TotalFit(), 9);
     }
 
-    // N2: the default mission profile (one phase at 40 °C all of the time) gives the FIT of that phase.
+    // The default mission profile (one phase at 40 °C all of the time) gives the FIT of that phase.
     [Fact]
     public void DefaultMissionProfileGivesTheFitOfOnePhaseAllTheTime()
     {

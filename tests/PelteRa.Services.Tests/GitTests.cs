@@ -40,7 +40,7 @@ public sealed class WorkingCopy : IDisposable
 
 public sealed class GitTests
 {
-    /// <summary>H1: "Set repository here" makes a repository with .gitignore and an initial commit; a second time is refused.</summary>
+    /// <summary>"Set repository here" makes a repository with .gitignore and an initial commit; a second time is refused.</summary>
     [Fact]
     public void InitRepository_PutsTheProjectUnderVersionControl()
     {
@@ -56,7 +56,7 @@ public sealed class GitTests
         Assert.Throws<InvalidOperationException>(() => git.InitRepository(copy.Root));
     }
 
-    /// <summary>H2: a version holds only the selected files, tags a baseline when asked, goes through the commit audit
+    /// <summary>A version holds only the selected files, tags a baseline when asked, goes through the commit audit
     /// (unsigned off Windows), and a version with nothing changed is refused.</summary>
     [Fact]
     public void CreateProjectVersion_CommitsTheSelectedFilesThroughTheCommitAudit()
@@ -80,7 +80,7 @@ public sealed class GitTests
         Assert.Throws<InvalidOperationException>(() => versioning.CreateProjectVersion(copy.Root, Request("Again")));
     }
 
-    /// <summary>H2: a version holds only the selected files; a change staged before stays staged and out of it.</summary>
+    /// <summary>A version holds only the selected files; a change staged before stays staged and out of it.</summary>
     [Fact]
     public void CreateProjectVersion_LeavesOtherStagedChangesOut()
     {
@@ -97,7 +97,7 @@ public sealed class GitTests
         Assert.Equal(EFileStatus.Added, Assert.Single(new GitStatusService().GetPendingChanges(copy.Root)).Status);
     }
 
-    /// <summary>H3: an annotated label marks a version; restoring a path brings its labelled content back as a pending change.</summary>
+    /// <summary>An annotated label marks a version; restoring a path brings its labelled content back as a pending change.</summary>
     [Fact]
     public void LabelAndRestore_BringsTheLabelledVersionBack()
     {
@@ -116,7 +116,7 @@ public sealed class GitTests
         Assert.Throws<InvalidOperationException>(() => git.CreateAnnotatedLabel(copy.Root, "Release-1", "again"));
     }
 
-    /// <summary>H4: a document's file history, one item's history inside it, and the activity log (git entries and
+    /// <summary>A document's file history, one item's history inside it, and the activity log (git entries and
     /// the hash-chained audit trail).</summary>
     [Fact]
     public void History_ShowsFileItemAndActivityLog()
@@ -145,7 +145,7 @@ public sealed class GitTests
         Assert.True(trail.Verify().Ok);
     }
 
-    /// <summary>H4: "changes since approved" finds the approved revision of a document saved as the program saves it
+    /// <summary>"changes since approved" finds the approved revision of a document saved as the program saves it
     /// (XDocument, UTF-8 with a byte-order mark), whose approval recorded the hash of its bytes on disk.</summary>
     [Fact]
     public void ChangesSinceApproved_FindsTheApprovedRevisionOfASavedDocument()
@@ -169,7 +169,7 @@ public sealed class GitTests
         Assert.Equal(StrDocChangeKind.Changed, delta.Kind);
     }
 
-    /// <summary>H4, J5: in the layout "Set repository here" makes (repository root = project folder), row history and
+    /// <summary>In the layout "Set repository here" makes (repository root = project folder), row history and
     /// "changes since approved" find the document by the project-relative path the editor passes.</summary>
     [Fact]
     public void ItemHistory_InAProjectRepository_FindsTheDocumentByItsProjectRelativePath()
@@ -190,7 +190,7 @@ public sealed class GitTests
         Assert.Equal(StrDocChangeKind.Changed, history.GetChangesSinceApproved(copy.Root, record.Path, id).Kind);
     }
 
-    /// <summary>H5: two versions of a file, fetched from history, compared line by line.</summary>
+    /// <summary>Two versions of a file, fetched from history, compared line by line.</summary>
     [Fact]
     public void FileDiff_ComparesTwoVersionsFromHistory()
     {

@@ -22,7 +22,7 @@ public sealed class GovernanceTests : IDisposable
     private PolicyDecision BobMay(string capability) => m_repo.Policy.Check(m_repo.Root, m_bob, capability, null);
 
     /// <summary>
-    /// K1: only the owner edits the policy; the edit takes effect and shows in the effective policy; a policy whose
+    /// Only the owner edits the policy; the edit takes effect and shows in the effective policy; a policy whose
     /// signing key the trust records no longer hold grants nothing.
     /// </summary>
     [Fact]
@@ -44,7 +44,7 @@ public sealed class GovernanceTests : IDisposable
         Assert.False(m_repo.Policy.Can(m_repo.Root, m_owner, "baseline.create", null).Allowed);
     }
 
-    /// <summary>K2: a withheld capability is refused until a waiver is granted; a single use is spent, a revoked one ends.</summary>
+    /// <summary>A withheld capability is refused until a waiver is granted; a single use is spent, a revoked one ends.</summary>
     [Fact]
     public void Waiver_RequestedGrantedUsedAndRevoked()
     {
@@ -65,7 +65,7 @@ public sealed class GovernanceTests : IDisposable
         Assert.False(BobMay("baseline.create").Allowed);
     }
 
-    /// <summary>K3: a withheld capability is allowed under a delegation until it is revoked; nobody lends what they lack.</summary>
+    /// <summary>A withheld capability is allowed under a delegation until it is revoked; nobody lends what they lack.</summary>
     [Fact]
     public void Delegation_GrantsUntilRevoked()
     {

@@ -65,7 +65,7 @@ public sealed class OtherUser : ICurrentUser
 [Collection(MachineIdentity.NAME)]
 public sealed class IdentityTests
 {
-    /// <summary>L1: enrol a passphrase identity, open its key with the passphrase, lock the session, remove it.</summary>
+    /// <summary>Enrol a passphrase identity, open its key with the passphrase, lock the session, remove it.</summary>
     [Fact]
     public void PassphraseIdentity_EnrolUnlockLockRemove()
     {

@@ -44,7 +44,7 @@ public sealed class RecordsRepo : IDisposable
 public sealed class RecordsTests
 {
     /// <summary>
-    /// J1, J2: the policy's baseline.create and baseline.sign admit the owner; the baseline is sealed, signed with the
+    /// The policy's baseline.create and baseline.sign admit the owner; the baseline is sealed, signed with the
     /// passphrase key and verifies; a seal signed by a key the project's trust records do not hold is refused.
     /// </summary>
     [Fact]
@@ -73,7 +73,7 @@ public sealed class RecordsTests
         SigningIdentityManager.Remove();
     }
 
-    /// <summary>J5: a document sent for review and approved with the passphrase key; an edit afterwards voids the approval.</summary>
+    /// <summary>A document sent for review and approved with the passphrase key; an edit afterwards voids the approval.</summary>
     [Fact]
     public void Document_SentForReviewAndApproved_EditVoidsApproval()
     {
@@ -135,7 +135,7 @@ public sealed class RecordsTests
         Assert.Empty(lifecycle.Load(repo.Root, RecordsRepo.DOCUMENT)!.Approvals);
     }
 
-    /// <summary>J2's author exclusion: the sole contributor is named from save receipts, and not at all once a change is unaccounted for.</summary>
+    /// <summary>The author exclusion: the sole contributor is named from save receipts, and not at all once a change is unaccounted for.</summary>
     [Fact]
     public void Baseline_SoleContributor_OnlyWhenEveryChangeHasItsReceipt()
     {

@@ -37,7 +37,7 @@ public sealed class TeamServer : IDisposable
 
 public sealed class TeamServerTests
 {
-    /// <summary>I2, I3, I1: the server gets the governance hook, the history is published, a clone holds it, and a
+    /// <summary>The server gets the governance hook, the history is published, a clone holds it, and a
     /// change shared from the clone is got by the first working copy.</summary>
     [Fact]
     public void TeamServer_SharesFromOneCopyAndUpdatesTheOther()
@@ -56,7 +56,7 @@ public sealed class TeamServerTests
         Assert.True(team.Sync.GetStatus(team.Mine.Root).IsUpToDate);
     }
 
-    /// <summary>I4: both change one file; getting updates reports the conflict with its three versions and shares
+    /// <summary>Both change one file; getting updates reports the conflict with its three versions and shares
     /// nothing; a merged text is then staged, committed and shared, or the merge is aborted back to mine.</summary>
     [Theory]
     [InlineData(true)]
@@ -90,7 +90,7 @@ public sealed class TeamServerTests
         }
     }
 
-    /// <summary>I1: a working branch that tracks the server's branch under another name shares to that branch.</summary>
+    /// <summary>A working branch that tracks the server's branch under another name shares to that branch.</summary>
     [Fact]
     public void Sync_BranchTrackingAnotherName_SharesToItsUpstream()
     {
@@ -109,7 +109,7 @@ public sealed class TeamServerTests
         Assert.Equal("v2", File.ReadAllText(team.Theirs.PathOf("doc.txt")));
     }
 
-    /// <summary>I5: the tier and CI template each kind of remote gets.</summary>
+    /// <summary>The tier and CI template each kind of remote gets.</summary>
     [Theory]
     [InlineData("https://github.com/acme/brakes.git", HookKit.ETier.SaaS, HookKit.GitHubWorkflowPath)]
     [InlineData("git@gitlab.com:acme/brakes.git", HookKit.ETier.SaaS, HookKit.GitLabCiPath)]
@@ -122,7 +122,7 @@ public sealed class TeamServerTests
         Assert.Equal(templatePath, HookKit.CiTemplateFor(remote)?.Path);
     }
 
-    /// <summary>I5: the branch-protection check reads each service's answer, in its own format, from its API.</summary>
+    /// <summary>The branch-protection check reads each service's answer, in its own format, from its API.</summary>
     [Theory]
     [InlineData("https://github.com/acme/brakes.git")]
     [InlineData("https://gitlab.com/acme/brakes.git")]

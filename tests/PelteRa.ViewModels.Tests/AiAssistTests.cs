@@ -7,7 +7,7 @@ namespace PelteRa.ViewModels.Tests;
 
 public sealed class AiAssistTests
 {
-    // D4: a restated tail counts only from a word start of the typed text, and the space is decided on what remains.
+    // A restated tail counts only from a word start of the typed text, and the space is decided on what remains.
     [Fact]
     public void CompletionDropsOnlyRestatedWords()
     {
@@ -23,7 +23,7 @@ public sealed class AiAssistTests
             Assert.Equal(text, Assert.Single(MarkdownParser.ParseInlines(text)).Text);
     }
 
-    // P1: a shipped skill the user removes stays removed when the settings are read again.
+    // A shipped skill the user removes stays removed when the settings are read again.
     [Fact]
     public void RemovedShippedSkillStaysRemoved()
     {

@@ -17,7 +17,7 @@ public sealed class EditingTests
             "PelteRa.ViewModels.Components.StructuredDocuments.TabularEditor.Relations.Actions.AddOutgoingLinkAction", true)!, from, relation, source)!;
     }
 
-    // D2: a link undone and then dropped by a new edit, or by closing the pane (its history disposed as the pane
+    // A link undone and then dropped by a new edit, or by closing the pane (its history disposed as the pane
     // does), releases only the link: the rows keep their values and the document saves them.
     [Fact]
     public void UndoneLinksReleasedByANewEditOrClosingThePaneLeaveTheRows()

@@ -11,7 +11,7 @@ public sealed class ImportTests : IDisposable
 
     public void Dispose() => Directory.Delete(m_dir, true);
 
-    // F2: a CSV file read as the import dialog reads it (detected encoding, that encoding by name, detected
+    // A CSV file read as the import dialog reads it (detected encoding, that encoding by name, detected
     // delimiter): Windows-1252 bytes come back as their letters, a quoted delimiter stays in its cell, the blank
     // line is dropped and the short row is padded to the widest.
     [Fact]
@@ -31,7 +31,7 @@ public sealed class ImportTests : IDisposable
         Assert.Throws<ExcelImportException>(() => CsvTabularSource.ReadSheet("blank.csv", " \r\n\r\n"));
     }
 
-    // F3 (the part that runs without a UI thread): an SBOM is recognised by its name alone, or by its content when
+    // The part that runs without a UI thread: an SBOM is recognised by its name alone, or by its content when
     // the name says nothing; other JSON is not; and the parse splits out its components.
     [Fact]
     public void SbomFilesAreRecognisedAndSplitIntoComponents()

@@ -16,7 +16,7 @@ public sealed class JiraTests
     private static string? Choice(IStructuredDocumentItem item, string column) =>
         (item.AttributeValues.Single(a => a.Name == column) as ISelectionAttributeValue)?.Value.SelectedChoices.SingleOrDefault()?.Name;
 
-    // G2: the first import creates the document under its folder; importing again updates rows in place by key,
+    // The first import creates the document under its folder; importing again updates rows in place by key,
     // adds the new issue and keeps (and reports) the row the query no longer returns.
     [Fact]
     public void ReimportUpdatesRowsByKeyAddsNewAndKeepsVanished()
@@ -36,7 +36,7 @@ public sealed class JiraTests
         Assert.Equal("No one", Choice(document.Items[0], JiraSyncOperations.ASSIGNEE_COLUMN));
     }
 
-    // G3 + G4: a row of an ordinary document is linked from a pasted issue URL; a refresh writes the issue's status
+    // A row of an ordinary document is linked from a pasted issue URL; a refresh writes the issue's status
     // and assignee into it, seeds the assignee choices with their account ids (what pushing an assignee sends), and
     // reports the linked key Jira no longer returns.
     [Fact]

@@ -26,7 +26,7 @@ internal static class ScratchAppData
 
 public sealed class MaintenanceAndIntelligenceTests
 {
-    // O2: the agent's file write is only staged; the user's approval writes it (backing up the original); a
+    // The agent's file write is only staged; the user's approval writes it (backing up the original); a
     // proposal the user overtook by editing the file is aborted; an excluded file is refused.
     [Fact]
     public async Task AgentWriteWaitsForApprovalAndNeverOverwritesAUserEdit()
@@ -56,7 +56,7 @@ public sealed class MaintenanceAndIntelligenceTests
         Assert.Equal(2, maintenance.Pending.Count);
     }
 
-    // O2: a document the project excluded stays closed to the agent when it names it by its bare name, as the
+    // A document the project excluded stays closed to the agent when it names it by its bare name, as the
     // strDoc tools allow.
     [Fact]
     public async Task ExcludedDocumentNamedByItsBareNameIsRefused()
@@ -72,7 +72,7 @@ public sealed class MaintenanceAndIntelligenceTests
         Assert.DoesNotContain("StructuredDocument", result);
     }
 
-    // M3: the project's SBOM components are matched against the intelligence store; the affected version gives a
+    // The project's SBOM components are matched against the intelligence store; the affected version gives a
     // row with its vulnerability, the fixed one none.
     [Fact]
     public void ProjectScanListsTheAffectedComponent()

@@ -6,7 +6,7 @@ namespace PelteRa.ViewModels.Tests;
 
 public sealed class MarkerTests
 {
-    // P2: the TODO pane's scan of an open document and the explorer's scan of the saved file find the same markers:
+    // The TODO pane's scan of an open document and the explorer's scan of the saved file find the same markers:
     // a lone placeholder, tags in rich text with their severity, located by ReqID and field; plain words are no marker.
     [Fact]
     public void OpenDocumentAndSavedFileShowTheSameMarkers()

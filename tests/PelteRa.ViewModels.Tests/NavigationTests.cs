@@ -6,7 +6,7 @@ namespace PelteRa.ViewModels.Tests;
 
 public sealed class NavigationTests
 {
-    // A2: the project recorded as holding a document is found from a deep link to one of its rows; a document that
+    // The project recorded as holding a document is found from a deep link to one of its rows; a document that
     // has left the project, and a project file that is gone, are not found.
     [Fact]
     public void DeepLinkDocumentIsFoundInTheProjectRecordedForIt()

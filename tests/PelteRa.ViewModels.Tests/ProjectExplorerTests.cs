@@ -12,7 +12,7 @@ public sealed class ProjectExplorerTests
     private static T Call<T>(string typeName, string method, params object?[] args) =>
         (T)typeof(DocumentLocationIndex).Assembly.GetType("PelteRa.ViewModels." + typeName, true)!.GetMethod(method, BindingFlags.Public | BindingFlags.Static)!.Invoke(null, args)!;
 
-    // C1: the recent list as the workspace keeps it: the project opened last comes first, reopening one (in another
+    // The recent list as the workspace keeps it: the project opened last comes first, reopening one (in another
     // case) moves it up instead of repeating it, at most ten are kept, and a saved list loads back the same.
     [Fact]
     public void RecentProjectsKeepMostRecentFirstWithoutRepeatsCappedAtTen()
@@ -30,7 +30,7 @@ public sealed class ProjectExplorerTests
         Directory.Delete(folder, true);
     }
 
-    // C3 duplicate: the copy gets the next free "name (n)" and a document id of its own while the source keeps its
+    // Duplicate: the copy gets the next free "name (n)" and a document id of its own while the source keeps its
     // id; a taken target is refused, and a file that is no structured document leaves no copy behind.
     [Fact]
     public void DuplicateGetsFreeNameAndNewIdAndFailedCopyLeavesNothing()
@@ -55,7 +55,7 @@ public sealed class ProjectExplorerTests
         Assert.False(File.Exists(notes + ".copy"));
     }
 
-    // C3 exclude/restore: an excluded folder is excluded with what lies under it and is written to the sidecar the
+    // Exclude/restore: an excluded folder is excluded with what lies under it and is written to the sidecar the
     // CLI reads; restoring it brings it back and removes the sidecar; an edit made outside the app is read again.
     [Fact]
     public void ExcludedFolderCoversItsItemsAndRestoreBringsThemBack()
@@ -80,7 +80,7 @@ public sealed class ProjectExplorerTests
         Directory.Delete(root, true);
     }
 
-    // C3 exclude: a sidecar that is being written by another program (locked) when first read is read again later, so
+    // Exclude: a sidecar that is being written by another program (locked) when first read is read again later, so
     // the next exclusion keeps the entries already in it instead of overwriting the file with the new one alone.
     [Fact]
     public void SidecarLockedAtFirstReadKeepsItsEntriesOnTheNextExclusion()

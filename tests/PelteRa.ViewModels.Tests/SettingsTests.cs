@@ -5,7 +5,7 @@ namespace PelteRa.ViewModels.Tests;
 
 public sealed class SettingsTests
 {
-    // P1: choosing a preset fills its base URL and model; Save (as SettingsVM calls it) refuses a base URL that isn't
+    // Choosing a preset fills its base URL and model; Save (as SettingsVM calls it) refuses a base URL that isn't
     // http(s) for the OpenAI-compatible kind, and stores the edited choice for the next Load.
     [Fact]
     public void ChosenProviderIsCheckedAndStored()

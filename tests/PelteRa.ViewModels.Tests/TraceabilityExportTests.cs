@@ -6,7 +6,7 @@ namespace PelteRa.ViewModels.Tests;
 
 public sealed class TraceabilityExportTests
 {
-    // E4: the analysed report saved as a workbook: the summary carries coverage both ways, the pair sheet marks the
+    // The analysed report saved as a workbook: the summary carries coverage both ways, the pair sheet marks the
     // covered and the uncovered source row, and the target row nothing traces to stands on the Orphans sheet.
     [Fact]
     public void ReportWorkbookHoldsSummaryPairSheetAndOrphans()
