@@ -235,7 +235,7 @@ public sealed class AzureDevOpsBranchProtection : IBranchProtectionReader
                      using JsonDocument doc = JsonDocument.Parse( policiesJson );
                      bool anyEnabled = false;
                      bool governing = false;
-                     var pending = new List<string>();
+                     var otherPipelines = new List<string>();
                      foreach ( JsonElement configuration in Policies( doc.RootElement ) )
                      {
                             // Only a JSON true counts, so a missing value, false or a string
@@ -276,11 +276,11 @@ public sealed class AzureDevOpsBranchProtection : IBranchProtectionReader
                             else if ( settings.TryGetProperty( "displayName", out JsonElement name )
                                    && name.GetString() is { Length: > 0 } label )
                             {
-                                   pending.Add( label );
+                                   otherPipelines.Add( label );
                             }
                             else
                             {
-                                   pending.Add( $"definition {definitionId}" );
+                                   otherPipelines.Add( $"definition {definitionId}" );
                             }
                      }
 
@@ -301,8 +301,8 @@ public sealed class AzureDevOpsBranchProtection : IBranchProtectionReader
                      }
                      // Blocking validations that run other pipelines are named by their
                      // displayName, or by their definition id when that is empty.
-                     string others = pending.Count > 0
-                            ? " Its blocking build validations (" + string.Join( ", ", pending ) + ") run other pipelines."
+                     string others = otherPipelines.Count > 0
+                            ? " Its blocking build validations (" + string.Join( ", ", otherPipelines ) + ") run other pipelines."
                             : string.Empty;
                      // Protected is true yet RequiredCheckPresent is false: policies apply, but none of
                      // them requires the governance pipeline.
