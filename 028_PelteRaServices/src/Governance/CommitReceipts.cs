@@ -6,9 +6,9 @@ using PelteRa.Assessment.Core.Versioning;
 namespace PelteRa.Services.Governance;
 
 /// <summary>
-/// Judges, for every commit, whether the documents it changed carry a saved + signed receipt (T011, doc 39 §9).
-/// gov verify <c>ReceiptLedger</c> (doc 24) judges the working tree right now; this walks history, because a
-/// managed repo's documents are committed beside their sources (doc 15 §4) and the evidence subject is a
+/// Judges, for every commit, whether the documents it changed carry a saved + signed receipt.
+/// gov verify <c>ReceiptLedger</c> judges the working tree right now; this walks history, because a
+/// managed repo's documents are committed beside their sources and the evidence subject is a
 /// content hash that must be matched against what is still in Git <i>today</i> to be claimed for that commit.
 /// </summary>
 public static class CommitReceipts
@@ -182,14 +182,14 @@ public static class CommitReceipts
 
         // The first candidate hash equal to the record's last known hash is the one judged, so the
         // receipt is checked against the content form it was saved under.
-        var ok = hashes.FirstOrDefault(h => string.Equals(record.LastKnownHash, h, StringComparison.OrdinalIgnoreCase));
-        if (ok is not null)
+        var matchedHash = hashes.FirstOrDefault(h => string.Equals(record.LastKnownHash, h, StringComparison.OrdinalIgnoreCase));
+        if (matchedHash is not null)
         {
             if (record.Receipt is null)
             {
                 return new ReceiptVerdict(sha, when, author, summary, path, false, "the record's receipt for this content is not signed");
             }
-            var verdict = composite.Judge(ok, DocumentLifecycle.ToSignature(record.Receipt));
+            var verdict = composite.Judge(matchedHash, DocumentLifecycle.ToSignature(record.Receipt));
             return verdict.Ok
                 ? new ReceiptVerdict(sha, when, author, summary, path, true, $"saved by {record.Receipt.Actor} ({SigningTiers.Assurance(record.Receipt.Method, record.Receipt.Vetting)})")
                 : new ReceiptVerdict(sha, when, author, summary, path, false, $"the receipt by {record.Receipt.Actor} does not verify: {verdict.Reason}");
@@ -245,7 +245,7 @@ public static class CommitReceipts
     /// Hashes that the blob's content might have been saved under: its raw bytes, the same bytes with Git eol
     /// conversion applied (blob.GetContentStream runs the repository's clean filters, so CRLF checkouts normalise
     /// to the LF bytes the editor hashed; the non-filtered path is used for the raw form first), and the other
-    /// eol spelling. All sha256 lower-case, matching DocumentLifecycleService (doc 04 c003).
+    /// eol spelling. All sha256 lower-case, matching DocumentLifecycleService.
     /// </summary>
     private static IReadOnlyList<string> Hashes(Blob blob, string path)
     {
