@@ -20,26 +20,26 @@ public sealed class IntegrityVerifier
     {
         var issues = new List<IntegrityIssue>();
 
-        var objects = store.AllRawObjects();   // (objectType, hash) references from raw_object
+        var objects = store.AllRawObjects();   // (sourceId, hash) references from raw_object
         if (blobs is not null)
         {
-            foreach (var (objectType, hash) in objects)
+            foreach (var (sourceId, hash) in objects)
             {
-                if (!blobs.Exists(objectType, hash))
+                if (!blobs.Exists(sourceId, hash))
                 {
-                    issues.Add(new IntegrityIssue("missing-blob", $"{objectType}/{hash}"));
+                    issues.Add(new IntegrityIssue("missing-blob", $"{sourceId}/{hash}"));
                     continue;
                 }
-                string recomputed = RawBlobStore.HashOf(blobs.Get(objectType, hash));
+                string recomputed = RawBlobStore.HashOf(blobs.Get(sourceId, hash));
                 if (!string.Equals(recomputed, hash, StringComparison.OrdinalIgnoreCase))
-                    issues.Add(new IntegrityIssue("corrupt-blob", $"{objectType}/{hash} hashed as {recomputed}"));
+                    issues.Add(new IntegrityIssue("corrupt-blob", $"{sourceId}/{hash} hashed as {recomputed}"));
             }
         }
 
         var aliases = store.AllAliasOwners();
-        foreach (var (_, owner, findingId) in aliases)
+        foreach (var (_, aliasValue, findingId) in aliases)
             if (store.GetFinding(findingId) is null)
-                issues.Add(new IntegrityIssue("dangling-alias", $"{owner} → {findingId} (finding missing)"));
+                issues.Add(new IntegrityIssue("dangling-alias", $"{aliasValue} → {findingId} (finding missing)"));
 
         return new IntegrityReport(
             Ok: issues.Count == 0,
