@@ -386,7 +386,7 @@ public static class CsafParser
         };
 
         var flag = FirstFlagLabel(v);
-        foreach (var (section, status0) in sections)
+        foreach (var (section, vexStatus) in sections)
         {
             if (!status.TryGetProperty(section, out var list) || list.ValueKind != JsonValueKind.Array)
             {
@@ -406,7 +406,7 @@ public static class CsafParser
                     product?.Cpe,
                     product?.Purl,
                     product?.Version,
-                    status0,
+                    vexStatus,
                     flag,
                     null,
                     null,

@@ -186,7 +186,7 @@ public static class GhsaParser
                 f.AffectedTechnologies.Add(tech);
             }
 
-            string ranged = EcosystemSchemeMap.For(ecosystem);
+            string scheme = EcosystemSchemeMap.For(ecosystem);
             string packageKey = Core.Indexing.IdentifierKeys.PurlBase(purl) ?? purl;
 
             string? firstPatched = ReadFirstPatched(v);
@@ -197,7 +197,7 @@ public static class GhsaParser
             if (intro != null || fixedV != null || lastAffected != null)
             {
                 var range = new AffectedRange("purl", packageKey, intro, fixedV, lastAffected,
-                                              Wildcard: false, Scheme: ranged);
+                                              Wildcard: false, Scheme: scheme);
 
                 if (!f.AffectedRanges.Contains(range))
                 {

@@ -99,11 +99,11 @@ public sealed class KevCatalogAdapter : ISourceAdapter
         var catalogue = KevParser.Parse(resp.Body);
 
         int added = 0, modified = 0;
-        foreach (var core in catalogue.Candidates)
+        foreach (var candidate in catalogue.Candidates)
         {
             // Every entry not newly created counts as modified, even if enrichment changed
             // nothing.
-            var result = await sink.EnrichAsync(Id, core, createIfMissing: true, ct).ConfigureAwait(false);
+            var result = await sink.EnrichAsync(Id, candidate, createIfMissing: true, ct).ConfigureAwait(false);
             if (result.Created)
             {
                 added++;

@@ -62,16 +62,16 @@ public static class NvdResponseParser
                     // page does not alter it.
                     var raw = RawBytes(cve);
                     var hash = RawBlobStore.HashOf(raw);
-                    var core = BuildCandidate(cve, id, sourceId, hash, retrievedUtc);
+                    var candidate = BuildCandidate(cve, id, sourceId, hash, retrievedUtc);
 
                     // Undated records never move maxMod. A page of only undated records yields
                     // null.
-                    if (core.LastSourceModified is { } lm && (maxMod is null || lm > maxMod))
+                    if (candidate.LastSourceModified is { } lm && (maxMod is null || lm > maxMod))
                     {
                         maxMod = lm;
                     }
 
-                    items.Add(new SyncItem(id, raw, "application/json", core.LastSourceModified, core));
+                    items.Add(new SyncItem(id, raw, "application/json", candidate.LastSourceModified, candidate));
                 }
                 catch (Exception ex) when (ex is JsonException or FormatException or InvalidOperationException)
                 {
@@ -189,7 +189,7 @@ public static class NvdResponseParser
     private static AffectedRange? BuildCpeRange(JsonElement match, string criteria)
     {
         // Ranges are keyed by the CPE base when one can be derived, else by the full criteria.
-        string core = IdentifierKeys.CpeBase(criteria) ?? criteria;
+        string cpeBase = IdentifierKeys.CpeBase(criteria) ?? criteria;
         string? startInc = GetString(match, "versionStartIncluding");
         string? startExc = GetString(match, "versionStartExcluding");
         string? endExc = GetString(match, "versionEndExcluding");
@@ -205,10 +205,10 @@ public static class NvdResponseParser
             // 1.2] inclusive.
             string? ver = parts.Length > 5 ? parts[5] : null;
             bool wildcard = ver is null or "*" or "-" or "";
-            return wildcard ? null : new AffectedRange("cpe", core, ver, null, ver);
+            return wildcard ? null : new AffectedRange("cpe", cpeBase, ver, null, ver);
         }
 
-        return new AffectedRange("cpe", core, start, endExc, endInc);
+        return new AffectedRange("cpe", cpeBase, start, endExc, endInc);
     }
 
     private static void ReadCvss(

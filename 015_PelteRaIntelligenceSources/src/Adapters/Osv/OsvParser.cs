@@ -103,7 +103,7 @@ public static class OsvParser
             var purlscheme = EcosystemSchemeMap.For(eco);
             // Ranges are keyed on the purl base where one can be derived. Otherwise the full purl
             // is used as it is.
-            var upmatch = IdentifierKeys.PurlBase(purl) ?? purl!;
+            var purlBase = IdentifierKeys.PurlBase(purl) ?? purl!;
             if (one.TryGetProperty("ranges", out var ranges) && ranges.ValueKind == JsonValueKind.Array)
                 foreach (var r in ranges.EnumerateArray())
                 {
@@ -117,13 +117,13 @@ public static class OsvParser
                         if (GetString(ev, "fixed") is { } x) @fixed = x;
                         if (GetString(ev, "last_affected") is { } la) lastAffected = la;
                         if (@fixed is null && lastAffected is null) continue;
-                        var closed = new AffectedRange("purl", upmatch, introduced, @fixed, lastAffected, false, purlscheme);
+                        var closed = new AffectedRange("purl", purlBase, introduced, @fixed, lastAffected, false, purlscheme);
                         if (!f.AffectedRanges.Contains(closed)) f.AffectedRanges.Add(closed);
                         introduced = @fixed = lastAffected = null;
                     }
                     // A trailing interval that carries none of the three bounds is skipped.
                     if (introduced is null && @fixed is null && lastAffected is null) continue;
-                    var ar = new AffectedRange("purl", upmatch, introduced, @fixed, lastAffected, false, purlscheme);
+                    var ar = new AffectedRange("purl", purlBase, introduced, @fixed, lastAffected, false, purlscheme);
                     if (!f.AffectedRanges.Contains(ar)) f.AffectedRanges.Add(ar);
                 }
         }

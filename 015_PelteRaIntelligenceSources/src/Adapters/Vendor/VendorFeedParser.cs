@@ -64,13 +64,13 @@ public static class VendorFeedParser
         // "CVE-2021-1234" map to one alias.
         var cveId = cve.Success ? cve.Value.ToUpperInvariant() : null;
         // A plain substring match, so any word containing "errat" in title or summary counts.
-        var looksLikeHypeOrZeroDay = haystack.Contains("errat", StringComparison.OrdinalIgnoreCase);
+        var looksLikeErratum = haystack.Contains("errat", StringComparison.OrdinalIgnoreCase);
         // Without a feed date the retrieval time stands in for Published, LastSourceModified and
         // DisclosureDate alike.
         var p = it.Published ?? retrievedUtc;
         var candidate = new CanonicalFinding
         {
-            Type = cveId is not null ? FindingType.Cve : looksLikeHypeOrZeroDay ? FindingType.Erratum : FindingType.Vendor,
+            Type = cveId is not null ? FindingType.Cve : looksLikeErratum ? FindingType.Erratum : FindingType.Vendor,
             Title = it.Title,
             CanonicalDescription = it.Summary,
             Published = p,
