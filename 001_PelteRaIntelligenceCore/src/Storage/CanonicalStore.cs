@@ -22,12 +22,12 @@ public sealed class CanonicalStore : IDisposable
         // Pooling off: Dispose actually closes the connection, so the next Open starts a fresh connection.
         var conn = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = dbPath, Pooling = false }.ToString());
         conn.Open();
-        var w = new CanonicalStore(conn);
+        var store = new CanonicalStore(conn);
         // WAL and foreign_keys are both per-connection or per-file settings applied on open. The
         // in-memory store skips them.
-        w.Exec("PRAGMA journal_mode=WAL; PRAGMA foreign_keys=ON;");
-        w.EnsureSchema();
-        return w;
+        store.Exec("PRAGMA journal_mode=WAL; PRAGMA foreign_keys=ON;");
+        store.EnsureSchema();
+        return store;
     }
 
     public static CanonicalStore OpenInMemory()
@@ -36,9 +36,9 @@ public sealed class CanonicalStore : IDisposable
         // its data.
         var conn = new SqliteConnection("Data Source=:memory:");
         conn.Open();
-        var w = new CanonicalStore(conn);
-        w.EnsureSchema();
-        return w;
+        var store = new CanonicalStore(conn);
+        store.EnsureSchema();
+        return store;
     }
 
     private void EnsureSchema()
