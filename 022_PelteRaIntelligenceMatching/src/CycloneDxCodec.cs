@@ -85,7 +85,7 @@ public static class CycloneDxCodec
     public static string Reassemble(string envelope, IEnumerable<CycloneDxEntry> components)
     {
         var root = JsonNode.Parse(envelope)!.AsObject();
-        var components2 = new JsonArray();
+        var rebuiltComponents = new JsonArray();
         foreach (var entry in components)
         {
             // Each component is rebuilt from its captured original object, so fields outside
@@ -100,11 +100,11 @@ public static class CycloneDxCodec
             Apply(co, "cpe", entry.Cpe);
             Apply(co, "description", entry.Description);
             Apply(co, "scope", entry.Scope);
-            components2.Add(co);
+            rebuiltComponents.Add(co);
         }
         // Reassembled components are written last; a BOM that had components earlier in its key
         // order ends with them instead.
-        root["components"] = components2;
+        root["components"] = rebuiltComponents;
         return root.ToJsonString(s_indented);
     }
 

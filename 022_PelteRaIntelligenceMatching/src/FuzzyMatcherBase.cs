@@ -29,8 +29,8 @@ public abstract class FuzzyMatcherBase : IComponentMatcher
         {
             // The first field is the component's own text and the second is the candidate's text;
             // it is also echoed in MatchedIdentifiers and Rationale.
-            var (fields, candText) = Fields(component, cand);
-            var score = TextSimilarity.Jaccard(fields, candText);
+            var (componentText, candText) = Fields(component, cand);
+            var score = TextSimilarity.Jaccard(componentText, candText);
             if (score < m_threshold)
             {
                 continue;
@@ -41,12 +41,12 @@ public abstract class FuzzyMatcherBase : IComponentMatcher
                 FindingId = cand.FindingId,
                 ComponentId = component.ComponentId,
                 Method = Method,
-                MatchedIdentifiers = new[] { fields },
+                MatchedIdentifiers = new[] { componentText },
                 VersionResult = VersionCompare.Unknown,
                 Confidence = Math.Round(0.3 + 0.2 * score, 2),
                 Ambiguous = true,
                 ReviewStatus = "needs-review",
-                Rationale = $"{Method} similarity {score:0.00} between '{fields}' and '{candText}'.",
+                Rationale = $"{Method} similarity {score:0.00} between '{componentText}' and '{candText}'.",
             };
         }
     }
