@@ -167,12 +167,12 @@ public static class SshKeygenCompat
             var parts = trimmed.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             if (parts.Length < 3) continue;
             // The key type is the first field after the principal that names one (options never do).
-            var kind = Array.FindIndex(parts, 1, p => p.StartsWith("ssh-", StringComparison.Ordinal)
+            var keyTypeIndex = Array.FindIndex(parts, 1, p => p.StartsWith("ssh-", StringComparison.Ordinal)
                 || p.StartsWith("ecdsa-", StringComparison.Ordinal) || p.StartsWith("sk-", StringComparison.Ordinal));
             // A line with no key type, or with no field after the type, is skipped silently.
-            if (kind < 1 || kind + 1 >= parts.Length) continue;
-            var options = string.Join(" ", parts.Skip(1).Take(kind - 1));
-            entries.Add(new AllowedSigner(parts[0], options, parts[kind], parts[kind + 1]));
+            if (keyTypeIndex < 1 || keyTypeIndex + 1 >= parts.Length) continue;
+            var options = string.Join(" ", parts.Skip(1).Take(keyTypeIndex - 1));
+            entries.Add(new AllowedSigner(parts[0], options, parts[keyTypeIndex], parts[keyTypeIndex + 1]));
         }
         return entries;
     }
