@@ -516,7 +516,7 @@ public sealed class MavenVersionScheme : ComparerVersionScheme
         "milestone" or "m" => 2,
         "rc" or "cr" => 3,
         "snapshot" => 4,
-        "final" or "ga" or "release" or "" => 5,
+        "final" or "ga" or "release" or "" => ReleaseRank,
         "sp" => 6,
         _ => 7,
     };
