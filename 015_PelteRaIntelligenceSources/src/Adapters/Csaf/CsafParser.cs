@@ -427,8 +427,7 @@ public static class CsafParser
             return null;
         }
 
-        var f = flags[0];
-        return Str(f, "label");
+        return Str(flags[0], "label");
     }
 
     // ---- small helpers ----
