@@ -85,8 +85,7 @@ public class ProjectUserSettings : IProjectUserSettings
       rootElement.Add(nodeElement);
     }
 
-    var doc = new XDocument(rootElement);
-    doc.Save(filePath);
+    new XDocument(rootElement).Save(filePath);
   }
 
   //############################################################################
@@ -134,8 +133,7 @@ public class ProjectUserSettings : IProjectUserSettings
       rootElement.Add(docElement);
     }
 
-    var doc = new XDocument(rootElement);
-    doc.Save(filePath);
+    new XDocument(rootElement).Save(filePath);
   }
 
   //****************************************************************************
