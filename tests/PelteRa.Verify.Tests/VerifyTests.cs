@@ -79,7 +79,7 @@ public class VerifyTests
         Assert.Contains(expected, result.Output);
     }
 
-    /// <summary>I2: git pushes the project to a team server made by "Create server"; its hook runs and verifies the pushed commits.</summary>
+    /// <summary>git pushes the project to a team server made by "Create server"; its hook runs and verifies the pushed commits.</summary>
     [Fact]
     public void Hook_OnTeamServer_AcceptsAGitPush()
     {

@@ -5,7 +5,7 @@ using PelteRa.Intelligence.Core.Model;
 
 namespace PelteRa.Intelligence.Core.Storage;
 
-// Zero-infra embedded store (Q8): SQLite WAL in the single-writer service process. No server dependency; relational
+// Zero-infra embedded store: SQLite WAL in the single-writer service process. No server dependency; relational
 // constraints/transactions/indexes/backup give structured-record durability, and WAL lets the service checkpoint,
 // defragment, and back up at runtime.
 //

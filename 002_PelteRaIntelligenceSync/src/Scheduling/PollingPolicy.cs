@@ -5,7 +5,7 @@ namespace PelteRa.Intelligence.Sync.Scheduling;
 /// <summary>
 /// Time-based polling with jittered backoff (§15.1): randomised intervals with exponential backoff
 /// to a slow floor. The app MUST NOT refresh continuously, and MUST NOT self-disable on repeated
-/// failure (FB-14 lesson).
+/// failure.
 /// </summary>
 public sealed class PollingPolicy
 {
