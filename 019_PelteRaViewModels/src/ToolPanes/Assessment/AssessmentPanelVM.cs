@@ -42,7 +42,7 @@ namespace PelteRa.ViewModels.ToolPanes.Assessment
         private bool goalFmea;
         private bool goalFta;
         private bool goalRams;
-        private bool gogarlaZo;
+        private bool goalTara;
         private bool goalCyber;
         private bool goalIntegrated;
 
@@ -169,14 +169,14 @@ namespace PelteRa.ViewModels.ToolPanes.Assessment
         /// <summary>Threat analysis &amp; risk assessment (ISO/SAE 21434).</summary>
         public bool GogarlaZo
         {
-            get => gogarlaZo;
+            get => goalTara;
             set
             {
-                if (gogarlaZo == value)
+                if (goalTara == value)
                 {
                     return;
                 }
-                gogarlaZo = value;
+                goalTara = value;
                 OnPropertyChanged(nameof(GogarlaZo));
             }
         }
