@@ -209,8 +209,8 @@ public sealed class TableStrDocBuilder
 
     string BuildCore(string fileName, IReadOnlyList<ColumnSpec> columns, IReadOnlyList<IReadOnlyList<string>> rows)
     {
-        var fileUT = m_container.CreateFile(fileName, IFile.EFileType.StructuredDocument);
-        var document = (IStructuredDocument)fileUT.Document;
+        var file = m_container.CreateFile(fileName, IFile.EFileType.StructuredDocument);
+        var document = (IStructuredDocument)file.Document;
 
         // Declare the attribute schema from the selected columns.
         var schemaAttributes = columns.Select(c => ToAttributeSpec(c, columns, rows)).ToList();
@@ -242,7 +242,7 @@ public sealed class TableStrDocBuilder
         document.Save();
 
         var status = new StringBuilder();
-        status.Append($"Created {fileUT.Name} with {columns.Count} columns and {rows.Count} rows.");
+        status.Append($"Created {file.Name} with {columns.Count} columns and {rows.Count} rows.");
         if (notes.Count > 0)
         {
             status.Append($" {notes.Count} cell(s) could not be converted and kept the default value: ");
@@ -276,8 +276,8 @@ public sealed class TableStrDocBuilder
 
     string BuildOntoDefaultTypeCore(string fileName, IReadOnlyList<ColumnSpec> columnSpecs, IReadOnlyList<IReadOnlyList<string>> rows, IFormatProvider? numberFormat, bool keepDefaultAttributes)
     {
-        var fileUT = m_container.CreateFile(fileName, IFile.EFileType.StructuredDocument);
-        var document = (IStructuredDocument)fileUT.Document;
+        var file = m_container.CreateFile(fileName, IFile.EFileType.StructuredDocument);
+        var document = (IStructuredDocument)file.Document;
 
         // The document's own "Default" item type, so the items carry the same
         // attributes as the user's other documents.
@@ -338,7 +338,7 @@ public sealed class TableStrDocBuilder
 
         var status = new StringBuilder();
         // The count uses columnNames, so columns skipped for having a blank name are not included.
-        status.Append($"Created {fileUT.Name} with {columnNames.Count} columns and {rows.Count} rows.");
+        status.Append($"Created {file.Name} with {columnNames.Count} columns and {rows.Count} rows.");
         if (notes.Count > 0)
         {
             status.Append($" {notes.Count} cell(s) could not be converted and kept the default value: ");
