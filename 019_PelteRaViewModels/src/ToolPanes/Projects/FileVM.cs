@@ -53,7 +53,7 @@ namespace PelteRa.ViewModels.ToolPanes.Projects
     public override Int32 Group
       {
       // Files sort after folders, which use group 0.
-      get { return 1; }
+      get { return GROUP_FILE; }
       }
 
     /// <summary>Gets the flavor of the Export ReqIF command for the GUI - enabled or disabled.</summary>
@@ -308,7 +308,7 @@ namespace PelteRa.ViewModels.ToolPanes.Projects
     /// </remarks>
     public override Int32 Group
       {
-      get { return 0; }
+      get { return GROUP_FOLDER; }
       }
 
     /// <summary>Factory method to instantiate the view model class for a folder item.</summary>
