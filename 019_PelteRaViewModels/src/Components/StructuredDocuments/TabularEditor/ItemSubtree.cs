@@ -94,8 +94,7 @@ internal static class ItemSubtree
                 delta = int.Max(delta, MIN_LEVEL - level);
         }
 
-        List<int> newLevels = spanLevels.Select(level => level + delta).ToList();
-        return newLevels;
+        return spanLevels.Select(level => level + delta).ToList();
     }
 
     /// <summary>
