@@ -6,19 +6,18 @@ using Utilities.DotNet.Collections.Observables;
 namespace PelteRa.Models.Common.Elements
 {
     /// <summary>
-    /// Defines a single element of a certain type within the document.
+    /// Base of every typed, versioned item in a document.
     /// </summary>
-    public interface IElement<out TType> : IElement where TType : IElementType
+    public interface IElement : IIdentifiable, IVersionable, IContextLocater
     {
-        /// <summary>
-        /// Type information for this element.
-        /// </summary>
-        new TType Type { get; }
+        IElementType Type { get; }
+
+        IObservableReadOnlyCollection<IAttributeValue> AttributeValues { get; }
 
         /// <summary>
-        /// The explicit default implementation exposes the typed Type through the untyped
-        /// interface, so implementers need only one Type property.
+        /// Obsolete member kept for compatibility; new code should not read it.
         /// </summary>
-        IElementType IElement.Type => Type;
+        [Obsolete("Will be removed in 2.4.0. Do not use this method anymore.")]
+        string Overview { get; }
     }
 }
