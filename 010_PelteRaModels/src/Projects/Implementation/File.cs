@@ -197,7 +197,7 @@ namespace PelteRa.Models.Projects.Implementation
 		{
 			// Set only once; later duplicate reports keep the first issue.
 			if(IsNotUniqueIssue == null)
-				IsNotUniqueIssue = new IssueInfo(EIssueSeverity.Error, LibraryLocalizer.Localize((PlainString)"The document has an identifier that is not unique in the project"), null, "duplicate-document-id");
+				IsNotUniqueIssue = new IssueInfo(EIssueSeverity.Error, LibraryLocalizer.Localize("The document has an identifier that is not unique in the project"), null, "duplicate-document-id");
 		}
 
 		private protected override void RelocateInFilesystem(IProjectItemContainer oldContainer, IProjectItemContainer newContainer)
@@ -294,7 +294,7 @@ namespace PelteRa.Models.Projects.Implementation
 			{
 				// The short text shows the innermost cause; the details keep the whole chain,
 				// outermost first.
-				LoadIssue = new IssueInfo(EIssueSeverity.Error, LibraryLocalizer.Localize((PlainString)"Error loading file") + ": " + RootCauseMessage(ex), GetFullExceptionMessage(ex), "file-load-error");
+				LoadIssue = new IssueInfo(EIssueSeverity.Error, LibraryLocalizer.Localize("Error loading file") + ": " + RootCauseMessage(ex), GetFullExceptionMessage(ex), "file-load-error");
 			}
 		}
 
@@ -307,7 +307,7 @@ namespace PelteRa.Models.Projects.Implementation
 			var details = string.Join(Environment.NewLine, backfill.Duplicates.Select(d =>
 				LibraryLocalizer.Localize($"'{d.Identifier}' ({((INamedObjectRW)d.Definition).Name}): {d.Count} items")));
 
-			return new IssueInfo(EIssueSeverity.Warning, LibraryLocalizer.Localize((PlainString)"The document has repeated automatic identifiers"), details, "duplicate-auto-id");
+			return new IssueInfo(EIssueSeverity.Warning, LibraryLocalizer.Localize("The document has repeated automatic identifiers"), details, "duplicate-auto-id");
 		}
 
 		private static string RootCauseMessage(Exception ex)

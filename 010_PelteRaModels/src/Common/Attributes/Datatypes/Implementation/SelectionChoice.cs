@@ -38,7 +38,7 @@ internal sealed class SelectionChoice : NamedObjectWithDescription, ISelectionCh
 	/// </summary>
 	internal override void SaveTo(XElement targetElement)
 	{
-		targetElement.SetAttributeValue((XName)"id", (object)Id);
+		targetElement.SetAttributeValue("id", Id);
 		base.SaveTo(targetElement);
 	}
 

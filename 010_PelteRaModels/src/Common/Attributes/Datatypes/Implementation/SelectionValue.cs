@@ -32,7 +32,7 @@ internal sealed class SelectionValue : ObservableObject, ISelectionValue, IValid
 			{
 				return null;
 			}
-			return new IssueInfo(EIssueSeverity.Warning, I18N.LibraryLocalizer.Localize((FormattableString)$"The value has no choices selected"));
+			return new IssueInfo(EIssueSeverity.Warning, I18N.LibraryLocalizer.Localize($"The value has no choices selected"));
 		}
 	}
 

@@ -62,10 +62,10 @@ internal sealed class SharedAttributeDatatype : AttributeDatatype, ISharedAttrib
 	{
 		// The id is written so references survive a reload; files without one get a fresh Guid on
 		// load.
-		targetXElement.SetAttributeValue((XName)"id", (object)UniqueId.ToString());
+		targetXElement.SetAttributeValue("id", UniqueId.ToString());
 		m_nameAndDescription.SaveTo(targetXElement);
 		// The type must be saved because LoadFrom reads it as mandatory to pick the config class.
-		targetXElement.SetAttributeValue((XName)"type", (object)Config.Type);
+		targetXElement.SetAttributeValue("type", Config.Type);
 		base.SaveTo(targetXElement);
 	}
 

@@ -83,10 +83,10 @@ internal sealed class SelectionAttributeDefinition : AttributeDefinition<ISelect
 		string valueToStore = ((SelectionValue)InitialValue).GetValueToStore();
 		if (!string.IsNullOrEmpty(valueToStore))
 		{
-			targetElement.SetAttributeValue((XName)INITIAL_VALUE_ATTRNAME, (object)valueToStore);
+			targetElement.SetAttributeValue(INITIAL_VALUE_ATTRNAME, valueToStore);
 		}
 		// The multi flag is always written because loading reads it as mandatory.
-		targetElement.SetAttributeValue((XName)"multi", (object)InitialValue.IsMultiSelection);
+		targetElement.SetAttributeValue("multi", InitialValue.IsMultiSelection);
 	}
 
 	/// <summary>

@@ -85,7 +85,7 @@ internal sealed class ComputedAttributeDatatypeConfig : AttributeDatatypeConfig<
 	{
 		if (Expression != "")
 		{
-			targetElement.SetAttributeValue((XName)"expr", (object)Expression);
+			targetElement.SetAttributeValue("expr", Expression);
 		}
 	}
 
@@ -102,7 +102,7 @@ internal sealed class ComputedAttributeDatatypeConfig : AttributeDatatypeConfig<
 		{
 			// Parse failures become a warning rather than an exception, so invalid expressions can
 			// still be edited and saved.
-			ExpressionValidationStatus = new IssueInfo(EIssueSeverity.Warning, I18N.LibraryLocalizer.Localize((FormattableString)$"The expression is not valid ({computedExpression.ParseError})"));
+			ExpressionValidationStatus = new IssueInfo(EIssueSeverity.Warning, I18N.LibraryLocalizer.Localize($"The expression is not valid ({computedExpression.ParseError})"));
 		}
 		else
 		{
