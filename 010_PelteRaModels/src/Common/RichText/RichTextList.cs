@@ -72,7 +72,7 @@ public sealed class RichTextList
     {
       switch (elem.Name.LocalName)
       {
-        case "ListItem":
+        case RichTextListItem.TAGNAME:
           RichTextListItem item = new(elem);
           m_items.Add(item);
           break;

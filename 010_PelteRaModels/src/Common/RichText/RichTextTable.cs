@@ -68,12 +68,12 @@ public sealed class RichTextTable
     {
       switch (elem.Name.LocalName)
       {
-        case "Column":
+        case RichTextTableColumn.TAGNAME:
           RichTextTableColumn column = new(elem);
           m_columns.Add(column);
           break;
 
-        case "Row":
+        case RichTextTableRow.TAGNAME:
           RichTextTableRow row = new(elem);
           m_rows.Add(row);
           break;

@@ -50,7 +50,7 @@ namespace PelteRa.Models.Projects.Implementation
 				// Case-insensitive, so ".STRDOC" also counts as a structured document.
 				switch(Extension.ToLower())
 				{
-					case ".strdoc":
+					case StructuredDocument.FILE_EXTENSION:
 						return IFile.EFileType.StructuredDocument;
 
 					default:
@@ -168,7 +168,7 @@ namespace PelteRa.Models.Projects.Implementation
 			switch(fileType)
 			{
 				case IFile.EFileType.StructuredDocument:
-					extension = ".strdoc";
+					extension = StructuredDocument.FILE_EXTENSION;
 					break;
 
 				default:
@@ -187,8 +187,8 @@ namespace PelteRa.Models.Projects.Implementation
 			if(template is not StructuredDocumentTemplateBase templateImpl)
 				throw new ArgumentException("Unknown template implementation.", nameof(template));
 
-			if(!fileName.EndsWith(".strdoc"))
-				fileName += ".strdoc";
+			if(!fileName.EndsWith(StructuredDocument.FILE_EXTENSION))
+				fileName += StructuredDocument.FILE_EXTENSION;
 
 			return new File(fileName, container, templateImpl);
 		}
@@ -197,7 +197,7 @@ namespace PelteRa.Models.Projects.Implementation
 		{
 			// Set only once; later duplicate reports keep the first issue.
 			if(IsNotUniqueIssue == null)
-				IsNotUniqueIssue = new IssueInfo(EIssueSeverity.Error, LibraryLocalizer.Localize("The document has an identifier that is not unique in the project"), null, "duplicate-document-id");
+				IsNotUniqueIssue = new IssueInfo(EIssueSeverity.Error, LibraryLocalizer.Localize("The document has an identifier that is not unique in the project"), null, FileIssueKind.DUPLICATE_DOCUMENT_ID);
 		}
 
 		private protected override void RelocateInFilesystem(IProjectItemContainer oldContainer, IProjectItemContainer newContainer)
@@ -294,7 +294,7 @@ namespace PelteRa.Models.Projects.Implementation
 			{
 				// The short text shows the innermost cause; the details keep the whole chain,
 				// outermost first.
-				LoadIssue = new IssueInfo(EIssueSeverity.Error, LibraryLocalizer.Localize("Error loading file") + ": " + RootCauseMessage(ex), GetFullExceptionMessage(ex), "file-load-error");
+				LoadIssue = new IssueInfo(EIssueSeverity.Error, LibraryLocalizer.Localize("Error loading file") + ": " + RootCauseMessage(ex), GetFullExceptionMessage(ex), FileIssueKind.LOAD_ERROR);
 			}
 		}
 
@@ -307,7 +307,7 @@ namespace PelteRa.Models.Projects.Implementation
 			var details = string.Join(Environment.NewLine, backfill.Duplicates.Select(d =>
 				LibraryLocalizer.Localize($"'{d.Identifier}' ({((INamedObjectRW)d.Definition).Name}): {d.Count} items")));
 
-			return new IssueInfo(EIssueSeverity.Warning, LibraryLocalizer.Localize("The document has repeated automatic identifiers"), details, "duplicate-auto-id");
+			return new IssueInfo(EIssueSeverity.Warning, LibraryLocalizer.Localize("The document has repeated automatic identifiers"), details, FileIssueKind.DUPLICATE_AUTO_ID);
 		}
 
 		private static string RootCauseMessage(Exception ex)

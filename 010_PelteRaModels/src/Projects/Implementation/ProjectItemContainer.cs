@@ -123,7 +123,7 @@ internal abstract class ProjectItemContainer : ProjectItem, IProjectItemContaine
 
         foreach (FileInfo f in dirInfo.EnumerateFiles()) {
             // The project file itself (.ssproject) is never shown as an item.
-            if (ProjectScanFilter.ShouldSkip(f.Name, f.Attributes) || (Path.GetExtension(f.Name) == ".ssproject")) {
+            if (ProjectScanFilter.ShouldSkip(f.Name, f.Attributes) || (Path.GetExtension(f.Name) == IProject.FILE_EXTENSION)) {
                 continue;
             }
 
@@ -179,7 +179,7 @@ internal abstract class ProjectItemContainer : ProjectItem, IProjectItemContaine
         //
 
         foreach (FileInfo f in dirInfo.EnumerateFiles()) {
-            if (ProjectScanFilter.ShouldSkip(f.Name, f.Attributes) || (Path.GetExtension(f.Name) == ".ssproject")) {
+            if (ProjectScanFilter.ShouldSkip(f.Name, f.Attributes) || (Path.GetExtension(f.Name) == IProject.FILE_EXTENSION)) {
                 continue;
             }
 

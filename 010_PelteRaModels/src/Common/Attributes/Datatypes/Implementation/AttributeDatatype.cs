@@ -14,7 +14,7 @@ internal abstract class AttributeDatatype : ObservableDisposableObject, IAttribu
 	private const string OBJECT_TYPE_ID = "ADT";
 	private protected readonly AttributeDatatypeConfig m_config;
 
-	public ReferenceId ReferenceId => new ReferenceId("ADT", UniqueId);
+	public ReferenceId ReferenceId => new ReferenceId(OBJECT_TYPE_ID, UniqueId);
 
 	public abstract Guid UniqueId { get; }
 

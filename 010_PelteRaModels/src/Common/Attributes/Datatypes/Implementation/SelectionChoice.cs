@@ -30,7 +30,7 @@ internal sealed class SelectionChoice : NamedObjectWithDescription, ISelectionCh
 		: base(sourceElement, isNameOptional: false)
 	{
 		// A missing or non-integer id attribute makes loading fail.
-		Id = sourceElement!.MandatoryAttributeInt("id");
+		Id = sourceElement!.MandatoryAttributeInt(ID_ATTRNAME);
 	}
 
 	/// <summary>
@@ -38,7 +38,7 @@ internal sealed class SelectionChoice : NamedObjectWithDescription, ISelectionCh
 	/// </summary>
 	internal override void SaveTo(XElement targetElement)
 	{
-		targetElement.SetAttributeValue("id", Id);
+		targetElement.SetAttributeValue(ID_ATTRNAME, Id);
 		base.SaveTo(targetElement);
 	}
 

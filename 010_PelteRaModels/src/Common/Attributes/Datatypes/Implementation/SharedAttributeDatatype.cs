@@ -54,7 +54,7 @@ internal sealed class SharedAttributeDatatype : AttributeDatatype, ISharedAttrib
 
 	internal static SharedAttributeDatatype LoadFrom(XElement sourceXElement, IIdentifiable owner)
 	{
-		EAttributeDataType type = sourceXElement.MandatoryAttributeEnum<EAttributeDataType>("type");
+		EAttributeDataType type = sourceXElement.MandatoryAttributeEnum<EAttributeDataType>(TYPE_ATTRNAME);
 		return new SharedAttributeDatatype(sourceXElement, type, owner);
 	}
 
@@ -62,10 +62,10 @@ internal sealed class SharedAttributeDatatype : AttributeDatatype, ISharedAttrib
 	{
 		// The id is written so references survive a reload; files without one get a fresh Guid on
 		// load.
-		targetXElement.SetAttributeValue("id", UniqueId.ToString());
+		targetXElement.SetAttributeValue(ID_ATTRNAME, UniqueId.ToString());
 		m_nameAndDescription.SaveTo(targetXElement);
 		// The type must be saved because LoadFrom reads it as mandatory to pick the config class.
-		targetXElement.SetAttributeValue("type", Config.Type);
+		targetXElement.SetAttributeValue(TYPE_ATTRNAME, Config.Type);
 		base.SaveTo(targetXElement);
 	}
 
@@ -83,7 +83,7 @@ internal sealed class SharedAttributeDatatype : AttributeDatatype, ISharedAttrib
 	private SharedAttributeDatatype(XElement sourceXElement, EAttributeDataType type, IIdentifiable owner)
 		: base(sourceXElement, type)
 	{
-		Guid? val = sourceXElement.OptionalAttributeGuid("id", (Guid?)null);
+		Guid? val = sourceXElement.OptionalAttributeGuid(ID_ATTRNAME, (Guid?)null);
 		if (val.HasValue)
 		{
 			UniqueId = val.Value;

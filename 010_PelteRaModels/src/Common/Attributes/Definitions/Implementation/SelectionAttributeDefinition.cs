@@ -86,7 +86,7 @@ internal sealed class SelectionAttributeDefinition : AttributeDefinition<ISelect
 			targetElement.SetAttributeValue(INITIAL_VALUE_ATTRNAME, valueToStore);
 		}
 		// The multi flag is always written because loading reads it as mandatory.
-		targetElement.SetAttributeValue("multi", InitialValue.IsMultiSelection);
+		targetElement.SetAttributeValue(MULTISELECTION_ATTRNAME, InitialValue.IsMultiSelection);
 	}
 
 	/// <summary>
@@ -106,7 +106,7 @@ internal sealed class SelectionAttributeDefinition : AttributeDefinition<ISelect
 	private static ISelectionValue LoadInitialValueFrom(XElement sourceElement, IAttributeDatatype datatype)
 	{
 		ISelectionAttributeDatatypeConfig datatypeConfig = (ISelectionAttributeDatatypeConfig)datatype.Config;
-		bool isMultiSelection = sourceElement.MandatoryAttributeBool("multi");
+		bool isMultiSelection = sourceElement.MandatoryAttributeBool(MULTISELECTION_ATTRNAME);
 		string text = sourceElement.OptionalAttribute(INITIAL_VALUE_ATTRNAME, string.Empty);
 		// Files that lack the current initial-value attribute fall back to the legacy attribute
 		// name.

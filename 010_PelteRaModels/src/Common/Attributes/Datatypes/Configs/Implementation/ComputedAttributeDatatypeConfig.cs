@@ -77,7 +77,7 @@ internal sealed class ComputedAttributeDatatypeConfig : AttributeDatatypeConfig<
 	internal ComputedAttributeDatatypeConfig(XElement sourceElement)
 	{
 		// A missing attribute loads as empty, matching SaveTo which omits empty expressions.
-		m_expression = sourceElement.OptionalAttribute("expr", (string?)null) ?? string.Empty;
+		m_expression = sourceElement.OptionalAttribute(EXPRESSION_ATTRNAME, (string?)null) ?? string.Empty;
 		ValidateExpression();
 	}
 
@@ -85,7 +85,7 @@ internal sealed class ComputedAttributeDatatypeConfig : AttributeDatatypeConfig<
 	{
 		if (Expression != "")
 		{
-			targetElement.SetAttributeValue("expr", Expression);
+			targetElement.SetAttributeValue(EXPRESSION_ATTRNAME, Expression);
 		}
 	}
 
