@@ -47,8 +47,7 @@ namespace PelteRa.Models.Common.Documents.Implementation
             base(sourceXElement, type, sourceDocument)
         {
             m_nameAndDescription = new NamedObjectWithDescription(sourceXElement, isNameOptional: false);
-            ReferenceId tId = ReferenceId.Parse(sourceXElement.MandatoryAttribute(TARGET_ID_ATTRNAME));
-            TargetId = tId;
+            TargetId = ReferenceId.Parse(sourceXElement.MandatoryAttribute(TARGET_ID_ATTRNAME));
             // TargetId is assigned before DoLoadFrom, so anything the base load reaches can
             // already see the identifier.
             DoLoadFrom(sourceXElement);

@@ -298,9 +298,7 @@ namespace PelteRa.Models.Common.Elements.Implementation
 
         private void RefreshAttributeValues()
         {
-            var type = Type;
-
-            var attributesWithoutValue = type.AttributeDefinitions.
+            var attributesWithoutValue = Type.AttributeDefinitions.
                 Where(ad => m_attributeValues.All(av => av.Definition != ad));
 
             foreach (IAttributeDefinition ad in attributesWithoutValue)

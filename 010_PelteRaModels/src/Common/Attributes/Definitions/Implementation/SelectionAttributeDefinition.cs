@@ -120,9 +120,8 @@ internal sealed class SelectionAttributeDefinition : AttributeDefinition<ISelect
 		}
 		catch (Exception ex)
 		{
-			Exception e = ex;
 			// Parse failures are wrapped so the error points at the XML element that caused them.
-			throw new XmlFileProcessingException(e.Message, sourceElement, e);
+			throw new XmlFileProcessingException(ex.Message, sourceElement, ex);
 		}
 	}
 }
