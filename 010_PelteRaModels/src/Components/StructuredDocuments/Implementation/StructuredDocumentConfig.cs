@@ -124,9 +124,9 @@ namespace PelteRa.Models.Components.StructuredDocuments.Implementation
 
 		private void LoadTabularViewConfigurationsFrom(XElement sourceElement)
 		{
-			foreach (var tvConfigElemnt in sourceElement.Elements(TABULAR_VIEW_CONFIG_TAGNAME))
+			foreach (var tabularViewConfigElement in sourceElement.Elements(TABULAR_VIEW_CONFIG_TAGNAME))
 			{
-				var tabularViewConfig = new StructuredDocumentTabularViewConfiguration(tvConfigElemnt);
+				var tabularViewConfig = new StructuredDocumentTabularViewConfiguration(tabularViewConfigElement);
 				m_tabularViewConfigurations.Add(tabularViewConfig);
 			}
 		}

@@ -38,21 +38,21 @@ internal sealed class SelectionValue : ObservableObject, ISelectionValue, IValid
 
 	internal SelectionValue(IAttributeDatatype datatype, bool isMultiSelection)
 	{
-		if (!(datatype.Config is ISelectionAttributeDatatypeConfig m_datatypeConfig))
+		if (!(datatype.Config is ISelectionAttributeDatatypeConfig datatypeConfig))
 		{
 			throw new ArgumentException("Invalid datatype");
 		}
-		this.m_datatypeConfig = m_datatypeConfig;
+		this.m_datatypeConfig = datatypeConfig;
 		IsMultiSelection = isMultiSelection;
 	}
 
 	internal SelectionValue(IAttributeDatatype datatype, bool isMultiSelection, IEnumerable<ISelectionChoice> selectedChoices)
 	{
-		if (!(datatype.Config is ISelectionAttributeDatatypeConfig m_datatypeConfig))
+		if (!(datatype.Config is ISelectionAttributeDatatypeConfig datatypeConfig))
 		{
 			throw new ArgumentException("Invalid datatype");
 		}
-		this.m_datatypeConfig = m_datatypeConfig;
+		this.m_datatypeConfig = datatypeConfig;
 		IsMultiSelection = isMultiSelection;
 		SelectChoices(selectedChoices);
 	}
@@ -61,12 +61,12 @@ internal sealed class SelectionValue : ObservableObject, ISelectionValue, IValid
 	{
 		m_datatypeConfig = datatype;
 		IsMultiSelection = isMultiSelection;
-		IEnumerable<int> enumerable;
+		IEnumerable<int> choiceIds;
 		try
 		{
 			// Stored form is comma-separated ids; blanks and spaces are skipped, so "" or " , "
 			// yields no selection.
-			enumerable = (from item in (from v in storedValue.Split(',').Select((string v) => v.Trim())
+			choiceIds = (from item in (from v in storedValue.Split(',').Select((string v) => v.Trim())
 					where !string.IsNullOrEmpty(v)
 					select v)
 				select int.Parse(item)).ToList();
@@ -77,12 +77,12 @@ internal sealed class SelectionValue : ObservableObject, ISelectionValue, IValid
 		}
 		List<ISelectionChoice> list = new List<ISelectionChoice>();
 		// Unlike SelectChoices, this path keeps every listed id even when multi-selection is off.
-		foreach (int item2 in enumerable)
+		foreach (int choiceId in choiceIds)
 		{
-			ISelectionChoice choiceById = m_datatypeConfig.GetChoiceById(item2);
+			ISelectionChoice choiceById = m_datatypeConfig.GetChoiceById(choiceId);
 			if (choiceById == null)
 			{
-				throw new ArgumentException($"Invalid choice identifier '{item2}'");
+				throw new ArgumentException($"Invalid choice identifier '{choiceId}'");
 			}
 			list.Add(choiceById);
 		}

@@ -157,8 +157,8 @@ internal abstract class AttributeDefinition : NamedObjectWithDescription, IAttri
 
 		// An owned datatype is bound back to this definition, and this definition later disposes
 		// it; a shared datatype is left alone.
-		if (datatype is OwnedAttributeDatatype ownedDatatypeRO)
-			ownedDatatypeRO.Owner = this;
+		if (datatype is OwnedAttributeDatatype ownedDatatype)
+			ownedDatatype.Owner = this;
 	}
 
 	/// <exception cref="ArgumentNullException"><paramref name="sourceXElement" /> or <paramref name="datatype" /> or <paramref name="owner" /> is <see langword="null" />.</exception>
@@ -182,8 +182,8 @@ internal abstract class AttributeDefinition : NamedObjectWithDescription, IAttri
 		Datatype = datatype;
 		IdContext = owner;
 
-		if (datatype is OwnedAttributeDatatype ownedDatatypeRO)
-			ownedDatatypeRO.Owner = this;
+		if (datatype is OwnedAttributeDatatype ownedDatatype)
+			ownedDatatype.Owner = this;
 
 		// Only the first AutoId child is read; it is assigned to the field directly, so no change
 		// notification is raised while loading.
@@ -222,8 +222,8 @@ internal abstract class AttributeDefinition : NamedObjectWithDescription, IAttri
 		{
 			// Only an owned datatype is disposed here, matching the ownership set up in the
 			// constructors.
-			if (Datatype is OwnedAttributeDatatype ownedDatatypeRO)
-				ownedDatatypeRO.Dispose();
+			if (Datatype is OwnedAttributeDatatype ownedDatatype)
+				ownedDatatype.Dispose();
 		}
 
 		base.Dispose(disposing);

@@ -160,9 +160,9 @@ namespace PelteRa.Models.Components.StructuredDocuments.Views.Implementation
 					(ac.AttributeDefinitionId.HasValue &&
 					existingAttributeIds.Contains(ac.AttributeDefinitionId.Value))))
 			{
-				var sourceAttributeElement = new XElement(ATTRIBUTE_CONFIG_TAGNAME);
-				attrConfig.SaveTo(sourceAttributeElement);
-				targetElement.Add(sourceAttributeElement);
+				var targetAttributeElement = new XElement(ATTRIBUTE_CONFIG_TAGNAME);
+				attrConfig.SaveTo(targetAttributeElement);
+				targetElement.Add(targetAttributeElement);
 			}
 		}
 	}
