@@ -38,7 +38,7 @@ public sealed class AttributeTests : IDisposable
         Directory.Delete(m_dir, true);
     }
 
-    // D3: an attribute is added, its datatype changed with the verdict announced first, choices
+    // An attribute is added, its datatype changed with the verdict announced first, choices
     // added to a selection, and ids numbered automatically on new rows.
     [Fact]
     public void AttributeIsAddedConvertedGivenChoicesAndAutoNumbered()

@@ -18,7 +18,7 @@ public sealed class ModelCommonTests : IDisposable
 
     public void Dispose() => Directory.Delete(m_dir, true);
 
-    // D2: a row linked to a row of another document; after saving both and opening the project
+    // A row linked to a row of another document; after saving both and opening the project
     // again the link resolves from the source row and shows as incoming on the target row.
     [Fact]
     public void RowLinkToAnotherDocumentResolvesBothWaysAfterReload()

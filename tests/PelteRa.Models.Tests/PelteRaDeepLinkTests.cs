@@ -6,7 +6,7 @@ public class PelteRaDeepLinkTests
 {
     private const string DOC = "0f8fad5b-d9cb-469f-a165-70867728950e";
 
-    // A2: a link the program builds parses back to the same document, item and project.
+    // A link the program builds parses back to the same document, item and project.
     [Fact]
     public void OwnLinkParsesBackWithProjectHint()
     {

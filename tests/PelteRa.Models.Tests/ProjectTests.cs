@@ -21,7 +21,7 @@ public sealed class ProjectTests : IDisposable
 
     public void Dispose() => Directory.Delete(m_dir, true);
 
-    // C1: folders and files created in a project come back when it is opened again.
+    // Folders and files created in a project come back when it is opened again.
     [Fact]
     public void CreatedProjectOpensAgainWithItsFoldersAndFiles()
     {
@@ -57,7 +57,7 @@ public sealed class ProjectTests : IDisposable
         Assert.False(copy.IsDocumentOpenable);
     }
 
-    // C2: built-in and saved templates give documents with their configuration and rows.
+    // Built-in and saved templates give documents with their configuration and rows.
     [Fact]
     public void DocumentCreatedFromSavedTemplateCarriesItsConfiguration()
     {
@@ -83,7 +83,7 @@ public sealed class ProjectTests : IDisposable
         Assert.NotEqual(source.Items[0].UniqueId, copy.Items[0].UniqueId);
     }
 
-    // C3: renaming and moving change the disk too; an entry the scan excludes is not listed.
+    // Renaming and moving change the disk too; an entry the scan excludes is not listed.
     [Fact]
     public void RenamedAndMovedItemsFollowOnDiskAndExcludedItemLeavesListing()
     {

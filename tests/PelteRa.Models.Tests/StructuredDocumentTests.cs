@@ -19,7 +19,7 @@ public sealed class StructuredDocumentTests : IDisposable
 
     public void Dispose() => Directory.Delete(m_dir, true);
 
-    // D1: every attribute kind, the levels and the row order survive a save and a reload.
+    // Every attribute kind, the levels and the row order survive a save and a reload.
     [Fact]
     public void EditedRowsComeBackEqualAfterSaveAndReload()
     {
