@@ -83,10 +83,10 @@ internal sealed class SelectionAttributeDefinition : AttributeDefinition<ISelect
 		string valueToStore = ((SelectionValue)InitialValue).GetValueToStore();
 		if (!string.IsNullOrEmpty(valueToStore))
 		{
-			targetElement.SetAttributeValue((XName)INITIAL_VALUE_ATTRNAME, (object)valueToStore);
+			targetElement.SetAttributeValue(INITIAL_VALUE_ATTRNAME, valueToStore);
 		}
 		// The multi flag is always written because loading reads it as mandatory.
-		targetElement.SetAttributeValue((XName)"multi", (object)InitialValue.IsMultiSelection);
+		targetElement.SetAttributeValue(MULTISELECTION_ATTRNAME, InitialValue.IsMultiSelection);
 	}
 
 	/// <summary>
@@ -106,7 +106,7 @@ internal sealed class SelectionAttributeDefinition : AttributeDefinition<ISelect
 	private static ISelectionValue LoadInitialValueFrom(XElement sourceElement, IAttributeDatatype datatype)
 	{
 		ISelectionAttributeDatatypeConfig datatypeConfig = (ISelectionAttributeDatatypeConfig)datatype.Config;
-		bool isMultiSelection = sourceElement.MandatoryAttributeBool("multi");
+		bool isMultiSelection = sourceElement.MandatoryAttributeBool(MULTISELECTION_ATTRNAME);
 		string text = sourceElement.OptionalAttribute(INITIAL_VALUE_ATTRNAME, string.Empty);
 		// Files that lack the current initial-value attribute fall back to the legacy attribute
 		// name.
@@ -120,9 +120,8 @@ internal sealed class SelectionAttributeDefinition : AttributeDefinition<ISelect
 		}
 		catch (Exception ex)
 		{
-			Exception e = ex;
 			// Parse failures are wrapped so the error points at the XML element that caused them.
-			throw new XmlFileProcessingException(e.Message, sourceElement, e);
+			throw new XmlFileProcessingException(ex.Message, sourceElement, ex);
 		}
 	}
 }

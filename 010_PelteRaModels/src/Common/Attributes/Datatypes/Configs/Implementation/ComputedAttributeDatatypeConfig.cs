@@ -77,7 +77,7 @@ internal sealed class ComputedAttributeDatatypeConfig : AttributeDatatypeConfig<
 	internal ComputedAttributeDatatypeConfig(XElement sourceElement)
 	{
 		// A missing attribute loads as empty, matching SaveTo which omits empty expressions.
-		m_expression = sourceElement.OptionalAttribute("expr", (string?)null) ?? string.Empty;
+		m_expression = sourceElement.OptionalAttribute(EXPRESSION_ATTRNAME, (string?)null) ?? string.Empty;
 		ValidateExpression();
 	}
 
@@ -85,7 +85,7 @@ internal sealed class ComputedAttributeDatatypeConfig : AttributeDatatypeConfig<
 	{
 		if (Expression != "")
 		{
-			targetElement.SetAttributeValue((XName)"expr", (object)Expression);
+			targetElement.SetAttributeValue(EXPRESSION_ATTRNAME, Expression);
 		}
 	}
 
@@ -102,7 +102,7 @@ internal sealed class ComputedAttributeDatatypeConfig : AttributeDatatypeConfig<
 		{
 			// Parse failures become a warning rather than an exception, so invalid expressions can
 			// still be edited and saved.
-			ExpressionValidationStatus = new IssueInfo(EIssueSeverity.Warning, I18N.LibraryLocalizer.Localize((FormattableString)$"The expression is not valid ({computedExpression.ParseError})"));
+			ExpressionValidationStatus = new IssueInfo(EIssueSeverity.Warning, I18N.LibraryLocalizer.Localize($"The expression is not valid ({computedExpression.ParseError})"));
 		}
 		else
 		{
