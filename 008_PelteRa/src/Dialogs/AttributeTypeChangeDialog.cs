@@ -15,7 +15,7 @@ namespace PelteRa.Dialogs
 {
 	/// <summary>
 	/// Dialog through which the author changes the data type of a structured
-	/// document attribute (STRUCT-089). Lists the selectable target types;
+	/// document attribute. Lists the selectable target types;
 	/// selecting one runs the consequence analysis on this side and shows the full
 	/// verdict — success (green), success with information loss (orange) or fail (red) —
 	/// together with every value that cannot be converted. OK applies the conversion.

@@ -13,8 +13,8 @@ using Utilities.DotNet.WPF.Controls;
 namespace PelteRa.Dialogs
 {
 	/// <summary>
-	/// Dialog for editing an automatic identifier attribute's numbering scheme
-	/// (STRUCT-082): the printf-style pattern and the scope it applies to. The entries
+	/// Dialog for editing an automatic identifier attribute's numbering scheme:
+	/// the printf-style pattern and the scope it applies to. The entries
 	/// are edited here and written back when the dialog is accepted.
 	/// </summary>
 	[AddINotifyPropertyChangedInterface]

@@ -10,7 +10,7 @@ namespace PelteRa.Dialogs
 {
 	/// <summary>
 	/// Confirmation dialog for exporting several structured documents to an Excel
-	/// workbook (STRUCT-093, FR-065). Lists the documents that will become worksheets
+	/// workbook. Lists the documents that will become worksheets
 	/// and lets the user pick, for each source document, which of its views is exported;
 	/// no file is written until the user confirms with OK.
 	/// </summary>

@@ -102,7 +102,7 @@ namespace PelteRa.Dialogs
                     <StackPanel MinWidth='120'>
                         <TextBox Text='{Binding Name, Mode=TwoWay, UpdateSourceTrigger=PropertyChanged, ValidatesOnNotifyDataErrors=True}'
                                  FontWeight='Bold' ToolTip='{Binding NameError}'/>
-                        <!-- SFST2-93: every attribute type, plus Not Imported. The warning brush and the tooltip
+                        <!-- Every attribute type, plus Not Imported. The warning brush and the tooltip
                              carry the type-level validation the spec asks for when values would not convert. -->
                         <ComboBox ItemsSource='{Binding Source={x:Static vm:ExcelImportColumnVM.AvailableTypes}}'
                                   SelectedValue='{Binding Type, Mode=TwoWay}' Margin='0,3,0,0'
@@ -131,7 +131,7 @@ namespace PelteRa.Dialogs
             text.SetBinding(FrameworkElement.ToolTipProperty, new Binding($"[{columnIndex}].Problem"));
             text.SetValue(TextBlock.TextTrimmingProperty, TextTrimming.CharacterEllipsis);
 
-            // SFST2-93: show not-imported cells greyed and bad values in red.
+            // Show not-imported cells greyed and bad values in red.
             var notImported = new DataTrigger
             {
                 Binding = new Binding($"[{columnIndex}].IsImported"),
