@@ -62,20 +62,20 @@ namespace PelteRa.AttachedProperties
 			{
 				return;
 			}
-			double delta;
+			double offset;
 			// The item overshooting the top or bottom edge sets a target offset 24 px past that
 			// edge. Example: offset 100 with rect.Top −10 gives 66. Offset 100 with viewport 300
 			// and rect.Bottom 320 gives 144.
 			if (rect.Top < 0)
-				delta = scroller.VerticalOffset + rect.Top - EDGE_MARGIN;
+				offset = scroller.VerticalOffset + rect.Top - EDGE_MARGIN;
 			else if (rect.Bottom > scroller.ViewportHeight)
-				delta = scroller.VerticalOffset + (rect.Bottom - scroller.ViewportHeight) + EDGE_MARGIN;
+				offset = scroller.VerticalOffset + (rect.Bottom - scroller.ViewportHeight) + EDGE_MARGIN;
 			else
 				return;
 			// Marking the request handled stops WPF's own bring-into-view from also moving the
 			// scroller.
 			e.Handled = true;
-			ScrollGlide.To(scroller, delta);
+			ScrollGlide.To(scroller, offset);
 		}
 
 		private static FrameworkElement RowOf(FrameworkElement item, DependencyObject source)
@@ -253,12 +253,12 @@ namespace PelteRa.AttachedProperties
 				string text = tb.Text ?? "";
 				int occurrence = 0;
 
-				foreach (var (idx, term) in Matches(text, m_term))
+				foreach (var (idx, length) in Matches(text, m_term))
 				{
 					var brush = ColourOf(occurrence++);
 					// The index is also bounded by the text length, so a match can never read past
 					// the end.
-					for (int i = idx; i < idx + term && i < text.Length; i++)
+					for (int i = idx; i < idx + length && i < text.Length; i++)
 					{
 						DrawChar(dc, brush,
 							tb.GetRectFromCharacterIndex(i),
@@ -297,10 +297,10 @@ namespace PelteRa.AttachedProperties
 				string text = buffer.ToString();
 				int occurrence = 0;
 
-				foreach (var (idx, term) in Matches(text, m_term))
+				foreach (var (idx, length) in Matches(text, m_term))
 				{
 					var brush = ColourOf(occurrence++);
-					for (int i = idx; i < idx + term && i < text.Length; i++)
+					for (int i = idx; i < idx + length && i < text.Length; i++)
 					{
 						var start = OffsetToPointer(runs, i);
 						// At the end of the document there is no next position, so the trailing
