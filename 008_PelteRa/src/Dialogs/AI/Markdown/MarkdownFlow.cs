@@ -237,13 +237,13 @@ namespace PelteRa.Dialogs.AI.Markdown
 					return BuildTable(t);
 
 				case MdParagraph p:
-					var para2 = new Paragraph
+					var paragraph = new Paragraph
 					{
 						Margin = new Thickness(0, 3, 0, 6),
 						LineHeight = 18.0,
 					};
-					para2.Inlines.AddRange(ToInlines(p.Inlines));
-					return para2;
+					paragraph.Inlines.AddRange(ToInlines(p.Inlines));
+					return paragraph;
 			}
 			return new Paragraph();
 		}
@@ -351,9 +351,9 @@ namespace PelteRa.Dialogs.AI.Markdown
 					case MdInlineKind.BoldItalic:
 						// Italic wrapped in Bold rather than two flags on one run, so nested
 						// children keep both emphases.
-						var i2 = new Italic();
-						i2.Inlines.AddRange(ChildInlines(run));
-						yield return new Bold(i2);
+						var italic = new Italic();
+						italic.Inlines.AddRange(ChildInlines(run));
+						yield return new Bold(italic);
 						break;
 					case MdInlineKind.Strike:
 						{
