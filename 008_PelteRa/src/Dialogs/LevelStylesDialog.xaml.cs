@@ -23,7 +23,7 @@ public partial class LevelStylesDialog : DialogBase
         m_configuration = configuration;
         // The rows are built before InitializeComponent so that the bindings find them already
         // filled in.
-        Rows = [.. Enumerable.Range(1, 6).Select(level => new LevelStyleRow(level, configuration.GetLevelStyle(level)))];
+        Rows = [.. Enumerable.Range(1, EDITABLE_LEVELS).Select(level => new LevelStyleRow(level, configuration.GetLevelStyle(level)))];
 
         InitializeComponent();
 
