@@ -103,7 +103,7 @@ namespace PelteRa.AttachedProperties
 	{
 		public static readonly DependencyProperty TermProperty =
 			DependencyProperty.RegisterAttached("Term", typeof(string), typeof(TextSearchHighlight),
-				new FrameworkPropertyMetadata((string)null, OnChanged));
+				new FrameworkPropertyMetadata(null, OnChanged));
 
 		/// <summary>
 		/// -1 means no occurrence is current. Occurrences are counted from 0 in text order.
@@ -235,7 +235,7 @@ namespace PelteRa.AttachedProperties
 			protected override void OnRender(DrawingContext dc)
 			{
 				// Highlights are hidden while the user is editing inside the control.
-				if (m_term.Length is 0 || ((UIElement)m_control).IsKeyboardFocusWithin)
+				if (m_term.Length is 0 || m_control.IsKeyboardFocusWithin)
 					return;
 
 				// Clipping to the control's own bounds keeps scrolled-out matches from being drawn

@@ -382,7 +382,7 @@ namespace PelteRa.AttachedProperties
 			string linkText = new TextRange(hyperlink.ContentStart, hyperlink.ContentEnd).Text;
 			// Reads the target the same way navigation does, preferring the raw Tag over
 			// NavigateUri.
-			string target = (hyperlink as FrameworkContentElement)?.Tag as string ?? hyperlink.NavigateUri?.ToString();
+			string target = hyperlink.Tag as string ?? hyperlink.NavigateUri?.ToString();
 			var dialog = CreateHyperlinkDialog(rtb, linkText, target);
 			if (dialog.ShowDialog() != true)
 			{
@@ -481,7 +481,7 @@ namespace PelteRa.AttachedProperties
 		/// </summary>
 		private static void SetHyperlinkTarget(Hyperlink link, string target)
 		{
-			((FrameworkContentElement)link).Tag = target;
+			link.Tag = target;
 
 			if (Uri.TryCreate(target, UriKind.Absolute, out var uri))
 			{

@@ -249,7 +249,7 @@ namespace PelteRa.Views
 				foreach (string part in choices.OutputFolder.Split(new[] { '/', '\\' }, StringSplitOptions.RemoveEmptyEntries))
 				{
 					folder = folder.Items.OfType<IFolder>().FirstOrDefault(f => string.Equals(f.Name, part, StringComparison.OrdinalIgnoreCase))
-						?? (IProjectItemContainer)folder.CreateFolder(part);
+						?? folder.CreateFolder(part);
 				}
 
 				ReqIfImportResult result;
