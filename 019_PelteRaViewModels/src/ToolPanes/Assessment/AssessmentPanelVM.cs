@@ -42,7 +42,7 @@ namespace PelteRa.ViewModels.ToolPanes.Assessment
         private bool goalFmea;
         private bool goalFta;
         private bool goalRams;
-        private bool gogarlaZo;
+        private bool goalTara;
         private bool goalCyber;
         private bool goalIntegrated;
 
@@ -167,17 +167,17 @@ namespace PelteRa.ViewModels.ToolPanes.Assessment
         }
 
         /// <summary>Threat analysis &amp; risk assessment (ISO/SAE 21434).</summary>
-        public bool GogarlaZo
+        public bool GoalTara
         {
-            get => gogarlaZo;
+            get => goalTara;
             set
             {
-                if (gogarlaZo == value)
+                if (goalTara == value)
                 {
                     return;
                 }
-                gogarlaZo = value;
-                OnPropertyChanged(nameof(GogarlaZo));
+                goalTara = value;
+                OnPropertyChanged(nameof(GoalTara));
             }
         }
 
@@ -699,7 +699,7 @@ namespace PelteRa.ViewModels.ToolPanes.Assessment
             GoalFmea,
             GoalFta,
             GoalRams,
-            GogarlaZo,
+            GoalTara,
             GoalCyber,
             GoalIntegrated,
             SelectedDomain?.Value,
