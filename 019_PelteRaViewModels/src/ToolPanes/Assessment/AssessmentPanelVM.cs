@@ -167,7 +167,7 @@ namespace PelteRa.ViewModels.ToolPanes.Assessment
         }
 
         /// <summary>Threat analysis &amp; risk assessment (ISO/SAE 21434).</summary>
-        public bool GogarlaZo
+        public bool GoalTara
         {
             get => goalTara;
             set
@@ -177,7 +177,7 @@ namespace PelteRa.ViewModels.ToolPanes.Assessment
                     return;
                 }
                 goalTara = value;
-                OnPropertyChanged(nameof(GogarlaZo));
+                OnPropertyChanged(nameof(GoalTara));
             }
         }
 
@@ -699,7 +699,7 @@ namespace PelteRa.ViewModels.ToolPanes.Assessment
             GoalFmea,
             GoalFta,
             GoalRams,
-            GogarlaZo,
+            GoalTara,
             GoalCyber,
             GoalIntegrated,
             SelectedDomain?.Value,
