@@ -10,8 +10,8 @@ using Utilities.DotNet.WPF.Commands;
 namespace PelteRa.ViewModels.Dialogs.Governance;
 
 /// <summary>
-///   View model for delegating your own rights ([20](../../../spec/20-sbom-and-scope.md)
-///   #7). It lends the rights the current person holds to somebody else, for a
+///   View model for delegating your own rights.
+///   It lends the rights the current person holds to somebody else, for a
 ///   stated time: shows what you hold that may be lent, the people who have a say
 ///   here, and every delegation on this project; and you lend, or, as a holder of
 ///   `policy.edit`, revoke.

@@ -10,7 +10,7 @@ namespace PelteRa.ViewModels.Dialogs.Import;
 
 /// <summary>
 /// Turns CSV text files into <see cref="ExcelSheet"/>s so they flow through the same matrix/preview
-/// machinery the Excel page uses (§7.3 — one concept, one code path). Delimiter and quote handling
+/// machinery the Excel page uses (one concept, one code path). Delimiter and quote handling
 /// is delegated to <see cref="CsvCodec"/>, sheet shape to <see cref="ExcelSheet"/>.
 ///
 /// Encoding on read: the given encoding when there is one, otherwise UTF-8 without BOM; a byte

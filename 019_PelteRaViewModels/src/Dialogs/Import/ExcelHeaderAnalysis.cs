@@ -8,7 +8,7 @@ namespace PelteRa.ViewModels.Dialogs.Import;
 
 /// <summary>
 /// Header/row heuristics for the tabular import pages (Excel and CSV share one set of rules — a
-/// CSV is an Excel sheet with one table, §7.3). <see cref="LooksLikeHeaderRow"/> drives the
+/// CSV is an Excel sheet with one table). <see cref="LooksLikeHeaderRow"/> drives the
 /// header-row checkbox's initial state; <see cref="ColumnNames"/> turns a header row (or a generated
 /// fallback) into the (deduplicated) column names the target model is built from.
 /// </summary>

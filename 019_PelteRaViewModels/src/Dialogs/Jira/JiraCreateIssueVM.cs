@@ -11,7 +11,7 @@ using PelteRa.Models.Common.RichText;
 namespace PelteRa.ViewModels.Dialogs.Jira;
 
 /// <summary>
-/// Feature 11 — a new Jira issue for one document row: summary, issue type and assignee, created
+/// A new Jira issue for one document row: summary, issue type and assignee, created
 /// in the bound project. The created key is read back off the VM; linking the row is the caller's.
 /// </summary>
 public sealed class JiraCreateIssueVM : INotifyPropertyChanged

@@ -11,7 +11,7 @@ using PelteRa.Interop.Jira;
 namespace PelteRa.ViewModels.Dialogs.Jira;
 
 /// <summary>
-/// Feature 11 — what to pull out of a project and what to call the import: run the query to see
+/// What to pull out of a project and what to call the import: run the query to see
 /// how many issues match, then choose the document name. The outcome is read back off the VM;
 /// nothing is created here.
 /// </summary>

@@ -10,7 +10,7 @@ using PelteRa.Services.Jira;
 namespace PelteRa.ViewModels.Dialogs.Jira;
 
 /// <summary>
-/// Feature 11 — what the Jira dialog remembers between openings: the site/project binding
+/// What the Jira dialog remembers between openings: the site/project binding
 /// (per-project) and the signed-in account (per-user, through the credential service — the token
 /// is never written to disk in the project).
 ///

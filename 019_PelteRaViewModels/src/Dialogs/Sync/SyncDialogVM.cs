@@ -18,7 +18,7 @@ namespace PelteRa.ViewModels.Dialogs.Sync
 {
     /// <summary>
     /// How the team server is reached, what the hook kit deliverables are for the connected service, and the server's
-    /// branch protection read back for the governed branch. The §5.3 tiers are all here: the kit saves the shipped
+    /// branch protection read back for the governed branch. The enforcement tiers are all here: the kit saves the shipped
     /// pre-receive hook and verifier workflows, writes the chosen service's CI template into a working copy, and the
     /// check reads GitHub, GitLab.com and Azure DevOps branch protection back; a self-hosted server takes the
     /// pre-receive hook.
@@ -227,7 +227,7 @@ namespace PelteRa.ViewModels.Dialogs.Sync
         }
         private string m_credentialUser = string.Empty;
 
-        /// <summary>What §5.3 promises for the connected hosting, stated plainly (shown before any check has run).</summary>
+        /// <summary>What the enforcement tier promises for the connected hosting, stated plainly (shown before any check has run).</summary>
         public string EnforcementHeadline
         {
             get => m_enforcementHeadline;
@@ -391,7 +391,7 @@ namespace PelteRa.ViewModels.Dialogs.Sync
         public bool CanCheckEnforcement => HasRemote && m_protection.Supports(RemoteUrl);
 
         /// <summary>
-        /// Reads the server's branch protection back (§5.3) for Team mode's check: GitHub, GitLab.com and Azure DevOps,
+        /// Reads the server's branch protection back for Team mode's check: GitHub, GitLab.com and Azure DevOps,
         /// each read from the forge's own branch-protection API. The personal access token is the one already saved for
         /// the host — nothing is typed here.
         /// </summary>
@@ -456,7 +456,7 @@ namespace PelteRa.ViewModels.Dialogs.Sync
             }
         }
 
-        // --- Branch-protection enforcement the hosting allows (docs/plans/GOVERNANCE-POLICY.md §5.3) ---
+        // --- Branch-protection enforcement the hosting allows ---
 
         /// <summary>The hook kit's files, written as shipped.</summary>
         private const string PreReceiveHook = """
@@ -572,7 +572,7 @@ namespace PelteRa.ViewModels.Dialogs.Sync
 
             """;
 
-        /// <summary>The tier text the dialog shows, resolved from the connected remote's host (§5.3).</summary>
+        /// <summary>The tier text the dialog shows, resolved from the connected remote's host.</summary>
         public static (string Headline, string Detail) DescribeEnforcement(string remoteUrl)
             => HookKit.Describe(HookKit.TierOf(remoteUrl));
 
