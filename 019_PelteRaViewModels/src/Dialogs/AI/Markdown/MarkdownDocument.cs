@@ -547,11 +547,9 @@ public static class MarkdownParser
             return false;
         }
 
-        // ReSharper disable once RedundantCast
-        text = (string)s[(bracket + 1)..closeBracket];
+        text = s[(bracket + 1)..closeBracket];
 
-        // ReSharper disable once RedundantCast
-        url = ((string)s[(closeBracket + 2)..closeParen]).Trim();
+        url = s[(closeBracket + 2)..closeParen].Trim();
         // This is the index just past ')', where inline scanning resumes.
         end = closeParen + 1;
         return true;
