@@ -628,8 +628,7 @@ private static readonly HashSet<string> NonConversational = new(StringComparer.O
                 {
                     try
                     {
-                        var turn = await SendAssessmentTurnAsync(userMessage, attachments, m_cts.Token);
-                        aiResponse = turn;
+                        aiResponse = await SendAssessmentTurnAsync(userMessage, attachments, m_cts.Token);
                     }
                     catch (OperationCanceledException) when (m_cts?.IsCancellationRequested == true)
                     {

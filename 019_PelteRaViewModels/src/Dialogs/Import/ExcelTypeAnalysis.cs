@@ -101,8 +101,7 @@ public static class ExcelTypeAnalysis {
 
     /// <summary>True when <paramref name="predicate"/> holds for the trimmed text of every cell.</summary>
     private static bool AllCheckedCells(IReadOnlyList<ExcelCell> cells, Func<string, bool> predicate) {
-        Func<ExcelCell, bool> p = c => predicate(c.Text.Trim());
-        return cells.All(p);
+        return cells.All(c => predicate(c.Text.Trim()));
     }
 
     /// <summary>The count of distinct texts, case insensitive.</summary>
