@@ -678,7 +678,7 @@ namespace PelteRa.ViewModels.Converters
             double fontSize)
         {
             // default font size is 12
-            return fontSize / 12;
+            return fontSize / RichTextConversionHelper.DEFAULT_FONT_SIZE;
         }
 
         private static bool IsFontWeightBold(

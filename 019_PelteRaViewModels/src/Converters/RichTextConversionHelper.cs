@@ -7,8 +7,8 @@ namespace PelteRa.ViewModels.Converters
     internal static class RichTextConversionHelper
     {
         /// <summary>
-        /// The converter divides font sizes by 12 on its own, so this value and that divisor must
-        /// change together.
+        /// The converter divides font sizes by this value, so a font size factor of 1 is this
+        /// size.
         /// </summary>
         internal const double DEFAULT_FONT_SIZE = 12;
         internal const string DEFAULT_FONT_FAMILY = "Segoe UI";

@@ -49,7 +49,7 @@ public sealed class DelegateAccessVM : INotifyPropertyChanged
 
     public int Days { get; set; } = 14;
 
-    public int MaxDays { get; private set; } = 90;
+    public int MaxDays { get; private set; } = DelegationRules.DEFAULT_MAX_DAYS;
 
     public string Reason { get; set; } = string.Empty;
 
@@ -134,7 +134,7 @@ public sealed class DelegateAccessVM : INotifyPropertyChanged
         m_policy = m_service.Load(m_repoRoot).Policy;
         // The cap comes from the policy and falls back to 90 with none; Days is clamped down so a
         // shorter cap in a reloaded policy does not leave the form invalid.
-        MaxDays = m_policy?.MaxDelegationDaysOrDefault ?? 90;
+        MaxDays = m_policy?.MaxDelegationDaysOrDefault ?? DelegationRules.DEFAULT_MAX_DAYS;
         if (Days > MaxDays)
             Days = MaxDays;
 
