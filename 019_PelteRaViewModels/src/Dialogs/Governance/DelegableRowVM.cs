@@ -12,7 +12,7 @@ public sealed class DelegableRowVM : INotifyPropertyChanged
     /// <summary>
     /// New rows start selected, so every capability is allowed unless the user unticks it.
     /// </summary>
-    bool sm_isSelected = true;
+    bool m_isSelected = true;
 
     public DelegableRowVM(string capabilityId, string title, string? scope)
     {
@@ -32,13 +32,13 @@ public sealed class DelegableRowVM : INotifyPropertyChanged
     {
         get
         {
-            return sm_isSelected;
+            return m_isSelected;
         }
         set
         {
-            if (sm_isSelected == value)
+            if (m_isSelected == value)
                 return;
-            sm_isSelected = value;
+            m_isSelected = value;
             OnPropertyChanged(nameof(IsSelected));
         }
     }
