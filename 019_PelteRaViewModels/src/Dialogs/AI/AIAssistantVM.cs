@@ -644,18 +644,18 @@ private static readonly HashSet<string> NonConversational = new(StringComparer.O
                         Text = string.Empty, IsFromUser = false, Timestamp = DateTime.Now, IsStreaming = true,
                     };
                     Messages.Add(streamingMessage);
-                    var streamed2 = new System.Text.StringBuilder();
+                    var streamedText = new System.Text.StringBuilder();
                     var sinceFlush = Stopwatch.StartNew();
                     var reveal = new Progress<string>(delta =>
                     {
-                        streamed2.Append(delta);
+                        streamedText.Append(delta);
                         // Every delta is always appended to the buffer; only the write to the
                         // bubble is throttled. Deltas that arrive inside the last 20 ms window are
                         // not lost, because the final answer text is assigned to the same bubble
                         // after the call returns.
                         if (sinceFlush.ElapsedMilliseconds < 20) return; // ~50 dispatcher updates/s
                         sinceFlush.Restart();
-                        streamingMessage.Text = streamed2.ToString();
+                        streamingMessage.Text = streamedText.ToString();
                     });
                     try
                     {
@@ -666,7 +666,7 @@ private static readonly HashSet<string> NonConversational = new(StringComparer.O
                     {
                         // On a stop the text streamed so far is kept and the "Stopped" marker is
                         // appended. Proposals and file changes stay empty.
-                        var partial = streamed2.ToString();
+                        var partial = streamedText.ToString();
                         aiResponse = (partial.Length > 0 ? partial + "\n\n" : string.Empty) + "_⏹ Stopped._";
                     }
                     finally
