@@ -1351,13 +1351,13 @@ private static readonly HashSet<string> NonConversational = new(StringComparer.O
 
             // Only the first propose_structured_documents call is used. Every create_strdoc_table
             // call is used.
-            var call0 = turn.ToolCalls.FirstOrDefault(c => c.Name == "propose_structured_documents");
-            if (call0 is null) return result;
+            var proposeCall = turn.ToolCalls.FirstOrDefault(c => c.Name == "propose_structured_documents");
+            if (proposeCall is null) return result;
 
             JsonNode root;
             // Arguments that are not valid JSON, or have no documents array, simply yield no
             // proposals, with no problem reported.
-            try { root = JsonNode.Parse(call0.ArgumentsJson); }
+            try { root = JsonNode.Parse(proposeCall.ArgumentsJson); }
             catch { return result; }
             if (root?["documents"] is not JsonArray documents) return result;
 
