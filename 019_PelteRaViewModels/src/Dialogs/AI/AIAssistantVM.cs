@@ -628,8 +628,7 @@ private static readonly HashSet<string> NonConversational = new(StringComparer.O
                 {
                     try
                     {
-                        var turn = await SendAssessmentTurnAsync(userMessage, attachments, m_cts.Token);
-                        aiResponse = turn;
+                        aiResponse = await SendAssessmentTurnAsync(userMessage, attachments, m_cts.Token);
                     }
                     catch (OperationCanceledException) when (m_cts?.IsCancellationRequested == true)
                     {
@@ -645,18 +644,18 @@ private static readonly HashSet<string> NonConversational = new(StringComparer.O
                         Text = string.Empty, IsFromUser = false, Timestamp = DateTime.Now, IsStreaming = true,
                     };
                     Messages.Add(streamingMessage);
-                    var streamed2 = new System.Text.StringBuilder();
+                    var streamedText = new System.Text.StringBuilder();
                     var sinceFlush = Stopwatch.StartNew();
                     var reveal = new Progress<string>(delta =>
                     {
-                        streamed2.Append(delta);
+                        streamedText.Append(delta);
                         // Every delta is always appended to the buffer; only the write to the
                         // bubble is throttled. Deltas that arrive inside the last 20 ms window are
                         // not lost, because the final answer text is assigned to the same bubble
                         // after the call returns.
                         if (sinceFlush.ElapsedMilliseconds < 20) return; // ~50 dispatcher updates/s
                         sinceFlush.Restart();
-                        streamingMessage.Text = streamed2.ToString();
+                        streamingMessage.Text = streamedText.ToString();
                     });
                     try
                     {
@@ -667,7 +666,7 @@ private static readonly HashSet<string> NonConversational = new(StringComparer.O
                     {
                         // On a stop the text streamed so far is kept and the "Stopped" marker is
                         // appended. Proposals and file changes stay empty.
-                        var partial = streamed2.ToString();
+                        var partial = streamedText.ToString();
                         aiResponse = (partial.Length > 0 ? partial + "\n\n" : string.Empty) + "_⏹ Stopped._";
                     }
                     finally
@@ -1352,13 +1351,13 @@ private static readonly HashSet<string> NonConversational = new(StringComparer.O
 
             // Only the first propose_structured_documents call is used. Every create_strdoc_table
             // call is used.
-            var call0 = turn.ToolCalls.FirstOrDefault(c => c.Name == "propose_structured_documents");
-            if (call0 is null) return result;
+            var proposeCall = turn.ToolCalls.FirstOrDefault(c => c.Name == "propose_structured_documents");
+            if (proposeCall is null) return result;
 
             JsonNode root;
             // Arguments that are not valid JSON, or have no documents array, simply yield no
             // proposals, with no problem reported.
-            try { root = JsonNode.Parse(call0.ArgumentsJson); }
+            try { root = JsonNode.Parse(proposeCall.ArgumentsJson); }
             catch { return result; }
             if (root?["documents"] is not JsonArray documents) return result;
 

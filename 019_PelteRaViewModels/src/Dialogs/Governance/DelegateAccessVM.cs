@@ -10,8 +10,8 @@ using Utilities.DotNet.WPF.Commands;
 namespace PelteRa.ViewModels.Dialogs.Governance;
 
 /// <summary>
-///   View model for delegating your own rights ([20](../../../spec/20-sbom-and-scope.md)
-///   #7). It lends the rights the current person holds to somebody else, for a
+///   View model for delegating your own rights.
+///   It lends the rights the current person holds to somebody else, for a
 ///   stated time: shows what you hold that may be lent, the people who have a say
 ///   here, and every delegation on this project; and you lend, or, as a holder of
 ///   `policy.edit`, revoke.
@@ -49,7 +49,7 @@ public sealed class DelegateAccessVM : INotifyPropertyChanged
 
     public int Days { get; set; } = 14;
 
-    public int MaxDays { get; private set; } = 90;
+    public int MaxDays { get; private set; } = DelegationRules.DEFAULT_MAX_DAYS;
 
     public string Reason { get; set; } = string.Empty;
 
@@ -134,7 +134,7 @@ public sealed class DelegateAccessVM : INotifyPropertyChanged
         m_policy = m_service.Load(m_repoRoot).Policy;
         // The cap comes from the policy and falls back to 90 with none; Days is clamped down so a
         // shorter cap in a reloaded policy does not leave the form invalid.
-        MaxDays = m_policy?.MaxDelegationDaysOrDefault ?? 90;
+        MaxDays = m_policy?.MaxDelegationDaysOrDefault ?? DelegationRules.DEFAULT_MAX_DAYS;
         if (Days > MaxDays)
             Days = MaxDays;
 
