@@ -13,7 +13,7 @@ using Spec = PelteRa.Models.Components.StructuredDocuments.StructuredDocumentSch
 namespace PelteRa.Export.Excel.StructuredDocuments.Tests;
 
 /// <summary>
-/// E2: a structured document exported to an Excel workbook through StructuredDocumentExcelExport.
+/// A structured document exported to an Excel workbook through StructuredDocumentExcelExport.
 /// </summary>
 public sealed class StructuredDocumentExcelExportTests : IDisposable
 {

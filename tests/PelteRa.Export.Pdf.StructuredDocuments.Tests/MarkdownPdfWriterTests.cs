@@ -4,7 +4,7 @@ using UglyToad.PdfPig.Content;
 namespace PelteRa.Export.Pdf.StructuredDocuments.Tests;
 
 /// <summary>
-/// J4: the evidence-pack certificate markdown rendered by MarkdownPdfWriter.
+/// The evidence-pack certificate markdown rendered by MarkdownPdfWriter.
 /// </summary>
 public sealed class MarkdownPdfWriterTests
 {

@@ -14,7 +14,7 @@ using Spec = PelteRa.Models.Components.StructuredDocuments.StructuredDocumentSch
 namespace PelteRa.Export.Pdf.StructuredDocuments.Tests;
 
 /// <summary>
-/// E1: a structured document exported to PDF through StructuredDocumentPdfExport.
+/// A structured document exported to PDF through StructuredDocumentPdfExport.
 /// </summary>
 public sealed class StructuredDocumentPdfExportTests : IDisposable
 {
@@ -45,7 +45,7 @@ public sealed class StructuredDocumentPdfExportTests : IDisposable
         Directory.Delete(m_dir, true);
     }
 
-    // E1: cover (approval, baseline), contents, then the rows with rich text (bold, list, table,
+    // Cover (approval, baseline), contents, then the rows with rich text (bold, list, table,
     // image), selection and date values under their headings, on the chosen page size.
     [Theory]
     [InlineData(EPdfPageSize.A4, EPdfOrientation.Portrait, EPdfLayout.Table, 595, 842)]

@@ -22,7 +22,7 @@ public sealed class JiraClientTests : IDisposable
 
   private JiraClient Client(string token = JiraStandIn.TOKEN) => new(m_site.SiteUrl, JiraStandIn.EMAIL, token);
 
-  // G1: the binding saved with the project (a pasted browser URL) loads back; the client built from
+  // The binding saved with the project (a pasted browser URL) loads back; the client built from
   // it reaches the site with padded email/token and signs in; a wrong token is refused with Jira's
   // text; an unreadable binding file reads as none.
   [Fact]
@@ -46,7 +46,7 @@ public sealed class JiraClientTests : IDisposable
     Assert.Null(JiraProjectBinding.Load(m_dir));
   }
 
-  // G2: a JQL search reads the issues with their fields; the detailed set adds body, reporter and
+  // A JQL search reads the issues with their fields; the detailed set adds body, reporter and
   // labels; the ADF body becomes the model's rich text; the project's assignable users are listed.
   [Fact]
   public async Task JqlSearchReadsIssuesWithFieldsRichTextAndUsers()
@@ -85,7 +85,7 @@ public sealed class JiraClientTests : IDisposable
     Assert.Equal(new[] { "Ada Lovelace", "Bob Builder" }, (await client.GetAssignableUsersAsync("PR")).Select(u => u.DisplayName));
   }
 
-  // G4: an issue is created from the project's issue type with a rich-text body, assigned, and read
+  // An issue is created from the project's issue type with a rich-text body, assigned, and read
   // back; an unknown key reads as none; a refused create carries Jira's answer.
   [Fact]
   public async Task CreatedIssueIsAssignedAndReadBack()

@@ -28,7 +28,7 @@ public sealed class ReqIfRoundTripTests : IDisposable
         Directory.Delete(m_dir, true);
     }
 
-    // E3: a document in a project folder with plain, rich text, selection and date attributes and a
+    // A document in a project folder with plain, rich text, selection and date attributes and a
     // link is written as ReqIF: typed attribute values, the outline as nested hierarchy, the link
     // as a spec relation and the folder in the tool extension.
     [Fact]
@@ -58,7 +58,7 @@ public sealed class ReqIfRoundTripTests : IDisposable
         Assert.Equal("specs", (string?)XDocument.Load(path).Descendants(ns + "TOOL-EXTENSIONS").Descendants("DOCUMENT").Single().Attribute("folder"));
     }
 
-    // F1: the ReqIF container is read and imported into another project with the suggested
+    // The ReqIF container is read and imported into another project with the suggested
     // attribute renames: folder, rows, levels, values, rich text and the typed link come back; an
     // object without a Priority value stays without one.
     [Fact]
