@@ -3,7 +3,7 @@ namespace PelteRa.Interop.ReqIF;
 using System.Text;
 
 /// <summary>
-/// SWMS §6.5.1: auto-rename of ReqIF import properties so that vendor/tool
+/// Auto-rename of ReqIF import properties so that vendor/tool
 /// specific attribute names map onto PelteRa's canonical requirement keys
 /// (which the rest of the pipeline recognises). Matching is case-insensitive
 /// and ignores whitespace / underscore / dash differences, so

@@ -10,7 +10,7 @@ public abstract class ReqIfIdentifiable
     public string? Desc { get; set; }
     public DateTime LastChange { get; set; } = DateTime.UtcNow;
 
-    /// <summary>Identifier of another entity, e.g. an external ReqIF or tool ID (SWMS §6.4.1).</summary>
+    /// <summary>Identifier of another entity, e.g. an external ReqIF or tool ID.</summary>
     public string? AlternativeId { get; set; }
 }
 
