@@ -100,7 +100,7 @@ public static class ReqIfImporter
             CollectTypes(specification.Children, objects, typeRefs);
 
             var modelTypes = new Dictionary<string, IStructuredDocumentItemType>();
-            var attributeNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var typeNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             var columnOrder = new List<string>();
 
             foreach (string typeRef in typeRefs)
@@ -142,7 +142,7 @@ public static class ReqIfImporter
                 if (!modelTypes.ContainsKey(typeRef))
                 {
                     string typeName = specType.LongName ?? specType.Identifier;
-                    while (!attributeNames.Add(typeName)) typeName += " (2)";
+                    while (!typeNames.Add(typeName)) typeName += " (2)";
                     modelTypes[typeRef] = StructuredDocumentSchemaBuilder.AddItemType(document, typeName, attributes);
                 }
             }
@@ -302,13 +302,13 @@ public static class ReqIfImporter
             configuration.RemoveTabularViewConfiguration(view);
         }
 
-        var view2 = configuration.CreateTabularViewConfiguration("Default", null);
+        var defaultView = configuration.CreateTabularViewConfiguration("Default", null);
         foreach (string columnName in columnOrder)
         {
-            view2.AddAttributeConfiguration(view2.CreateAttributeConfiguration(columnName, columnWidth: 180));
+            defaultView.AddAttributeConfiguration(defaultView.CreateAttributeConfiguration(columnName, columnWidth: 180));
         }
-        view2.IsDefault = true;
-        configuration.AddTabularViewConfiguration(view2);
+        defaultView.IsDefault = true;
+        configuration.AddTabularViewConfiguration(defaultView);
     }
 
     /// <summary>
@@ -436,19 +436,19 @@ public static class ReqIfImporter
     /// </summary>
     private static string ColumnNameOf(ReqIfAttributeDefinition definition, ReqIfImportOptions? options)
     {
-        string xml = definition.LongName ?? definition.Identifier;
+        string sourceName = definition.LongName ?? definition.Identifier;
         if (options?.AttributeRenames != null)
         {
             // The first rename whose source name matches case-insensitively wins. Blank labels are
             // ignored, so the original name stays.
             foreach (var (matched, label) in options.AttributeRenames)
             {
-                if (string.Equals(matched, xml, StringComparison.OrdinalIgnoreCase)
+                if (string.Equals(matched, sourceName, StringComparison.OrdinalIgnoreCase)
                     && !string.IsNullOrWhiteSpace(label))
                     return label.Trim();
             }
         }
-        return xml;
+        return sourceName;
     }
 
     /// <summary>
