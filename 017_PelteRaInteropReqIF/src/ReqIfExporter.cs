@@ -697,7 +697,7 @@ public static class ReqIfExporter
             {
                 // The first value whose name matches, ignoring case, wins. Unnamed or unsupported
                 // kinds resolve as non-numeric.
-                if (!string.Equals((value as INamedObjectRO)!.Name, name, StringComparison.OrdinalIgnoreCase))
+                if (!string.Equals(value.Name, name, StringComparison.OrdinalIgnoreCase))
                 {
                     continue;
                 }

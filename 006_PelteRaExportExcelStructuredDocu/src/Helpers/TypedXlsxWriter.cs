@@ -116,8 +116,8 @@ internal static class TypedXlsxWriter
             {
                 columns.Append(new Column
                 {
-                    Min = (UInt32Value)(uint)(i + 1),
-                    Max = (UInt32Value)(uint)(i + 1),
+                    Min = (uint)(i + 1),
+                    Max = (uint)(i + 1),
                     Width = sheet.ColumnWidths[i],
                     CustomWidth = true,
                 });

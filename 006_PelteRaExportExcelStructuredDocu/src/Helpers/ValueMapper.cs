@@ -81,7 +81,7 @@ namespace PelteRa.Export.Excel.StructuredDocuments.Helpers
             when SiNumberParser.TryParse(text.Value, out double number)
             => ComputedAttributeInfo.Numeric(number),
           IPlainTextAttributeValue text => ComputedAttributeInfo.NonNumeric(text.Value),
-          _ => ComputedAttributeInfo.NonNumeric((string)null),
+          _ => ComputedAttributeInfo.NonNumeric(null),
         };
       }
     }
