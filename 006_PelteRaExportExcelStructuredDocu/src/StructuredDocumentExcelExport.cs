@@ -44,7 +44,7 @@ public static class StructuredDocumentExcelExport
 		var columnNames = columns.Select(c => c.Name).ToList();
 		// Widths are divided by 0.75 before conversion; a width of 75 becomes 100 DIP.
 		var columnWidths = columns
-			.Select(c => TypedXlsxWriter.ColumnWidthFromDip(c.Width / 0.75))
+			.Select(c => TypedXlsxWriter.ColumnWidthFromDip(c.Width / AttributesExportConfiguration.DIP_TO_POINT))
 			.ToList();
 
 		var items = configuration.ExportedItems;

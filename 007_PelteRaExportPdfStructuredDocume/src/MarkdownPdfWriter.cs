@@ -46,7 +46,7 @@ public static class MarkdownPdfWriter
     private static Document BuildDocument(string markdown)
     {
         var document = new Document();
-        PelteRaHouseStyle.ApplyStyles(document, 10);
+        PelteRaHouseStyle.ApplyStyles(document, PelteRaHouseStyle.DEFAULT_REPORT_BODY_SIZE);
 
         var blocks = ParseBlocks(markdown).ToList();
         // Only a level-1 heading becomes the title; without one, "Document" is used for both

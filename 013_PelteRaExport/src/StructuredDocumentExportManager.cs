@@ -169,11 +169,11 @@ namespace PelteRa.Export
 			var totalTableIndent = table.Format.LeftIndent + table.Format.RightIndent;
 
 			// If widths are not set, take 100 for each column.
-			var widths = m_tableColumnInfos.Select(ci => double.IsNaN(ci.Width) ? 100 : ci.Width);
+			var widths = m_tableColumnInfos.Select(ci => double.IsNaN(ci.Width) ? Constants.DEFAULT_NAN_COLUMN_WIDTH : ci.Width);
 			var totalTableWidthPt = widths.Sum();
 			// Usable width is fixed at 19 cm (about 538.6 pt) regardless of the template page
 			// setup.
-			var pagePageWidthPt = Unit.FromCentimeter(19).Point;
+			var pagePageWidthPt = Unit.FromCentimeter(Constants.DEFAULT_PAGE_CONTENT_WIDTH).Point;
 			// Also applied when the table is narrower, widening columns. Example: three 300 pt
 			// columns give 538.58 / 900 = 0.60. Zero columns give a zero sum and an infinite
 			// factor.

@@ -35,7 +35,7 @@ internal static class MigraDocGenerator
         LayoutPlan basePlan = LayoutPlanner.Plan(context);
         // Report layout sets body text one point larger, capped at 11; with a body size of 10.5
         // the result is 11, and with 9 it is 10. Table layout keeps the size as given.
-        double bodyFontSize = basePlan.Layout == EPdfLayout.Report ? Math.Min(options.BodyFontSize + 1.0, 11.0) : options.BodyFontSize;
+        double bodyFontSize = basePlan.Layout == EPdfLayout.Report ? Math.Min(options.BodyFontSize + 1.0, PdfExportOptions.MAX_BODY_FONT_SIZE) : options.BodyFontSize;
         // The plan is copied with the adjusted size so row-height estimates match the font that is
         // actually rendered.
         LayoutPlan plan     = basePlan with { BodyFontSize = bodyFontSize };
