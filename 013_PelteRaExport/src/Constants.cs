@@ -40,8 +40,7 @@ namespace PelteRa.Export
         {
             // Runs once, on first use of any member of Constants, including the viewer's field
             // initializers.
-            Type type = typeof(Constants);
-            using (Stream stream = type.Assembly.GetManifestResourceStream(Constants.EMPTY_TEMPLATE_RESOURCE))
+            using (Stream stream = typeof(Constants).Assembly.GetManifestResourceStream(Constants.EMPTY_TEMPLATE_RESOURCE))
             {
                 // A missing resource shows a message box from inside the static constructor and
                 // leaves EmptyDocumentDdl empty instead of throwing, so later parsing of it gets

@@ -146,9 +146,8 @@ namespace PelteRa.Export
                 {
                     // Wait 15 seconds.
                     await Task.Delay(15000);
-                    var txb = this.m_borderModalMessage;
                     var hideMessageAnimation = (Storyboard)base.FindResource("HideMessageAnimation");
-                    hideMessageAnimation.Begin(txb);
+                    hideMessageAnimation.Begin(this.m_borderModalMessage);
                 };
                 showMessageAnimation.Begin(this.m_borderModalMessage);
             }
