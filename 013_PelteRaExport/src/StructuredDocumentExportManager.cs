@@ -173,15 +173,15 @@ namespace PelteRa.Export
 			var totalTableWidthPt = widths.Sum();
 			// Usable width is fixed at 19 cm (about 538.6 pt) regardless of the template page
 			// setup.
-			var pagePageWidthPt = Unit.FromCentimeter(Constants.DEFAULT_PAGE_CONTENT_WIDTH).Point;
+			var pageContentWidthPt = Unit.FromCentimeter(Constants.DEFAULT_PAGE_CONTENT_WIDTH).Point;
 			// Also applied when the table is narrower, widening columns. Example: three 300 pt
 			// columns give 538.58 / 900 = 0.60. Zero columns give a zero sum and an infinite
 			// factor.
-			var tableScaleFactor = Math.Round(pagePageWidthPt / totalTableWidthPt, 2);
+			var tableScaleFactor = Math.Round(pageContentWidthPt / totalTableWidthPt, 2);
 
 			// Fonts and spacing shrink only when the table overflows; column widths are scaled in
 			// both directions.
-			if (totalTableWidthPt > pagePageWidthPt)
+			if (totalTableWidthPt > pageContentWidthPt)
 			{
 				// scale down all values in the table
 				table.Format.Font.Size *= tableScaleFactor;

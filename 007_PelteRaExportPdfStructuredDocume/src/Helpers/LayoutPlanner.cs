@@ -109,23 +109,22 @@ internal static class LayoutPlanner
             // The 10 points taken away allow for cell padding, and the inner width is never less
             // than 20.
             double innerWidth = Math.Max(20, column.Width - 10);
-            // Despite its name, this is the number of characters per line, assuming each glyph is
-            // half the font size wide. Example: a 100-wide column at 10 pt gives 90/5 = 18
-            // characters per line.
-            double averageCharWidth = Math.Max(4, innerWidth / (fontSize * 0.5));
+            // The number of characters per line, assuming each glyph is half the font size wide.
+            // Example: a 100-wide column at 10 pt gives 90/5 = 18 characters per line.
+            double charsPerLine = Math.Max(4, innerWidth / (fontSize * 0.5));
             double need;
             if (value is Values.IRichTextAttributeValue rich)
             {
                 (int chars, int paragraphs, double images) = Measure(rich.Value, column.Width, maxImageHeight);
                 // Each paragraph adds one extra line for spacing, and image heights are added on
                 // top of the text.
-                need = (Math.Ceiling(chars / averageCharWidth) + paragraphs) * lineHeight + images;
+                need = (Math.Ceiling(chars / charsPerLine) + paragraphs) * lineHeight + images;
             }
             else
             {
                 string text = PlainValue(value);
                 // Empty text still counts as one character, so it takes one line.
-                need = Math.Ceiling(Math.Max(1, text.Length) / averageCharWidth) * lineHeight;
+                need = Math.Ceiling(Math.Max(1, text.Length) / charsPerLine) * lineHeight;
             }
 
             worst = Math.Max(worst, need);
