@@ -8,7 +8,7 @@ namespace PelteRa.ViewModels.Tests;
 
 public sealed class EditingTests
 {
-    /// <summary>The editor's link action (internal to 019), linking a row to a row of another document over a new documents relation.</summary>
+    /// <summary>The editor's link action (internal to PelteRa.ViewModels), linking a row to a row of another document over a new documents relation.</summary>
     private static IUndoRedoAction LinkAction(IStructuredDocument source, IStructuredDocumentItem from, IStructuredDocumentItem to, IStructuredDocument target)
     {
         var documentsRelation = source.CreateDocumentsRelation(source.Configuration.GetDefaultDocumentsRelationType(), target.ReferenceId);

@@ -7,7 +7,7 @@ using PelteRa.ViewModels.Services.Jira;
 
 namespace PelteRa.ViewModels.Tests;
 
-/// <summary>The document half of the Jira jobs, fed what the Jira client fetched (the client is tested in 009).</summary>
+/// <summary>The document half of the Jira jobs, fed what the Jira client fetched (the client is tested in PelteRa.Interop.Jira).</summary>
 public sealed class JiraTests
 {
     private static JiraIssue Issue(string key, string status, string? assignee = null) =>

@@ -8,7 +8,7 @@ namespace PelteRa.ViewModels.Tests;
 
 public sealed class ProjectExplorerTests
 {
-    /// <summary>Calls a static method of one of 019's internal classes (the tests add nothing to 019 to see them).</summary>
+    /// <summary>Calls a static method of one of PelteRa.ViewModels' internal classes (the tests add nothing to it to see them).</summary>
     private static T Call<T>(string typeName, string method, params object?[] args) =>
         (T)typeof(DocumentLocationIndex).Assembly.GetType("PelteRa.ViewModels." + typeName, true)!.GetMethod(method, BindingFlags.Public | BindingFlags.Static)!.Invoke(null, args)!;
 
