@@ -214,18 +214,18 @@ public static class StrDocMerge
     {
         var map = new Dictionary<string, XElement>(StringComparer.Ordinal);
         // An item without an id attribute gets a synthetic key: its ReqID value, else its position.
-        int anon = 0;
+        int index = 0;
         foreach (XElement item in root.Elements("Item"))
         {
             // Keys come from the id attribute, else reqid: with the ReqID value, else pos: with
             // the Item index, so the same key scheme has to be applied to all three documents.
-            string? id = (string?)item.Attribute("id") ?? Synthetic(item, anon);
+            string? id = (string?)item.Attribute("id") ?? Synthetic(item, index);
             // A repeated key overwrites the earlier entry, so only the last Item with that key
             // takes part in the merge.
             map[id] = item;
             // The counter advances for every Item, including those that have an id, so a pos: key
             // is the element's overall index.
-            anon++;
+            index++;
         }
         return map;
     }
