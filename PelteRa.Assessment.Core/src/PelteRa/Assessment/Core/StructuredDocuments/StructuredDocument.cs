@@ -198,12 +198,11 @@ public static class StrDocPatch
         if (moved is null)
             return targetXml; // nothing to move — return the target unchanged
 
-        XElement? root = doc.Root;
         XElement? existing = FindItem(doc, itemId);
         if (existing is not null)
             existing.ReplaceWith(new XElement(moved));
         else
-            root!.Add(new XElement(moved));
+            doc.Root!.Add(new XElement(moved));
 
         return Serialize(doc);
     }
