@@ -63,7 +63,6 @@ public static class FitProjection
         // The total can be Infinity or NaN. The MTBF guard below and IsFinite on the record both
         // rely on that being possible.
         var total = project.TotalFit();
-        var count = project.ComponentCount();
 
         // MTBF is meaningful only for strictly positive finite FIT.
         // Zero would be infinite MTBF; non-finite is undefined.
@@ -71,18 +70,16 @@ public static class FitProjection
             ? HOURS_PER_FIT / total
             : null;
 
-        // A project without IEC 62380 data or without a mission profile yields a null name rather
-        // than an exception.
-        var mission = project.Data.Iec62380Data?.MissionProfile?.Name;
-        var offenders = project.NonFiniteComponents();
         // Example: a total of 250 FIT gives an MTBF of 1e9 / 250 = 4,000,000 hours. A total of 0
         // FIT gives a null MTBF.
         return new FitSummary(
             TotalFit: total,
-            ComponentCount: count,
+            ComponentCount: project.ComponentCount(),
             MtbfHours: mtbf,
-            MissionProfileName: mission,
-            NonFiniteComponents: offenders);
+            // A project without IEC 62380 data or without a mission profile yields a null name
+            // rather than an exception.
+            MissionProfileName: project.Data.Iec62380Data?.MissionProfile?.Name,
+            NonFiniteComponents: project.NonFiniteComponents());
     }
 
     /// <summary>
