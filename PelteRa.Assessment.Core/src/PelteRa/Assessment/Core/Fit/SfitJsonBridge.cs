@@ -182,31 +182,30 @@ public static class SfitJsonBridge
         string type = TypeAliases.TryGetValue(rawType, out var a) ? a : rawType;
         switch (type)
         {
-            case "Resistor": d.Resistors = Up(Merge(d.Resistors, ParseList<IEC62380_ResistorModel>(arr))); break;
-            case "Capacitor": d.Capacitors = Up(Merge(d.Capacitors, ParseList<IEC62380_CapacitorModel>(arr))); break;
-            case "Diode": d.Diodes = Up(Merge(d.Diodes, ParseList<IEC62380_DiodeModel>(arr))); break;
-            case "Inductor": d.Inductors = Up(Merge(d.Inductors, ParseList<IEC62380_InductorModel>(arr))); break;
-            case "Transistor": d.Transistors = Up(Merge(d.Transistors, ParseList<IEC62380_TransistorModel>(arr))); break;
-            case "Optocoupler": d.Optocouplers = Up(Merge(d.Optocouplers, ParseList<IEC62380_OptocouplerModel>(arr))); break;
-            case "Optoelectronics": d.Optoelectronics = Up(Merge(d.Optoelectronics, ParseList<IEC62380_OptoelectronicsModel>(arr))); break;
-            case "IntegratedCircuit": d.IntegratedCircuits = Up(Merge(d.IntegratedCircuits, ParseList<IEC62380_IntegratedCircuitModel>(arr))); break;
-            case "SwitchKeyboard": d.SwitchesKeyboards = Up(Merge(d.SwitchesKeyboards, ParseList<IEC62380_SwitchAndKeyboardModel>(arr))); break;
-            case "Connector": d.Connectors = Up(Merge(d.Connectors, ParseList<IEC62380_ConnectorModel>(arr))); break;
-            case "Relay": d.Relays = Up(Merge(d.Relays, ParseList<IEC62380_RelayModel>(arr))); break;
-            case "Protection": d.Protections = Up(Merge(d.Protections, ParseList<IEC62380_ProtectionModel>(arr))); break;
-            case "Converter": d.Converters = Up(Merge(d.Converters, ParseList<IEC62380_ConverterModel>(arr))); break;
-            case "Display": d.Displays = Up(Merge(d.Displays, ParseList<IEC62380_DisplayModel>(arr))); break;
-            case "DiskDrive": d.DiskDrives = Up(Merge(d.DiskDrives, ParseList<IEC62380_DiskDriveModel>(arr))); break;
-            case "MicrowavePiezoelectric": d.MicrowavePiezoelectrics = Up(Merge(d.MicrowavePiezoelectrics, ParseList<IEC62380_MicrowavePiezoelectricModel>(arr))); break;
-            case "Pcb": d.Pcbs = Up(Merge(d.Pcbs, ParseList<IEC62380_PcbModel>(arr))); break;
-            case "Lamp": d.Lamps = Up(Merge(d.Lamps, ParseList<IEC62380_LampModel>(arr))); break;
-            case "Generic": d.Generic = Up(Merge(d.Generic, ParseList<IEC62380_GenericModel>(arr))); break;
+            case "Resistor": d.Resistors = Merge(d.Resistors, ParseList<IEC62380_ResistorModel>(arr)); break;
+            case "Capacitor": d.Capacitors = Merge(d.Capacitors, ParseList<IEC62380_CapacitorModel>(arr)); break;
+            case "Diode": d.Diodes = Merge(d.Diodes, ParseList<IEC62380_DiodeModel>(arr)); break;
+            case "Inductor": d.Inductors = Merge(d.Inductors, ParseList<IEC62380_InductorModel>(arr)); break;
+            case "Transistor": d.Transistors = Merge(d.Transistors, ParseList<IEC62380_TransistorModel>(arr)); break;
+            case "Optocoupler": d.Optocouplers = Merge(d.Optocouplers, ParseList<IEC62380_OptocouplerModel>(arr)); break;
+            case "Optoelectronics": d.Optoelectronics = Merge(d.Optoelectronics, ParseList<IEC62380_OptoelectronicsModel>(arr)); break;
+            case "IntegratedCircuit": d.IntegratedCircuits = Merge(d.IntegratedCircuits, ParseList<IEC62380_IntegratedCircuitModel>(arr)); break;
+            case "SwitchKeyboard": d.SwitchesKeyboards = Merge(d.SwitchesKeyboards, ParseList<IEC62380_SwitchAndKeyboardModel>(arr)); break;
+            case "Connector": d.Connectors = Merge(d.Connectors, ParseList<IEC62380_ConnectorModel>(arr)); break;
+            case "Relay": d.Relays = Merge(d.Relays, ParseList<IEC62380_RelayModel>(arr)); break;
+            case "Protection": d.Protections = Merge(d.Protections, ParseList<IEC62380_ProtectionModel>(arr)); break;
+            case "Converter": d.Converters = Merge(d.Converters, ParseList<IEC62380_ConverterModel>(arr)); break;
+            case "Display": d.Displays = Merge(d.Displays, ParseList<IEC62380_DisplayModel>(arr)); break;
+            case "DiskDrive": d.DiskDrives = Merge(d.DiskDrives, ParseList<IEC62380_DiskDriveModel>(arr)); break;
+            case "MicrowavePiezoelectric": d.MicrowavePiezoelectrics = Merge(d.MicrowavePiezoelectrics, ParseList<IEC62380_MicrowavePiezoelectricModel>(arr)); break;
+            case "Pcb": d.Pcbs = Merge(d.Pcbs, ParseList<IEC62380_PcbModel>(arr)); break;
+            case "Lamp": d.Lamps = Merge(d.Lamps, ParseList<IEC62380_LampModel>(arr)); break;
+            case "Generic": d.Generic = Merge(d.Generic, ParseList<IEC62380_GenericModel>(arr)); break;
             default: throw new JsonException(
                 $"Unknown component type \"{rawType}\". Use one of: {string.Join(", ", CanonicalTypes)} " +
                 "(e.g. classify fuses/PTCs/varistors/TVS as \"Protection\", ferrite beads as \"Inductor\", crystals/oscillators as \"MicrowavePiezoelectric\").");
         }
     }
-    static IList<T> Up<T>(List<T> list) => list;
     static List<T> Merge<T>(IList<T>? existing, List<T> added)
     {
         if (existing is not null) added.InsertRange(0, existing);
