@@ -159,11 +159,11 @@ public static class SfmeaJsonBridge
                 double sev = Num(c, "severity", "Severity", "s", "S") ?? 0.0;
                 double occ = Num(c, "occurrence", "Occurrence", "o", "O") ?? 0.0;
                 double det = Num(c, "detection", "Detection", "d", "D") ?? 0.0;
-                string local = Str(c, "localEffect", "local_effect", "local") ?? string.Empty;
-                string next = Str(c, "blockEffect", "block_effect", "next") ?? string.Empty;
-                string end = Str(c, "systemEffect", "system_effect", "end") ?? string.Empty;
-                string controls = Str(c, "counterMeasures", "controls", "currentControls") ?? string.Empty;
-                string action = Str(c, "observations", "recommendedAction", "action") ?? string.Empty;
+                string localEffect = Str(c, "localEffect", "local_effect", "local") ?? string.Empty;
+                string blockEffect = Str(c, "blockEffect", "block_effect", "next") ?? string.Empty;
+                string systemEffect = Str(c, "systemEffect", "system_effect", "end") ?? string.Empty;
+                string counterMeasures = Str(c, "counterMeasures", "controls", "currentControls") ?? string.Empty;
+                string observations = Str(c, "observations", "recommendedAction", "action") ?? string.Empty;
                 string assumptions = Str(c, "assumptions") ?? string.Empty;
                 bool safetyViolation = Bool(c, "safetyViolation", "SafetyViolation") ?? false;
 
@@ -187,11 +187,11 @@ public static class SfmeaJsonBridge
                         ModeRatio = fm.Ratio,
                         ItemFit = fit,
                         ComponentDesignator = designator,
-                        LocalEffect = local,
-                        BlockEffect = next,
-                        SystemEffect = end,
-                        CounterMeasures = controls,
-                        Observations = action,
+                        LocalEffect = localEffect,
+                        BlockEffect = blockEffect,
+                        SystemEffect = systemEffect,
+                        CounterMeasures = counterMeasures,
+                        Observations = observations,
                         Assumptions = assumptions,
                         Severity = sev,
                         Occurrence = occ,
