@@ -146,8 +146,8 @@ public static class FtaJsonBridge
             ep.Lambda = lv;
         else if (fit is double fv)
             ep.Fit = fv;
-        else if (designator is not null && fitByDesignator is not null && fitByDesignator.TryGetValue(designator, out double payload))
-            ep.Fit = payload;
+        else if (designator is not null && fitByDesignator is not null && fitByDesignator.TryGetValue(designator, out double designatorFit))
+            ep.Fit = designatorFit;
         return ep;
     }
 
