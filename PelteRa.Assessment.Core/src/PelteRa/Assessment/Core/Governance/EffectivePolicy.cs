@@ -125,19 +125,19 @@ public static class EffectivePolicy
             {
                 continue;
             }
-            string name = before[i].Capability.Id;
+            string capability = before[i].Capability.Id;
             foreach (EffectiveHolder h in before[i].Holders)
             {
                 if (!after[i].Holders.Any(a => string.Equals(a.UserId, h.UserId, StringComparison.OrdinalIgnoreCase)))
                 {
-                    changes.Add(new CoverageChange(h.UserId, h.DisplayName, name, Lost: true));
+                    changes.Add(new CoverageChange(h.UserId, h.DisplayName, capability, Lost: true));
                 }
             }
             foreach (EffectiveHolder h in after[i].Holders)
             {
                 if (!before[i].Holders.Any(b => string.Equals(b.UserId, h.UserId, StringComparison.OrdinalIgnoreCase)))
                 {
-                    changes.Add(new CoverageChange(h.UserId, h.DisplayName, name, Lost: false));
+                    changes.Add(new CoverageChange(h.UserId, h.DisplayName, capability, Lost: false));
                 }
             }
         }
