@@ -104,8 +104,8 @@ public static class SourceAuthority
         var web = observations.Where(o => !o.IsUser).ToList();
         // Null when there is no user observation. It is only used once user.Count > 0 is checked
         // below.
-        var uMaj = Majority(user.Select(o => o.Value).ToList()).Winner;
-        var wr = WebWinner(web);
+        var userMajority = Majority(user.Select(o => o.Value).ToList()).Winner;
+        var webResult = WebWinner(web);
 
         // Evidence lists every observation, user and web, in input order. TierNames[o.Tier] throws
         // for a web observation whose Tier is outside 1..4.
@@ -117,11 +117,11 @@ public static class SourceAuthority
         {
             // The web result is still computed and reported beside the user value, so the record
             // shows whether the correction agreed with, overrode, or stood in for the web answer.
-            string resolution = wr.Winner == null ? "user_only" : wr.Winner == uMaj ? "user_matches_web" : "user_overrides_web";
-            return new ConflictResolution(field, designator, uMaj, "user_majority", resolution,
-                wr.WinningTier, wr.WinningTierName, wr.Tied, evidence);
+            string resolution = webResult.Winner == null ? "user_only" : webResult.Winner == userMajority ? "user_matches_web" : "user_overrides_web";
+            return new ConflictResolution(field, designator, userMajority, "user_majority", resolution,
+                webResult.WinningTier, webResult.WinningTierName, webResult.Tied, evidence);
         }
-        if (wr.Winner == null)
+        if (webResult.Winner == null)
         {
             return new ConflictResolution(field, designator, null, "none", "no_observations", null, null, false, evidence);
         }
@@ -129,11 +129,11 @@ public static class SourceAuthority
         // many sources agree. TierSize counts every observation in the tier, not only the
         // manufacturer-matched ones used to vote. For example, two tier-1 sites agreeing with no
         // tie give insufficient_sources, and three give web_majority_in_tier.
-        string r = wr.WinningTier == 4 ? "web_fallback_to_t4"
-            : (wr.TierSize < 3 && !wr.Tied) ? "insufficient_sources"
-            : (wr.Tied ? "web_tier_tied" : "web_majority_in_tier");
-        return new ConflictResolution(field, designator, wr.Winner, "web_majority", r,
-            wr.WinningTier, wr.WinningTierName, wr.Tied, evidence);
+        string r = webResult.WinningTier == 4 ? "web_fallback_to_t4"
+            : (webResult.TierSize < 3 && !webResult.Tied) ? "insufficient_sources"
+            : (webResult.Tied ? "web_tier_tied" : "web_majority_in_tier");
+        return new ConflictResolution(field, designator, webResult.Winner, "web_majority", r,
+            webResult.WinningTier, webResult.WinningTierName, webResult.Tied, evidence);
     }
 
     // --- internals ----------------------------------------------------------
