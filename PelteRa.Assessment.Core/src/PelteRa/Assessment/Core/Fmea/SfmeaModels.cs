@@ -241,11 +241,11 @@ public sealed class SfmeaProject
         }
 
         // The fallback is the first key in enumeration order, not necessarily the lowest id.
-        int fallbackDid = Data.DiagnosticModels.Keys.First();
+        int fallbackDiagnosticId = Data.DiagnosticModels.Keys.First();
         foreach (ItemModel it in Data.ItemModels.Values)
         {
             if (!Data.DiagnosticModels.ContainsKey(it.DiagnosticId))
-                it.DiagnosticId = fallbackDid;
+                it.DiagnosticId = fallbackDiagnosticId;
         }
     }
 
@@ -258,17 +258,17 @@ public sealed class SfmeaProject
         bool needsFn = Data.ItemModels.Values.Any(i => !Data.FunctionModels.ContainsKey(i.FunctionId));
         if (!needsFn)
             return;
-        int gid = NextId(Data.FunctionModels.Keys);
-        Data.FunctionModels[gid] = new FunctionModel
+        int generalFunctionId = NextId(Data.FunctionModels.Keys);
+        Data.FunctionModels[generalFunctionId] = new FunctionModel
         {
-            Id = gid,
+            Id = generalFunctionId,
             Name = "General",
             Description = "Function for FMEA rows without an explicit function.",
         };
         foreach (ItemModel it in Data.ItemModels.Values)
         {
             if (!Data.FunctionModels.ContainsKey(it.FunctionId))
-                it.FunctionId = gid;
+                it.FunctionId = generalFunctionId;
         }
     }
 
