@@ -154,7 +154,7 @@ public sealed class ProjectDelegationService
         var now = DateTimeOffset.UtcNow;
         // With no policy the limit is 90 days. Created now with a limit of 90, an end date 90 days
         // and one second away is rejected.
-        var maxDays = policy?.MaxDelegationDaysOrDefault ?? 90;
+        var maxDays = policy?.MaxDelegationDaysOrDefault ?? DelegationRules.DEFAULT_MAX_DAYS;
         if (untilUtc <= now)
             throw new PolicyException("The delegation would already be over.");
         if (untilUtc > now.AddDays(maxDays))
