@@ -68,8 +68,8 @@ public sealed class ProjectVersioningService
         BaselineManifest manifest = BaselineManifestBuilder.Build(id, name, scope, author, headSha, files, DateTimeOffset.UtcNow);
         WriteManifest(repoRoot, manifest);
 
-        var cat = BaselineScope.Parse(scope);
-        string summary = $"Created baseline '{name}' ({cat.Description})"
+        var baselineScope = BaselineScope.Parse(scope);
+        string summary = $"Created baseline '{name}' ({baselineScope.Description})"
                        + (string.IsNullOrWhiteSpace(description) ? string.Empty : " — " + description.Trim());
         // The audit entry is written after the manifest, so it can cite the manifest hash that was
         // actually saved.
