@@ -687,7 +687,7 @@ public sealed class GovernanceVerifier
             // With a known user id, the delegate must match by id, ignoring case. Without one, it
             // must match by exact display name.
             bool named = delegation != null && (userId != null ? string.Equals(delegation.DelegateId, userId, StringComparison.OrdinalIgnoreCase) : string.Equals(delegation.DelegateName, a.Name, StringComparison.Ordinal));
-            if (delegation != null && named && m_policy.Delegations.Judge(repoRoot, delegation, trust).Item1 && DelegationEvaluator.Covering(version, new[] { delegation }, delegation.DelegateId, capability, path, a.SignedUtc).Count > 0)
+            if (delegation != null && named && m_policy.Delegations.Judge(repoRoot, delegation, trust).ok && DelegationEvaluator.Covering(version, new[] { delegation }, delegation.DelegateId, capability, path, a.SignedUtc).Count > 0)
             {
                 return 0;
             }
