@@ -45,7 +45,7 @@ public interface IGitService
     /// </summary>
     void Commit(string repoPath, string message, string filePath = null);
     void Pull(string repoPath);
-    /// <summary>Restores the recorded content of just these repository-root-relative paths at <paramref name="commitSha"/>, as <b>staged working-copy changes</b> (uncommitted — the user then sees them as pending changes and commits them themselves). This is the safe primitive behind "restore selected documents": it never resets the branch and never touches paths outside the list, so other documents keep their newer versions. File-level only (one document = one .qifi file).</summary>
+    /// <summary>Restores the recorded content of just these repository-root-relative paths at <paramref name="commitSha"/>, as <b>staged working-copy changes</b> (uncommitted — the user then sees them as pending changes and commits them themselves). This is the safe primitive behind "restore selected documents": it never resets the branch and never touches paths outside the list, so other documents keep their newer versions. File-level only (one document = one .strdoc file).</summary>
     void RestorePaths(string repoPath, string commitSha, System.Collections.Generic.IReadOnlyList<string> relativePaths);
     /// <summary>
     /// Labels stay local, per the summary of IGitService.

@@ -7,7 +7,7 @@ namespace PelteRa.Services.Git;
 
 /// <summary>
 /// Reads history scoped to a single stable item (requirement) Id.
-/// Item history reads the Id-keyed <c>Items/{itemId}.qifi</c> cross-history file (the
+/// Item history reads the Id-keyed <c>Items/{itemId}.strdoc</c> cross-history file (the
 /// across-document primitive — an item that moved docs keeps one continuous record), falling back
 /// to the document file at the path each commit had so older history still resolves.
 /// </summary>
