@@ -15,9 +15,8 @@ namespace PelteRa.Interop.Excel
         /// <summary>The first sheet of the workbook that has at least one row.</summary>
         public static ExcelSheet ReadFirstSheet(string path)
         {
-            IReadOnlyList<ExcelSheet> sheets = ReadSheets(path);
             // ReadSheets throws when no sheet has rows, so index 0 always exists here.
-            return sheets[0];
+            return ReadSheets(path)[0];
         }
 
         /// <summary>Every sheet of the workbook that has at least one row, in workbook order.</summary>
