@@ -336,8 +336,7 @@ public sealed class JiraClient : IDisposable
       normalized = "https://" + normalized;
     // Truncate at any path the caller pasted (a browser URL often carries one) — every
     // endpoint here is rooted at "/rest/api/3/", so a trailing path would 404 every call.
-    var uri = new Uri(normalized);
-    return uri.GetLeftPart(UriPartial.Authority);
+    return new Uri(normalized).GetLeftPart(UriPartial.Authority);
   }
 
   #endregion Helpers
