@@ -25,8 +25,7 @@ namespace PelteRa.Services.Filesystem
 
             PrepareRecycleBin(binDir);
 
-            var id = Guid.NewGuid().ToString();
-            m_recycleBinPath = Path.Combine(binDir, id);
+            m_recycleBinPath = Path.Combine(binDir, Guid.NewGuid().ToString());
         }
 
         /// <summary>
@@ -160,9 +159,8 @@ namespace PelteRa.Services.Filesystem
             var exe = Path.GetFileNameWithoutExtension(full);
 
             var processes = Process.GetProcessesByName(exe);
-            var count = processes.Count();
 
-            if (count > 1)
+            if (processes.Count() > 1)
                 return;
 
             // All good - we are the only one, so cleanup recycle bin from any old data

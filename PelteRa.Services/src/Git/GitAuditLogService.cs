@@ -70,8 +70,7 @@ internal sealed class GitAuditLogService : AutoRegisteredGlobalService<IGitAudit
                     continue;
             }
 
-            var changed = historyService.GetChangedFiles(repoPath, commit.Sha);
-            foreach (ChangedFileInfo file in changed)
+            foreach (ChangedFileInfo file in historyService.GetChangedFiles(repoPath, commit.Sha))
             {
                 // Change type filter
                 if (filter.ChangeType.HasValue && file.ChangeType != filter.ChangeType.Value)

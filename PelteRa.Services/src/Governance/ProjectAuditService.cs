@@ -35,8 +35,7 @@ public sealed class ProjectAuditService
         if (!File.Exists(path)) return null;
         var lastLine = ReadLastNonEmptyLine(path);
         if (lastLine is null) return null;
-        var trail = AuditTrail.FromJsonl(lastLine);
-        return trail.Entries.LastOrDefault();
+        return AuditTrail.FromJsonl(lastLine).Entries.LastOrDefault();
     }
 
     private static string? ReadLastNonEmptyLine(string path)
