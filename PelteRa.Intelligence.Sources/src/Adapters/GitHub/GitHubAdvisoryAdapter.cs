@@ -103,11 +103,11 @@ public sealed class GitHubAdvisoryAdapter : ISourceAdapter
         }
 
         // Advance to max(updated_at) of the batch; keep the old watermark when nothing carried a timestamp.
-        string? next = batch.MaxModified?.ToString("O") ?? cursor.HighWaterMark;
+        string? highWaterMark = batch.MaxModified?.ToString("O") ?? cursor.HighWaterMark;
 
         var newCursor = cursor with
         {
-            HighWaterMark = next,
+            HighWaterMark = highWaterMark,
             ETag = resp.ETag ?? cursor.ETag,
             RetryCount = 0
         };
