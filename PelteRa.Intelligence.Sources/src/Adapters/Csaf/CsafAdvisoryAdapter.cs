@@ -86,8 +86,9 @@ public sealed class CsafAdvisoryAdapter : ISourceAdapter
         // rather than a hard failure.
         if (resp.StatusCode is 403 or 429)
         {
-            TimeSpan wait = RateLimitException.ParseRetryAfter(resp.RetryAfter, m_options.RateLimitFallback);
-            throw new RateLimitException(wait, "CSAF rate limited");
+            throw new RateLimitException(
+                RateLimitException.ParseRetryAfter(resp.RetryAfter, m_options.RateLimitFallback),
+                "CSAF rate limited");
         }
 
         if (!resp.IsSuccess || resp.Body is null)

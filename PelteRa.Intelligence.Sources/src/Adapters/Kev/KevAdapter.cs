@@ -63,8 +63,9 @@ public sealed class KevCatalogAdapter : ISourceAdapter
         // 403 is treated like 429, so it backs off rather than failing.
         if (resp.StatusCode is 403 or 429)
         {
-            var delay = RateLimitException.ParseRetryAfter(resp.RetryAfter, m_options.RateLimitFallback);
-            throw new RateLimitException(delay, "KEV rate limited");
+            throw new RateLimitException(
+                RateLimitException.ParseRetryAfter(resp.RetryAfter, m_options.RateLimitFallback),
+                "KEV rate limited");
         }
 
         if (!resp.IsSuccess || resp.Body is null)
