@@ -31,7 +31,7 @@ public sealed class EpssAdapter : ISourceAdapter
         m_options = options ?? new EpssOptions();
     }
 
-    public SourceDescriptor Descriptor { get; } = new("epss", "FIRST EPSS", FindingType.Cve,
+    public SourceDescriptor Descriptor { get; } = new(Id, "FIRST EPSS", FindingType.Cve,
         TrustTier.T4, AdapterVersion: "epss/1");
 
     public async Task<SyncResult> SyncAsync(SyncCursor cursor, IRawSink sink,
