@@ -298,8 +298,7 @@ public static class CycloneDxXml
             {
                 // <dependency ref="…"><dependency ref="…"/>…</dependency> is a graph edge, and
                 // the JSON form writes it as a sibling "dependsOn" array rather than a nesting.
-                string edge = item.Attribute("ref")?.Value ?? string.Empty;
-                var node = new JsonObject { ["ref"] = edge };
+                var node = new JsonObject { ["ref"] = item.Attribute("ref")?.Value ?? string.Empty };
                 var dependsOn = new JsonArray();
                 foreach (var target in item.Elements().Where(e => e.Name.LocalName == "dependency"))
                 {
