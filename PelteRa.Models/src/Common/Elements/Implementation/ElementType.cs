@@ -8,7 +8,6 @@ using PelteRa.Models.Common.Attributes.Definitions.Implementation;
 using PelteRa.Models.Common.Documents;
 using PelteRa.Models.Common.Documents.Implementation;
 using PelteRa.Models.Common.Identification;
-using PelteRa.Models.Common.Naming;
 using PelteRa.Models.Common.Versioning;
 using PelteRa.Models.Exceptions;
 using Utilities.DotNet;
@@ -54,7 +53,7 @@ namespace PelteRa.Models.Common.Elements.Implementation
 
         #region Public Methods
 
-        public IAttributeDefinition? GetAttributeDefinition(string name) => AttributeDefinitions.FirstOrDefault(attrDef => ((INamedObjectRW)attrDef).Name == name);
+        public IAttributeDefinition? GetAttributeDefinition(string name) => AttributeDefinitions.FirstOrDefault(attrDef => attrDef.Name == name);
         public IAttributeDefinition CreateAttributeDefinition(string name, IAttributeDatatype datatype, string? description = null) => AttributeDefinition.CreateNew(name, datatype, this, description);
         public IAttributeDefinition CreateAttributeDefinition(string name, EAttributeDataType type, string? description = null) => AttributeDefinition.CreateNew(name, type, this, description);
 
@@ -156,7 +155,7 @@ namespace PelteRa.Models.Common.Elements.Implementation
 
         private static bool AreAttributeDefinitionEquivalent(IAttributeDefinition x, IAttributeDefinition y)
         {
-            return ((INamedObjectRW)x).Name.Equals(((INamedObjectRW)y).Name, StringComparison.InvariantCultureIgnoreCase);
+            return x.Name.Equals(y.Name, StringComparison.InvariantCultureIgnoreCase);
         }
 
         private void CheckConsistency()
@@ -183,7 +182,7 @@ namespace PelteRa.Models.Common.Elements.Implementation
             {
                 // The hash uses the same case-insensitive invariant comparison as Equals, so names
                 // that differ only in case land in the same bucket.
-                return ((INamedObjectRW)obj).Name.GetHashCode(StringComparison.InvariantCultureIgnoreCase);
+                return obj.Name.GetHashCode(StringComparison.InvariantCultureIgnoreCase);
             }
         }
 
