@@ -11,8 +11,6 @@ using PelteRa.Models.Common.Documents.Implementation;
 using PelteRa.Models.Common.Attributes.Datatypes;
 using PelteRa.Models.Common.Attributes.Datatypes.Implementation;
 using PelteRa.Models.Common.Attributes.Definitions;
-using PelteRa.Models.Common.Identification;
-using PelteRa.Models.Common.Naming;
 using PelteRa.Models.Components.StructuredDocuments.Items;
 using PelteRa.Models.Components.StructuredDocuments.Items.Implementation;
 using PelteRa.Models.Components.StructuredDocuments.Views;
@@ -60,11 +58,11 @@ namespace PelteRa.Models.Components.StructuredDocuments.Implementation
 			m_tabularViewConfigurations.Add((StructuredDocumentTabularViewConfiguration)tabularViewConfiguration);
 
 		public void InsertTabularViewConfiguration(int index, IStructuredDocumentTabularViewNamedConfiguration tabularViewConfiguration) =>
-			m_tabularViewConfigurations.Insert(Math.Clamp(index, 0, ((ObservableCollection<StructuredDocumentTabularViewConfiguration>)m_tabularViewConfigurations).Count), 
+			m_tabularViewConfigurations.Insert(Math.Clamp(index, 0, m_tabularViewConfigurations.Count), 
 				(StructuredDocumentTabularViewConfiguration)tabularViewConfiguration);
 
 		public void RemoveTabularViewConfiguration(IStructuredDocumentTabularViewNamedConfiguration tabularViewConfiguration) => 
-			((ObservableCollection<StructuredDocumentTabularViewConfiguration>)m_tabularViewConfigurations).Remove((StructuredDocumentTabularViewConfiguration)tabularViewConfiguration);
+			m_tabularViewConfigurations.Remove((StructuredDocumentTabularViewConfiguration)tabularViewConfiguration);
 
 		private StructuredDocumentConfig()
 			: base()
@@ -158,8 +156,8 @@ namespace PelteRa.Models.Components.StructuredDocuments.Implementation
 			// Names and ids are gathered from every item type's attribute definitions, so each
 			// view can be saved against the attributes that exist at save time.
 			var attributes = m_itemTypes.SelectMany(i => i.AttributeDefinitions).ToList();
-			var usedItemAttributeNames = attributes.Select(a => ((INamedObjectRW)a).Name).ToHashSetEx();
-			var usedItemAttributeIds = attributes.Select(a => ((IIdentifiable)a).UniqueId).ToHashSetEx();
+			var usedItemAttributeNames = attributes.Select(a => a.Name).ToHashSetEx();
+			var usedItemAttributeIds = attributes.Select(a => a.UniqueId).ToHashSetEx();
 
 			// Views are written sorted by name rather than in list order, so the saved XML order
 			// does not follow Insert positions and a reload brings them back in name order.
@@ -243,7 +241,7 @@ namespace PelteRa.Models.Components.StructuredDocuments.Implementation
 				m_sharedAttributeDatatypes.Dispose();
 
 				m_tabularViewConfigurations.DisposeAll();
-				((ObservableCollection<StructuredDocumentTabularViewConfiguration>)m_tabularViewConfigurations).Dispose();
+				m_tabularViewConfigurations.Dispose();
 			}
 
 			base.Dispose(disposing);
