@@ -75,7 +75,7 @@ namespace PelteRa.Models.Projects.Implementation
 		{
 			// Only the document part of the id is used here; the rest is resolved inside that
 			// document.
-			ILocalLocater documentLocater = (ILocalLocater)LocateDocument(id.RootId.UniqueId);
+			ILocalLocater documentLocater = LocateDocument(id.RootId.UniqueId);
 			return documentLocater?.Locate(id);
 		}
 

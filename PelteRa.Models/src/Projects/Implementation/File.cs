@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using I18N.DotNet;
 using PelteRa.Models.Common.Documents;
-using PelteRa.Models.Common.Naming;
 using PelteRa.Models.Components.StructuredDocuments;
 using PelteRa.Models.Components.StructuredDocuments.Implementation;
 using PelteRa.Models.Components.StructuredDocuments.Templates;
@@ -305,7 +304,7 @@ namespace PelteRa.Models.Projects.Implementation
 				return null;
 
 			var details = string.Join(Environment.NewLine, backfill.Duplicates.Select(d =>
-				LibraryLocalizer.Localize($"'{d.Identifier}' ({((INamedObjectRW)d.Definition).Name}): {d.Count} items")));
+				LibraryLocalizer.Localize($"'{d.Identifier}' ({d.Definition.Name}): {d.Count} items")));
 
 			return new IssueInfo(EIssueSeverity.Warning, LibraryLocalizer.Localize("The document has repeated automatic identifiers"), details, FileIssueKind.DUPLICATE_AUTO_ID);
 		}

@@ -58,7 +58,7 @@ internal abstract class ProjectItem : ObservableDisposableObject, IProjectItem
             m_container = value;
 
             if (m_container != null) {
-                ((IListEx<IProjectItem>)m_container.Items).Add(this);
+                m_container.Items.Add(this);
                 // Listening to the new parent keeps FullPath and ProjectRelativePath notifications
                 // in step when an ancestor is renamed or moved.
                 m_container!.PropertyChanged += OnContainerPropertyChangedEvent;

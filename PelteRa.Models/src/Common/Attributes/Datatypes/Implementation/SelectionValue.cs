@@ -126,6 +126,6 @@ internal sealed class SelectionValue : ObservableObject, ISelectionValue, IValid
 
 	private bool IsChoiceValid(ISelectionChoice choice)
 	{
-		return ((IReadOnlyCollectionEx<ISelectionChoice>)AvailableChoices).Contains(choice);
+		return AvailableChoices.Contains(choice);
 	}
 }
