@@ -103,8 +103,7 @@ public sealed class RichTextImage
     XElement element = new(TAGNAME);
     targetElement.Add(element);
 
-    string b64value = Convert.ToBase64String(this.Content);
-    element.SetValue(b64value);
+    element.SetValue(Convert.ToBase64String(this.Content));
 
     // The size is written only when both dimensions are set, with two decimals and invariant
     // culture, for example 12.5 becomes "12.50".

@@ -42,7 +42,6 @@ public sealed class RichTextLineBreak
   {
     // The line break is always written as an empty element and carries no style; the canFlattenRun
     // argument is ignored.
-    XElement element = new(TAGNAME);
-    targetElement.Add(element);
+    targetElement.Add(new XElement(TAGNAME));
   }
 }

@@ -73,8 +73,7 @@ public sealed class RichTextList
       switch (elem.Name.LocalName)
       {
         case RichTextListItem.TAGNAME:
-          RichTextListItem item = new(elem);
-          m_items.Add(item);
+          m_items.Add(new RichTextListItem(elem));
           break;
 
         default:

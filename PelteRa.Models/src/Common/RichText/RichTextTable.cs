@@ -69,13 +69,11 @@ public sealed class RichTextTable
       switch (elem.Name.LocalName)
       {
         case RichTextTableColumn.TAGNAME:
-          RichTextTableColumn column = new(elem);
-          m_columns.Add(column);
+          m_columns.Add(new RichTextTableColumn(elem));
           break;
 
         case RichTextTableRow.TAGNAME:
-          RichTextTableRow row = new(elem);
-          m_rows.Add(row);
+          m_rows.Add(new RichTextTableRow(elem));
           break;
 
         default:

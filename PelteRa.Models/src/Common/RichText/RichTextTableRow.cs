@@ -31,8 +31,7 @@ namespace PelteRa.Models.Common.RichText
             {
                 if (element.Name.LocalName == RichTextTableCell.TAGNAME)
                 {
-                    RichTextTableCell cell = new RichTextTableCell(element);
-                    m_cells.Add(cell);
+                    m_cells.Add(new RichTextTableCell(element));
                 }
                 else
                 {
