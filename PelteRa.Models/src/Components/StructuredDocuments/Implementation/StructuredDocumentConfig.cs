@@ -124,8 +124,7 @@ namespace PelteRa.Models.Components.StructuredDocuments.Implementation
 		{
 			foreach (var tabularViewConfigElement in sourceElement.Elements(TABULAR_VIEW_CONFIG_TAGNAME))
 			{
-				var tabularViewConfig = new StructuredDocumentTabularViewConfiguration(tabularViewConfigElement);
-				m_tabularViewConfigurations.Add(tabularViewConfig);
+				m_tabularViewConfigurations.Add(new StructuredDocumentTabularViewConfiguration(tabularViewConfigElement));
 			}
 		}
 

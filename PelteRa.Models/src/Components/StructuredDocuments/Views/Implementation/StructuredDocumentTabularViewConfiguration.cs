@@ -133,8 +133,7 @@ namespace PelteRa.Models.Components.StructuredDocuments.Views.Implementation
 
 			foreach (XElement sourceAttributeElement in sourceElement.Elements(ATTRIBUTE_CONFIG_TAGNAME))
 			{
-				var attrConfig = new StructuredDocumentTabularViewAttributeConfiguration(sourceAttributeElement);
-				this.AddAttributeConfiguration(attrConfig);
+				this.AddAttributeConfiguration(new StructuredDocumentTabularViewAttributeConfiguration(sourceAttributeElement));
 			}
 		}
 
