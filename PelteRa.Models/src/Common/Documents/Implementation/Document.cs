@@ -236,11 +236,9 @@ namespace PelteRa.Models.Common.Documents.Implementation
 
         private void SaveDocumentsRelationsTo(XElement targetXElement)
         {
-            const string CHILD_TAGNAME = DOCS_RELATION_TAGNAME;
-
             foreach (DocumentLink docLink in m_outgoingDocLinks)
             {
-                XElement childXElement = new(CHILD_TAGNAME);
+                XElement childXElement = new(DOCS_RELATION_TAGNAME);
                 docLink.SaveTo(childXElement);
 
                 targetXElement.Add(childXElement);

@@ -113,8 +113,7 @@ internal abstract class AttributeDefinition : NamedObjectWithDescription, IAttri
 		string? description = null
 	)
 	{
-		var datatype = OwnedAttributeDatatype.CreateDefault(type);
-		return CreateNew(name, datatype, owner, description);
+		return CreateNew(name, OwnedAttributeDatatype.CreateDefault(type), owner, description);
 	}
 
 	/// <exception cref="ArgumentNullException">

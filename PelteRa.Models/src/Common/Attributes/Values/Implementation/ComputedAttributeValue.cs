@@ -73,11 +73,9 @@ namespace PelteRa.Models.Common.Attributes.Values.Implementation
 
                 string errorDescription = "Computed '[" + Name + "]': " + baseMessage;
 
-                IssueInfo issue = new IssueInfo(
+                SetValidationStatus(new IssueInfo(
                     PelteRa.Models.Issues.EIssueSeverity.Warning,
-                    LibraryLocalizer.Localize(errorDescription));
-
-                SetValidationStatus(issue);
+                    LibraryLocalizer.Localize(errorDescription)));
             }
         }
 

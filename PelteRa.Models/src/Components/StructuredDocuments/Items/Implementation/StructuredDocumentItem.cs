@@ -41,8 +41,7 @@ namespace PelteRa.Models.Components.StructuredDocuments.Items.Implementation
         {
             // The link is only created here; it is not added to this item or attached until
             // AddOutgoingRelation is called with it.
-            var link = StructuredDocumentItemLink.CreateNew(type, documentsRelation, this, targetId);
-            return link;
+            return StructuredDocumentItemLink.CreateNew(type, documentsRelation, this, targetId);
         }
         
         /// <summary>
