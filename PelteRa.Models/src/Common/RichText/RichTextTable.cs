@@ -125,7 +125,7 @@ public sealed class RichTextTable
     int columnCount = m_columns.Count;
     // Each entry counts how many more rows the column is still covered by a cell from an earlier
     // row.
-    uint[] remainingColSpans = new uint[columnCount];
+    uint[] remainingRowSpans = new uint[columnCount];
 
     for (int rowIndex = 0; rowIndex < m_rows.Count; rowIndex++)
     {
@@ -137,9 +137,9 @@ public sealed class RichTextTable
       {
         // Columns still covered from rows above are skipped, and one row is used up from their
         // remaining span.
-        while (column < columnCount && remainingColSpans[column] > 0)
+        while (column < columnCount && remainingRowSpans[column] > 0)
         {
-          remainingColSpans[column]--;
+          remainingRowSpans[column]--;
           column++;
         }
 
@@ -147,12 +147,12 @@ public sealed class RichTextTable
         {
           if (column >= columnCount)
             return $"Row {rowIndex + 1} has more defined cells than expected";
-          if (remainingColSpans[column] > 0)
+          if (remainingRowSpans[column] > 0)
             return $"Row {rowIndex + 1} has overlapping cells at cell {cellIndex + 1} / column {column + 1} (incorrect row or column spans)";
 
           // Each covered column reserves RowSpan - 1 further rows; a RowSpan of 0 would underflow
           // this unsigned value to a very large span.
-          remainingColSpans[column] = cell.RowSpan - 1;
+          remainingRowSpans[column] = cell.RowSpan - 1;
           column++;
         }
 
@@ -164,8 +164,8 @@ public sealed class RichTextTable
       // lets the next row hold only 2 cells.
       while (column < columnCount)
       {
-        if (remainingColSpans[column] > 0)
-          remainingColSpans[column]--;
+        if (remainingRowSpans[column] > 0)
+          remainingRowSpans[column]--;
         else
           return $"Row {rowIndex + 1} has less defined cells than expected";
 
@@ -176,7 +176,7 @@ public sealed class RichTextTable
     // After the last row, any remaining span means a cell reaches past the bottom of the table.
     for (int column = 0; column < columnCount; column++)
     {
-      if (remainingColSpans[column] > 0)
+      if (remainingRowSpans[column] > 0)
         return $"Row span beyond table size detected at column {column + 1}";
     }
 
