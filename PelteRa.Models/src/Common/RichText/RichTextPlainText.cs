@@ -59,8 +59,8 @@ public static class RichTextPlainText
       switch (content)
       {
         // Run styles are ignored here, and images contribute no text.
-        case RichTextRun text:
-          builder.Append(text.Text);
+        case RichTextRun run:
+          builder.Append(run.Text);
           break;
 
         case RichTextLineBreak:
