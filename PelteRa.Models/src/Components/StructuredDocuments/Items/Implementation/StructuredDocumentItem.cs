@@ -111,10 +111,10 @@ namespace PelteRa.Models.Components.StructuredDocuments.Items.Implementation
             }
             
             // Copy before iterating, as detaching may change the collection
-            var items = m_incomingLinks.Cast<IResolvableTargetElementsRelation>().ToArray();
-            foreach (var el in items)
+            var incomingRelations = m_incomingLinks.Cast<IResolvableTargetElementsRelation>().ToArray();
+            foreach (var relation in incomingRelations)
             {
-                el.DetachTarget(true);
+                relation.DetachTarget(true);
             }
         }
         
