@@ -225,10 +225,10 @@ namespace PelteRa.Models.Common.Documents.Implementation
 
             // The configuration advances the traverser when it consumes a component, so a changed
             // current component shows that the configuration handled the lookup.
-            IIdentifiable? id = Configuration.Locate(traverser);
+            IIdentifiable? located = Configuration.Locate(traverser);
             if (currentComponent != traverser.CurrentComponent)
             {
-                return id;
+                return located;
             }
 
             return base.DoLocate(traverser);
