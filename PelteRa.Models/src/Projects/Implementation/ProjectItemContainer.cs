@@ -61,10 +61,10 @@ internal abstract class ProjectItemContainer : ProjectItem, IProjectItemContaine
             return true;
         }
 
-        string p = Path.Combine(ContainerFullPath, name);
+        string itemPath = Path.Combine(ContainerFullPath, name);
         // Entries on disk that are not loaded as items (filtered ones, for example) still block
         // the name.
-        return (System.IO.File.Exists(p) || Directory.Exists(p));
+        return (System.IO.File.Exists(itemPath) || Directory.Exists(itemPath));
     }
 
     private string m_directoryName;

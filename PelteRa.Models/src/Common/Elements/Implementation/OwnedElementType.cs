@@ -28,10 +28,10 @@ namespace PelteRa.Models.Common.Elements.Implementation
         {
             // A missing id attribute gets a fresh Guid, so an element without one receives a
             // different identity on every load until it is saved.
-            Guid? value = XmlUtilities.OptionalAttributeGuid(sourceXElement, ID_ATTRNAME);
-            if (value is not null)
+            Guid? id = XmlUtilities.OptionalAttributeGuid(sourceXElement, ID_ATTRNAME);
+            if (id is not null)
             {
-                UniqueId = value.Value;
+                UniqueId = id.Value;
             }
             else
             {

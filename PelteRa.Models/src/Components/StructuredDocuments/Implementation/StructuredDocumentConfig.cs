@@ -177,15 +177,15 @@ namespace PelteRa.Models.Components.StructuredDocuments.Implementation
 		/// </summary>
 		public IStructuredDocumentLevelStyle GetOrCreateLevelStyle(int level)
 		{
-			var ret = m_levelStyles.FirstOrDefault(s => s.Level == level);
+			var levelStyle = m_levelStyles.FirstOrDefault(s => s.Level == level);
 
-			if (ret == null)
+			if (levelStyle == null)
 			{
-				ret = new StructuredDocumentLevelStyle(level);
-				m_levelStyles.Add(ret);
+				levelStyle = new StructuredDocumentLevelStyle(level);
+				m_levelStyles.Add(levelStyle);
 			}
 
-			return ret;
+			return levelStyle;
 		}
 
 		/// <summary>

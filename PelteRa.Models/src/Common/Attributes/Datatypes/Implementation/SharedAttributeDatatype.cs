@@ -83,10 +83,10 @@ internal sealed class SharedAttributeDatatype : AttributeDatatype, ISharedAttrib
 	private SharedAttributeDatatype(XElement sourceXElement, EAttributeDataType type, IIdentifiable owner)
 		: base(sourceXElement, type)
 	{
-		Guid? val = sourceXElement.OptionalAttributeGuid(ID_ATTRNAME, (Guid?)null);
-		if (val.HasValue)
+		Guid? id = sourceXElement.OptionalAttributeGuid(ID_ATTRNAME, (Guid?)null);
+		if (id.HasValue)
 		{
-			UniqueId = val.Value;
+			UniqueId = id.Value;
 		}
 		else
 		{
