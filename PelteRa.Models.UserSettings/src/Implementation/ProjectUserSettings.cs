@@ -154,14 +154,14 @@ public class ProjectUserSettings : IProjectUserSettings
   //############################################################################
   private void EnsureUserSettingsFolderExists()
   {
-    string UserSettingsDirectory = Path.Combine(m_projectDirectory, USER_SETTINGS_FOLDER_NAME);
+    string userSettingsDirectory = Path.Combine(m_projectDirectory, USER_SETTINGS_FOLDER_NAME);
     
-    if (!Directory.Exists(UserSettingsDirectory))
+    if (!Directory.Exists(userSettingsDirectory))
     {
-      Directory.CreateDirectory(UserSettingsDirectory);
+      Directory.CreateDirectory(userSettingsDirectory);
       // The hidden attribute is set only when the folder is first created. An existing folder is
       // left as it is.
-      File.SetAttributes(UserSettingsDirectory, File.GetAttributes(UserSettingsDirectory) | FileAttributes.Hidden);
+      File.SetAttributes(userSettingsDirectory, File.GetAttributes(userSettingsDirectory) | FileAttributes.Hidden);
     }
   }
 
