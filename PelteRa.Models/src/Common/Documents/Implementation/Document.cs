@@ -225,10 +225,10 @@ namespace PelteRa.Models.Common.Documents.Implementation
 
             // The configuration advances the traverser when it consumes a component, so a changed
             // current component shows that the configuration handled the lookup.
-            IIdentifiable? id = Configuration.Locate(traverser);
+            IIdentifiable? located = Configuration.Locate(traverser);
             if (currentComponent != traverser.CurrentComponent)
             {
-                return id;
+                return located;
             }
 
             return base.DoLocate(traverser);
@@ -236,11 +236,9 @@ namespace PelteRa.Models.Common.Documents.Implementation
 
         private void SaveDocumentsRelationsTo(XElement targetXElement)
         {
-            const string CHILD_TAGNAME = DOCS_RELATION_TAGNAME;
-
             foreach (DocumentLink docLink in m_outgoingDocLinks)
             {
-                XElement childXElement = new(CHILD_TAGNAME);
+                XElement childXElement = new(DOCS_RELATION_TAGNAME);
                 docLink.SaveTo(childXElement);
 
                 targetXElement.Add(childXElement);

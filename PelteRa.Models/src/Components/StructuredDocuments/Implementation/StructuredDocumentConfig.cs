@@ -11,8 +11,6 @@ using PelteRa.Models.Common.Documents.Implementation;
 using PelteRa.Models.Common.Attributes.Datatypes;
 using PelteRa.Models.Common.Attributes.Datatypes.Implementation;
 using PelteRa.Models.Common.Attributes.Definitions;
-using PelteRa.Models.Common.Identification;
-using PelteRa.Models.Common.Naming;
 using PelteRa.Models.Components.StructuredDocuments.Items;
 using PelteRa.Models.Components.StructuredDocuments.Items.Implementation;
 using PelteRa.Models.Components.StructuredDocuments.Views;
@@ -60,11 +58,11 @@ namespace PelteRa.Models.Components.StructuredDocuments.Implementation
 			m_tabularViewConfigurations.Add((StructuredDocumentTabularViewConfiguration)tabularViewConfiguration);
 
 		public void InsertTabularViewConfiguration(int index, IStructuredDocumentTabularViewNamedConfiguration tabularViewConfiguration) =>
-			m_tabularViewConfigurations.Insert(Math.Clamp(index, 0, ((ObservableCollection<StructuredDocumentTabularViewConfiguration>)m_tabularViewConfigurations).Count), 
+			m_tabularViewConfigurations.Insert(Math.Clamp(index, 0, m_tabularViewConfigurations.Count), 
 				(StructuredDocumentTabularViewConfiguration)tabularViewConfiguration);
 
 		public void RemoveTabularViewConfiguration(IStructuredDocumentTabularViewNamedConfiguration tabularViewConfiguration) => 
-			((ObservableCollection<StructuredDocumentTabularViewConfiguration>)m_tabularViewConfigurations).Remove((StructuredDocumentTabularViewConfiguration)tabularViewConfiguration);
+			m_tabularViewConfigurations.Remove((StructuredDocumentTabularViewConfiguration)tabularViewConfiguration);
 
 		private StructuredDocumentConfig()
 			: base()
@@ -126,8 +124,7 @@ namespace PelteRa.Models.Components.StructuredDocuments.Implementation
 		{
 			foreach (var tabularViewConfigElement in sourceElement.Elements(TABULAR_VIEW_CONFIG_TAGNAME))
 			{
-				var tabularViewConfig = new StructuredDocumentTabularViewConfiguration(tabularViewConfigElement);
-				m_tabularViewConfigurations.Add(tabularViewConfig);
+				m_tabularViewConfigurations.Add(new StructuredDocumentTabularViewConfiguration(tabularViewConfigElement));
 			}
 		}
 
@@ -158,8 +155,8 @@ namespace PelteRa.Models.Components.StructuredDocuments.Implementation
 			// Names and ids are gathered from every item type's attribute definitions, so each
 			// view can be saved against the attributes that exist at save time.
 			var attributes = m_itemTypes.SelectMany(i => i.AttributeDefinitions).ToList();
-			var usedItemAttributeNames = attributes.Select(a => ((INamedObjectRW)a).Name).ToHashSetEx();
-			var usedItemAttributeIds = attributes.Select(a => ((IIdentifiable)a).UniqueId).ToHashSetEx();
+			var usedItemAttributeNames = attributes.Select(a => a.Name).ToHashSetEx();
+			var usedItemAttributeIds = attributes.Select(a => a.UniqueId).ToHashSetEx();
 
 			// Views are written sorted by name rather than in list order, so the saved XML order
 			// does not follow Insert positions and a reload brings them back in name order.
@@ -180,15 +177,15 @@ namespace PelteRa.Models.Components.StructuredDocuments.Implementation
 		/// </summary>
 		public IStructuredDocumentLevelStyle GetOrCreateLevelStyle(int level)
 		{
-			var ret = m_levelStyles.FirstOrDefault(s => s.Level == level);
+			var levelStyle = m_levelStyles.FirstOrDefault(s => s.Level == level);
 
-			if (ret == null)
+			if (levelStyle == null)
 			{
-				ret = new StructuredDocumentLevelStyle(level);
-				m_levelStyles.Add(ret);
+				levelStyle = new StructuredDocumentLevelStyle(level);
+				m_levelStyles.Add(levelStyle);
 			}
 
-			return ret;
+			return levelStyle;
 		}
 
 		/// <summary>
@@ -243,7 +240,7 @@ namespace PelteRa.Models.Components.StructuredDocuments.Implementation
 				m_sharedAttributeDatatypes.Dispose();
 
 				m_tabularViewConfigurations.DisposeAll();
-				((ObservableCollection<StructuredDocumentTabularViewConfiguration>)m_tabularViewConfigurations).Dispose();
+				m_tabularViewConfigurations.Dispose();
 			}
 
 			base.Dispose(disposing);

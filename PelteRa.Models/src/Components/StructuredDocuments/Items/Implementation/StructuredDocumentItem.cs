@@ -41,8 +41,7 @@ namespace PelteRa.Models.Components.StructuredDocuments.Items.Implementation
         {
             // The link is only created here; it is not added to this item or attached until
             // AddOutgoingRelation is called with it.
-            var link = StructuredDocumentItemLink.CreateNew(type, documentsRelation, this, targetId);
-            return link;
+            return StructuredDocumentItemLink.CreateNew(type, documentsRelation, this, targetId);
         }
         
         /// <summary>
@@ -112,10 +111,10 @@ namespace PelteRa.Models.Components.StructuredDocuments.Items.Implementation
             }
             
             // Copy before iterating, as detaching may change the collection
-            var items = m_incomingLinks.Cast<IResolvableTargetElementsRelation>().ToArray();
-            foreach (var el in items)
+            var incomingRelations = m_incomingLinks.Cast<IResolvableTargetElementsRelation>().ToArray();
+            foreach (var relation in incomingRelations)
             {
-                el.DetachTarget(true);
+                relation.DetachTarget(true);
             }
         }
         
