@@ -38,7 +38,7 @@ namespace PelteRa.ViewModels.Export
             return view == null
                 ? AllAttributes(document)
                 : view.AttributeConfigurations
-                    .Select<IStructuredDocumentTabularViewAttributeConfiguration, IAttributesExportConfiguration>(a => new AttributesExportConfiguration(a.Name, a.ColumnWidth * 0.75, AttributeDatatype(document, a.Name)))
+                    .Select<IStructuredDocumentTabularViewAttributeConfiguration, IAttributesExportConfiguration>(a => new AttributesExportConfiguration(a.Name, a.ColumnWidth * AttributesExportConfiguration.DIP_TO_POINT, AttributeDatatype(document, a.Name)))
                     .ToList();
         }
 
