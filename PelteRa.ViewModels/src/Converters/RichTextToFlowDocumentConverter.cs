@@ -526,10 +526,9 @@ namespace PelteRa.ViewModels.Converters
         /// </summary>
         private static double GetFontSize(double fontSizeFactor)
         {
-            const double initialFontSize = 12.0;
             // A factor of 1.5 gives 18; the factor is not checked, so zero or a negative factor
             // reaches WPF as written.
-            return initialFontSize * fontSizeFactor;
+            return RichTextConversionHelper.DEFAULT_FONT_SIZE * fontSizeFactor;
         }
     }
 }
