@@ -216,10 +216,9 @@ namespace PelteRa.ViewModels.Converters
             // list.
             foreach (var flowDocListItem in flowDocList.ListItems)
             {
-                var item = CreateListItemFrom(
+                output.Items.Add(CreateListItemFrom(
                     flowDocListItem,
-                    filterMode);
-                output.Items.Add(item);
+                    filterMode));
             }
 
             return output;
@@ -263,8 +262,7 @@ namespace PelteRa.ViewModels.Converters
             // list.
             foreach (var flowDocTableCol in flowDocTable.Columns)
             {
-                var col = CreateTableColumnFrom(flowDocTableCol);
-                output.Columns.Add(col);
+                output.Columns.Add(CreateTableColumnFrom(flowDocTableCol));
             }
 
             // Row groups are flattened, so header, body and footer grouping is lost and rows keep
@@ -273,10 +271,9 @@ namespace PelteRa.ViewModels.Converters
             {
                 foreach (var flowDocTableRow in flowDocTableRG.Rows)
                 {
-                    var row = CreateTableRowFrom(
+                    output.Rows.Add(CreateTableRowFrom(
                         flowDocTableRow,
-                        filterMode);
-                    output.Rows.Add(row);
+                        filterMode));
                 }
             }
 

@@ -44,8 +44,7 @@ namespace PelteRa.ViewModels.Converters
             {
                 // Top-level blocks start with underline off; each nested element passes its
                 // effective underline down to its children.
-                var createdBlock = CreateBlockFrom(block, inheritedUnderline: false);
-                flowDocument.Blocks.Add(createdBlock);
+                flowDocument.Blocks.Add(CreateBlockFrom(block, inheritedUnderline: false));
             }
 
             return flowDocument;
@@ -118,8 +117,7 @@ namespace PelteRa.ViewModels.Converters
             // Create any contents
             foreach (var flowContent in richTextParagraph.Contents)
             {
-                var createdInline = CreateInlineFrom(flowContent, effectiveUnderline);
-                paragraph.Inlines.Add(createdInline);
+                paragraph.Inlines.Add(CreateInlineFrom(flowContent, effectiveUnderline));
             }
 
             return paragraph;
@@ -139,8 +137,7 @@ namespace PelteRa.ViewModels.Converters
             // Create any contents
             foreach (var block in richTextSection.Blocks)
             {
-                var createdBlock = CreateBlockFrom(block, effectiveUnderline);
-                section.Blocks.Add(createdBlock);
+                section.Blocks.Add(CreateBlockFrom(block, effectiveUnderline));
             }
 
             return section;
@@ -164,8 +161,7 @@ namespace PelteRa.ViewModels.Converters
             // Create any contents
             foreach (var item in richTextList.Items)
             {
-                var createdBlock = CreateListItemFrom(item, effectiveUnderline);
-                list.ListItems.Add(createdBlock);
+                list.ListItems.Add(CreateListItemFrom(item, effectiveUnderline));
             }
 
             return list;
@@ -185,8 +181,7 @@ namespace PelteRa.ViewModels.Converters
             // Create any contents
             foreach (var block in richTextListItem.Blocks)
             {
-                var createdBlock = CreateBlockFrom(block, effectiveUnderline);
-                listItem.Blocks.Add(createdBlock);
+                listItem.Blocks.Add(CreateBlockFrom(block, effectiveUnderline));
             }
 
             return listItem;
@@ -208,8 +203,7 @@ namespace PelteRa.ViewModels.Converters
             // Set up columns
             foreach (var richTextTableColumn in richTextTable.Columns)
             {
-                var createdTableColumn = CreateTableColumnFrom(richTextTableColumn);
-                table.Columns.Add(createdTableColumn);
+                table.Columns.Add(CreateTableColumnFrom(richTextTableColumn));
             }
 
             // Set up rows
@@ -219,8 +213,7 @@ namespace PelteRa.ViewModels.Converters
             var lastRow = richTextTable.Rows.Count - 1;
             for (var i = 0; i < richTextTable.Rows.Count; i++)
             {
-                var createdTableRow = CreateTableRowFrom(richTextTable.Rows[i], effectiveUnderline, i, lastRow);
-                rowGroup.Rows.Add(createdTableRow);
+                rowGroup.Rows.Add(CreateTableRowFrom(richTextTable.Rows[i], effectiveUnderline, i, lastRow));
             }
 
             return table;
@@ -257,8 +250,7 @@ namespace PelteRa.ViewModels.Converters
                 // last row index. For example, a cell in row 2 with RowSpan 2 in a 4-row table
                 // (lastRow 3) gives 2 + 2 = 4 > 3, so it draws a bottom border.
                 var isLastRow = (currentRow + richTextTableCell.RowSpan) > lastRow;
-                var createdTableCell = CreateTableCellFrom(richTextTableCell, inheritedUnderline, isLastRow, i == lastCell);
-                tableRow.Cells.Add(createdTableCell);
+                tableRow.Cells.Add(CreateTableCellFrom(richTextTableCell, inheritedUnderline, isLastRow, i == lastCell));
             }
 
             return tableRow;
@@ -311,8 +303,7 @@ namespace PelteRa.ViewModels.Converters
             // Create any contents
             foreach (var block in richTextTableCell.Blocks)
             {
-                var createdBlock = CreateBlockFrom(block, effectiveUnderline);
-                tableCell.Blocks.Add(createdBlock);
+                tableCell.Blocks.Add(CreateBlockFrom(block, effectiveUnderline));
             }
 
             return tableCell;
@@ -389,8 +380,7 @@ namespace PelteRa.ViewModels.Converters
             // Create any contents
             foreach (var flowContent in richTextHyperlink.Contents)
             {
-                var createdInline = CreateInlineFrom(flowContent, effectiveUnderline);
-                hyperlink.Inlines.Add(createdInline);
+                hyperlink.Inlines.Add(CreateInlineFrom(flowContent, effectiveUnderline));
             }
 
             return hyperlink;
@@ -410,8 +400,7 @@ namespace PelteRa.ViewModels.Converters
             // Create any contents
             foreach (var flowContent in richTextSpan.Contents)
             {
-                var createdInline = CreateInlineFrom(flowContent, effectiveUnderline);
-                span.Inlines.Add(createdInline);
+                span.Inlines.Add(CreateInlineFrom(flowContent, effectiveUnderline));
             }
 
             return span;
