@@ -602,7 +602,7 @@ private static readonly HashSet<string> NonConversational = new(StringComparer.O
                 // A fresh source is made per turn. Cancelling it never affects an earlier or later
                 // turn.
                 m_cts = new CancellationTokenSource();
-                StartCancelDelay();
+                EnableCancelStream();
 
                 // Maintenance wins over assessment when both could apply, and ordinary chat runs
                 // when neither does. Maintenance needs an open project at send time.
@@ -770,7 +770,7 @@ private static readonly HashSet<string> NonConversational = new(StringComparer.O
             {
                 // This always runs, including after errors. It releases the cancel button and the
                 // token source and re-enables sending.
-                StopCancelDelay();
+                DisableCancelStream();
                 m_cts?.Dispose();
                 m_cts = null;
                 IsProcessing = false;
@@ -791,13 +791,13 @@ private static readonly HashSet<string> NonConversational = new(StringComparer.O
             bubble.IsStreaming = false;
         }
 
-        private void StartCancelDelay()
+        private void EnableCancelStream()
         {
             CanCancelStream = true;
             (CancelStreamCommand as DelegateCommand)?.RaiseCanExecuteChanged();
         }
 
-        private void StopCancelDelay()
+        private void DisableCancelStream()
         {
             CanCancelStream = false;
             (CancelStreamCommand as DelegateCommand)?.RaiseCanExecuteChanged();
