@@ -709,32 +709,29 @@ private static readonly HashSet<string> NonConversational = new(StringComparer.O
                 var snippetIndex = 1;
                 foreach (var (language, content, extension) in CodeBlockExtractor.Extract(aiResponse))
                 {
-                    // The content is copied into a per-iteration local so each button's lambda
-                    // keeps its own block.
-                    var capturedContent = content;
                     // A block containing a StructuredDocument root, while a repair target is set,
                     // is named after the target so the Apply button can replace it. Other blocks
                     // are numbered "snippet_1", "snippet_2"… with the extension the extractor
                     // reported.
                     var fileName = (RepairTargetPath is not null
-                        && capturedContent.Contains("<StructuredDocument", StringComparison.Ordinal))
+                        && content.Contains("<StructuredDocument", StringComparison.Ordinal))
                             ? IOPath.GetFileName(RepairTargetPath)           // repair map: offer Apply
                             : $"snippet_{snippetIndex}{extension}";
                     
                     var generatedFile = new GeneratedFileVM
                     {
                         FileName = fileName,
-                        Content = capturedContent,
-                        SizeBytes = Encoding.UTF8.GetByteCount(capturedContent),
-                        SaveCommand = new DelegateCommand(() => SaveGeneratedFile(fileName, capturedContent))
+                        Content = content,
+                        SizeBytes = Encoding.UTF8.GetByteCount(content),
+                        SaveCommand = new DelegateCommand(() => SaveGeneratedFile(fileName, content))
                     };
                     if (RepairTargetPath is not null
-                        && capturedContent.Contains("<StructuredDocument", StringComparison.Ordinal))
+                        && content.Contains("<StructuredDocument", StringComparison.Ordinal))
                     {
                         generatedFile.ApplyButtonText = $"Apply to {fileName} (backup first)";
                         // Applying asks for confirmation and backs the file up first; see
                         // ApplyRepairedContent.
-                        generatedFile.ApplyCommand = new DelegateCommand(() => ApplyRepairedContent(capturedContent));
+                        generatedFile.ApplyCommand = new DelegateCommand(() => ApplyRepairedContent(content));
                     }
                     aiMessage.GeneratedFiles.Add(generatedFile);
                     snippetIndex++;
@@ -1097,11 +1094,8 @@ private static readonly HashSet<string> NonConversational = new(StringComparer.O
                         actionNotes.Add(await m_jiraTools.ExecuteForChatAsync(call.Name, call.ArgumentsJson, cancellationToken));
                     foreach (var staged in jiraStaged)
                     {
-                        // The staged change is copied to a local so each card's refresh callback
-                        // keeps its own path.
-                        var pc = staged;
-                        (jiraCards ??= new List<FileChangeVM>()).Add(new FileChangeVM(pc,
-                            () => RefreshProjectAfterEdit(jiraProject, pc.RelativePath, pc.ReloadAfter)));
+                        (jiraCards ??= new List<FileChangeVM>()).Add(new FileChangeVM(staged,
+                            () => RefreshProjectAfterEdit(jiraProject, staged.RelativePath, staged.ReloadAfter)));
                     }
                 }
             }
