@@ -49,7 +49,7 @@ namespace PelteRa.ViewModels.Dialogs.Import {
 		/// <summary>
 		/// Obtains the raw text of a delimited‑text file's table using a given text encoding (delimited‑text imports only; <c>null</c> for an Excel workbook).
 		/// </summary>
-		private readonly Func<System.Text.Encoding, string> m_csv;
+		private readonly Func<System.Text.Encoding, string> m_readText;
 
 		/// <summary>
 		/// The delimiter used to split rows and cells when <see cref="IsDelimitedText"/> is <c>true</c>.
@@ -126,7 +126,7 @@ namespace PelteRa.ViewModels.Dialogs.Import {
 		/// Gets whether the source is delimited text (CSV/TSV…) rather than an Excel workbook. A delimited-text table is a single unnamed worksheet with no alternative
 		/// worksheets, so the sheet choice is hidden.
 		/// </summary>
-		public bool IsDelimitedText => m_csv is not null;
+		public bool IsDelimitedText => m_readText is not null;
 
 		/// <summary>
 		/// Gets the column delimiters that may be assumed (only meaningful for delimited text).
@@ -150,7 +150,7 @@ namespace PelteRa.ViewModels.Dialogs.Import {
 				}
 				// For an Excel workbook the delimiter is ignored; setting it neither stores it nor
 				// re-parses.
-				if (m_csv is null || m_delimiter == value) {
+				if (m_readText is null || m_delimiter == value) {
 					return;
 				}
 				m_delimiter = value;
@@ -171,7 +171,7 @@ namespace PelteRa.ViewModels.Dialogs.Import {
 				}
 				// Null or empty encoding names are ignored so that EncodingFor always receives a
 				// candidate name.
-				if (m_csv is null || string.IsNullOrEmpty (value) || m_encoding == value) {
+				if (m_readText is null || string.IsNullOrEmpty (value) || m_encoding == value) {
 					return;
 				}
 				m_encoding = value;
@@ -352,7 +352,7 @@ namespace PelteRa.ViewModels.Dialogs.Import {
 		/// of <see cref="Encodings"/>.</param>
 		public ExcelImportVM (string fileName, Func<System.Text.Encoding, string> readText, string detectedEncoding = null) {
 			FileName = fileName;
-			m_csv = readText ?? throw new ArgumentNullException (nameof (readText));
+			m_readText = readText ?? throw new ArgumentNullException (nameof (readText));
 			m_encoding = detectedEncoding ?? CsvTabularSource.CANDIDATE_ENCODINGS[0];
 			// A comma until the delimiter is detected from the file's text.
 			m_delimiter = ',';
@@ -372,14 +372,14 @@ namespace PelteRa.ViewModels.Dialogs.Import {
 		/// along with the decimal separator—and re-loads the worksheet (delimited text only).
 		/// </summary>
 		private void ReloadDelimitedText (bool redetectDelimiter = false) {
-			if (m_csv is null) {
+			if (m_readText is null) {
 				return;
 			}
 
 			try {
 				// The encoding name is turned into an Encoding on each reading, and the text is
 				// read afresh each time rather than cached.
-				var csv = m_csv (CsvTabularSource.EncodingFor (m_encoding));
+				var csv = m_readText (CsvTabularSource.EncodingFor (m_encoding));
 				if (redetectDelimiter) {
 					// Detecting overwrites the user's delimiter choice, so a change of encoding
 					// resets it.
