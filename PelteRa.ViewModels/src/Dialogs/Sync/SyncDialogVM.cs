@@ -902,12 +902,12 @@ namespace PelteRa.ViewModels.Dialogs.Sync
             {
                 string fileName = Path.GetFileName(rel);
                 string basePath = Path.Combine(tempDir, "BASE_" + fileName);
-                string mineSource = Path.Combine(tempDir, "MINE_" + fileName);
+                string minePath = Path.Combine(tempDir, "MINE_" + fileName);
                 string theirsPath = Path.Combine(tempDir, "THEIRS_" + fileName);
                 string resultPath = Path.Combine(tempDir, fileName);
 
                 File.WriteAllText(basePath, versions.Base ?? string.Empty);
-                File.WriteAllText(mineSource, versions.Ours ?? string.Empty);
+                File.WriteAllText(minePath, versions.Ours ?? string.Empty);
                 File.WriteAllText(theirsPath, versions.Theirs ?? string.Empty);
                 // The result file starts as a copy of mine, so a tool that saves without changes
                 // stages mine.
@@ -915,7 +915,7 @@ namespace PelteRa.ViewModels.Dialogs.Sync
 
                 // A false return leaves the document conflicting and overwrites Status with the
                 // reason. A later status from OnResolveConflicts replaces that message.
-                if (!ExternalMergeTools.RunThreeWayMerge(tool, basePath, mineSource, theirsPath, resultPath))
+                if (!ExternalMergeTools.RunThreeWayMerge(tool, basePath, minePath, theirsPath, resultPath))
                 {
                     Status = $"The merge tool did not save a settled result for '{rel}' — it stays to decide.";
                     return false;
