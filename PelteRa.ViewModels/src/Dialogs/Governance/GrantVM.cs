@@ -256,13 +256,13 @@ public sealed class KeyRowVM
         // Attestation text is appended only when the store finds the attestation authentic, so an
         // unverified AttestedBy is never shown.
         var vouchAuthentic = enrollment.AttestedBy != null && store.IsAttestationAuthentic(enrollment);
-        var clmsAuthentic = store.ActiveClmsLink(enrollment);
+        var activeClmsLink = store.ActiveClmsLink(enrollment);
         // The CLMS-seat note applies only when there is no authentic vouch, the active link has at
         // least one seat and the store's policy lets CLMS links vet.
-        Vetting = store.EffectiveVetting(enrollment) + (vouchAuthentic ? " (by " + enrollment.AttestedBy + ")" : string.Empty) + (vouchAuthentic && enrollment.AttestationEvidence != null ? ", citing " + enrollment.AttestationEvidence : string.Empty) + (!vouchAuthentic && clmsAuthentic is { Seats.Count: > 0 } && store.ClmsLinkVets ? " (self-reported CLMS seat, counted by policy)" : string.Empty);
+        Vetting = store.EffectiveVetting(enrollment) + (vouchAuthentic ? " (by " + enrollment.AttestedBy + ")" : string.Empty) + (vouchAuthentic && enrollment.AttestationEvidence != null ? ", citing " + enrollment.AttestationEvidence : string.Empty) + (!vouchAuthentic && activeClmsLink is { Seats.Count: > 0 } && store.ClmsLinkVets ? " (self-reported CLMS seat, counted by policy)" : string.Empty);
         // An authentic active link takes precedence. Otherwise any claimed link is shown with a
         // withdrawn or not-authentic label.
-        Clms = clmsAuthentic is { } active
+        Clms = activeClmsLink is { } active
             ? active.Describe()
             : enrollment.ClmsLink is { } claimed
                 ? (claimed.IsWithdrawn ? "withdrawn: " : "not authentic: ") + claimed.Describe()
