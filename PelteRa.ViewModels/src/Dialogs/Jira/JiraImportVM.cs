@@ -108,8 +108,8 @@ public sealed class JiraImportVM : INotifyPropertyChanged
 
          // Only a preset with a non-empty query overwrites the box, so choosing "Custom JQL" keeps
          // whatever the user has typed.
-         if (value?.Jql is { Length: > 0 } preset)
-            Jql = value.Jql;
+         if (value?.Jql is { Length: > 0 } presetJql)
+            Jql = presetJql;
 
          PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(SelectedPreset)));
          PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Jql)));
