@@ -31,7 +31,7 @@ public sealed class WaiversVM : INotifyPropertyChanged
 	private readonly String m_repoRoot;
 	private readonly ICurrentUser m_user;
 	private readonly ProjectWaiverService m_service;
-	private readonly ProjectPolicyService m_policy;
+	private readonly ProjectPolicyService m_policyService;
 
 	public ObservableCollection<WaiverRowVM> Items { get; } = new();
 
@@ -52,8 +52,8 @@ public sealed class WaiversVM : INotifyPropertyChanged
 	{
 		m_repoRoot = repoRoot;
 		m_user = user ?? CurrentUser.Load();
-		m_policy = policy ?? new ProjectPolicyService();
-		m_service = service ?? new ProjectWaiverService(policy: m_policy);
+		m_policyService = policy ?? new ProjectPolicyService();
+		m_service = service ?? new ProjectWaiverService(policy: m_policyService);
 
 		GrantCommand   = new DelegateCommand(() => Decide(grant: true),  () => CanDecideSelected);
 		DenyCommand    = new DelegateCommand(() => Decide(grant: false), () => CanDecideSelected);
@@ -81,7 +81,7 @@ public sealed class WaiversVM : INotifyPropertyChanged
 	{
 		// The policy is reloaded on every check, so CanExecute reflects policy changes without a
 		// refresh; a null scope asks for the project-wide permission.
-		return PolicyEvaluator.Holds(m_policy.Load(m_repoRoot).Policy, m_user.UserId, "policy.waive", scope, null);
+		return PolicyEvaluator.Holds(m_policyService.Load(m_repoRoot).Policy, m_user.UserId, "policy.waive", scope, null);
 	}
 
 	//----------------------------------------------------------------------------------
