@@ -101,14 +101,12 @@ public sealed class RequirementVM
 
     public PolicyRequirement ToRequirement()
     {
-        int tier = MinimumTier;
         int signers = Math.Max(1, MinimumSigners);
-        bool exclusion = AuthorExclusion;
         // A blank or whitespace RoleDiversity is saved as null rather than as an empty string;
         // other text is trimmed.
         string? diversity = string.IsNullOrWhiteSpace(RoleDiversity) ? null : RoleDiversity.Trim();
         // 0 or negative hours is saved as null, meaning no timeout; e.g. 48 stays 48.
         int? timeout = PendingTimeoutHours > 0 ? PendingTimeoutHours : null;
-        return new PolicyRequirement(tier, signers, exclusion, diversity, timeout);
+        return new PolicyRequirement(MinimumTier, signers, AuthorExclusion, diversity, timeout);
     }
 }
