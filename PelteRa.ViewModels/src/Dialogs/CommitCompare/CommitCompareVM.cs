@@ -43,7 +43,7 @@ public class CommitCompareVM
 		HeaderA = "Version " + commitA.ShortSha;
 		HeaderB = "Version " + commitB.ShortSha;
 
-		var rows = new List<CommitCompareRowVM>
+		Rows = new List<CommitCompareRowVM>
 		{
 			new("Version ID", commitA.ShortSha, commitB.ShortSha),
 			new("Author", FormatAuthor(commitA), FormatAuthor(commitB)),
@@ -57,7 +57,6 @@ public class CommitCompareVM
 			new("Baseline/Tag", NullIfEmpty(commitA.BaselineTag), NullIfEmpty(commitB.BaselineTag)),
 		};
 
-		Rows = rows;
 		ChangedFilesA = LoadChangedFiles(historyService, repoPath, commitA);
 		ChangedFilesB = LoadChangedFiles(historyService, repoPath, commitB);
 	}
