@@ -207,7 +207,7 @@ namespace PelteRa.ViewModels.Workspace
 					// result.
 					int generation = ++m_generation;
 
-					string projectDir = ((IProjectItemContainer)m_workspace.CurrentProject)?.ContainerFullPath;
+					string projectDir = m_workspace.CurrentProject?.ContainerFullPath;
 					bool featureOn = m_features.IsJiraIntegrationEnabled;
 					m_binding = projectDir == null ? null : JiraProjectBinding.Load(projectDir);
 					string host = (m_binding == null) ? null : JiraCredentialService.HostOf(m_binding.BaseUrl);
