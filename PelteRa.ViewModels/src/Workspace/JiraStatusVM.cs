@@ -277,11 +277,11 @@ namespace PelteRa.ViewModels.Workspace
 					if (item is IFile file && file.FileType == IFile.EFileType.StructuredDocument && file.IsDocumentOpenable
 						&& file.Document is PelteRa.Models.Components.StructuredDocuments.IStructuredDocument doc)
 					{
-						foreach (PelteRa.Models.Components.StructuredDocuments.Items.IStructuredDocumentItem doi in doc.Items)
+						foreach (PelteRa.Models.Components.StructuredDocuments.Items.IStructuredDocumentItem documentItem in doc.Items)
 						{
 							// Counts document items, not files: a document with three linked items
 							// adds 3.
-							if (JiraSyncOperations.LinkedKey(doi) != null) count++;
+							if (JiraSyncOperations.LinkedKey(documentItem) != null) count++;
 						}
 					}
 					// Containers are walked recursively, so nested folders are included; a file
