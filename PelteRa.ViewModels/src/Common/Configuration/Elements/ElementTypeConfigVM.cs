@@ -83,8 +83,8 @@ public abstract class ElementTypeConfigVM : NestedEditionContext, IEditionContex
     {
         Model = model;
 
-        foreach (var model2 in model.AttributeDefinitions)
-            AddAttribute(AttributeDefinitionVM.Create(model2, this));
+        foreach (var attributeDefinitionModel in model.AttributeDefinitions)
+            AddAttribute(AttributeDefinitionVM.Create(attributeDefinitionModel, this));
 
         // The sort sits on the shared default view, so every control bound to AttributeDefinitions
         // sees the list ordered by ValidatedName; renames keep it current through the Refresh in
