@@ -558,7 +558,7 @@ public sealed partial class StructuredDocumentTabularEditorVM
     /// <summary>
     /// Handles changes to <see cref="IAttributeDefinition"/> <see cref="INotifyPropertyChangedEx.PropertyChangedEx"/> event.
     /// </summary>
-    private void OnModelAttributeDefinionNameChangedEvent(object? sender, Utilities.DotNet.Observables.IPropertyChangedExEventArgs e)
+    private void OnModelAttributeDefinitionNameChangedEvent(object? sender, Utilities.DotNet.Observables.IPropertyChangedExEventArgs e)
     {
         if (e.PropertyName == nameof(IAttributeDefinition.Name) && e is PropertyChangedExEventArgs<string> eventArgs)
         {
@@ -635,9 +635,9 @@ public sealed partial class StructuredDocumentTabularEditorVM
     /// <summary>
     /// Sets up the observation on <see cref="IAttributeDefinition"/>.
     /// </summary>
-    private void ObserveModelAttributeDefinition(IAttributeDefinition modelAttributeDefinion)
+    private void ObserveModelAttributeDefinition(IAttributeDefinition modelAttributeDefinition)
     {
-        modelAttributeDefinion.PropertyChangedEx += OnModelAttributeDefinionNameChangedEvent;
+        modelAttributeDefinition.PropertyChangedEx += OnModelAttributeDefinitionNameChangedEvent;
     }
 
     //-----------------------------------------------------------------------------
@@ -645,9 +645,9 @@ public sealed partial class StructuredDocumentTabularEditorVM
     /// <summary>
     /// Stops observing on <see cref="IAttributeDefinition"/>.
     /// </summary>
-    private void UnobserveModelAttributeDefinition(IAttributeDefinition modelAttributeDefinion)
+    private void UnobserveModelAttributeDefinition(IAttributeDefinition modelAttributeDefinition)
     {
-        modelAttributeDefinion.PropertyChangedEx -= OnModelAttributeDefinionNameChangedEvent;
+        modelAttributeDefinition.PropertyChangedEx -= OnModelAttributeDefinitionNameChangedEvent;
     }
 
     //-----------------------------------------------------------------------------
