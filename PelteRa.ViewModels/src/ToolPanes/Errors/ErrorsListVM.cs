@@ -24,7 +24,7 @@ namespace PelteRa.ViewModels.ToolPanes.Errors
         : base(workspace)
         {
             // Get error manager service
-            m_modelErrorMananager = ServiceProvider.GetGlobalService<IErrorCollector>();
+            m_modelErrorManager = ServiceProvider.GetGlobalService<IErrorCollector>();
 
             // Setup filter.
             ICollectionView? collection = CollectionViewSource.GetDefaultView(Errors);
@@ -35,7 +35,7 @@ namespace PelteRa.ViewModels.ToolPanes.Errors
             // Setup commands.
             GoToErrorCommand = new DelegateCommand<IErrorInfo?>(GoToError);
 
-            ((INotifyCollectionChanged)(m_modelErrorMananager.Errors)).CollectionChanged += OnErrorsCollectionChangedEvent;
+            ((INotifyCollectionChanged)(m_modelErrorManager.Errors)).CollectionChanged += OnErrorsCollectionChangedEvent;
         }
 
         #endregion
@@ -107,7 +107,7 @@ namespace PelteRa.ViewModels.ToolPanes.Errors
 
         public override string ContentId { get { return Title; } }
 
-        public IObservableReadOnlyCollection<IErrorInfo> Errors { get { return m_modelErrorMananager.Errors; } }
+        public IObservableReadOnlyCollection<IErrorInfo> Errors { get { return m_modelErrorManager.Errors; } }
 
         public bool ShowErrors
         {
@@ -180,7 +180,7 @@ namespace PelteRa.ViewModels.ToolPanes.Errors
 
         private bool m_showInfos = true;
 
-        private readonly IErrorCollector m_modelErrorMananager;
+        private readonly IErrorCollector m_modelErrorManager;
 
         #endregion
     }
