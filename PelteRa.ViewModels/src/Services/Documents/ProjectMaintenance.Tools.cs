@@ -62,7 +62,7 @@ namespace PelteRa.ViewModels.Services.Documents {
          public override string Name => "read_project_file";
          public override string Description => "Read one project file, decoded to text (a .strdoc reads as JSON of its items, .xlsx/.csv as JSON tables, .docx/.pdf as extracted text, assessment artefacts as their JSON).";
          public override string ParametersSchema => "{ \"type\": \"object\", \"properties\": { " + PATH_SCHEMA + " }, \"required\": [\"path\"] }";
-         protected override string Run(string argumentsJson) => m_owner.ReadFileJson(MessageFrom(argumentsJson, "path"));
+         protected override string Run(string argumentsJson) => m_owner.ReadFileJson(StringArgument(argumentsJson, "path"));
       }
 
       private sealed class ParseDesignTool : MaintenanceTool {
@@ -70,7 +70,7 @@ namespace PelteRa.ViewModels.Services.Documents {
          public override string Name => "parse_design";
          public override string Description => "Parse a schematic / netlist (Altium .SchDoc, Eagle, KiCad, SPICE, Protel, OrCAD, Allegro) into a normalized BOM and netlist (components and their connectivity).";
          public override string ParametersSchema => "{ \"type\": \"object\", \"properties\": { " + PATH_SCHEMA + " }, \"required\": [\"path\"] }";
-         protected override string Run(string argumentsJson) => m_owner.ParseDesignJson(MessageFrom(argumentsJson, "path"));
+         protected override string Run(string argumentsJson) => m_owner.ParseDesignJson(StringArgument(argumentsJson, "path"));
       }
 
       private sealed class ReadIssuesTool : MaintenanceTool {
@@ -78,7 +78,7 @@ namespace PelteRa.ViewModels.Services.Documents {
          public override string Name => "read_document_issues";
          public override string Description => "The errors, warnings and infos the project's documents currently raise: severity, file and message. Optionally only those of one file.";
          public override string ParametersSchema => "{ \"type\": \"object\", \"properties\": { \"path\": { \"type\": \"string\", \"description\": \"Optional project-relative path; omit for every issue.\" } } }";
-         protected override string Run(string argumentsJson) => m_owner.IssuesJson(MessageFrom(argumentsJson, "path"));
+         protected override string Run(string argumentsJson) => m_owner.IssuesJson(StringArgument(argumentsJson, "path"));
       }
 
       private sealed class WriteTextTool : MaintenanceTool {
@@ -86,7 +86,7 @@ namespace PelteRa.ViewModels.Services.Documents {
          public override string Name => "write_project_file";
          public override string Description => "Propose the new full contents of a PLAIN-TEXT project file (.txt/.md/.csv-as-text/code) — never a .strdoc or a binary file. The user approves the change before it is written; the original is backed up.";
          public override string ParametersSchema => "{ \"type\": \"object\", \"properties\": { " + PATH_SCHEMA + ", \"content\": { \"type\": \"string\", \"description\": \"The complete new file contents.\" } }, \"required\": [\"path\", \"content\"] }";
-         protected override string Run(string argumentsJson) => m_owner.StageTextWrite(MessageFrom(argumentsJson, "path"), MessageFrom(argumentsJson, "content"));
+         protected override string Run(string argumentsJson) => m_owner.StageTextWrite(StringArgument(argumentsJson, "path"), StringArgument(argumentsJson, "content"));
       }
 
       private sealed class CreateStrDocTool : MaintenanceTool {
@@ -97,7 +97,7 @@ namespace PelteRa.ViewModels.Services.Documents {
             + ITEMS_SCHEMA + ", " + COLUMNS_SCHEMA + " }, \"required\": [\"path\", \"items\"] }";
          protected override string Run(string argumentsJson) {
             var o = ArgsObject(argumentsJson);
-            return m_owner.StageStrDocCreate(MessageFrom(argumentsJson, "path"), ParseItems(o["items"]), ParseExtraColumns(o));
+            return m_owner.StageStrDocCreate(StringArgument(argumentsJson, "path"), ParseItems(o["items"]), ParseExtraColumns(o));
          }
       }
 
@@ -120,7 +120,7 @@ namespace PelteRa.ViewModels.Services.Documents {
          public override string ParametersSchema => "{ \"type\": \"object\", \"properties\": { " + PATH_SCHEMA + ", " + ITEMS_SCHEMA + ", " + COLUMNS_SCHEMA + " }, \"required\": [\"path\", \"items\"] }";
          protected override string Run(string argumentsJson) {
             var o = ArgsObject(argumentsJson);
-            return m_owner.StageStrDocEdit(MessageFrom(argumentsJson, "path"), ParseItems(o["items"]), ParseExtraColumns(o));
+            return m_owner.StageStrDocEdit(StringArgument(argumentsJson, "path"), ParseItems(o["items"]), ParseExtraColumns(o));
          }
       }
 
@@ -129,7 +129,7 @@ namespace PelteRa.ViewModels.Services.Documents {
          public override string Name => "make_strdoc_unique";
          public override string Description => "Fix a 'document identifier that is not unique in the project' error: propose a fresh unique id in the .strdoc's XML. Relations in other documents that point to the old id must then be updated with write_strdoc_xml.";
          public override string ParametersSchema => "{ \"type\": \"object\", \"properties\": { " + PATH_SCHEMA + " }, \"required\": [\"path\"] }";
-         protected override string Run(string argumentsJson) => m_owner.StageMakeStrDocUnique(MessageFrom(argumentsJson, "path"));
+         protected override string Run(string argumentsJson) => m_owner.StageMakeStrDocUnique(StringArgument(argumentsJson, "path"));
       }
 
       private sealed class ReadStrDocXmlTool : MaintenanceTool {
@@ -137,7 +137,7 @@ namespace PelteRa.ViewModels.Services.Documents {
          public override string Name => "read_strdoc_xml";
          public override string Description => "Read the RAW XML of a .strdoc (document id, relations, structure) — read it before write_strdoc_xml.";
          public override string ParametersSchema => "{ \"type\": \"object\", \"properties\": { " + PATH_SCHEMA + " }, \"required\": [\"path\"] }";
-         protected override string Run(string argumentsJson) => m_owner.ReadStrDocXmlJson(MessageFrom(argumentsJson, "path"));
+         protected override string Run(string argumentsJson) => m_owner.ReadStrDocXmlJson(StringArgument(argumentsJson, "path"));
       }
 
       private sealed class WriteStrDocXmlTool : MaintenanceTool {
@@ -145,7 +145,7 @@ namespace PelteRa.ViewModels.Services.Documents {
          public override string Name => "write_strdoc_xml";
          public override string Description => "Propose replacing a .strdoc's RAW XML with a whole, well-formed <StructuredDocument> (change only what is needed). The user approves it; the original is backed up and the project reloads.";
          public override string ParametersSchema => "{ \"type\": \"object\", \"properties\": { " + PATH_SCHEMA + ", \"xml\": { \"type\": \"string\", \"description\": \"The complete new <StructuredDocument> XML.\" } }, \"required\": [\"path\", \"xml\"] }";
-         protected override string Run(string argumentsJson) => m_owner.StageWriteStrDocXml(MessageFrom(argumentsJson, "path"), MessageFrom(argumentsJson, "xml"));
+         protected override string Run(string argumentsJson) => m_owner.StageWriteStrDocXml(StringArgument(argumentsJson, "path"), StringArgument(argumentsJson, "xml"));
       }
    }
 }

@@ -777,7 +777,7 @@ namespace PelteRa.ViewModels.Services.Documents {
       }
 
       /// <summary>Read one string field out of a model-emitted JSON argument blob (errors are quiet).</summary>
-      private static string MessageFrom(string json, string key) {
+      private static string StringArgument(string json, string key) {
          try {
             // Blank input parses as "{}", so a missing key, an empty string and invalid JSON all
             // return an empty string.
