@@ -42,7 +42,7 @@ namespace PelteRa.ViewModels.Services.Intelligence
     public static IReadOnlyList<ComponentRef> BuildFromDirectory(string? root)
     {
       Dictionary<string, ComponentRef> seen = new Dictionary<string, ComponentRef>(StringComparer.OrdinalIgnoreCase);
-      foreach (string file in EnumerateJsonFiles(root))
+      foreach (string file in EnumerateJsonAndXmlFiles(root))
       {
         byte[] bytes;
         try
@@ -92,7 +92,7 @@ namespace PelteRa.ViewModels.Services.Intelligence
     }
 
     /// <summary>Lazily enumerates the JSON and XML files under <paramref name="root"/>, skipping repository and build-output directories; unreadable directories are skipped, never thrown on.</summary>
-    private static IEnumerable<string> EnumerateJsonFiles(string? root)
+    private static IEnumerable<string> EnumerateJsonAndXmlFiles(string? root)
     {
       if (string.IsNullOrWhiteSpace(root) || !Directory.Exists(root))
       {
