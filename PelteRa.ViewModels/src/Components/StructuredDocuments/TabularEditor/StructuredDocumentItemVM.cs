@@ -302,10 +302,10 @@ public sealed class StructuredDocumentItemVM :
         };
     }
 
-    internal static StructuredDocumentItemVM Duplicate(StructuredDocumentItemVM itemType)
+    internal static StructuredDocumentItemVM Duplicate(StructuredDocumentItemVM item)
     {
         // The duplicate wraps a copied model item and, like Create, has no parent.
-        return new StructuredDocumentItemVM(itemType.ModelDocumentItem.Duplicate());
+        return new StructuredDocumentItemVM(item.ModelDocumentItem.Duplicate());
     }
 
     internal bool MatchesSearchText(string text)
