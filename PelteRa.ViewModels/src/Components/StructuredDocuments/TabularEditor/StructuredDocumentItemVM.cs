@@ -849,12 +849,12 @@ public sealed class StructuredDocumentItemVM :
 
         try
         {
-            using var push = new JiraClient(binding.BaseUrl,
+            using var client = new JiraClient(binding.BaseUrl,
                 credential.Value.Item1, credential.Value.Item2);
             // The issue is read back after assigning so that the local cells reflect what Jira
             // actually stored.
-            await push.AssignIssueAsync(key, accountId);
-            var issue = await push.GetIssueAsync(key);
+            await client.AssignIssueAsync(key, accountId);
+            var issue = await client.GetIssueAsync(key);
             if (issue is not null)
             {
                 JiraSyncOperations.ApplyIssue(document, m_modelDocumentItem, issue);
