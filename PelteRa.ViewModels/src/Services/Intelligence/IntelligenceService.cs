@@ -88,11 +88,11 @@ namespace PelteRa.ViewModels.Services.Intelligence
     {
       IReadOnlyList<ComponentRef> inventory = ProjectInventoryBuilder.Build(project);
       using CanonicalStore store = OpenStore();
-      long cache = store.FindingCount();
+      long cachedFindingCount = store.FindingCount();
       if (inventory.Count == 0)
       {
         progress?.Report(1.0);
-        return new VulnerabilityScan(Array.Empty<VulnerabilityRow>(), 0, cache);
+        return new VulnerabilityScan(Array.Empty<VulnerabilityRow>(), 0, cachedFindingCount);
       }
 
       MatchEngine engine = new MatchEngine();
@@ -119,7 +119,7 @@ namespace PelteRa.ViewModels.Services.Intelligence
         }
         progress?.Report((i + 1) / (double)inventory.Count);
       }
-      return new VulnerabilityScan(rows, inventory.Count, cache);
+      return new VulnerabilityScan(rows, inventory.Count, cachedFindingCount);
     }
 
     /// <inheritdoc />
