@@ -285,8 +285,8 @@ public sealed class ActivityLogVM : ToolPaneVM
         if (!string.IsNullOrWhiteSpace(FilterDirectory))
             filter.Directory = FilterDirectory.Trim();
         if (!string.IsNullOrWhiteSpace(FilterChangeType)
-                && Enum.TryParse<EChangeType>(FilterChangeType.Trim(), ignoreCase: true, out var ct))
-            filter.ChangeType = ct;
+                && Enum.TryParse<EChangeType>(FilterChangeType.Trim(), ignoreCase: true, out var changeType))
+            filter.ChangeType = changeType;
         if (!string.IsNullOrWhiteSpace(FilterBaseline))
             filter.BaselineName = FilterBaseline.Trim();
         if (!string.IsNullOrWhiteSpace(FilterReference))
