@@ -233,10 +233,10 @@ public sealed class ActivityLogVM : ToolPaneVM
             {
                 var trail = new ProjectAuditService().Load(repositoryRoot);
                 foreach (var e in trail.Entries) Entries.Add(new ActivityLogEntryVM(e));
-                // badIndex is passed on so the description can point at where verification failed.
-                var (intact, badIndex) = trail.Verify();
+                // brokenAtSeq is passed on so the description can point at where verification failed.
+                var (intact, brokenAtSeq) = trail.Verify();
                 var entryCount = trail.Entries.Count;
-                SetChainStatus(intact, AuditNarrator.ChainHeadline(entryCount, intact), AuditNarrator.DescribeChain(entryCount, intact, badIndex));
+                SetChainStatus(intact, AuditNarrator.ChainHeadline(entryCount, intact), AuditNarrator.DescribeChain(entryCount, intact, brokenAtSeq));
             }
             catch (Exception) { SetChainStatus(false, "Chain broken", "The activity log is on disk but could not be read, so its chain could not be verified."); }
             
