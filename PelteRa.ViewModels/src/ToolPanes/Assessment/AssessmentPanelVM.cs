@@ -352,7 +352,7 @@ namespace PelteRa.ViewModels.ToolPanes.Assessment
         // Run state & live status.
         private bool isRunning;
         private string status = "Ready.";
-        private string detailText = string.Empty;
+        private string answer = string.Empty;
 
         /// <summary>True while a run is in flight; greys the controls and run button.</summary>
         public bool IsRunning
@@ -394,14 +394,14 @@ namespace PelteRa.ViewModels.ToolPanes.Assessment
         /// </summary>
         public string Answer
         {
-            get => detailText;
+            get => answer;
             private set
             {
-                if (string.Equals(detailText, value, StringComparison.Ordinal))
+                if (string.Equals(answer, value, StringComparison.Ordinal))
                 {
                     return;
                 }
-                detailText = value;
+                answer = value;
                 OnPropertyChanged(nameof(DetailText));
                 OnPropertyChanged(nameof(Answer));
             }
