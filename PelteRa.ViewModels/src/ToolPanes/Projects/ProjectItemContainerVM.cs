@@ -421,14 +421,14 @@ namespace PelteRa.ViewModels.ToolPanes.Projects
                 // undo reverses both the rename and the move together.
                 if (ModelItem.ContainsItemNamed(sourceItem.Name))
                 {
-                    var renamedItem = AskNameForConflictingMove(sourceItem);
+                    var newName = AskNameForConflictingMove(sourceItem);
                     // A null name means the dialog was dismissed; nothing has been registered yet,
                     // so returning leaves the model untouched.
-                    if (renamedItem == null)
+                    if (newName == null)
                         return;     // The user canceled the action
 
-                    action = new RenameAndMoveProjectItemAction(sourceItem, renamedItem, this);
-                    targetName = renamedItem;
+                    action = new RenameAndMoveProjectItemAction(sourceItem, newName, this);
+                    targetName = newName;
                 }
 
                 // The path is normalised to forward slashes so it compares with project-relative
