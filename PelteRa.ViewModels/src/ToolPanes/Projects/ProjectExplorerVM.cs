@@ -187,13 +187,13 @@ public sealed class ProjectExplorerVM : ToolPaneVM, IGlobalLocaterVM
 
       DocumentPaneVM pane = Workspace.GetOrCreatePaneForDocument(doc);
 
-      PathIdTraverser trav = new(id);
+      PathIdTraverser traverser = new(id);
       // The first step is taken before handing the traverser to the pane, matching the document
       // lookup that already used the root id.
-      trav.MoveNext();
+      traverser.MoveNext();
       try
       {
-         pane.BringIntoView(trav);
+         pane.BringIntoView(traverser);
       }
       catch (Exception ex)
       {
