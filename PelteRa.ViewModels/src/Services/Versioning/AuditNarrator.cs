@@ -121,9 +121,9 @@ public static class AuditNarrator
 		if (!chainOk)
 		{
 			// brokenAtSeq may be null even when the chain fails; the message then names no entry.
-			return brokenAtSeq is int broke
-				? $"Entry #{broke} does not match the entry before it — the record was altered after " +
-				  $"it was written. Entries before #{broke} are unaffected."
+			return brokenAtSeq is int brokenSeq
+				? $"Entry #{brokenSeq} does not match the entry before it — the record was altered after " +
+				  $"it was written. Entries before #{brokenSeq} are unaffected."
 				: "The activity log's chain could not be verified.";
 		}
 		return entryCount == 0
