@@ -44,10 +44,10 @@ public sealed class InlineCompletionService : IInlineCompletionService
 		{
 			if (!InlineCompletionSettings.Load().Enabled)
 				return false;
-			var s = LlmProviderSettings.Load();
-			var kind = ResolveKind(s.ProviderKind);
+			var providerSettings = LlmProviderSettings.Load();
+			var kind = ResolveKind(providerSettings.ProviderKind);
 			bool unsupported = kind is ProviderKind.Mock or ProviderKind.Demo;
-			return !unsupported && !string.IsNullOrWhiteSpace(s.ResolveApiKey());
+			return !unsupported && !string.IsNullOrWhiteSpace(providerSettings.ResolveApiKey());
 		}
 	}
 
@@ -58,9 +58,9 @@ public sealed class InlineCompletionService : IInlineCompletionService
 			return null;
 
 		// Mock and demo providers are not used for completion; a blank key disables the feature silently.
-		var s = LlmProviderSettings.Load();
-		var kind = ResolveKind(s.ProviderKind);
-		string apiKey = s.ResolveApiKey();
+		var providerSettings = LlmProviderSettings.Load();
+		var kind = ResolveKind(providerSettings.ProviderKind);
+		string apiKey = providerSettings.ResolveApiKey();
 		bool unsupported = kind is ProviderKind.Mock or ProviderKind.Demo;
 		if (unsupported || string.IsNullOrWhiteSpace(apiKey))
 			return null;
@@ -73,8 +73,8 @@ public sealed class InlineCompletionService : IInlineCompletionService
 
 		string? model = !string.IsNullOrWhiteSpace(settings.ModelOverride)
 			? settings.ModelOverride.Trim()
-			: string.IsNullOrWhiteSpace(s.Model) ? null : s.Model.Trim();
-		string? baseUrl = string.IsNullOrWhiteSpace(s.BaseUrl) ? null : s.BaseUrl.Trim();
+			: string.IsNullOrWhiteSpace(providerSettings.Model) ? null : providerSettings.Model.Trim();
+		string? baseUrl = string.IsNullOrWhiteSpace(providerSettings.BaseUrl) ? null : providerSettings.BaseUrl.Trim();
 		ILLMProvider provider = ProviderFactory.Create(kind, apiKey, model, baseUrl);
 
 		var messages = new List<ChatMessage>
