@@ -118,7 +118,7 @@ public static class JiraImportOperations
 
         IStructuredDocument document;
 
-        IStructuredDocumentItemType row;
+        IStructuredDocumentItemType rowType;
 
         bool createdDocument;
 
@@ -130,13 +130,13 @@ public static class JiraImportOperations
             // carry a value nobody typed into its column, and that value must survive a refresh.
             document = existingDocument;
 
-            row =
+            rowType =
                 document.Configuration.ItemTypes.FirstOrDefault(t => t.Name == ITEM_TYPE_NAME)
                 ?? document.Configuration.ItemTypes.First();
 
             // Columns are added to the existing schema rather than replacing it, so columns and
             // values already there are kept.
-            StructuredDocumentSchemaBuilder.AddAttributes(document, row, ColumnSpecs(issues));
+            StructuredDocumentSchemaBuilder.AddAttributes(document, rowType, ColumnSpecs(issues));
 
             createdDocument = false;
         }
@@ -166,14 +166,14 @@ public static class JiraImportOperations
                 document.RemoveItem(item);
             }
 
-            row = StructuredDocumentSchemaBuilder.AddItemType(document, ITEM_TYPE_NAME, ColumnSpecs(issues));
+            rowType = StructuredDocumentSchemaBuilder.AddItemType(document, ITEM_TYPE_NAME, ColumnSpecs(issues));
 
             createdDocument = true;
         }
 
         // Runs after the schema is in place on both paths, since it fills the assignee column's
         // allowed values.
-        JiraSyncOperations.SeedAssigneeChoices(document, row, assignable);
+        JiraSyncOperations.SeedAssigneeChoices(document, rowType, assignable);
 
         // Index existing rows by key so a refresh updates in place rather than appending a second
         // copy of every issue.
@@ -211,7 +211,7 @@ public static class JiraImportOperations
 
             if (!byKey.TryGetValue(issue.Key, out IStructuredDocumentItem? item))
             {
-                item = document.CreateItem(row);
+                item = document.CreateItem(rowType);
 
                 document.AddItem(item);
 
