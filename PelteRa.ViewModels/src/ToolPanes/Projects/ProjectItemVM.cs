@@ -41,7 +41,6 @@ using UserNotification.Events;
 using UserNotification.Interfaces;
 using OpenFileDialog = Microsoft.Win32.OpenFileDialog;
 using FileVersionInfo = PelteRa.Services.Git.FileVersionInfo;
-using DialogService = System.Windows.MessageBox;
 
 namespace PelteRa.ViewModels.ToolPanes.Projects
 {
@@ -1046,7 +1045,7 @@ namespace PelteRa.ViewModels.ToolPanes.Projects
                 string name = p.Item1.Trim();
                 if (name.Length <= 0)
                 {
-                    DialogService.Show("Item names cannot be empty", "Name is empty", MessageBoxButton.OK, MessageBoxImage.Error);
+                    MessageBox.Show("Item names cannot be empty", "Name is empty", MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
                 if (name == Name)
@@ -1067,7 +1066,7 @@ namespace PelteRa.ViewModels.ToolPanes.Projects
                 // Check for Existing Item
                 if (ModelItem.Container != null && HasItemWithName(ModelItem.Container, coercedName))
                 {
-                    DialogService.Show("All item names within a container must be unique", "Name is not unique", MessageBoxButton.OK, MessageBoxImage.Error);
+                    MessageBox.Show("All item names within a container must be unique", "Name is not unique", MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
 
@@ -1098,7 +1097,7 @@ namespace PelteRa.ViewModels.ToolPanes.Projects
                 }
                 catch (Exception ex)
                 {
-                    DialogService.Show("Error:\n" + ex.Message, "Error renaming item", MessageBoxButton.OK, MessageBoxImage.Error);
+                    MessageBox.Show("Error:\n" + ex.Message, "Error renaming item", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
         }
@@ -1302,7 +1301,7 @@ namespace PelteRa.ViewModels.ToolPanes.Projects
             }
             catch (Exception ex)
             {
-                DialogService.Show("Error:\n" + ex.Message, "Error deleting item", MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show("Error:\n" + ex.Message, "Error deleting item", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
         private void StartRename()
