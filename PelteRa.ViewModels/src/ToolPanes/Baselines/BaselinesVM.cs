@@ -282,7 +282,7 @@ namespace PelteRa.ViewModels.ToolPanes.Baselines
             {
                 var wizardVM = new CreateBaselineWizardVM(
                     repoRoot:              repoPath,
-                    projectName:           ((IProjectItem)project).Name,
+                    projectName:           project.Name,
                     projectDirectory:      project.ContainerFullPath,
                     preselectedFolder:     preselectedFolder);
 
@@ -495,7 +495,7 @@ namespace PelteRa.ViewModels.ToolPanes.Baselines
 
             try
             {
-                string filePath     = ((IProjectItem)pane.Document.File).FullPath;
+                string filePath     = pane.Document.File.FullPath;
                 string documentName = pane.DocumentName;
                 // The .strdoc flag is passed on so the diff dialog can treat that document format
                 // specially.
@@ -565,7 +565,7 @@ namespace PelteRa.ViewModels.ToolPanes.Baselines
 
             try
             {
-                string filePath     = ((IProjectItem)pane.Document.File).FullPath;
+                string filePath     = pane.Document.File.FullPath;
                 string documentName = pane.DocumentName;
                 bool   isStrdoc     = filePath.EndsWith(".strdoc", StringComparison.OrdinalIgnoreCase);
 

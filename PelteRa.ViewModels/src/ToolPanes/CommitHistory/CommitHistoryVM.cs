@@ -272,7 +272,7 @@ namespace PelteRa.ViewModels.ToolPanes.CommitHistory
         {
             IProject? project = Workspace.CurrentProject;
             // The repository root is found from the project folder, which may sit below the root.
-            return project == null ? null : m_gitService.DiscoverRepositoryRoot(((IProjectItemContainer)project).ContainerFullPath);
+            return project == null ? null : m_gitService.DiscoverRepositoryRoot(project.ContainerFullPath);
         }
 
         /// <summary>

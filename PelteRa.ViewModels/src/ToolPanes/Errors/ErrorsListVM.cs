@@ -35,7 +35,7 @@ namespace PelteRa.ViewModels.ToolPanes.Errors
             // Setup commands.
             GoToErrorCommand = new DelegateCommand<IErrorInfo?>(GoToError);
 
-            ((INotifyCollectionChanged)(m_modelErrorManager.Errors)).CollectionChanged += OnErrorsCollectionChangedEvent;
+            m_modelErrorManager.Errors.CollectionChanged += OnErrorsCollectionChangedEvent;
         }
 
         #endregion

@@ -1133,7 +1133,7 @@ namespace PelteRa.ViewModels.ToolPanes.Projects
         }
 
         /// <summary>Gets the folder path of the current project</summary>
-        private string ProjectRoot => ((IProjectItemContainer)Workspace.CurrentProject)?.ContainerFullPath;
+        private string ProjectRoot => Workspace.CurrentProject?.ContainerFullPath;
 
         internal string ExclusionKey
         {

@@ -121,7 +121,7 @@ internal sealed class SetMultiSelectionAction : IReleaseNotifiedUndoRedoAction
         var replacement = (SelectionAttributeDefinitionVMBase)AttributeDefinitionVM.Create(model, m_elementType);
         m_elementType.ReplaceAttributeDefinitionVM(m_current, replacement);
         // The old view model is kept, not disposed, until the action is released.
-        m_retired.Add((AttributeDefinitionVM)m_current);
+        m_retired.Add(m_current);
         m_current = replacement;
     }
 }

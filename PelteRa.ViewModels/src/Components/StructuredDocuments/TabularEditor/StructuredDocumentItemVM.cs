@@ -245,7 +245,7 @@ public sealed class StructuredDocumentItemVM :
     private bool IsTitleItem => m_modelDocumentItem.IsHeadingItem();
 
     private IStructuredDocumentLevelStyle CurrentLevelStyle =>
-        ((INestedIdentifiable)m_modelDocumentItem).IdContext is IStructuredDocument document
+        m_modelDocumentItem.IdContext is IStructuredDocument document
             ? document.Configuration.GetLevelStyle(Level)
             : null;
 

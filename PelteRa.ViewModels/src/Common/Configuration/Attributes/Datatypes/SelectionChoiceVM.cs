@@ -1,7 +1,6 @@
 using System;
 using PelteRa.Actions.Generic;
 using PelteRa.Models.Common.Attributes.Datatypes;
-using PelteRa.Models.Common.Naming;
 using PelteRa.ViewModels.Common.EditionContexts;
 using PelteRa.ViewModels.Common.Errors;
 using PelteRa.ViewModels.Utils;
@@ -29,7 +28,7 @@ namespace PelteRa.ViewModels.Common.Configuration.Attributes.Datatypes
 		/// </summary>
 		public string ValidatedName
 		{
-			get => ((INamedObjectRW)Model).Name;
+			get => Model.Name;
 		}
 
 		/// <summary>
@@ -66,7 +65,7 @@ namespace PelteRa.ViewModels.Common.Configuration.Attributes.Datatypes
 
 			// Validates on creation so a duplicate or invalid name loaded from the model shows an
 			// error at once.
-			choice.ValidateName(((INamedObjectRW)model).Name);
+			choice.ValidateName(model.Name);
 			return choice;
 		}
 
@@ -89,8 +88,8 @@ namespace PelteRa.ViewModels.Common.Configuration.Attributes.Datatypes
 		{
 			Model = model;
 			Id = model.Id;
-			NameTBSM = new TextBoxStateManager(((INamedObjectRW)model).Name);
-			DescriptionTBSM = new TextBoxStateManager(((INamedObjectWithDescriptionRW)model).Description ?? string.Empty);
+			NameTBSM = new TextBoxStateManager(model.Name);
+			DescriptionTBSM = new TextBoxStateManager(model.Description ?? string.Empty);
 			NameTBSM.TextChanged += OnNameChangedEvent;
 			DescriptionTBSM.TextChanged += OnDescriptionChangedEvent;
 		}
@@ -107,7 +106,7 @@ namespace PelteRa.ViewModels.Common.Configuration.Attributes.Datatypes
 		{
 			if (ValidateName(name))
 			{
-				((INamedObjectRW)Model).Name = name;
+				Model.Name = name;
 				OnPropertyChanged(nameof(ValidatedName));
 			}
 		}
@@ -158,7 +157,7 @@ namespace PelteRa.ViewModels.Common.Configuration.Attributes.Datatypes
 		/// </summary>
 		private void ProcessDescriptionChange(string description)
 		{
-			((INamedObjectWithDescriptionRW)Model).Description = description;
+			Model.Description = description;
 		}
 
 		private void FocusOnName()

@@ -5,7 +5,6 @@ using System.Linq;
 using PelteRa.Models.Common.Attributes.Datatypes;
 using PelteRa.Models.Common.Attributes.Definitions;
 using PelteRa.Models.Common.Attributes.Values;
-using PelteRa.Models.Common.Naming;
 using PelteRa.Models.Components.StructuredDocuments;
 using PelteRa.Models.Components.StructuredDocuments.Items;
 using PelteRa.Models.Issues;
@@ -175,7 +174,7 @@ public class StructuredDocumentItemTypeConfigVM
         Name = model.Name;
         // A missing model description is shown as an empty string; OnDescriptionChanged maps it
         // back to null.
-        Description = ((INamedObjectWithDescriptionRW)model).Description ?? string.Empty;
+        Description = model.Description ?? string.Empty;
         IsHeader = model.IsHeader;
 
         m_actionGeneratorName = new ManagedObjectActionGenerator(this, nameof(Name),
@@ -307,7 +306,7 @@ public class StructuredDocumentItemTypeConfigVM
     /// </summary>
     private void OnDescriptionChanged()
     {
-        ((INamedObjectWithDescriptionRW)Model).Description =
+        Model.Description =
             string.IsNullOrEmpty(Description) ? null : Description;
     }
 }
