@@ -296,8 +296,7 @@ namespace PelteRa.ViewModels.ToolPanes.CommitHistory
             if (repoPath == null) return;
             try
             {
-                var changedFiles = m_historyService.GetChangedFiles(repoPath, SelectedCommit.Sha);
-                SelectedCommit.ChangedFiles = changedFiles;
+                SelectedCommit.ChangedFiles = m_historyService.GetChangedFiles(repoPath, SelectedCommit.Sha);
             }
             catch (Exception)
             {

@@ -58,8 +58,7 @@ namespace PelteRa.ViewModels.ToolPanes.Errors
             OnPropertyChanged(nameof(WarningsCount));
             OnPropertyChanged(nameof(InfosCount));
 
-            ICollectionView collection = CollectionViewSource.GetDefaultView(Errors);
-            collection.Refresh();
+            CollectionViewSource.GetDefaultView(Errors).Refresh();
 
             // The pane is shown only when issues are added, never when they are removed or reset,
             // so clearing issues does not pop it open.
@@ -69,20 +68,17 @@ namespace PelteRa.ViewModels.ToolPanes.Errors
 
         private void OnShowInfosChanged()
         {
-            ICollectionView? collection = CollectionViewSource.GetDefaultView(Errors);
-            collection.Refresh();
+            CollectionViewSource.GetDefaultView(Errors).Refresh();
         }
 
         private void OnShowWarningsChanged()
         {
-            ICollectionView? collection = CollectionViewSource.GetDefaultView(Errors);
-            collection.Refresh();
+            CollectionViewSource.GetDefaultView(Errors).Refresh();
         }
 
         private void OnShowErrorsChanged()
         {
-            ICollectionView? collection = CollectionViewSource.GetDefaultView(Errors);
-            collection.Refresh();
+            CollectionViewSource.GetDefaultView(Errors).Refresh();
         }
 
         /// <summary>

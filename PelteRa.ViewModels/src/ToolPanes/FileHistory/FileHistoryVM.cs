@@ -115,8 +115,7 @@ namespace PelteRa.ViewModels.ToolPanes.FileHistory
                     foreach (CommitInfo c in commits)
                     {
                         var info = new FileVersionInfo(relativePath, c.Sha, c.ShortSha, c.Message, c.Author, c.Date);
-                        var entryVM = new FileVersionEntryVM(info, idx);
-                        Versions.Add(entryVM);
+                        Versions.Add(new FileVersionEntryVM(info, idx));
                         idx++;
                     }
                 }
@@ -126,8 +125,7 @@ namespace PelteRa.ViewModels.ToolPanes.FileHistory
                     int idx = 1;
                     foreach (FileVersionInfo info in versions)
                     {
-                        var entryVM = new FileVersionEntryVM(info, idx);
-                        Versions.Add(entryVM);
+                        Versions.Add(new FileVersionEntryVM(info, idx));
                         idx++;
                     }
                 }

@@ -125,8 +125,7 @@ namespace PelteRa.ViewModels.ToolPanes.Projects
 
       if (this.ModelItem.IsDocumentOpenable)
         {
-        IDocument document = this.ModelItem.Document;
-        if (!this.Workspace.TryCloseDocument(document))
+        if (!this.Workspace.TryCloseDocument(this.ModelItem.Document))
           allDocumentsClosed = false;
         }
 
@@ -263,8 +262,7 @@ namespace PelteRa.ViewModels.ToolPanes.Projects
 
     private void OpenSupportedDocument(IFile modelFile)
       {
-      IDocument document = modelFile.Document;
-      this.Workspace.OpenDocument(document);
+      this.Workspace.OpenDocument(modelFile.Document);
       }
 
     private void OpenOtherDocument(IFile modelFile)

@@ -321,8 +321,7 @@ public abstract class ElementTypeConfigVM : NestedEditionContext, IEditionContex
             if (currMainContent == attributeDefinitionVM)
                 return;
 
-            var setMainContentAction = new SetMainContentAction(attributeDefinitionVM, currMainContent);
-            ActionManager.RegisterAndDo(setMainContentAction);
+            ActionManager.RegisterAndDo(new SetMainContentAction(attributeDefinitionVM, currMainContent));
         }
         else
         {
@@ -331,8 +330,7 @@ public abstract class ElementTypeConfigVM : NestedEditionContext, IEditionContex
             if (currMainContent != attributeDefinitionVM)
                 return;
 
-            var unsetMainContentAction = new UnsetMainContentAction(attributeDefinitionVM);
-            ActionManager.RegisterAndDo(unsetMainContentAction);
+            ActionManager.RegisterAndDo(new UnsetMainContentAction(attributeDefinitionVM));
         }
     }
 

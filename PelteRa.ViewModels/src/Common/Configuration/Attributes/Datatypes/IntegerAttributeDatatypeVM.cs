@@ -102,14 +102,12 @@ public sealed class IntegerAttributeDatatypeVM : AttributeDatatypeVM, IUndoRedoM
 		get
 		{
 			// Unknown property names read as a null int, which matches an empty bound.
-			object? value = propertyName switch
+			return propertyName switch
 			{
 				nameof(MinValue) => MinValue,
 				nameof(MaxValue) => MaxValue,
 				_ => default(int?)
 			};
-
-			return value;
 		}
 		set
 		{

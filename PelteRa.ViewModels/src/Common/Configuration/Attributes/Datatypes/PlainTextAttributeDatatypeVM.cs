@@ -59,13 +59,11 @@ public sealed class PlainTextAttributeDatatypeVM : AttributeDatatypeVM, IUndoRed
 	{
 		get
 		{
-			object? value = propertyName switch
+			return propertyName switch
 			{
 				nameof(MaxLength) => MaxLength,
 				_ => default(int?)
 			};
-
-			return value;
 		}
 		set
 		{

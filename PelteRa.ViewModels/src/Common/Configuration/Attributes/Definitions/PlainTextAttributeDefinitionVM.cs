@@ -59,8 +59,7 @@ public sealed class PlainTextAttributeDefinitionVM : AttributeDefinitionVM
 
 	private void OnInitialValueChangedEvent(Utilities.DotNet.WPF.AttachedProperties.TextBoxStateManager sender, Utilities.DotNet.WPF.AttachedProperties.TextBoxStateChangedEventArgs e)
 	{
-		var action = new UpdateStateAction<Utilities.DotNet.WPF.AttachedProperties.TextBoxState>(this, InitialValueTBSM, e.OldState, e.NewState, $"Edit attribute '{Model.Name}' initial value");
-		ActionManager.Register(action);
+		ActionManager.Register(new UpdateStateAction<Utilities.DotNet.WPF.AttachedProperties.TextBoxState>(this, InitialValueTBSM, e.OldState, e.NewState, $"Edit attribute '{Model.Name}' initial value"));
 
 		// The action is registered before the model is written, so it captures the old and new box
 		// states.

@@ -57,8 +57,7 @@ public sealed class RichTextAttributeDefinitionVM : AttributeDefinitionVM, IStat
 
 	private void OnInitialValueChangedEvent(RichTextBoxStateManagerBase<XamlPackageContainer> sender, RichTextBoxStateChangedEventArgs<XamlPackageContainer> e)
 	{
-		var action = new UpdateStateAction<RichTextBoxState<XamlPackageContainer>>(this, InitialValueTBSM, e.OldState, e.NewState, $"Edit attribute '{Model.Name}' initial value");
-		ActionManager.Register(action);
+		ActionManager.Register(new UpdateStateAction<RichTextBoxState<XamlPackageContainer>>(this, InitialValueTBSM, e.OldState, e.NewState, $"Edit attribute '{Model.Name}' initial value"));
 
 		// The undo action is registered before the model changes, and it keeps both box states for
 		// redo.

@@ -128,10 +128,9 @@ public sealed partial class MultiSelectionAttributeValueVM :
         // The result is rebuilt from AvailableChoices, so selection order always follows the list
         // order. For example, with choices A, B, C, a selection of {C} and B toggled on, the
         // result is [B, C].
-        var resulting = AvailableChoices
+        SelectedChoices = AvailableChoices
             .Where(c => c == choice ? selected : m_selectedChoices.Contains(c))
             .ToList();
-        SelectedChoices = resulting;
     }
 
     /// <summary>

@@ -124,9 +124,7 @@ public sealed class RichTextAttributeValueVM :
 	{
 		// The old and new states are captured before the model is written, so undo restores the
 		// exact editor content and not a re-converted copy.
-		var action = new UpdateStateAction<RichTextBoxState<XamlPackageContainer>>(this, ValueTBSM, e.OldState, e.NewState, $"Edit attribute '{Name}'");
-
-		_ = ActionManager.Register(action);
+		_ = ActionManager.Register(new UpdateStateAction<RichTextBoxState<XamlPackageContainer>>(this, ValueTBSM, e.OldState, e.NewState, $"Edit attribute '{Name}'"));
 		Model.Value = FlowDocumentToRichTextConverter.Convert(e.NewState.Content.EncodedData, FlowDocumentToRichTextConverter.EFilterMode.None);
 	}
 
