@@ -491,7 +491,7 @@ public sealed class StructuredDocumentItemVM :
     {
         // Level stays within 1 to 9. At Level 9, +1 clamps back to 9 and nothing is registered, so
         // no undo entry is recorded for a step that changes nothing.
-        var newLevel = Math.Clamp(Level + delta, 1, 9);
+        var newLevel = Math.Clamp(Level + delta, ItemSubtree.MIN_LEVEL, ItemSubtree.MAX_LEVEL);
         // Without an ActionManager the change cannot be made undoable, so it is dropped rather
         // than written straight to the model.
         if (newLevel == Level || ActionManager is null)
