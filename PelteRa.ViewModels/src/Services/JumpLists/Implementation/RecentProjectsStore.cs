@@ -82,7 +82,7 @@ internal static class RecentProjectsStore
             }
 
             normalized.Add(path);
-            if (normalized.Count == 10)
+            if (normalized.Count == IJumpListManager.MAX_RECENT_PROJECTS)
             {
                 break;
             }
