@@ -1330,7 +1330,7 @@ namespace PelteRa.ViewModels.ToolPanes.Projects
                 if (IsSelected && newContainer == null)
                 {
                     ICollectionView view = previousContainer.ItemsView;
-                    // MoveCurrentTo is called again at 1258 because a failed MoveCurrentToNext
+                    // MoveCurrentTo is called again below because a failed MoveCurrentToNext
                     // leaves the current position past the end.
                     view.MoveCurrentTo(this);
                     if (view.MoveCurrentToNext())
@@ -1384,7 +1384,7 @@ namespace PelteRa.ViewModels.ToolPanes.Projects
                 ModelItem.Container = (IProjectItemContainer)newContainer.ModelItem;
                 // Errors are registered only when the item is first attached. A move between
                 // containers keeps the existing registration, and detaching (container set to
-                // null) unregisters them at 1301. Calling RegisterErrors again here would
+                // null) unregisters them below. Calling RegisterErrors again here would
                 // duplicate entries in the collector.
                 if (previousContainer == null)
                 {
@@ -1495,7 +1495,7 @@ namespace PelteRa.ViewModels.ToolPanes.Projects
             // the results would never be applied.
             Dispatcher dispatcher = Dispatcher.CurrentDispatcher;
             // The scan reads the file on a worker thread so large documents do not block the UI.
-            // Results are handed back through the dispatcher captured at 1390, because m_errors
+            // Results are handed back through the dispatcher captured above, because m_errors
             // and the error collector are only touched on that thread. A failed scan or one with
             // no hits posts nothing, so earlier marker entries stay as they were.
             Task.Run(() =>
