@@ -24,7 +24,7 @@ namespace PelteRa.ViewModels.ToolPanes.Errors
         : base(workspace)
         {
             // Get error manager service
-            m_modelErrorMananager = ServiceProvider.GetGlobalService<IErrorCollector>();
+            m_modelErrorManager = ServiceProvider.GetGlobalService<IErrorCollector>();
 
             // Setup filter.
             ICollectionView? collection = CollectionViewSource.GetDefaultView(Errors);
@@ -35,7 +35,7 @@ namespace PelteRa.ViewModels.ToolPanes.Errors
             // Setup commands.
             GoToErrorCommand = new DelegateCommand<IErrorInfo?>(GoToError);
 
-            ((INotifyCollectionChanged)(m_modelErrorMananager.Errors)).CollectionChanged += OnErrorsCollectionChangedEvent;
+            m_modelErrorManager.Errors.CollectionChanged += OnErrorsCollectionChangedEvent;
         }
 
         #endregion
@@ -58,8 +58,7 @@ namespace PelteRa.ViewModels.ToolPanes.Errors
             OnPropertyChanged(nameof(WarningsCount));
             OnPropertyChanged(nameof(InfosCount));
 
-            ICollectionView collection = CollectionViewSource.GetDefaultView(Errors);
-            collection.Refresh();
+            CollectionViewSource.GetDefaultView(Errors).Refresh();
 
             // The pane is shown only when issues are added, never when they are removed or reset,
             // so clearing issues does not pop it open.
@@ -69,20 +68,17 @@ namespace PelteRa.ViewModels.ToolPanes.Errors
 
         private void OnShowInfosChanged()
         {
-            ICollectionView? collection = CollectionViewSource.GetDefaultView(Errors);
-            collection.Refresh();
+            CollectionViewSource.GetDefaultView(Errors).Refresh();
         }
 
         private void OnShowWarningsChanged()
         {
-            ICollectionView? collection = CollectionViewSource.GetDefaultView(Errors);
-            collection.Refresh();
+            CollectionViewSource.GetDefaultView(Errors).Refresh();
         }
 
         private void OnShowErrorsChanged()
         {
-            ICollectionView? collection = CollectionViewSource.GetDefaultView(Errors);
-            collection.Refresh();
+            CollectionViewSource.GetDefaultView(Errors).Refresh();
         }
 
         /// <summary>
@@ -107,7 +103,7 @@ namespace PelteRa.ViewModels.ToolPanes.Errors
 
         public override string ContentId { get { return Title; } }
 
-        public IObservableReadOnlyCollection<IErrorInfo> Errors { get { return m_modelErrorMananager.Errors; } }
+        public IObservableReadOnlyCollection<IErrorInfo> Errors { get { return m_modelErrorManager.Errors; } }
 
         public bool ShowErrors
         {
@@ -180,7 +176,7 @@ namespace PelteRa.ViewModels.ToolPanes.Errors
 
         private bool m_showInfos = true;
 
-        private readonly IErrorCollector m_modelErrorMananager;
+        private readonly IErrorCollector m_modelErrorManager;
 
         #endregion
     }

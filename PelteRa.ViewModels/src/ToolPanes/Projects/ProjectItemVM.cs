@@ -41,7 +41,6 @@ using UserNotification.Events;
 using UserNotification.Interfaces;
 using OpenFileDialog = Microsoft.Win32.OpenFileDialog;
 using FileVersionInfo = PelteRa.Services.Git.FileVersionInfo;
-using DialogService = System.Windows.MessageBox;
 
 namespace PelteRa.ViewModels.ToolPanes.Projects
 {
@@ -1046,7 +1045,7 @@ namespace PelteRa.ViewModels.ToolPanes.Projects
                 string name = p.Item1.Trim();
                 if (name.Length <= 0)
                 {
-                    DialogService.Show("Item names cannot be empty", "Name is empty", MessageBoxButton.OK, MessageBoxImage.Error);
+                    MessageBox.Show("Item names cannot be empty", "Name is empty", MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
                 if (name == Name)
@@ -1067,7 +1066,7 @@ namespace PelteRa.ViewModels.ToolPanes.Projects
                 // Check for Existing Item
                 if (ModelItem.Container != null && HasItemWithName(ModelItem.Container, coercedName))
                 {
-                    DialogService.Show("All item names within a container must be unique", "Name is not unique", MessageBoxButton.OK, MessageBoxImage.Error);
+                    MessageBox.Show("All item names within a container must be unique", "Name is not unique", MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
 
@@ -1098,7 +1097,7 @@ namespace PelteRa.ViewModels.ToolPanes.Projects
                 }
                 catch (Exception ex)
                 {
-                    DialogService.Show("Error:\n" + ex.Message, "Error renaming item", MessageBoxButton.OK, MessageBoxImage.Error);
+                    MessageBox.Show("Error:\n" + ex.Message, "Error renaming item", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
         }
@@ -1134,7 +1133,7 @@ namespace PelteRa.ViewModels.ToolPanes.Projects
         }
 
         /// <summary>Gets the folder path of the current project</summary>
-        private string ProjectRoot => ((IProjectItemContainer)Workspace.CurrentProject)?.ContainerFullPath;
+        private string ProjectRoot => Workspace.CurrentProject?.ContainerFullPath;
 
         internal string ExclusionKey
         {
@@ -1302,7 +1301,7 @@ namespace PelteRa.ViewModels.ToolPanes.Projects
             }
             catch (Exception ex)
             {
-                DialogService.Show("Error:\n" + ex.Message, "Error deleting item", MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show("Error:\n" + ex.Message, "Error deleting item", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
         private void StartRename()
@@ -1331,7 +1330,7 @@ namespace PelteRa.ViewModels.ToolPanes.Projects
                 if (IsSelected && newContainer == null)
                 {
                     ICollectionView view = previousContainer.ItemsView;
-                    // MoveCurrentTo is called again at 1258 because a failed MoveCurrentToNext
+                    // MoveCurrentTo is called again below because a failed MoveCurrentToNext
                     // leaves the current position past the end.
                     view.MoveCurrentTo(this);
                     if (view.MoveCurrentToNext())
@@ -1385,7 +1384,7 @@ namespace PelteRa.ViewModels.ToolPanes.Projects
                 ModelItem.Container = (IProjectItemContainer)newContainer.ModelItem;
                 // Errors are registered only when the item is first attached. A move between
                 // containers keeps the existing registration, and detaching (container set to
-                // null) unregisters them at 1301. Calling RegisterErrors again here would
+                // null) unregisters them below. Calling RegisterErrors again here would
                 // duplicate entries in the collector.
                 if (previousContainer == null)
                 {
@@ -1496,7 +1495,7 @@ namespace PelteRa.ViewModels.ToolPanes.Projects
             // the results would never be applied.
             Dispatcher dispatcher = Dispatcher.CurrentDispatcher;
             // The scan reads the file on a worker thread so large documents do not block the UI.
-            // Results are handed back through the dispatcher captured at 1390, because m_errors
+            // Results are handed back through the dispatcher captured above, because m_errors
             // and the error collector are only touched on that thread. A failed scan or one with
             // no hits posts nothing, so earlier marker entries stay as they were.
             Task.Run(() =>

@@ -245,7 +245,7 @@ public sealed class StructuredDocumentItemVM :
     private bool IsTitleItem => m_modelDocumentItem.IsHeadingItem();
 
     private IStructuredDocumentLevelStyle CurrentLevelStyle =>
-        ((INestedIdentifiable)m_modelDocumentItem).IdContext is IStructuredDocument document
+        m_modelDocumentItem.IdContext is IStructuredDocument document
             ? document.Configuration.GetLevelStyle(Level)
             : null;
 
@@ -302,10 +302,10 @@ public sealed class StructuredDocumentItemVM :
         };
     }
 
-    internal static StructuredDocumentItemVM Duplicate(StructuredDocumentItemVM itemType)
+    internal static StructuredDocumentItemVM Duplicate(StructuredDocumentItemVM item)
     {
         // The duplicate wraps a copied model item and, like Create, has no parent.
-        return new StructuredDocumentItemVM(itemType.ModelDocumentItem.Duplicate());
+        return new StructuredDocumentItemVM(item.ModelDocumentItem.Duplicate());
     }
 
     internal bool MatchesSearchText(string text)
@@ -491,7 +491,7 @@ public sealed class StructuredDocumentItemVM :
     {
         // Level stays within 1 to 9. At Level 9, +1 clamps back to 9 and nothing is registered, so
         // no undo entry is recorded for a step that changes nothing.
-        var newLevel = Math.Clamp(Level + delta, 1, 9);
+        var newLevel = Math.Clamp(Level + delta, ItemSubtree.MIN_LEVEL, ItemSubtree.MAX_LEVEL);
         // Without an ActionManager the change cannot be made undoable, so it is dropped rather
         // than written straight to the model.
         if (newLevel == Level || ActionManager is null)
@@ -849,12 +849,12 @@ public sealed class StructuredDocumentItemVM :
 
         try
         {
-            using var push = new JiraClient(binding.BaseUrl,
+            using var client = new JiraClient(binding.BaseUrl,
                 credential.Value.Item1, credential.Value.Item2);
             // The issue is read back after assigning so that the local cells reflect what Jira
             // actually stored.
-            await push.AssignIssueAsync(key, accountId);
-            var issue = await push.GetIssueAsync(key);
+            await client.AssignIssueAsync(key, accountId);
+            var issue = await client.GetIssueAsync(key);
             if (issue is not null)
             {
                 JiraSyncOperations.ApplyIssue(document, m_modelDocumentItem, issue);
