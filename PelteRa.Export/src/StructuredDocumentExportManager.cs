@@ -56,7 +56,7 @@ namespace PelteRa.Export
 		public StructuredDocumentExportManager(
 			IStructuredDocument structuredDocument,
 			IEnumerable<TableColumnInfoStruct> tableColumnInfos,
-			string templateName = "PelteRa.Export.Resources.DefaultTemplate.mdddl", 
+			string templateName = Constants.DEFAULT_TEMPLATE_RESOURCE, 
 			string dateTimeFormat = DEFAULT_DATE_FORMAT)
 		{
 			// Only a reference is kept; items and their styles are read later during generation,
@@ -85,7 +85,7 @@ namespace PelteRa.Export
 		public StructuredDocumentExportManager(
 			IStructuredDocument structuredDocument,
 			IObservableReadOnlyList<IGridViewColumnInfo> gridViewColumnInfos,
-			string templateName = "PelteRa.Export.Resources.DefaultTemplate.mdddl")
+			string templateName = Constants.DEFAULT_TEMPLATE_RESOURCE)
 			: this(structuredDocument,
 			gridViewColumnInfos.Select(g => new TableColumnInfoStruct(g.Name, g.Width)),
 			templateName, DEFAULT_DATE_FORMAT)
@@ -156,14 +156,14 @@ namespace PelteRa.Export
 			var doc = ddlReader.ReadDocument();
 
 			// Set the title of the document
-			var title = MigraDocUtilities.FindText(doc, "#DOCUMENTTITLE#")
+			var title = MigraDocUtilities.FindText(doc, Constants.DOCUMENT_TITLE_TAG)
 				?? throw new InvalidOperationException("Text with tag #DOCUMENTTITLE# not found in template.");
 			// The template must contain this exact placeholder text; it is replaced, not appended
 			// to.
 			title.Content = m_documentTitle;
 
 			// Get the table from the template
-			var table = MigraDocUtilities.Find<Table>(doc, t => t.Comment == "#TESTREPORT#")
+			var table = MigraDocUtilities.Find<Table>(doc, t => t.Comment == Constants.TABLE_REPORT_TAG)
 				?? throw new InvalidOperationException("Table with tag #TESTREPORT# not found in template.");
 			// Computed before any scaling, and not used afterwards.
 			var totalTableIndent = table.Format.LeftIndent + table.Format.RightIndent;
@@ -551,7 +551,7 @@ namespace PelteRa.Export
 		/// </summary>
 		/// <param name="templateName">The name of the resource template. Default is "PelteRa.Export.Resources.DefaultTemplate.mdddl".</param>
 		/// <returns>The resource stream for the specified template name, or null if the manifest resource stream is not found.</returns>
-		private static Stream? GetResourceTemplateStream(string templateName = "PelteRa.Export.Resources.DefaultTemplate.mdddl")
+		private static Stream? GetResourceTemplateStream(string templateName = Constants.DEFAULT_TEMPLATE_RESOURCE)
 		{
 			// Looks only in the assembly that defines this class.
 			return System.Reflection.Assembly.GetAssembly(typeof(StructuredDocumentExportManager))
