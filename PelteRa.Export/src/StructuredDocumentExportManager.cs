@@ -234,8 +234,7 @@ namespace PelteRa.Export
 					// only the first match is used.
 					if (attrValue is not null)
 					{
-						Cell cell = row[i];
-						RenderAttributeToCell(attrValue, cell, defaultFontSize, tableScaleFactor);
+						RenderAttributeToCell(attrValue, row[i], defaultFontSize, tableScaleFactor);
 					}
 				}
 			}
