@@ -68,7 +68,7 @@ public static class MarkdownPdfWriter
                 case BlockKind.Heading:
                     Paragraph heading = section.AddParagraph();
                     // Levels 3 to 6 all share the Heading3 style.
-                    heading.Style = block.HeadingLevel switch { 1 => "Heading1", 2 => "Heading2", _ => "Heading3" };
+                    heading.Style = block.HeadingLevel switch { 1 => PelteRaHouseStyle.STYLE_HEADING_1, 2 => PelteRaHouseStyle.STYLE_HEADING_2, _ => PelteRaHouseStyle.STYLE_HEADING_3 };
                     AddInline(heading, block.Text);
                     break;
 
@@ -144,7 +144,7 @@ public static class MarkdownPdfWriter
                 var cell = row.Cells[c].AddParagraph();
                 cell.Format.SpaceAfter = Unit.Zero;
                 if (r == 0)
-                    cell.Style = "TableHeader";
+                    cell.Style = PelteRaHouseStyle.STYLE_TABLE_HEADER;
                 AddInline(cell, c < rows[r].Count ? rows[r][c] : string.Empty);
             }
         }

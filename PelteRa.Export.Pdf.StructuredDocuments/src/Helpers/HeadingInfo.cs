@@ -131,9 +131,9 @@ internal sealed class HeadingRegistry
     public static string StyleForLevel(int level) =>
         level switch
         {
-            1 => "Heading1",
-            2 => "Heading2",
-            _ => "Heading3",
+            1 => PelteRaHouseStyle.STYLE_HEADING_1,
+            2 => PelteRaHouseStyle.STYLE_HEADING_2,
+            _ => PelteRaHouseStyle.STYLE_HEADING_3,
         };
 
     /// <summary>

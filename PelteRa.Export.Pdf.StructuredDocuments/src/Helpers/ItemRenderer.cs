@@ -176,7 +176,7 @@ internal sealed class ItemRenderer
             if (!first)
             {
                 Paragraph label = content.AddParagraph(column.Name);
-                label.Style = "Caption";
+                label.Style = PelteRaHouseStyle.STYLE_CAPTION;
                 label.Format.LeftIndent = Unit.FromPoint(indent);
                 label.Format.KeepWithNext = true;
             }
@@ -226,7 +226,7 @@ internal sealed class ItemRenderer
             if (links.Length > 0)
             {
                 Paragraph paragraph = content.AddParagraph(links);
-                paragraph.Style = "Muted";
+                paragraph.Style = PelteRaHouseStyle.STYLE_MUTED;
                 paragraph.Format.LeftIndent = Unit.FromPoint(indent);
             }
         }
@@ -323,7 +323,7 @@ internal sealed class ItemRenderer
                 }
 
                 Paragraph name = row[2 * p].AddParagraph(pairs[index].Key);
-                name.Style = "Muted";
+                name.Style = PelteRaHouseStyle.STYLE_MUTED;
                 name.Format.SpaceAfter = Unit.Zero;
 
                 Paragraph value = row[2 * p + 1].AddParagraph(pairs[index].Value);

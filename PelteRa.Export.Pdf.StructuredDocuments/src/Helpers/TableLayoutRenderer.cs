@@ -68,7 +68,7 @@ namespace PelteRa.Export.Pdf.StructuredDocuments.Helpers
                         + (band.Columns.Any(c => c.IsIdentifier && c.SourceIndex < band.FirstSourceIndex)
                             ? " (identifier column repeated)" : string.Empty);
                     Paragraph caption = section.AddParagraph(label);
-                    caption.Style = "Caption";
+                    caption.Style = PelteRaHouseStyle.STYLE_CAPTION;
                     // The first caption gets no space above it; later ones are set 14 pt apart
                     // from the preceding table.
                     caption.Format.SpaceBefore = Unit.FromPoint(i == 0 ? 0 : 14);
@@ -202,7 +202,7 @@ namespace PelteRa.Export.Pdf.StructuredDocuments.Helpers
             for (int i = 0; i < band.Columns.Count; i++)
             {
                 Paragraph paragraph = header[i].AddParagraph(band.Columns[i].Config.Name);
-                paragraph.Style = "TableHeader";
+                paragraph.Style = PelteRaHouseStyle.STYLE_TABLE_HEADER;
                 paragraph.Format.Alignment = alignments[i];
             }
 
@@ -255,7 +255,7 @@ namespace PelteRa.Export.Pdf.StructuredDocuments.Helpers
                 {
                     string text = ValueFormatter.Text(value, item);
                     Paragraph paragraph = cell.AddParagraph(text);
-                    paragraph.Style = "TableBody";
+                    paragraph.Style = PelteRaHouseStyle.STYLE_TABLE_BODY;
                     paragraph.Format.SpaceAfter = Unit.Zero;
                     paragraph.Format.LeftIndent = Unit.FromPoint(indent);
                     paragraph.Format.Alignment = alignments[col];
@@ -284,7 +284,7 @@ namespace PelteRa.Export.Pdf.StructuredDocuments.Helpers
             }
 
             Paragraph paragraph = cell.AddParagraph(links);
-            paragraph.Style = "Muted";
+            paragraph.Style = PelteRaHouseStyle.STYLE_MUTED;
             paragraph.Format.SpaceBefore = Unit.FromPoint(2);
             paragraph.Format.SpaceAfter = Unit.Zero;
         }
