@@ -332,7 +332,7 @@ internal sealed class ItemRenderer
                 // render.
                 if (ValueFormatter.IsSymbolText(pairs[index].Value))
                 {
-                    value.Format.Font.Name = "Segoe UI Symbol";
+                    value.Format.Font.Name = ValueFormatter.SYMBOL_FONT;
                 }
             }
         }

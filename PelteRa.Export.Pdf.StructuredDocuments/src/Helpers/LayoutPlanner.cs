@@ -140,7 +140,7 @@ internal static class LayoutPlanner
         Values.IPlainTextAttributeValue p => p.Value ?? string.Empty,
         Values.IIntegerAttributeValue i => i.Value.ToString(),
         Values.IRealAttributeValue r => r.Value.ToString(System.Globalization.CultureInfo.CurrentCulture),
-        Values.IBooleanAttributeValue b => b.Value ? "✔" : "✖",
+        Values.IBooleanAttributeValue b => b.Value ? ValueFormatter.TICK : ValueFormatter.CROSS,
         Values.ISelectionAttributeValue s => string.Join(", ", s.Value.SelectedChoices.Select(c => c.Name)),
         Values.IDateTimeAttributeValue d => Datatypes.DateTimeAttributeFormat.DisplayShort(d.Value),
         _ => string.Empty,
