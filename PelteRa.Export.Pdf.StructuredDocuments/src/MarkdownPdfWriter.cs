@@ -141,11 +141,11 @@ public static class MarkdownPdfWriter
                 PelteRaHouseStyle.StyleHeaderRow(row);
             for (int c = 0; c < columns; c++)
             {
-                var cell = row.Cells[c].AddParagraph();
-                cell.Format.SpaceAfter = Unit.Zero;
+                var paragraph = row.Cells[c].AddParagraph();
+                paragraph.Format.SpaceAfter = Unit.Zero;
                 if (r == 0)
-                    cell.Style = PelteRaHouseStyle.STYLE_TABLE_HEADER;
-                AddInline(cell, c < rows[r].Count ? rows[r][c] : string.Empty);
+                    paragraph.Style = PelteRaHouseStyle.STYLE_TABLE_HEADER;
+                AddInline(paragraph, c < rows[r].Count ? rows[r][c] : string.Empty);
             }
         }
     }
