@@ -44,11 +44,11 @@ public class ProjectItemIconConverter : IMultiValueConverter
 
         // Key is parameter_type_state. A null entry becomes an empty piece, so the key ends in
         // "_".
-        var keyPrefix = (parameter != null ? parameter.ToString() + "_" : string.Empty) +
-                        string.Join("_", new[] { itemType, state });
+        var resourceKey = (parameter != null ? parameter.ToString() + "_" : string.Empty) +
+                          string.Join("_", new[] { itemType, state });
         try
         {
-            return Application.Current.FindResource(keyPrefix);
+            return Application.Current.FindResource(resourceKey);
         }
         catch
         {
