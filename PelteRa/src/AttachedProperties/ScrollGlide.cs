@@ -41,8 +41,8 @@ namespace PelteRa.AttachedProperties
 			// The animation starts from the viewer's real offset; a near-zero base with the viewer
 			// scrolled elsewhere is also synced to that offset to avoid jumping to the top.
 			object baseline = viewer.GetValue(OffsetProperty);
-			if ((baseline is double followingOffset) &&
-				(Math.Abs(followingOffset) < MinimumDistance) &&
+			if ((baseline is double baseOffset) &&
+				(Math.Abs(baseOffset) < MinimumDistance) &&
 				(viewer.VerticalOffset > MinimumDistance))
 			{
 				viewer.SetValue(OffsetProperty, viewer.VerticalOffset);
