@@ -523,9 +523,9 @@ namespace PelteRa.Dialogs.AI.Markdown
 			}
 			// A rejected URL still looks like a link and shows its target in the tooltip, but it
 			// cannot be clicked through.
-			var span = new Run(run.Text) { Foreground = LinkBrush };
-			span.ToolTip = url;
-			return span;
+			var unlinked = new Run(run.Text) { Foreground = LinkBrush };
+			unlinked.ToolTip = url;
+			return unlinked;
 		}
 
 		private static void OnRequestNavigate(object sender, System.Windows.Navigation.RequestNavigateEventArgs e)
