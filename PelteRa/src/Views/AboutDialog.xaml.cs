@@ -45,8 +45,7 @@ namespace PelteRa.Views
 		{
 			// UseShellExecute is required on .NET 8 to open a URL in the default browser; without
 			// it Process.Start tries to run the text as an executable.
-			var processStartInfo = new ProcessStartInfo(e.Uri.AbsoluteUri) { UseShellExecute = true };
-			Process.Start(processStartInfo);
+			Process.Start(new ProcessStartInfo(e.Uri.AbsoluteUri) { UseShellExecute = true });
 			// Marks the navigation handled so the Hyperlink does not also try to navigate inside
 			// the window.
 			e.Handled = true;

@@ -28,8 +28,7 @@ namespace PelteRa.Views
 			anchorableToShow.CanShowOnHover = false;
 			anchorableToShow.CanDockAsTabbedDocument = false;
 
-			var anchorableContent = anchorableToShow.Content;
-			if (anchorableContent is ToolPaneVM toolPane)
+			if (anchorableToShow.Content is ToolPaneVM toolPane)
 			{
 				// Find the LayoutAnchorablePane named after the tool pane's title
 				var toolAnchorablePane = Extensions.Descendents(layout).OfType<LayoutAnchorablePane>().FirstOrDefault(d => d.Name == ((toolPane).Title));

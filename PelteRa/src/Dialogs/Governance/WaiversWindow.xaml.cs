@@ -38,10 +38,9 @@ public partial class WaiversWindow : Window
             };
 
             // ShowDialog returns null or false when the user cancels or closes the window.
-            var result = dlg.ShowDialog();
             // RequestedId is read only on a true result, so a cancelled dialog yields null even if
             // the view model holds a partial request.
-            return result == true ? dlg.RequestedId : null;
+            return dlg.ShowDialog() == true ? dlg.RequestedId : null;
         }
 
         /// <summary>
