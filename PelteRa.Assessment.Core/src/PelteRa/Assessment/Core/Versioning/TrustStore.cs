@@ -251,21 +251,10 @@ public sealed class TrustStore
         var attester = Find(e.AttestedByKeyId);
         if (attester is null)
             return false;
-        try
-        {
-            return EcdsaSignatures.VerifyAny(
-                attester.PublicKey,
-                AttestationPayload(e.KeyId, e.Vetting, e.AttestedBy, e.AttestedUtc.Value, e.AttestationEvidence),
-                e.Attestation);
-        }
-        catch (FormatException)
-        {
-            return false;
-        }
-        catch (CryptographicException)
-        {
-            return false;
-        }
+        return EcdsaSignatures.VerifyAny(
+            attester.PublicKey,
+            AttestationPayload(e.KeyId, e.Vetting, e.AttestedBy, e.AttestedUtc.Value, e.AttestationEvidence),
+            e.Attestation);
     }
 
     public string EffectiveVetting(KeyEnrollment e)
@@ -420,18 +409,7 @@ public sealed class TrustStore
         if (r.RevokedByKeyId != r.KeyId && !byIssuer && !WasRoot(r.RevokedByKeyId, r.RevokedUtc))
             return false;
         var revoker = Find(r.RevokedByKeyId);
-        try
-        {
-            return revoker is not null && EcdsaSignatures.VerifyAny(revoker.PublicKey, RevocationPayload(r), r.Signature);
-        }
-        catch (FormatException)
-        {
-            return false;
-        }
-        catch (CryptographicException)
-        {
-            return false;
-        }
+        return revoker is not null && EcdsaSignatures.VerifyAny(revoker.PublicKey, RevocationPayload(r), r.Signature);
     }
 
     public static string ToJson(UserKeyFile file) => JsonSerializer.Serialize(file, Json);
