@@ -114,13 +114,11 @@ public static class ReqIfImporter
                 }
 
                 var attributes = new List<StructuredDocumentSchemaBuilder.AttributeSpec>();
-                var localNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 foreach (var attribute in specType.Attributes)
                 {
-                    // A user rename is applied here, and FillValues resolves the same name through
-                    // ColumnNameOf. Both places must therefore stay in step.
-                    string attributeName = ColumnNameOf(attribute, options);
-                    while (!localNames.Add(attributeName)) attributeName += " (2)";
+                    // A user rename and the de-duplication are applied here, and FillValues
+                    // resolves the same name through the same DeduplicatedColumnNameOf.
+                    string attributeName = DeduplicatedColumnNameOf(specType, attribute, options);
 
                     // An enumeration that some object of this type leaves without a value allows an
                     // empty selection, so that object stays empty rather than taking the first choice.
@@ -415,7 +413,8 @@ public static class ReqIfImporter
     }
 
     /// <summary>
-    /// Column name of an attribute definition after the same de-duplication the schema applies.
+    /// Column name of an attribute definition within its spec type: the user-chosen label, with
+    /// " (2)" appended while an earlier attribute of the type already has that name.
     /// </summary>
     private static string DeduplicatedColumnNameOf(ReqIfSpecType specType, ReqIfAttributeDefinition definition,
         ReqIfImportOptions? options)
