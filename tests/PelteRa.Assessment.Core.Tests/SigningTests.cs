@@ -1,3 +1,4 @@
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using PelteRa.Assessment.Core.Versioning;
 
@@ -36,5 +37,24 @@ public class SigningTests
         Assert.False(SshSignature.Verify(publicKey, Encoding.UTF8.GetBytes("tree 1234\n\ncommit message!\n"), armored));
         Assert.False(SshSignature.Verify(other, message, armored));
         Assert.False(SshSignature.Verify(publicKey, message, armored, "file"));
+    }
+
+    // A pki-cert enrolment counts as third-party-vetted only through a chain whose leaf carries its own key.
+    [Fact]
+    public void TrustedChainOfAnotherKeyDoesNotVetAnEnrolment()
+    {
+        using var key = EcdsaSignatures.CreateKey();
+        using var roots = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
+        roots.Open(OpenFlags.ReadOnly);
+        var trusted = roots.Certificates.Cast<X509Certificate2>().FirstOrDefault(c => PkiCertSignatures.IsMachineTrusted(c, new[] { c }));
+        var publicKey = EcdsaSignatures.ExportPublicKey(key);
+        var enrollment = new KeyEnrollment(EcdsaSignatures.KeyIdOf(publicKey), "ann", "Ann", "ann@example.com", SigningTiers.PKI_CERT,
+            publicKey, When, "pc", string.Empty, "third-party-vetted",
+            CertificateChain: trusted is null ? null : Convert.ToBase64String(trusted.Export(X509ContentType.Cert)));
+        enrollment = enrollment with { Signature = EcdsaSignatures.SignAny(key, TrustStore.EnrollmentPayload(enrollment)) };
+
+        var trust = new TrustStore(new[] { enrollment });
+
+        Assert.Equal("self-enrolled", trust.EffectiveVetting(Assert.Single(trust.Keys)));
     }
 }

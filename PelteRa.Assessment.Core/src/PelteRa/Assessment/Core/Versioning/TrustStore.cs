@@ -274,7 +274,8 @@ public sealed class TrustStore
         if (e.Method == "pki-cert" && e.Vetting == "third-party-vetted")
         {
             var chain = PkiCertSignatures.ImportChain(e.CertificateChain);
-            if (chain.Count > 0 && PkiCertSignatures.IsMachineTrusted(chain[0], chain))
+            // The leaf must carry the enrolled key; otherwise any trusted chain could be attached.
+            if (chain.Count > 0 && PkiCertSignatures.PublicKeyOf(chain[0]) == e.PublicKey && PkiCertSignatures.IsMachineTrusted(chain[0], chain))
                 return "third-party-vetted";
         }
 
