@@ -69,4 +69,18 @@ public class BaselineTests
         record = DocumentLifecycle.Approve(record, "h1", "Approver", "Cy", "approve", signing, When.AddMinutes(2), requiredSigners: 2);
         Assert.Equal(EDocumentState.Approved, record.State);
     }
+
+    // Text moved across the newline between two fields is an edit the chain must catch.
+    [Fact]
+    public void AuditEntryWithTextMovedBetweenFieldsFailsVerify()
+    {
+        var trail = new AuditTrail();
+        trail.Append("Ann", "waiver.requested", "W-1", "hotfix\nneeded today", whenUtc: When);
+        var stored = AuditTrail.FromJsonl(trail.ToJsonl()).Entries.Single();
+
+        var moved = new AuditTrail(new[] { stored with { Target = "W-1\nhotfix", Summary = "needed today" } });
+
+        Assert.True(AuditTrail.FromJsonl(trail.ToJsonl()).Verify().Ok);
+        Assert.Equal((false, 1), moved.Verify());
+    }
 }
