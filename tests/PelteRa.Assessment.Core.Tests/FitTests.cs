@@ -96,6 +96,15 @@ public class FitTests
         Assert.Equal(expected, IEC_62380_ICs_MOS_Asic.CalculateLambda3(IEC_62380_ICs_MOS_Asic.MQUAD, 44), 9);
     }
 
+    // IEC 62380 displays: λ0 × (1 + 3e-3 × Σ πn·ΔT^0.68), the cycling weight converters use too.
+    [Fact]
+    public void DisplayCyclingUsesTheStandardCoefficient()
+    {
+        double cycling = Math.Pow(365, 0.76) * Math.Pow(20, 0.68);
+        double fit = IEC_62380_Displays.ComputeFIT(IEC_62380_Displays.LCD_DISPLAY, new[] { 40.0 }, new[] { 1.0 }, new[] { 20.0 }, new[] { 365.0 }, new[] { false });
+        Assert.Equal(1900 * (1 + 3e-3 * cycling), fit, 9);
+    }
+
     // A JSON bill keeps every group of a family (an alias group adds to it) and reads back its own NaN output.
     [Fact]
     public void SfitJsonKeepsAliasGroupsAndReadsBackNaN()

@@ -50,9 +50,9 @@ namespace SafeFitLib.IEC_62380
                 double PiN = CalculatePiN(ni[i]);
                 accumulated_dormant_time_FIT += PiN * Math.Pow(Dti[i], 0.68);
             }
-            // The multiplier is 1 + 0.025 × Σ Pi_N·Dti^0.68, a much steeper switching weight than
-            // for converters. A sum of 100 turns an LCD_DISPLAY's 1900 into 1900 × 3.5 = 6650.
-            accumulated_dormant_time_FIT = 1 + 0.025 * accumulated_dormant_time_FIT;
+            // The multiplier is 1 + 0.0030 × Σ Pi_N·Dti^0.68, the same switching weight as for
+            // converters. A sum of 100 turns an LCD_DISPLAY's 1900 into 1900 × 1.3 = 2470.
+            accumulated_dormant_time_FIT = 1 + 0.0030 * accumulated_dormant_time_FIT;
 
             // all other cases take the value from the tables and multiply it by the terms sum from the previous equations
             return L0_Displays[Type] * accumulated_dormant_time_FIT;
