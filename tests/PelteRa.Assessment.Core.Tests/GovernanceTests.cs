@@ -95,4 +95,16 @@ public class GovernanceTests
         Assert.True(verdict.Ok, verdict.Reason);
         Assert.False(Assert.Single(history.Judge(consumed with { Scope = "src" }, new TrustStore())).Ok);
     }
+
+    // With no policy nobody holds roles, and the audit judges the role rule no more than JudgeSignature does.
+    [Fact]
+    public void AuditWithoutPolicyReturnsRatherThanThrowsOnARoleRule()
+    {
+        var rule = new PolicyRequirement(0, RoleDiversity: "Approver");
+        var record = DocumentLifecycle.SendForReview(DocumentLifecycle.Initial("docs/a.strdoc", "h1", "ann", Now), "h1", "ann", Now);
+        record = DocumentLifecycle.Approve(record, "h1", "Approver", "Bob", "approve", new ClaimedSigningService(), Now);
+
+        Assert.Equal(EDocumentState.Approved, record.State);
+        Assert.Empty(ProcessRules.Audit(null, rule, record.Path, record, (_, _) => null));
+    }
 }

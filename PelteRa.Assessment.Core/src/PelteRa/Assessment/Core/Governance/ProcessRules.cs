@@ -108,9 +108,8 @@ public static class ProcessRules
         if (rule.AuthorExclusion && !underWaiver && author != null && approvals.Any(a => SamePerson(a.KeyId, a.Name, author.KeyId, author.DisplayName)))
             problems.Add($"{author.DisplayName} {authorRole} and also signed {what}; the policy excludes the author");
 
-        // This check dereferences the policy without a null check, so a rule naming a role needs a
-        // non-null policy once the set is complete.
-        if (!string.IsNullOrEmpty(rule.RoleDiversity) && complete && !approvals.Any(a => HoldsRole(policy!, rule.RoleDiversity!, path, resolveUserId(a.KeyId, a.Name), a.Name)))
+        // As in JudgeSignature, the role rule is judged only when there is a policy to hold roles.
+        if (!string.IsNullOrEmpty(rule.RoleDiversity) && complete && policy != null && !approvals.Any(a => HoldsRole(policy, rule.RoleDiversity!, path, resolveUserId(a.KeyId, a.Name), a.Name)))
             problems.Add($"none of the signers holds '{rule.RoleDiversity}' here, which the policy requires of at least one");
 
         return problems;
