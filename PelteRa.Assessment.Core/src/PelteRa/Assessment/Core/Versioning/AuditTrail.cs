@@ -12,9 +12,9 @@ namespace PelteRa.Assessment.Core.Versioning;
 /// <summary>
 /// One hash-chained audit record (one JSON object per line of the jsonl form).
 /// EntryHash is the SHA-256 (<see cref="FileHash.Sha256(string)"/>) of the entry's
-/// fields joined by newlines (a JSON array of them when one holds a newline): the Seq,
-/// the timestamp, the event fields and PrevHash — so the record chains exactly as it is
-/// read without re-rendering anything.
+/// fields joined by newlines (a JSON array of them when one besides the summary holds a
+/// newline): the Seq, the timestamp, the event fields and PrevHash — so the record chains
+/// exactly as it is read without re-rendering anything.
 /// </summary>
 /// <param name="Seq">1-based event sequence number.</param>
 /// <param name="TimestampUtc">When the event happened (UTC, ISO-8601 on the wire).</param>
@@ -146,8 +146,8 @@ public sealed class AuditTrail
     /// <summary>
     /// The hashed form of the entry: its fields joined by a newline in fixed order —
     /// Seq, ISO-8601 timestamp, actor, action, target, summary, RefCommit ("" if null),
-    /// RefManifestSha256 ("" if null), PrevHash — or, when a field contains a newline, the
-    /// same fields as a JSON array. The timestamp is the "O" round-trip
+    /// RefManifestSha256 ("" if null), PrevHash — or, when a field other than the summary
+    /// contains a newline, the same fields as a JSON array. The timestamp is the "O" round-trip
     /// form, which is identical after a JSON round-trip, so the recomputation yields
     /// the same hash.
     /// </summary>
@@ -162,9 +162,10 @@ public sealed class AuditTrail
         string? refManifest,
         string prevHash)
     {
-        // Fields are joined by newline. A field that itself contains a newline could shift text
-        // between adjacent fields and still give the same joined string, so such an entry hashes
-        // its fields as a JSON array instead, which starts with '[' as no joined form does.
+        // Fields are joined by newline. Newlines in the summary alone leave every field fixed by the
+        // five separators before it and the three after it; a newline in another field could shift
+        // text between adjacent fields and still give the same joined string, so such an entry
+        // hashes its fields as a JSON array instead, which starts with '[' as no joined form does.
         var fields = new[]
         {
             seq.ToString(),
@@ -177,7 +178,7 @@ public sealed class AuditTrail
             refManifest ?? string.Empty,
             prevHash,
         };
-        var projected = fields.Any(f => f?.Contains('\n') == true) ? JsonSerializer.Serialize(fields) : string.Join('\n', fields);
+        var projected = (actor + action + target + refCommit + refManifest).Contains('\n') ? JsonSerializer.Serialize(fields) : string.Join('\n', fields);
         return FileHash.Sha256(projected);
     }
 
