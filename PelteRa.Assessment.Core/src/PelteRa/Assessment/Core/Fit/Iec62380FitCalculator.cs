@@ -192,7 +192,7 @@ public static class Iec62380FitCalculator
         }
 
         // Every TypeId of 23 and above lands here. Example: 24 becomes 1.
-        type -= 23; // 0=Logic, 1=Micro, 2=Memory (SRAM-keyed env branches), 3=Linear
+        type -= 23; // IEC_62380_ICs_MOS_Standard indices: 0=DIGITAL_MCU_DSP, 1=LINEAR, 2=DIGITAL_LINEAR, 3=ROM, ...
         return IEC_62380_ICs_MOS_Standard.ComputeFIT(
             type, pkg, pkgMat, tech, power, cooling, pins, transistors, year, substrate, 0, elecEnv,
             a.Tamb, a.Ti, a.DTi, a.Ni, a.Dormant, deltaT);
