@@ -18,6 +18,8 @@ public class VersionRangeTests
     [InlineData("maven", "1.0-SNAPSHOT", null, "1.0", null, VersionCompare.InRange)]
     [InlineData("no-such-scheme", "1.10", "1.9", "1.11", null, VersionCompare.InRange)]                // generic fallback, numeric segments
     [InlineData("generic", "1.0", "1.0-beta", null, null, VersionCompare.Incomparable)]                // a bad bound is not a bad version
+    [InlineData("generic", "2.5", "1.0", null, null, VersionCompare.InRange)]                          // introduced only: no fix known yet
+    [InlineData("semver", "1.0.0", "1.0.0", null, null, VersionCompare.InRange)]
     public void AffectedRangeEvaluatesUnderItsScheme(string scheme, string version, string? introduced, string? fixedVersion, string? lastAffected, VersionCompare expected)
     {
         var range = new AffectedRange("purl", "pkg:npm/left-pad", introduced, fixedVersion, lastAffected, false, scheme).ToRange();

@@ -64,7 +64,8 @@ public abstract class ComparerVersionScheme : IVersionScheme
             return c <= 0 ? VersionCompare.InRange : VersionCompare.Above;
         }
 
-        return VersionCompare.Unknown;
+        // Only an introduced bound: no fix is known yet, so every version from it on is affected.
+        return string.IsNullOrEmpty(intro) ? VersionCompare.Unknown : VersionCompare.InRange;
     }
 }
 

@@ -52,7 +52,8 @@ public sealed class GenericVersionScheme : IVersionScheme
             return Compare(v, l) <= 0 ? VersionCompare.InRange : VersionCompare.Above;
         }
 
-        return VersionCompare.Unknown;
+        // Only an introduced bound: no fix is known yet, so every version from it on is affected.
+        return string.IsNullOrEmpty(intro) ? VersionCompare.Unknown : VersionCompare.InRange;
     }
 
     // ---------- internals ----------
