@@ -1,7 +1,9 @@
 using System.Text;
 using PelteRa.Intelligence.Core.Model;
+using PelteRa.Intelligence.Sources.Adapters;
 using PelteRa.Intelligence.Sources.Adapters.Csaf;
 using PelteRa.Intelligence.Sources.Adapters.Osv;
+using PelteRa.Intelligence.Sources.Adapters.Vendor;
 
 namespace PelteRa.Intelligence.Sync.Tests;
 
@@ -35,5 +37,19 @@ public class SourceParserTests
         CanonicalFinding f = Assert.Single(CsafParser.Parse(Encoding.UTF8.GetBytes(csaf), "csaf", s_now).AdvisoryItems).Candidate;
 
         Assert.Equal(ExploitState.None, f.ExploitState);
+    }
+
+    [Fact]
+    public void VendorRssWhoseContentMentionsAFeedElementIsStillReadAsRss()
+    {
+        const string rss = """
+            <rss version="2.0"><channel><title>Acme</title>
+             <item><title>CVE-2024-0011 in router</title><guid>acme-1</guid><description><![CDATA[Set <feed url="x"/> off.]]></description></item>
+            </channel></rss>
+            """;
+
+        SyncItem item = Assert.Single(VendorFeedParser.Parse(Encoding.UTF8.GetBytes(rss), "vendor", s_now).Items);
+
+        Assert.Equal(("acme-1", "CVE-2024-0011"), (item.ExternalId, item.Candidate.PrimaryIdentifier));
     }
 }

@@ -23,8 +23,8 @@ public static class VendorFeedParser
 
     /// <summary>
     /// Parses the fetched feed body, format-sniffed (the extension is
-    /// unreliable across vendors): starts with '{' or '[' means JSON, an
-    /// &lt;feed element means Atom, anything else RSS. A malformed feed
+    /// unreliable across vendors): starts with '{' or '[' means JSON, a
+    /// &lt;feed root element means Atom, anything else RSS. A malformed feed
     /// throws.
     /// </summary>
     public static VendorFeed Parse(byte[] body, string sourceId, DateTimeOffset retrievedUtc)
@@ -32,10 +32,10 @@ public static class VendorFeedParser
         // A UTF-8 byte order mark survives decoding as U+FEFF, which TrimStart removes, so a JSON
         // body with a BOM still sniffs as JSON.
         var text = Encoding.UTF8.GetString(body).TrimStart();
-        // The Atom check is a substring search anywhere in the text, so an RSS body that contains
-        // "<feed" in its content is parsed as Atom.
+        // The Atom check looks at the root element only, so an RSS body that contains "<feed" in its
+        // content is still parsed as RSS.
         IEnumerable<FeedItem> items = text.StartsWith("{") || text.StartsWith("[") ? ParseJson(text)
-            : text.Contains("<feed", StringComparison.OrdinalIgnoreCase) ? ParseAtom(text)
+            : XDocument.Parse(text).Root?.Name.LocalName == "feed" ? ParseAtom(text)
             : ParseRss(text);
 
         var records = new List<SyncItem>();
