@@ -52,4 +52,12 @@ public class SourceParserTests
 
         Assert.Equal(("acme-1", "CVE-2024-0011"), (item.ExternalId, item.Candidate.PrimaryIdentifier));
     }
+
+    [Fact]
+    public void VendorJsonFeedWithAByteOrderMarkIsRead()
+    {
+        byte[] body = Encoding.UTF8.GetPreamble().Concat(Encoding.UTF8.GetBytes("""[{"id":"acme-2","title":"Router advisory"}]""")).ToArray();
+
+        Assert.Equal("acme-2", Assert.Single(VendorFeedParser.Parse(body, "vendor", s_now).Items).ExternalId);
+    }
 }

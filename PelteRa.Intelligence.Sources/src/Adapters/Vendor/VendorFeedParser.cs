@@ -29,9 +29,9 @@ public static class VendorFeedParser
     /// </summary>
     public static VendorFeed Parse(byte[] body, string sourceId, DateTimeOffset retrievedUtc)
     {
-        // A UTF-8 byte order mark survives decoding as U+FEFF, which TrimStart removes, so a JSON
+        // A UTF-8 byte order mark survives decoding as U+FEFF, which is trimmed off first, so a JSON
         // body with a BOM still sniffs as JSON.
-        var text = Encoding.UTF8.GetString(body).TrimStart();
+        var text = Encoding.UTF8.GetString(body).TrimStart('\uFEFF').TrimStart();
         // The Atom check looks at the root element only, so an RSS body that contains "<feed" in its
         // content is still parsed as RSS.
         IEnumerable<FeedItem> items = text.StartsWith("{") || text.StartsWith("[") ? ParseJson(text)
