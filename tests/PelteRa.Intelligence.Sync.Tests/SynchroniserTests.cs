@@ -5,6 +5,7 @@ using PelteRa.Intelligence.Core.Model;
 using PelteRa.Intelligence.Core.Storage;
 using PelteRa.Intelligence.Sources.Adapters;
 using PelteRa.Intelligence.Sources.Adapters.Epss;
+using PelteRa.Intelligence.Sources.Adapters.GitHub;
 using PelteRa.Intelligence.Sources.Adapters.Kev;
 using PelteRa.Intelligence.Sources.Adapters.Nvd;
 using PelteRa.Intelligence.Sources.Http;
@@ -75,6 +76,19 @@ public sealed class SynchroniserTests : IDisposable
         Assert.Equal(new[] { TimeSpan.FromSeconds(7) }, m_waits);
         Assert.Equal(2, m_feeds.Hits("/kev.json"));
         Assert.Null(store.GetManifest(KevCatalogAdapter.Id)!.LastError);
+    }
+
+    [Fact]
+    public async Task AFullGitHubPageResumesBeforeItsNewestTimestampSoTiesOnTheNextPageAreFetched()
+    {
+        m_feeds.Serve("/advisories", Encoding.UTF8.GetBytes("""
+            [{"ghsa_id":"GHSA-0001","updated_at":"2024-03-01T10:00:00Z"},{"ghsa_id":"GHSA-0002","updated_at":"2024-03-01T11:00:00Z"}]
+            """));
+        using CanonicalStore store = OpenStore();
+
+        await NewSynchroniser(store).RunAsync(new GitHubAdvisoryAdapter(new HttpClientTransport(), new GitHubOptions { BaseUrl = m_feeds.BaseUrl + "/advisories", PerPage = 2 }));
+
+        Assert.Equal(new DateTimeOffset(2024, 3, 1, 10, 0, 0, TimeSpan.Zero), DateTimeOffset.Parse(store.GetManifest(GitHubAdvisoryAdapter.Id)!.HighWaterMark!));
     }
 
     [Fact]

@@ -103,7 +103,11 @@ public sealed class GitHubAdvisoryAdapter : ISourceAdapter
         }
 
         // Advance to max(updated_at) of the batch; keep the old watermark when nothing carried a timestamp.
-        string? highWaterMark = batch.MaxModified?.ToString("O") ?? cursor.HighWaterMark;
+        // A full page may stop inside the group sharing that max, so it advances only to the newest
+        // earlier updated_at on the page and the group is fetched again with the rest of it.
+        DateTimeOffset? resumeAt = batch.Items.Count + batch.DeadLetters.Count >= m_options.PerPage
+            ? batch.Items.Max(i => i.SourceModified < batch.MaxModified ? i.SourceModified : null) : null;
+        string? highWaterMark = (resumeAt ?? batch.MaxModified)?.ToString("O") ?? cursor.HighWaterMark;
 
         var newCursor = cursor with
         {
