@@ -2,6 +2,7 @@ using System.Text;
 using PelteRa.Intelligence.Core.Model;
 using PelteRa.Intelligence.Sources.Adapters;
 using PelteRa.Intelligence.Sources.Adapters.Csaf;
+using PelteRa.Intelligence.Sources.Adapters.Nvd;
 using PelteRa.Intelligence.Sources.Adapters.Osv;
 using PelteRa.Intelligence.Sources.Adapters.Vendor;
 
@@ -37,6 +38,21 @@ public class SourceParserTests
         CanonicalFinding f = Assert.Single(CsafParser.Parse(Encoding.UTF8.GetBytes(csaf), "csaf", s_now).AdvisoryItems).Candidate;
 
         Assert.Equal(ExploitState.None, f.ExploitState);
+    }
+
+    [Fact]
+    public void NvdPlatformMatchesMarkedNotVulnerableAreNotAffected()
+    {
+        const string nvd = """
+            {"vulnerabilities":[{"cve":{"id":"CVE-2024-0012","configurations":[{"operator":"AND","nodes":[
+             {"cpeMatch":[{"vulnerable":true,"criteria":"cpe:2.3:a:acme:app:*:*:*:*:*:*:*:*","versionEndExcluding":"2.0"}]},
+             {"cpeMatch":[{"vulnerable":false,"criteria":"cpe:2.3:o:acme:os:5.1:*:*:*:*:*:*:*"}]}]}]}}]}
+            """;
+
+        CanonicalFinding f = Assert.Single(NvdResponseParser.Parse(Encoding.UTF8.GetBytes(nvd), "nvd", s_now).Items).Candidate;
+
+        Assert.Equal("cpe:2.3:a:acme:app:*:*:*:*:*:*:*:*", Assert.Single(f.Cpe));
+        Assert.Equal("2.0", Assert.Single(f.AffectedRanges).Fixed);
     }
 
     [Fact]

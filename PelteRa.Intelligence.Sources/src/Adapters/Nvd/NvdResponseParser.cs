@@ -164,7 +164,9 @@ public static class NvdResponseParser
                 foreach (var m in matches.EnumerateArray())
                 {
                     string? criteria = GetString(m, "criteria");
-                    if (criteria is not { Length: > 0 })
+                    // A match marked "vulnerable": false names only the platform the product runs on.
+                    if (criteria is not { Length: > 0 }
+                        || m.TryGetProperty("vulnerable", out var vulnerable) && vulnerable.ValueKind == JsonValueKind.False)
                     {
                         continue;
                     }
