@@ -1,7 +1,10 @@
 using System.Text;
 using PelteRa.Intelligence.Core.Model;
+using PelteRa.Intelligence.Sources.Adapters;
 using PelteRa.Intelligence.Sources.Adapters.Csaf;
+using PelteRa.Intelligence.Sources.Adapters.Nvd;
 using PelteRa.Intelligence.Sources.Adapters.Osv;
+using PelteRa.Intelligence.Sources.Adapters.Vendor;
 
 namespace PelteRa.Intelligence.Sync.Tests;
 
@@ -35,5 +38,42 @@ public class SourceParserTests
         CanonicalFinding f = Assert.Single(CsafParser.Parse(Encoding.UTF8.GetBytes(csaf), "csaf", s_now).AdvisoryItems).Candidate;
 
         Assert.Equal(ExploitState.None, f.ExploitState);
+    }
+
+    [Fact]
+    public void NvdPlatformMatchesMarkedNotVulnerableAreNotAffected()
+    {
+        const string nvd = """
+            {"vulnerabilities":[{"cve":{"id":"CVE-2024-0012","configurations":[{"operator":"AND","nodes":[
+             {"cpeMatch":[{"vulnerable":true,"criteria":"cpe:2.3:a:acme:app:*:*:*:*:*:*:*:*","versionEndExcluding":"2.0"}]},
+             {"cpeMatch":[{"vulnerable":false,"criteria":"cpe:2.3:o:acme:os:5.1:*:*:*:*:*:*:*"}]}]}]}}]}
+            """;
+
+        CanonicalFinding f = Assert.Single(NvdResponseParser.Parse(Encoding.UTF8.GetBytes(nvd), "nvd", s_now).Items).Candidate;
+
+        Assert.Equal("cpe:2.3:a:acme:app:*:*:*:*:*:*:*:*", Assert.Single(f.Cpe));
+        Assert.Equal("2.0", Assert.Single(f.AffectedRanges).Fixed);
+    }
+
+    [Fact]
+    public void VendorRssWhoseContentMentionsAFeedElementIsStillReadAsRss()
+    {
+        const string rss = """
+            <rss version="2.0"><channel><title>Acme</title>
+             <item><title>CVE-2024-0011 in router</title><guid>acme-1</guid><description><![CDATA[Set <feed url="x"/> off.]]></description></item>
+            </channel></rss>
+            """;
+
+        SyncItem item = Assert.Single(VendorFeedParser.Parse(Encoding.UTF8.GetBytes(rss), "vendor", s_now).Items);
+
+        Assert.Equal(("acme-1", "CVE-2024-0011"), (item.ExternalId, item.Candidate.PrimaryIdentifier));
+    }
+
+    [Fact]
+    public void VendorJsonFeedWithAByteOrderMarkIsRead()
+    {
+        byte[] body = Encoding.UTF8.GetPreamble().Concat(Encoding.UTF8.GetBytes("""[{"id":"acme-2","title":"Router advisory"}]""")).ToArray();
+
+        Assert.Equal("acme-2", Assert.Single(VendorFeedParser.Parse(body, "vendor", s_now).Items).ExternalId);
     }
 }
