@@ -114,6 +114,27 @@ public sealed class ProjectTests : IDisposable
         Assert.Empty(reopened.Items.OfType<IFolder>().Single(f => f.Name == "A").Items);
     }
 
+    // A rename the disk refuses (an entry made outside the project holds the name) leaves
+    // folder, file and project under their old names.
+    [Fact]
+    public void RenameRefusedOnDiskKeepsTheOldName()
+    {
+        using IProject project = NewProject(ProjectPath, true);
+        IFolder folder = project.CreateFolder("A");
+        IFile file = project.CreateFile("Req", IFile.EFileType.StructuredDocument);
+        Directory.CreateDirectory(Path.Combine(m_dir, "Taken"));
+        System.IO.File.WriteAllText(Path.Combine(m_dir, "Other.strdoc"), "");
+        System.IO.File.WriteAllText(Path.Combine(m_dir, "Other" + IProject.FILE_EXTENSION), "");
+
+        Assert.ThrowsAny<IOException>(() => folder.Name = "Taken");
+        Assert.ThrowsAny<IOException>(() => file.Name = "Other.strdoc");
+        Assert.ThrowsAny<IOException>(() => project.Name = "Other");
+
+        Assert.Equal(("A", Path.Combine(m_dir, "A")), (folder.Name, folder.FullPath));
+        Assert.Equal(("Req.strdoc", Path.Combine(m_dir, "Req.strdoc")), (file.Name, file.FullPath));
+        Assert.Equal(("Demo", ProjectPath), (project.Name, project.FullPath));
+    }
+
     private static string[] Names(IStructuredDocument document) =>
         document.Configuration.ItemTypes
             .SelectMany(t => t.AttributeDefinitions.Select(d => t.Name + "." + d.Name).Prepend(t.Name))

@@ -28,12 +28,11 @@ namespace PelteRa.Models.Projects.Implementation
 					return;
 
 				var oldFileName = m_fileName;
+				// The disk is renamed first, so a move that throws leaves the old name in place.
+				RenameFile(Container, oldFileName, value);
 				m_fileName = value;
 
-				// Raised before the rename on disk, so listeners see the new relative path even if
-				// the move then throws.
 				OnPropertyChanged(nameof(ProjectRelativePath));
-				RenameFile(Container, oldFileName, value);
 
 				OnPropertyChanged(nameof(Name));
 				OnPropertyChanged(nameof(Extension));

@@ -19,8 +19,8 @@ namespace PelteRa.Models.Projects.Implementation
 				if(oldName == value)
 					return;
 
-				DirectoryName = value;
 				RenameDirectory(Container, oldName, value);
+				DirectoryName = value;
 
 				OnPropertyChanged(nameof(Name));
 				OnPropertyChanged(nameof(FullPath));

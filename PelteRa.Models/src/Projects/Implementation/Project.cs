@@ -44,16 +44,13 @@ namespace PelteRa.Models.Projects.Implementation
 				// The old name is read before the field changes, because the on-disk rename needs
 				// both names.
 				var oldName = FileNameWithExtension;
+				// The disk is renamed first, so a rename that throws leaves the old name in place.
+				RenameFile(this, oldName, value + m_fileExtension);
 				m_fileName = value;
 
-				// These are raised before the rename on disk, so listeners see the new path even
-				// if the rename then throws.
 				OnPropertyChanged(nameof(FileNameWithExtension));
 				OnPropertyChanged(nameof(FullPath));
 				OnPropertyChanged(nameof(ProjectRelativePath));
-
-				var newName = FileNameWithExtension;
-				RenameFile(this, oldName, newName);
 
 				OnPropertyChanged(nameof(Name));
 			}
