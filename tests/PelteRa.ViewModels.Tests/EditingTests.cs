@@ -1,6 +1,10 @@
+using System.Reflection;
 using PelteRa.Models.Common.Identification;
 using PelteRa.Models.Components.StructuredDocuments;
 using PelteRa.Models.Components.StructuredDocuments.Items;
+using PelteRa.Models.Common.Documents;
+using PelteRa.Models.Issues;
+using PelteRa.ViewModels.Components.StructuredDocuments.TabularEditor.Relations;
 using PelteRa.ViewModels.Services.Navigation;
 using Utilities.DotNet.UndoRedo;
 
@@ -40,5 +44,25 @@ public sealed class EditingTests
         string saved = File.ReadAllText(hazards.File.FullPath);
         Assert.Contains("HZ-1", saved);
         Assert.Contains("HZ-2", saved);
+    }
+
+    // A documents relation whose target is lost and found again clears its issues (a Reset) and adds the new ones:
+    // the link group shows the broken-relation warning while the target is lost and drops it once it is found.
+    [Fact]
+    public void LinkGroupErrorsFollowTheRelationIssuesWhenTheyAreClearedAndRefilled()
+    {
+        using var scratch = new ScratchProject();
+        IStructuredDocument hazards = scratch.NewDocument("Hazards", ("HZ-1", "a")), goals = scratch.NewDocument("Goals", ("SG-1", "c"));
+        IDocumentsRelation relation = hazards.CreateDocumentsRelation(hazards.Configuration.GetDefaultDocumentsRelationType(), goals.ReferenceId);
+        hazards.AddOutgoingDocumentsRelation(relation);
+        var group = (LinksDocumentGroupVM)typeof(LinksDocumentGroupVM).GetMethod("Create", BindingFlags.NonPublic | BindingFlags.Static)!
+            .Invoke(null, [relation, ELinksDirection.Outgoing, null])!;
+
+        hazards.DetachAllGlobalRelations();
+        Assert.Equal(EIssueSeverity.Warning, group.HighestIssueSeverity);
+        Assert.StartsWith("Broken document relation: ", group.Tooltip);
+        hazards.ResolveGlobalRelationsTo(goals);
+        Assert.Null(group.HighestIssueSeverity);
+        Assert.Null(group.Tooltip);
     }
 }

@@ -233,15 +233,22 @@ namespace PelteRa.ViewModels.Components.StructuredDocuments.TabularEditor.Relati
 
         private void OnIssuesCollectionChangedEvent(object sender, NotifyCollectionChangedEventArgs e)
         {
-            // Only Add and Remove are handled. Reset, Replace and Move leave the mirrored errors
-            // unchanged.
-            if (e.Action == NotifyCollectionChangedAction.Add && e.NewItems != null)
+            // A Reset gives no item lists, so the mirrored errors are rebuilt from the model's current
+            // issues. Replace and Move remove the old items and add the new ones.
+            if (e.Action == NotifyCollectionChangedAction.Reset)
             {
-                ProcessAddedModelIssues(e.NewItems.Cast<IIssueInfo>());
+                ErrorManager.ClearErrors(null);
+                ProcessAddedModelIssues(DocumentsRelation.Issues);
+                return;
             }
-            else if (e.Action == NotifyCollectionChangedAction.Remove && e.OldItems != null)
+
+            if (e.OldItems != null)
             {
                 ProcessRemovedModelIssues(e.OldItems.Cast<IIssueInfo>());
+            }
+            if (e.NewItems != null)
+            {
+                ProcessAddedModelIssues(e.NewItems.Cast<IIssueInfo>());
             }
         }
 
