@@ -1,3 +1,5 @@
+using PelteRa.ViewModels.Services.Versioning;
+
 using Utilities.DotNet;
 using Utilities.DotNet.UndoRedo;
 
@@ -48,10 +50,12 @@ internal class RenameAndMoveProjectItemAction : IUndoRedoAction
 		// Selection after and before action to ensure refresh
 		m_item.IsSelected = true;
 
+		var oldRel = m_item.ModelItem!.ProjectRelativePath;
 		// Name is set before the container changes, so the item arrives in the new container under
 		// its new name.
 		m_item.Name = m_newName;
 		m_item.Container = m_newContainer;
+		LifecycleRelocation.AfterMove(m_item, oldRel, m_item.ModelItem!.ProjectRelativePath);
 	}
 
 
@@ -62,7 +66,9 @@ internal class RenameAndMoveProjectItemAction : IUndoRedoAction
 		m_item.IsSelected = true;
 
 		// Undo reverses the order used in Do: the item moves back first, then takes its old name.
+		var oldRel = m_item.ModelItem!.ProjectRelativePath;
 		m_item.Container = m_oldContainer;
 		m_item.Name = m_oldName;
+		LifecycleRelocation.AfterMove(m_item, oldRel, m_item.ModelItem!.ProjectRelativePath);
 	}
 }
