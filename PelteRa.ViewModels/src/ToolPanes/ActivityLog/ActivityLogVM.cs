@@ -219,8 +219,8 @@ public sealed class ActivityLogVM : ToolPaneVM
             IsLoading = true;
             var auditService = Utilities.DotNet.Services.ServiceProvider.GetGlobalService<IGitAuditLogService>();
             var filter = BuildFilter();
-            // The filter is applied only to the Git history; the audit-trail entries added below
-            // are not filtered.
+            // The filter is applied to the Git history here and to the audit-trail entries added
+            // below.
             var gitEntries = auditService.GetAuditEntries(repositoryRoot, filter);
 
             Entries.Clear();
@@ -232,7 +232,7 @@ public sealed class ActivityLogVM : ToolPaneVM
             try
             {
                 var trail = new ProjectAuditService().Load(repositoryRoot);
-                foreach (var e in trail.Entries) Entries.Add(new ActivityLogEntryVM(e));
+                foreach (var e in trail.Entries.Where(t => TrailEntryPasses(filter, t))) Entries.Add(new ActivityLogEntryVM(e));
                 // brokenAtSeq is passed on so the description can point at where verification failed.
                 var (intact, brokenAtSeq) = trail.Verify();
                 var entryCount = trail.Entries.Count;
@@ -294,6 +294,19 @@ public sealed class ActivityLogVM : ToolPaneVM
 
         return filter;
     }
+
+    /// <summary>
+    /// Whether an audit-trail entry passes <paramref name="filter"/> as a Git entry would: date, author, document and
+    /// reference are matched on its timestamp, actor, target and summary. A trail entry has no directory, change type
+    /// or baseline, so it never passes a filter on one of those.
+    /// </summary>
+    private static bool TrailEntryPasses(GitAuditFilter filter, AuditEntry entry) =>
+        (!filter.DateFrom.HasValue || entry.TimestampUtc >= filter.DateFrom.Value)
+        && (!filter.DateTo.HasValue || entry.TimestampUtc <= filter.DateTo.Value)
+        && (string.IsNullOrEmpty(filter.Author) || entry.Actor.Contains(filter.Author, StringComparison.OrdinalIgnoreCase))
+        && (string.IsNullOrEmpty(filter.Document) || entry.Target.Contains(filter.Document, StringComparison.OrdinalIgnoreCase))
+        && (string.IsNullOrEmpty(filter.Reference) || entry.Summary.Contains(filter.Reference, StringComparison.OrdinalIgnoreCase))
+        && string.IsNullOrEmpty(filter.Directory) && !filter.ChangeType.HasValue && string.IsNullOrEmpty(filter.BaselineName);
 
     /// <summary>
     /// Clears all filter fields and reloads the log.
