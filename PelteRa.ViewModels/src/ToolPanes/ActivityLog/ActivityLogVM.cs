@@ -297,8 +297,8 @@ public sealed class ActivityLogVM : ToolPaneVM
 
     /// <summary>
     /// Whether an audit-trail entry passes <paramref name="filter"/> as a Git entry would: date, author, document and
-    /// reference are matched on its timestamp, actor, target and summary. A trail entry has no directory, change type
-    /// or baseline, so it never passes a filter on one of those.
+    /// reference are matched on its timestamp, actor, target and summary, and the directory on its target. A trail entry
+    /// has no change type or baseline, so it never passes a filter on one of those.
     /// </summary>
     private static bool TrailEntryPasses(GitAuditFilter filter, AuditEntry entry) =>
         (!filter.DateFrom.HasValue || entry.TimestampUtc >= filter.DateFrom.Value)
@@ -306,7 +306,8 @@ public sealed class ActivityLogVM : ToolPaneVM
         && (string.IsNullOrEmpty(filter.Author) || entry.Actor.Contains(filter.Author, StringComparison.OrdinalIgnoreCase))
         && (string.IsNullOrEmpty(filter.Document) || entry.Target.Contains(filter.Document, StringComparison.OrdinalIgnoreCase))
         && (string.IsNullOrEmpty(filter.Reference) || entry.Summary.Contains(filter.Reference, StringComparison.OrdinalIgnoreCase))
-        && string.IsNullOrEmpty(filter.Directory) && !filter.ChangeType.HasValue && string.IsNullOrEmpty(filter.BaselineName);
+        && (string.IsNullOrEmpty(filter.Directory) || entry.Target.Contains(filter.Directory, StringComparison.OrdinalIgnoreCase))
+        && !filter.ChangeType.HasValue && string.IsNullOrEmpty(filter.BaselineName);
 
     /// <summary>
     /// Clears all filter fields and reloads the log.
