@@ -294,13 +294,20 @@ namespace PelteRa.ViewModels.Components.StructuredDocuments.TabularEditor.Relati
         /// <param name="e"> An object that contains the event data. </param>
         private void OnIssuesCollectionChangedEvent(object sender, NotifyCollectionChangedEventArgs e)
         {
-            if (e.Action == NotifyCollectionChangedAction.Add && e.NewItems != null)
+            // A Reset gives no item lists, so the mirrored errors are rebuilt from the model's current
+            // issues. Replace and Move remove the old items and add the new ones.
+            if (e.Action == NotifyCollectionChangedAction.Reset)
             {
-                ProcessAddedModelIssues(e.NewItems.Cast<IIssueInfo>());
+                ErrorManager.ClearErrors(null);
+                ProcessAddedModelIssues(Relation.Issues);
             }
-            else if (e.Action == NotifyCollectionChangedAction.Remove && e.OldItems != null)
+            if (e.OldItems != null)
             {
                 ProcessRemovedModelIssues(e.OldItems.Cast<IIssueInfo>());
+            }
+            if (e.NewItems != null)
+            {
+                ProcessAddedModelIssues(e.NewItems.Cast<IIssueInfo>());
             }
 
             // Issue changes can go along with the target being resolved or lost, so the command's
