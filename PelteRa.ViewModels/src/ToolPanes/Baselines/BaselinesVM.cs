@@ -370,54 +370,54 @@ namespace PelteRa.ViewModels.ToolPanes.Baselines
             ICurrentUser user = CurrentUser.Load();
             string signerName = user.DisplayName;
 
-            // The project's own four-eyes setting decides how many distinct
-            // people must stand behind the seal. Read fresh, so a policy
-            // change between two signs bites at once.
-            ProjectPolicy policy = new ProjectPolicyService().Load(repoPath).Policy;
-
-            // With no policy, or no rule for signing, the fallback is a requirement of one
-            // signature without author exclusion. The meaning of the first argument is defined by
-            // PolicyRequirement.
-            PolicyRequirement required = policy?.RequirementOf("baseline.sign")
-                                         ?? new PolicyRequirement(0, 1, false);
-
-            BaselineManifest manifest = Versioning(repoPath).LoadManifest(repoPath, SelectedBaseline.Id);
-            TrustStore trust = m_trust.Load(repoPath);
-
-            // A missing manifest is judged with no prior approvals and no known sole contributor.
-            // Key ids resolve to user ids only through this project's trust store.
-            RuleVerdict judgement = ProcessRules.JudgeSignature(
-                policy, required, path: null,
-                existing: manifest?.Approvals ?? Array.Empty<ApprovalRecord>(),
-                candidate: new SignerIdentity(user.UserId, user.DisplayName, user.KeyId),
-                lastTouchedBy: manifest == null ? null : Versioning(repoPath).SoleContributor(repoPath, manifest),
-                resolveUserId: (keyId, _) => keyId == null ? null : trust.Find(keyId)?.UserId,
-                underWaiver: gate.WaiverId != null,
-                authorRefusal: "You are the only contributor to what this baseline changed since the previous one — a different person must sign its seal. The policy excludes the author; a waiver can lift that for this one baseline.");
-
-            // A refusal is informational: the user gets the rule's reason rather than an error.
-            if (!judgement.Ok)
-            {
-                MessageBox.Show(judgement.Reason, "Sign Baseline", MessageBoxButton.OK, MessageBoxImage.Information);
-                return;
-            }
-
-            // An empty reason adds nothing. Otherwise the judgement's remark, for example about a
-            // waiver in force, is appended to the confirmation text.
-            string note = judgement.Reason.Length == 0 ? string.Empty : "\n\n" + judgement.Reason;
-
-            if (MessageBox.Show(
-                    $"Approve and sign baseline \"{SelectedBaseline.Name}\" as {signerName} — {SigningTiers.Label(user.Tier)}?{note}\n\n" +
-                    "This records a tamper-evident sign-off over the baseline's content hash.",
-                    "Sign Baseline",
-                    MessageBoxButton.OKCancel,
-                    MessageBoxImage.Question) != MessageBoxResult.OK)
-            {
-                return;
-            }
-
             try
             {
+                // The project's own four-eyes setting decides how many distinct
+                // people must stand behind the seal. Read fresh, so a policy
+                // change between two signs bites at once.
+                ProjectPolicy policy = new ProjectPolicyService().Load(repoPath).Policy;
+
+                // With no policy, or no rule for signing, the fallback is a requirement of one
+                // signature without author exclusion. The meaning of the first argument is defined by
+                // PolicyRequirement.
+                PolicyRequirement required = policy?.RequirementOf("baseline.sign")
+                                             ?? new PolicyRequirement(0, 1, false);
+
+                BaselineManifest manifest = Versioning(repoPath).LoadManifest(repoPath, SelectedBaseline.Id);
+                TrustStore trust = m_trust.Load(repoPath);
+
+                // A missing manifest is judged with no prior approvals and no known sole contributor.
+                // Key ids resolve to user ids only through this project's trust store.
+                RuleVerdict judgement = ProcessRules.JudgeSignature(
+                    policy, required, path: null,
+                    existing: manifest?.Approvals ?? Array.Empty<ApprovalRecord>(),
+                    candidate: new SignerIdentity(user.UserId, user.DisplayName, user.KeyId),
+                    lastTouchedBy: manifest == null ? null : Versioning(repoPath).SoleContributor(repoPath, manifest),
+                    resolveUserId: (keyId, _) => keyId == null ? null : trust.Find(keyId)?.UserId,
+                    underWaiver: gate.WaiverId != null,
+                    authorRefusal: "You are the only contributor to what this baseline changed since the previous one — a different person must sign its seal. The policy excludes the author; a waiver can lift that for this one baseline.");
+
+                // A refusal is informational: the user gets the rule's reason rather than an error.
+                if (!judgement.Ok)
+                {
+                    MessageBox.Show(judgement.Reason, "Sign Baseline", MessageBoxButton.OK, MessageBoxImage.Information);
+                    return;
+                }
+
+                // An empty reason adds nothing. Otherwise the judgement's remark, for example about a
+                // waiver in force, is appended to the confirmation text.
+                string note = judgement.Reason.Length == 0 ? string.Empty : "\n\n" + judgement.Reason;
+
+                if (MessageBox.Show(
+                        $"Approve and sign baseline \"{SelectedBaseline.Name}\" as {signerName} — {SigningTiers.Label(user.Tier)}?{note}\n\n" +
+                        "This records a tamper-evident sign-off over the baseline's content hash.",
+                        "Sign Baseline",
+                        MessageBoxButton.OKCancel,
+                        MessageBoxImage.Question) != MessageBoxResult.OK)
+                {
+                    return;
+                }
+
                 // Before the first signature, or every verification of this
                 // project would judge the new key unsigned.
                 m_trust.EnsureEnrolled(repoPath, user);
