@@ -482,19 +482,19 @@ namespace PelteRa.ViewModels.ToolPanes.Baselines
                 return;
             }
 
-            // Both sides through one model: the baseline's committed snapshot
-            // of the open document (its Git blob) against the working copy.
-
-            string commitHash = CommitOf(SelectedBaseline);
-            if (commitHash == null)
-            {
-                MessageBox.Show("This baseline has no committed snapshot to compare against.",
-                                "Compare", MessageBoxButton.OK, MessageBoxImage.Information);
-                return;
-            }
-
             try
             {
+                // Both sides through one model: the baseline's committed snapshot
+                // of the open document (its Git blob) against the working copy.
+
+                string commitHash = CommitOf(SelectedBaseline);
+                if (commitHash == null)
+                {
+                    MessageBox.Show("This baseline has no committed snapshot to compare against.",
+                                    "Compare", MessageBoxButton.OK, MessageBoxImage.Information);
+                    return;
+                }
+
                 string filePath     = pane.Document.File.FullPath;
                 string documentName = pane.DocumentName;
                 // The .strdoc flag is passed on so the diff dialog can treat that document format
@@ -553,18 +553,18 @@ namespace PelteRa.ViewModels.ToolPanes.Baselines
                 return;
             }
 
-            string markedCommit = CommitOf(MarkedBaseline);
-            string selectedCommit = CommitOf(SelectedBaseline);
-
-            if (markedCommit == null || selectedCommit == null)
-            {
-                MessageBox.Show("One of the baselines has no committed snapshot to compare against.",
-                                "Compare", MessageBoxButton.OK, MessageBoxImage.Information);
-                return;
-            }
-
             try
             {
+                string markedCommit = CommitOf(MarkedBaseline);
+                string selectedCommit = CommitOf(SelectedBaseline);
+
+                if (markedCommit == null || selectedCommit == null)
+                {
+                    MessageBox.Show("One of the baselines has no committed snapshot to compare against.",
+                                    "Compare", MessageBoxButton.OK, MessageBoxImage.Information);
+                    return;
+                }
+
                 string filePath     = pane.Document.File.FullPath;
                 string documentName = pane.DocumentName;
                 bool   isStrdoc     = filePath.EndsWith(".strdoc", StringComparison.OrdinalIgnoreCase);
