@@ -384,17 +384,9 @@ namespace PelteRa.ViewModels.ToolPanes.FileHistory
                 }
                 else
                 {
-                    // The file content is read before writing, so a failed read leaves the working
-                    // copy untouched.
-                    string? content = m_fileHistoryService.GetFileContent(repoPath, SelectedVersion.FilePath, SelectedVersion.CommitSha);
-                    if (content == null)
-                    {
-                        MessageBox.Show("Could not read the selected version's content.", "Restore Version", MessageBoxButton.OK, MessageBoxImage.Error);
-                        return;
-                    }
-                    // Writes the version's text over the working file, turning the stored '/'
-                    // separators into native ones.
-                    File.WriteAllText(Path.Combine(repoPath, SelectedVersion.FilePath.Replace('/', Path.DirectorySeparatorChar)), content);
+                    // The file is checked out through Git as stored at that commit, so binary
+                    // content, encoding and byte-order mark are kept.
+                    m_gitService.RestorePaths(repoPath, SelectedVersion.CommitSha, new[] { SelectedVersion.FilePath });
                 }
 
                 // Refresh the Changes panel: the repository changed under it.
