@@ -255,10 +255,10 @@ namespace PelteRa.ViewModels.ToolPanes.FileHistory
 
         private void OnOpenVersion()
         {
-            string? content = ReadSelectedVersionContent(out string _);
-            if (content == null) { return; }
             try
             {
+                string? content = ReadSelectedVersionContent(out string _);
+                if (content == null) { return; }
                 string ext = Path.GetExtension(CurrentFileName);
                 string tempPath = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(CurrentFileName) + "@" + SelectedVersion!.ShortSha + ext);
                 File.WriteAllText(tempPath, content);
@@ -278,19 +278,19 @@ namespace PelteRa.ViewModels.ToolPanes.FileHistory
 
         private void OnExportVersion()
         {
-            string? content = ReadSelectedVersionContent(out string _);
-            if (content == null) { return; }
-            string ext = Path.GetExtension(CurrentFileName);
-            var dlg = new SaveFileDialog
-            {
-                Title = "Export version",
-                FileName = Path.GetFileNameWithoutExtension(CurrentFileName) + "@" + SelectedVersion!.ShortSha + ext,
-                Filter = "All files (*.*)|*.*",
-                DefaultExt = ext,
-            };
-            if (dlg.ShowDialog() != true) { return; }
             try
             {
+                string? content = ReadSelectedVersionContent(out string _);
+                if (content == null) { return; }
+                string ext = Path.GetExtension(CurrentFileName);
+                var dlg = new SaveFileDialog
+                {
+                    Title = "Export version",
+                    FileName = Path.GetFileNameWithoutExtension(CurrentFileName) + "@" + SelectedVersion!.ShortSha + ext,
+                    Filter = "All files (*.*)|*.*",
+                    DefaultExt = ext,
+                };
+                if (dlg.ShowDialog() != true) { return; }
                 File.WriteAllText(dlg.FileName, content);
             }
             catch (Exception ex)
