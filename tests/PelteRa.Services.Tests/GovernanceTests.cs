@@ -1,5 +1,6 @@
 using System.Text.RegularExpressions;
 using PelteRa.Assessment.Core.Governance;
+using PelteRa.Assessment.Core.Versioning;
 using PelteRa.Services.Governance;
 
 namespace PelteRa.Services.Tests;
@@ -63,6 +64,30 @@ public sealed class GovernanceTests : IDisposable
         Assert.True(BobMay("baseline.create").Allowed);
         waivers.Revoke(m_repo.Root, m_owner, dated.Id, "done early");
         Assert.False(BobMay("baseline.create").Allowed);
+    }
+
+    /// <summary>"Verify all seals" covers a sign-off under a waiver only while the waiver was in force: not before the
+    /// grant nor after the revocation, but still once it is revoked later.</summary>
+    [Theory]
+    [InlineData("sign grant", false)]
+    [InlineData("grant revoke sign", false)]
+    [InlineData("grant sign revoke", true)]
+    public void Verify_SignOffUnderAWaiver_CoveredOnlyWhileInForce(string steps, bool covered)
+    {
+        ProjectWaiverService waivers = m_repo.Policy.Waivers;
+        Waiver w = waivers.Request(m_repo.Root, m_bob, "baseline.sign", null, "release", DateTimeOffset.UtcNow.AddDays(1), singleUse: false);
+        var versioning = new ProjectVersioningService(m_repo.Trust.SigningFor(m_repo.Root, m_bob));
+        BaselineManifest b = versioning.CreateBaseline(m_repo.Root, "B1", "project", new[] { RecordsRepo.DOCUMENT }, m_bob.DisplayName, tag: false);
+        foreach (string step in steps.Split(' '))
+        {
+            if (step == "grant") waivers.Decide(m_repo.Root, m_owner, w.Id, true, "agreed");
+            if (step == "revoke") waivers.Revoke(m_repo.Root, m_owner, w.Id, "withdrawn");
+            if (step == "sign") versioning.SignBaseline(m_repo.Root, b.Id, "Approver", m_bob.DisplayName, "Approved", waiverId: w.Id);
+        }
+
+        GovernanceReport report = new GovernanceVerifier(m_repo.Audit, m_repo.Trust, m_repo.Policy).Verify(m_repo.Root, Array.Empty<ProjectDocumentRef>(), m_owner);
+
+        Assert.Equal(covered, !report.Lines.Any(l => l.Contains($"under waiver {w.Id}, which does not cover it")));
     }
 
     /// <summary>A withheld capability is allowed under a delegation until it is revoked; nobody lends what they lack.</summary>
