@@ -67,15 +67,17 @@ public sealed class GovernanceTests : IDisposable
     }
 
     /// <summary>"Verify all seals" covers a sign-off under a waiver only while the waiver was in force: not before the
-    /// grant nor after the revocation, but still once it is revoked later.</summary>
+    /// grant nor after the revocation, but still once it is revoked or has expired later.</summary>
     [Theory]
     [InlineData("sign grant", false)]
     [InlineData("grant revoke sign", false)]
     [InlineData("grant sign revoke", true)]
+    [InlineData("grant sign expire", true)]
     public void Verify_SignOffUnderAWaiver_CoveredOnlyWhileInForce(string steps, bool covered)
     {
         ProjectWaiverService waivers = m_repo.Policy.Waivers;
-        Waiver w = waivers.Request(m_repo.Root, m_bob, "baseline.sign", null, "release", DateTimeOffset.UtcNow.AddDays(1), singleUse: false);
+        DateTimeOffset expires = DateTimeOffset.UtcNow.AddSeconds(steps.EndsWith("expire") ? 3 : 3600);
+        Waiver w = waivers.Request(m_repo.Root, m_bob, "baseline.sign", null, "release", expires, singleUse: false);
         var versioning = new ProjectVersioningService(m_repo.Trust.SigningFor(m_repo.Root, m_bob));
         BaselineManifest b = versioning.CreateBaseline(m_repo.Root, "B1", "project", new[] { RecordsRepo.DOCUMENT }, m_bob.DisplayName, tag: false);
         foreach (string step in steps.Split(' '))
@@ -83,6 +85,7 @@ public sealed class GovernanceTests : IDisposable
             if (step == "grant") waivers.Decide(m_repo.Root, m_owner, w.Id, true, "agreed");
             if (step == "revoke") waivers.Revoke(m_repo.Root, m_owner, w.Id, "withdrawn");
             if (step == "sign") versioning.SignBaseline(m_repo.Root, b.Id, "Approver", m_bob.DisplayName, "Approved", waiverId: w.Id);
+            if (step == "expire") Thread.Sleep(expires - DateTimeOffset.UtcNow + TimeSpan.FromMilliseconds(100));
         }
 
         GovernanceReport report = new GovernanceVerifier(m_repo.Audit, m_repo.Trust, m_repo.Policy).Verify(m_repo.Root, Array.Empty<ProjectDocumentRef>(), m_owner);

@@ -698,10 +698,10 @@ public sealed class GovernanceVerifier
         {
             Waiver w = waivers.FirstOrDefault(x => x.Id == a.WaiverId);
             // A revocation takes effect when its decision is recorded, not on the day it was
-            // sought: an approval before that date was covered by it, and one before the grant
-            // was not.
-            bool inForceThen = w != null && (w.State is EWaiverState.Granted or EWaiverState.Consumed or EWaiverState.Revoked)
-                               && w.DecidedUtc <= a.SignedUtc && (w.RevokedUtc is not { } revoked || revoked > a.SignedUtc);
+            // sought: an approval before that date was covered by it, as one before the expiry
+            // was, and one before the grant was not.
+            bool inForceThen = w != null && (w.State is EWaiverState.Granted or EWaiverState.Consumed or EWaiverState.Revoked or EWaiverState.Expired)
+                               && w.DecidedUtc <= a.SignedUtc && (w.RevokedUtc is not { } revoked || revoked > a.SignedUtc) && (w.ExpiresUtc is not { } expires || expires > a.SignedUtc);
             // The waiver must be requested by the signer under the same name, for the same
             // capability. Its path and holder coverage is checked only when a user id is known.
             if (inForceThen && string.Equals(w.RequesterName, a.Name, StringComparison.Ordinal) && w.Capability == capability && (userId == null || WaiverRules.Covers(w, userId, capability, path)))
