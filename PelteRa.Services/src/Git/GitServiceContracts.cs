@@ -19,7 +19,7 @@ public interface IGitRemoteService
     void AddRemote(string repoPath, string name, string url);
     /// <summary>Initializes a new **bare** repository at <paramref name="path"/> (the team's reachable rendezvous — a network share or plain folder). It holds no WorkingDirectory.</summary>
     string CreateBareRepository(string path);
-    /// <summary>Clones <paramref name="url"/> into a new folder inside <paramref name="targetFolder"/> (named from the URL) and returns that new repository's working root. Used by Clone or join a team.</summary>
+    /// <summary>Clones <paramref name="url"/> into <paramref name="targetFolder"/>, the working-copy folder (new, or existing and empty), and returns that new repository's working root. Used by Clone or join a team.</summary>
     string CloneRepository(string url, string targetFolder, CredentialsHandler credentials = null);
     /// <summary>
     /// Removes only the remote entry, by name.
